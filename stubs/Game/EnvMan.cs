@@ -1,0 +1,20 @@
+// Stand-in for the game's environment manager: the day fraction follows the world's clock.
+using UnityEngine;
+
+public class EnvMan : MonoBehaviour
+{
+    public static EnvMan instance;
+    public long m_dayLengthSec = 1200;
+    public bool m_debugTimeOfDay;
+    public float m_debugTime = 0.5f;
+
+    private void Awake() { instance = this; }
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    public float GetDayFraction()
+    {
+        if (m_debugTimeOfDay) return m_debugTime;
+        double t = Time.time;
+        return (float)(t % m_dayLengthSec / m_dayLengthSec);
+    }
+}

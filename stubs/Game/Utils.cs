@@ -1,0 +1,13 @@
+// Stand-in for the game's Utils helpers.
+using UnityEngine;
+
+public static class Utils
+{
+    // A clone's name is its prefab's name followed by "(Clone)".
+    public static string GetPrefabName(GameObject go) => GetPrefabName(go.name);
+    public static string GetPrefabName(string name)
+    {
+        int i = name.IndexOf('(');
+        return (i >= 0 ? name.Substring(0, i) : name).Trim();
+    }
+}

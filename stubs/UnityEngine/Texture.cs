@@ -1,0 +1,53 @@
+// Stand-in for textures, sprites and materials: Texture2D keeps its pixels; nothing is drawn.
+using System;
+
+namespace UnityEngine
+{
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R8 = 63, RGBAFloat = 20, DXT1 = 10, DXT5 = 12 }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+
+    public class Texture : Object
+    {
+        public virtual int width { get; set; }
+        public virtual int height { get; set; }
+        public TextureWrapMode wrapMode { get; set; }
+        public FilterMode filterMode { get; set; }
+        public int anisoLevel { get; set; }
+    }
+
+    public class Texture2D : Texture
+    {
+        private Color[] _px;
+        public bool isReadable { get; private set; } = true;
+        public TextureFormat format { get; }
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height, format, mipChain, false) { }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear)
+        {
+            this.width = width; this.height = height; this.format = format;
+            _px = new Color[width * height];
+        }
+
+        public static Texture2D whiteTexture { get { var t = new Texture2D(4, 4); var p = new Color[16]; for (int i = 0; i < 16; i++) p[i] = Color.white; t.SetPixels(p); return t; } }
+        public static Texture2D blackTexture { get { var t = new Texture2D(4, 4); var p = new Color[16]; for (int i = 0; i < 16; i++) p[i] = Color.black; t.SetPixels(p); return t; } }
+
+        private void Check() { if (!isReadable) throw new UnityException("Texture '" + name + "' is not readable"); }
+        public Color GetPixel(int x, int y) { Check(); x = Mathf.Clamp(x, 0, width - 1); y = Mathf.Clamp(y, 0, height - 1); return _px[y * width + x]; }
+        public Color GetPixelBilinear(float u, float v) => GetPixel((int)(u * width), (int)(v * height));
+        public Color[] GetPixels() { Check(); return (Color[])_px.Clone(); }
+        public Color32[] GetPixels32() { Check(); var r = new Color32[_px.Length]; for (int i = 0; i < r.Length; i++) r[i] = _px[i]; return r; }
+        public void SetPixel(int x, int y, Color c) { Check(); if (x >= 0 && y >= 0 && x < width && y < height) _px[y * width + x] = c; }
+        public void SetPixels(Color[] colors) { Check(); if (colors.Length != _px.Length) throw new ArgumentException("SetPixels: wrong array size"); Array.Copy(colors, _px, colors.Length); }
+        public void SetPixels(int x, int y, int w, int h, Color[] colors) { for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) SetPixel(x + i, y + j, colors[j * w + i]); }
+        public void SetPixels32(Color32[] colors) { Check(); for (int i = 0; i < colors.Length && i < _px.Length; i++) _px[i] = colors[i]; }
+        public void Apply() { }
+        public void Apply(bool updateMipmaps) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
+        public bool Reinitialize(int w, int h) { width = w; height = h; _px = new Color[w * h]; return true; }
+        public bool Resize(int w, int h) => Reinitialize(w, h);
+    }
+
+    public class UnityException : Exception { public UnityException(string m) : base(m) { } }
+}
