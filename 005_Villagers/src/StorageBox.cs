@@ -598,6 +598,20 @@ namespace Villagers
             return null;
         }
 
+        /// <summary>Room for n more of prefab: the box is empty or already holds it, and stays under MaxAmount.</summary>
+        public bool CanStore(string prefab, int n) =>
+            NView && NView.IsValid() && (Prefab == "" || Prefab == prefab) && (long)Amount + n <= MaxAmount;
+
+        /// <summary>What a village object is to a crafting station: a vanilla chest standing next
+        /// to one (within StoreChestReach) is that station's store chest, anything else is none.</summary>
+        public static WorkBench StationOf(GameObject go)
+        {
+            if (!go || !go.GetComponent<Container>()) return WorkBench.None;
+            return FindObjectsOfType<CraftingStation>().Any(cs => Vector3.Distance(cs.transform.position, go.transform.position) <= StoreChestReach)
+                ? WorkBench.StoreChest : WorkBench.None;
+        }
+        public const float StoreChestReach = 2f;
+
         public static StorageBox For(VillageStone s, string prefab) =>
             InRange(s.transform.position, s.Radius).Where(b => b.Prefab == prefab)
                 .OrderBy(b => Vector3.Distance(b.transform.position, s.transform.position))
@@ -825,4 +839,7 @@ namespace Villagers
             return null;
         }
     }
+
+    /// <summary>The role a village object plays for a crafting station (StorageBox.StationOf).</summary>
+    public enum WorkBench { None, StoreChest }
 }

@@ -401,7 +401,7 @@ namespace Villagers
             // Under a quarter of max durability. For example, max 200 means under 50. The lowest
             // current durability is picked first.
             item = Body.GetInventory().GetAllItems()
-                .Where(i => i.m_shared.m_useDurability && i.m_shared.m_maxDurability > 0 && i.m_durability < i.GetMaxDurability() * 0.25f)
+                .Where(NeedsRepairCandidate)
                 .OrderBy(i => i.m_durability)
                 .FirstOrDefault();
             if (item == null) return false;
@@ -410,6 +410,9 @@ namespace Villagers
             // block other work.
             return station != null;
         }
+
+        private static bool NeedsRepairCandidate(ItemDrop.ItemData i)
+            => i.m_shared.m_useDurability && i.m_shared.m_maxDurability > 0 && i.m_durability < i.GetMaxDurability() * 0.25f;
 
         /// <summary>Another villager is already building in this village.</summary>
         private bool OtherBuilder(VillageStone s)

@@ -8,15 +8,12 @@ using BepInEx;
 using BepInEx.Configuration;
 using Jotunn.Configs;
 using Jotunn.Entities;
-using Jotunn.Extensions;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using Splatform;
 using UnityEngine;
 using UnityEngine.AI;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using Jotunn.GUI;
 
 namespace Villagers
 {
@@ -411,5 +408,9 @@ namespace Villagers
             }
             return null;
         }
+
+        /// <summary>A writable vanilla chest with room for at least one of the carried cargo items.</summary>
+        private bool CanTake(Container c)
+            => HumanBody.Writable(c) && Body.GetInventory().GetAllItems().Where(IsCargo).Any(i => c.GetInventory().CanAddItem(i, 1));
     }
 }

@@ -404,5 +404,14 @@ namespace Villagers {
         if (!target) return null;
         return target.gameObject;
     }
+
+    /// <summary>The chest holds nothing, or only this same item, so storing it mixes no kinds.</summary>
+    private static bool CanStoreWithoutMixing(Container c, ItemDrop.ItemData it)
+        => c.GetInventory().GetAllItems().All(i => i.m_shared.m_name == it.m_shared.m_name);
+}
+
+/// <summary>Which chests want an item: those that already hold some of it.</summary>
+public static class ChestDemand {
+    public static bool Wants(Container c, string sharedName) => c.GetInventory().CountItems(sharedName) > 0;
 }
 }

@@ -6,7 +6,6 @@ using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.AI;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
@@ -97,7 +96,7 @@ namespace Villagers
                 Npc   = z.GetString("vv_name", Npc);
                 Tier  = z.GetInt("vv_tier", 1);
                 Trait = z.GetInt("vv_trait", 0);
-                Job   = (Job)z.GetInt("vv_job", (int)Job.Laborer);
+                Job   = (Job)z.GetInt("vv_job", (int)Job.Idle);
             }
             ApplyStats();
         }

@@ -1,31 +1,180 @@
 // Stand-in for the game's characters: Character, Humanoid and Player (the local player is Player.m_localPlayer).
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Character : MonoBehaviour
+public class Character : MonoBehaviour, Hoverable
 {
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned, TrainingDummy }
     public static readonly List<Character> s_characters = new List<Character>();
     public string m_name = "";
+    public Faction m_faction = Faction.AnimalsVeg;
+    public bool m_boss;
+    public float m_health = 10f;
+    public float m_walkSpeed = 1.6f;
+    public float m_runSpeed = 7f;
+    public float m_speed = 2f;
+    protected ZNetView m_nview;
+    protected ZSyncAnimation m_zanim;
+    protected Vector3 m_moveDir;
+    protected Vector3 m_lookDir = Vector3.forward;
+    protected bool m_run;
+    private int m_level = 1;
+    private SEMan m_seman;
 
-    protected virtual void Awake() { s_characters.Add(this); }
+    protected virtual void Awake()
+    {
+        s_characters.Add(this);
+        m_nview = GetComponent<ZNetView>();
+        m_zanim = GetComponent<ZSyncAnimation>();
+        m_seman = new SEMan();
+        if (m_nview && m_nview.GetZDO() != null && m_nview.GetZDO().GetFloat(ZDOVars.s_health, -1f) < 0f) m_nview.GetZDO().Set(ZDOVars.s_health, GetMaxHealth());
+    }
     protected virtual void OnDestroy() { s_characters.Remove(this); }
+
+    // Walks along the move direction each frame at walk or run speed.
+    protected virtual void Update()
+    {
+        if (IsDead() || m_moveDir == Vector3.zero) return;
+        transform.position += m_moveDir * (m_run ? m_runSpeed : m_walkSpeed) * Time.deltaTime;
+    }
 
     public static List<Character> GetAllCharacters() => s_characters;
     public virtual bool IsPlayer() => false;
+    public string GetHoverText() => m_name;
+    public string GetHoverName() => m_name;
+    public ZNetView GetNView() => m_nview;
+    public SEMan GetSEMan() => m_seman;
+    public int GetLevel() => m_level;
+    public void SetLevel(int level) { m_level = level; if (m_nview && m_nview.GetZDO() != null) m_nview.GetZDO().Set("level", level); }
+    public bool IsBoss() => m_boss;
+
+    public float GetMaxHealth() => m_nview && m_nview.GetZDO() != null ? m_nview.GetZDO().GetFloat("max_health", m_health) : m_health;
+    public void SetMaxHealth(float hp) { if (m_nview && m_nview.GetZDO() != null) m_nview.GetZDO().Set("max_health", hp); if (GetHealth() > hp) SetHealth(hp); }
+    public float GetHealth() => m_nview && m_nview.GetZDO() != null ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, GetMaxHealth()) : m_health;
+    public float GetHealthPercentage() => GetHealth() / GetMaxHealth();
+    public void SetHealth(float hp)
+    {
+        if (m_nview && m_nview.GetZDO() != null) m_nview.GetZDO().Set(ZDOVars.s_health, Mathf.Clamp(hp, 0f, GetMaxHealth()));
+        if (hp <= 0f) OnDeath();
+    }
+    public void Heal(float hp, bool showText = true) { if (!IsDead()) SetHealth(Mathf.Min(GetHealth() + hp, GetMaxHealth())); }
+    public bool IsDead() => m_dead;
+    private bool m_dead;
+
+    public void SetMoveDir(Vector3 dir) { m_moveDir = dir; }
+    public void SetLookDir(Vector3 dir, float transitionTime = 0f) { if (dir != Vector3.zero) { m_lookDir = dir.normalized; transform.rotation = Quaternion.LookRotation(m_lookDir); } }
+    public void SetRun(bool run) { m_run = run; }
+    public void Jump(bool force = false) { transform.position += Vector3.up * 0.5f; }
+
+    public void Damage(HitData hit)
+    {
+        if (IsDead()) return;
+        ApplyDamage(hit, true, true);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
+    {
+        if (IsDead()) return;
+        float hp = GetHealth() - hit.GetTotalDamage();
+        if (hp <= 0f) { SetHealth(0f); return; }
+        SetHealth(hp);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual void OnDeath()
+    {
+        if (m_dead) return;
+        m_dead = true;
+        if (m_nview) m_nview.Destroy(); else Destroy(gameObject);
+    }
+
+    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) => MessageHud.instance?.ShowMessage(type, msg);
 }
 
 public class Humanoid : Character
 {
+    public GameObject[] m_defaultItems = new GameObject[0];
+    public GameObject[] m_randomWeapon = new GameObject[0];
+    public GameObject[] m_randomArmor = new GameObject[0];
+    public GameObject[] m_randomShield = new GameObject[0];
+    protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+    private ItemDrop.ItemData m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem;
+
+    public Inventory GetInventory() => m_inventory;
+    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
+    public ItemDrop.ItemData GetRightItem() => m_rightItem;
+    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item.m_equipped;
+
+    // Wears the item in the slot its type fits (hands, chest, legs, head, shoulders), taking off what was there.
+    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null || !item.IsEquipable()) return false;
+        switch (item.m_shared.m_itemType)
+        {
+            case ItemDrop.ItemData.ItemType.Chest: Swap(ref m_chestItem, item); break;
+            case ItemDrop.ItemData.ItemType.Legs: Swap(ref m_legItem, item); break;
+            case ItemDrop.ItemData.ItemType.Helmet: Swap(ref m_helmetItem, item); break;
+            case ItemDrop.ItemData.ItemType.Shoulder: Swap(ref m_shoulderItem, item); break;
+            case ItemDrop.ItemData.ItemType.Shield: case ItemDrop.ItemData.ItemType.Torch: Swap(ref m_leftItem, item); break;
+            default: Swap(ref m_rightItem, item); break;
+        }
+        return true;
+    }
+    private static void Swap(ref ItemDrop.ItemData slot, ItemDrop.ItemData item)
+    {
+        if (slot != null) slot.m_equipped = false;
+        slot = item;
+        item.m_equipped = true;
+    }
+    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null) return;
+        if (m_rightItem == item) m_rightItem = null;
+        if (m_leftItem == item) m_leftItem = null;
+        if (m_chestItem == item) m_chestItem = null;
+        if (m_legItem == item) m_legItem = null;
+        if (m_helmetItem == item) m_helmetItem = null;
+        if (m_shoulderItem == item) m_shoulderItem = null;
+        item.m_equipped = false;
+    }
+    public void HideHandItems(bool onlyRightHand = false, bool animation = true) { }
+    protected void ShowHandItems(bool onlyRightHand = false, bool animation = true) { }
+
+    // Picks up an item drop into the inventory.
+    public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
+    {
+        var drop = go ? go.GetComponent<ItemDrop>() : null;
+        if (drop == null || !m_inventory.AddItem(drop.m_itemData)) return false;
+        var nv = go.GetComponent<ZNetView>();
+        if (nv) nv.Destroy(); else Destroy(go);
+        return true;
+    }
 }
 
 public class Player : Humanoid
 {
+    public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
     public static Player m_localPlayer;
     public static readonly List<Player> s_players = new List<Player>();
+    public string m_playerName = "Player";
 
     protected override void Awake() { base.Awake(); s_players.Add(this); }
     protected override void OnDestroy() { base.OnDestroy(); s_players.Remove(this); if (m_localPlayer == this) m_localPlayer = null; }
 
     public override bool IsPlayer() => true;
     public static List<Player> GetAllPlayers() => s_players;
+    public string GetPlayerName() => m_playerName;
+
+    // A piece is known when its name is in the player's known recipes; buildable when the inventory holds its cost.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool HaveRequirements(Piece piece, RequirementMode mode)
+    {
+        if (mode == RequirementMode.IsKnown) return m_knownRecipes.Contains(piece.m_name);
+        foreach (var r in piece.m_resources)
+            if (r.m_resItem && m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount) return false;
+        return true;
+    }
+    public readonly HashSet<string> m_knownRecipes = new HashSet<string>();
 }

@@ -17,7 +17,36 @@ public class ZNetScene : MonoBehaviour
     }
     private void OnDestroy() { if (instance == this) instance = null; }
 
+    private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
+
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
+
+    // Registers a prefab under its name (what the modding library does with custom prefabs).
+    public void AddPrefab(GameObject prefab)
+    {
+        if (!m_prefabs.Contains(prefab)) m_prefabs.Add(prefab);
+        m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
+    }
+
+    public void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
+    public GameObject FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out var v) && v ? v.gameObject : null;
+    public GameObject FindInstance(ZDOID id) => FindInstance(ZDOMan.instance?.GetZDO(id));
+
+    // An instance whose ZDO is gone is removed from the world; a destroyed instance lets go of its ZDO.
+    public void Forget(GameObject go)
+    {
+        var nv = go ? go.GetComponent<ZNetView>() : null;
+        var zdo = nv != null ? nv.GetZDO() : null;
+        if (zdo == null || !m_instances.Remove(zdo)) return;
+        if (zdo.IsValid()) ZDOMan.instance.DestroyZDO(zdo);
+        if (go) Destroy(go);
+    }
+    public void Destroy(GameObject go)
+    {
+        var nv = go ? go.GetComponent<ZNetView>() : null;
+        if (nv != null && nv.GetZDO() != null) { m_instances.Remove(nv.GetZDO()); if (nv.GetZDO().IsValid()) ZDOMan.instance.DestroyZDO(nv.GetZDO()); }
+        UnityEngine.Object.Destroy(go);
+    }
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var p) ? p : null;
 }
 

@@ -98,6 +98,8 @@ namespace UnityEngine
             foreach (var c in Components.ToArray()) Loop.Send(c, method, value);
         }
 
+        public static GameObject CreatePrimitive(PrimitiveType type) => Primitives.Create(type);
+
         public static GameObject Find(string name)
         {
             foreach (var g in All) if (g.name == name && g.activeInHierarchy) return g;

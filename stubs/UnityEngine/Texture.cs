@@ -42,6 +42,15 @@ namespace UnityEngine
         public void SetPixels(Color[] colors) { Check(); if (colors.Length != _px.Length) throw new ArgumentException("SetPixels: wrong array size"); Array.Copy(colors, _px, colors.Length); }
         public void SetPixels(int x, int y, int w, int h, Color[] colors) { for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) SetPixel(x + i, y + j, colors[j * w + i]); }
         public void SetPixels32(Color32[] colors) { Check(); for (int i = 0; i < colors.Length && i < _px.Length; i++) _px[i] = colors[i]; }
+        // Copies a block of the active render texture into this texture at (destX, destY).
+        public void ReadPixels(Rect source, int destX, int destY)
+        {
+            var rt = RenderTexture.active;
+            if (rt == null) return;
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++)
+                    SetPixel(destX + x, destY + y, rt.Pixels.GetPixel((int)source.x + x, (int)source.y + y));
+        }
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
@@ -50,4 +59,33 @@ namespace UnityEngine
     }
 
     public class UnityException : Exception { public UnityException(string m) : base(m) { } }
+}
+
+namespace UnityEngine
+{
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
+
+    /// <summary>A render target that keeps its pixels; Graphics.Blit copies a texture into it.</summary>
+    public class RenderTexture : Texture
+    {
+        internal Texture2D Pixels;
+        public static RenderTexture active { get; set; }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format = RenderTextureFormat.Default)
+        {
+            this.width = width; this.height = height; Pixels = new Texture2D(width, height);
+        }
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default) => new RenderTexture(width, height, depthBuffer, format);
+        public static void ReleaseTemporary(RenderTexture temp) { }
+    }
+
+    public static class Graphics
+    {
+        public static void Blit(Texture source, RenderTexture dest)
+        {
+            if (!(source is Texture2D src)) return;
+            for (int y = 0; y < dest.height; y++)
+                for (int x = 0; x < dest.width; x++)
+                    dest.Pixels.SetPixel(x, y, src.GetPixelBilinear((float)x / dest.width, (float)y / dest.height));
+        }
+    }
 }

@@ -1,0 +1,123 @@
+// Stand-in for the game's fires, smelters and effects: Fireplace, Smelter, EffectList, EffectArea, Aoe, smoke and cinders.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class Fireplace : MonoBehaviour
+{
+    public float m_maxFuel = 10f;
+    public float m_startFuel = 3f;
+    public float m_secPerFuel = 3f;
+    public bool m_infiniteFuel;
+    public bool m_canRefill = true;
+    public bool m_canTurnOff;
+    public ItemDrop m_fuelItem;
+    public GameObject m_enabledObject;
+    public GameObject m_enabledObjectLow;
+    public GameObject m_enabledObjectHigh;
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (!m_nview || m_nview.GetZDO() == null) return;
+        if (m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, -1f) < 0f) m_nview.GetZDO().Set(ZDOVars.s_fuel, m_startFuel);
+        m_nview.Register("RPC_AddFuel", RPC_AddFuel);
+    }
+
+    // Burns one unit of fuel per m_secPerFuel seconds.
+    private void Update()
+    {
+        if (m_infiniteFuel || !m_nview || m_nview.GetZDO() == null || !m_nview.IsOwner()) return;
+        float f = m_nview.GetZDO().GetFloat(ZDOVars.s_fuel);
+        if (f > 0f) m_nview.GetZDO().Set(ZDOVars.s_fuel, Mathf.Max(0f, f - Time.deltaTime / m_secPerFuel));
+    }
+
+    private void RPC_AddFuel(long sender)
+    {
+        if (!m_nview.IsOwner()) return;
+        float f = m_nview.GetZDO().GetFloat(ZDOVars.s_fuel);
+        if (f + 1f <= m_maxFuel) m_nview.GetZDO().Set(ZDOVars.s_fuel, f + 1f);
+    }
+
+    public bool IsBurning() => m_infiniteFuel || (m_nview && m_nview.GetZDO() != null && m_nview.GetZDO().GetFloat(ZDOVars.s_fuel) > 0f);
+}
+
+public class Smelter : MonoBehaviour
+{
+    [Serializable]
+    public class ItemConversion
+    {
+        public ItemDrop m_from;
+        public ItemDrop m_to;
+    }
+    public ItemDrop m_fuelItem;
+    public int m_maxOre = 10;
+    public int m_maxFuel = 20;
+    public int m_fuelPerProduct = 2;
+    public List<ItemConversion> m_conversion = new List<ItemConversion>();
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (!m_nview || m_nview.GetZDO() == null) return;
+        m_nview.Register("RPC_AddFuel", RPC_AddFuel);
+        m_nview.Register<string, bool>("RPC_AddOre", RPC_AddOre);
+        m_nview.Register("RPC_EmptyProcessed", RPC_EmptyProcessed);
+    }
+
+    private void RPC_AddFuel(long sender)
+    {
+        var z = m_nview.GetZDO();
+        if (z.GetFloat(ZDOVars.s_fuel) + 1f <= m_maxFuel) z.Set(ZDOVars.s_fuel, z.GetFloat(ZDOVars.s_fuel) + 1f);
+    }
+
+    // Ore is queued, then (fuel allowing) converted at once into its processed item, held until emptied.
+    private void RPC_AddOre(long sender, string name, bool dummy)
+    {
+        var z = m_nview.GetZDO();
+        var conv = m_conversion.Find(c => c.m_from && c.m_from.gameObject.name == name);
+        if (conv == null || z.GetInt(ZDOVars.s_queued) >= m_maxOre) return;
+        z.Set(ZDOVars.s_queued, z.GetInt(ZDOVars.s_queued) + 1);
+        if (z.GetFloat(ZDOVars.s_fuel) < m_fuelPerProduct) return;
+        z.Set(ZDOVars.s_fuel, z.GetFloat(ZDOVars.s_fuel) - m_fuelPerProduct);
+        z.Set(ZDOVars.s_queued, z.GetInt(ZDOVars.s_queued) - 1);
+        z.Set("processed_" + conv.m_to.gameObject.name, z.GetInt("processed_" + conv.m_to.gameObject.name) + 1);
+    }
+
+    private void RPC_EmptyProcessed(long sender)
+    {
+        var z = m_nview.GetZDO();
+        foreach (var c in m_conversion)
+        {
+            if (!c.m_to) continue;
+            string key = "processed_" + c.m_to.gameObject.name;
+            for (int n = z.GetInt(key); n > 0; n--) Instantiate(c.m_to.gameObject, transform.position + transform.forward + Vector3.up, Quaternion.identity);
+            z.Set(key, 0);
+        }
+    }
+}
+
+/// <summary>Effects to play; the stand-in plays none (nothing is rendered or heard).</summary>
+[Serializable]
+public class EffectList
+{
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1) => new GameObject[0];
+}
+
+public class EffectArea : MonoBehaviour
+{
+    [Flags]
+    public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8, Teleport = 16, NoMonsters = 32, WarmCozyArea = 64, PrivateProperty = 128 }
+    public Type m_type;
+}
+
+public class Aoe : MonoBehaviour
+{
+    public DamageTypes m_damage;
+}
+
+public class CinderSpawner : MonoBehaviour { }
+public class SmokeSpawner : MonoBehaviour { }
+public class Smoke : MonoBehaviour { }
