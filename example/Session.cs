@@ -50,8 +50,16 @@ namespace Villagers.Example
         // What the game builds when a world loads: its managers, the HUD and the local player.
         private static void StartWorld()
         {
+            new ZDOMan();
             var main = new GameObject("_GameMain");
+            main.AddComponent<ZNet>();
+            main.AddComponent<ZoneSystem>();
+            main.AddComponent<Game>();
+            main.AddComponent<Pathfinding>();
+            main.AddComponent<ObjectDB>();
             main.AddComponent<ZNetScene>();
+            main.AddComponent<MessageHud>();
+            main.AddComponent<EnemyHud>();
             main.AddComponent<EnvMan>();
             main.AddComponent<Menu>();
             main.AddComponent<Hud>();
@@ -71,8 +79,69 @@ namespace Villagers.Example
             var map = new GameObject("Minimap").AddComponent<Minimap>();
             map.m_smallRoot = small;
 
+            BasePrefabs();
             var player = new GameObject("Player").AddComponent<Player>();
             Player.m_localPlayer = player;
+        }
+
+        // The game's own prefabs that the plug-ins look up and clone, bare: only the components the plug-ins expect.
+        // They sit under an inactive root, so their components sleep until an instance is made.
+        private static void BasePrefabs()
+        {
+            var root = new GameObject("_Prefabs");
+            root.SetActive(false);
+            GameObject Make(string name, params Type[] components)
+            {
+                var go = new GameObject(name, components);
+                go.transform.SetParent(root.transform, false);
+                return go;
+            }
+            GameObject Piece(string name, params Type[] components)
+            {
+                var go = Make(name, components);
+                go.AddComponent<ZNetView>().m_persistent = true;
+                go.AddComponent<Piece>().m_name = name;
+                go.AddComponent<BoxCollider>();
+                ZNetScene.instance.AddPrefab(go);
+                return go;
+            }
+            GameObject Item(string name, ItemDrop.ItemData.ItemType type, int stack)
+            {
+                var go = Make(name, typeof(ZNetView), typeof(BoxCollider));
+                var drop = go.AddComponent<ItemDrop>();
+                drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
+                drop.m_itemData.m_shared.m_itemType = type;
+                drop.m_itemData.m_shared.m_maxStackSize = stack;
+                drop.m_itemData.m_dropPrefab = go;
+                ZNetScene.instance.AddPrefab(go);
+                ObjectDB.instance.AddItem(go);
+                return go;
+            }
+
+            foreach (var n in new[] { "Wood", "Stone", "Resin", "Flint", "SurtlingCore" }) Item(n, ItemDrop.ItemData.ItemType.Material, 50);
+            Item("ArmorRagsChest", ItemDrop.ItemData.ItemType.Chest, 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_armor = 2f;
+            Item("ArmorRagsLegs", ItemDrop.ItemData.ItemType.Legs, 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_armor = 2f;
+            var hammer = Item("Hammer", ItemDrop.ItemData.ItemType.Tool, 1);
+            hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hammer.AddComponent<PieceTable>();
+
+            Piece("piece_workbench", typeof(CraftingStation)).GetComponent<CraftingStation>().m_name = "$piece_workbench";
+            Piece("guard_stone", typeof(PrivateArea), typeof(WearNTear));
+            Piece("sign", typeof(Sign), typeof(WearNTear));
+            var brazier = Piece("piece_brazierfloor01", typeof(Fireplace), typeof(CinderSpawner), typeof(Aoe), typeof(EffectArea), typeof(SmokeSpawner));
+            var fire = brazier.GetComponent<Fireplace>();
+            fire.m_enabledObject = new GameObject("_enabled");
+            fire.m_enabledObject.transform.SetParent(brazier.transform, false);
+            var portal = Piece("portal_wood", typeof(TeleportWorld));
+            new GameObject("trigger", typeof(TeleportWorldTrigger)).transform.SetParent(portal.transform, false);
+            Piece("piece_chest_wood", typeof(Container), typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
+            Piece("wood_door", typeof(Door), typeof(WearNTear));
+            Piece("wood_gate", typeof(Door), typeof(WearNTear));
+            Piece("wood_floor_1x1", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
+            Piece("wood_beam_1", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
+            ZNetScene.instance.AddPrefab(Make("CargoCrate", typeof(ZNetView), typeof(Container), typeof(BoxCollider)));
+            var body = Make("Player", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider), typeof(Player), typeof(Skills), typeof(VisEquipment), typeof(ZSyncAnimation));
+            body.GetComponent<ZNetView>().m_persistent = true;
+            ZNetScene.instance.AddPrefab(body);
         }
 
         public static void Step(int frames = 1)

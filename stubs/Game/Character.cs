@@ -100,6 +100,9 @@ public class Humanoid : Character
     public GameObject[] m_randomArmor = new GameObject[0];
     public GameObject[] m_randomShield = new GameObject[0];
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+
+    // Each body gets its own inventory when it wakes.
+    protected override void Awake() { m_inventory = new Inventory("Inventory", null, 8, 4); base.Awake(); }
     private ItemDrop.ItemData m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem;
 
     public Inventory GetInventory() => m_inventory;

@@ -38,6 +38,13 @@ public class Menu : MonoBehaviour
     private bool m_visible;
     private void Awake() { instance = this; }
     public static bool IsVisible() => instance && instance.m_visible;
+
+    // Esc opens and closes the pause menu.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void Update()
+    {
+        if (Input.GetKeyDown(KeyCode.Escape)) m_visible = !m_visible;
+    }
 }
 
 public class Hud : MonoBehaviour
