@@ -86,7 +86,7 @@ public class VisEquipment : MonoBehaviour
 public class ZSyncAnimation : MonoBehaviour
 {
     private readonly Dictionary<string, bool> m_bools = new Dictionary<string, bool>();
-    public string m_lastTrigger;
+    private string m_lastTrigger;
     public void SetTrigger(string name) { m_lastTrigger = name; }
     public void SetBool(string name, bool value) { m_bools[name] = value; }
 }

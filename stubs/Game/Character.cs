@@ -107,7 +107,6 @@ public class Humanoid : Character
 
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item.m_equipped;
 
     // Wears the item in the slot its type fits (hands, chest, legs, head, shoulders), taking off what was there.
@@ -179,5 +178,5 @@ public class Player : Humanoid
             if (r.m_resItem && m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount) return false;
         return true;
     }
-    public readonly HashSet<string> m_knownRecipes = new HashSet<string>();
+    private readonly HashSet<string> m_knownRecipes = new HashSet<string>();
 }

@@ -6,8 +6,7 @@ using UnityEngine;
 public class Fireplace : MonoBehaviour
 {
     public float m_maxFuel = 10f;
-    public float m_startFuel = 3f;
-    public float m_secPerFuel = 3f;
+    private float m_secPerFuel = 3f;
     public bool m_infiniteFuel;
     public bool m_canRefill = true;
     public bool m_canTurnOff;
@@ -21,7 +20,6 @@ public class Fireplace : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         if (!m_nview || m_nview.GetZDO() == null) return;
-        if (m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, -1f) < 0f) m_nview.GetZDO().Set(ZDOVars.s_fuel, m_startFuel);
         m_nview.Register("RPC_AddFuel", RPC_AddFuel);
     }
 
@@ -54,7 +52,7 @@ public class Smelter : MonoBehaviour
     public ItemDrop m_fuelItem;
     public int m_maxOre = 10;
     public int m_maxFuel = 20;
-    public int m_fuelPerProduct = 2;
+    private int m_fuelPerProduct = 2;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     private ZNetView m_nview;
 

@@ -11,7 +11,6 @@ public class HitData
     public Collider m_hitCollider;
     public short m_toolTier;
     public HitType m_hitType;
-    public float m_pushForce;
     private ZDOID m_attacker;
 
     public float GetTotalDamage() => m_damage.GetTotalDamage() + m_damage.m_chop + m_damage.m_pickaxe;

@@ -26,7 +26,6 @@ public class Piece : MonoBehaviour
     private ZNetView m_nview;
 
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
-    public void SetCreator(long uid) { if (m_nview && m_nview.GetZDO() != null) m_nview.GetZDO().Set("creator", uid); }
     public long GetCreator() => m_nview && m_nview.GetZDO() != null ? m_nview.GetZDO().GetLong("creator") : 0L;
 }
 
@@ -45,8 +44,8 @@ public class CraftingStation : MonoBehaviour
 
 public class PrivateArea : MonoBehaviour
 {
-    public static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
-    public float m_radius = 10f;
+    private static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
+    private float m_radius = 10f;
     private void Awake() { m_allAreas.Add(this); }
     private void OnDestroy() { m_allAreas.Remove(this); }
 
@@ -66,8 +65,8 @@ public class TeleportWorldTrigger : MonoBehaviour { }
 public class Container : MonoBehaviour
 {
     public string m_name = "Container";
-    public int m_width = 4;
-    public int m_height = 2;
+    private int m_width = 4;
+    private int m_height = 2;
     public DropTable m_defaultItems = new DropTable();
     private Inventory m_inventory;
     private ZNetView m_nview;

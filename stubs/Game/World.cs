@@ -13,7 +13,7 @@ public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
     public float m_waterLevel = 30f;
-    public const float c_ZoneSize = 64f;
+    private const float c_ZoneSize = 64f;
     private readonly HashSet<string> m_globalKeys = new HashSet<string>();
 
     private void Awake() { instance = this; }
@@ -21,11 +21,9 @@ public class ZoneSystem : MonoBehaviour
 
     public static Vector2i GetZone(Vector3 p) => new Vector2i(Mathf.FloorToInt((p.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((p.z + c_ZoneSize / 2f) / c_ZoneSize));
     public bool GetGlobalKey(string key) => m_globalKeys.Contains(key);
-    public void SetGlobalKey(string key) => m_globalKeys.Add(key);
 
     // The world is flat ground at height 0.
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000) { height = 0f; return true; }
-    public float GetGroundHeight(Vector3 p) => 0f;
 }
 
 public class Game : MonoBehaviour

@@ -10,13 +10,6 @@ public interface ISocket
     string GetHostName();
 }
 
-public class LoopbackSocket : ISocket
-{
-    private readonly string m_host;
-    public LoopbackSocket(string host) { m_host = host; }
-    public string GetHostName() => m_host;
-}
-
 public class ZNetPeer
 {
     public long m_uid;
@@ -33,7 +26,7 @@ public class ZNet : MonoBehaviour
     public bool m_isServer = true;
     public bool m_dedicated;
     public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
-    public readonly List<string> m_adminList = new List<string>();
+    private readonly List<string> m_adminList = new List<string>();
     private static long s_uid;
     private double m_netTime;
 
@@ -97,7 +90,6 @@ public class ZDO
 
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 p) => m_position = p;
-    public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion r) => m_rotation = r;
     public int GetPrefab() => m_prefab;
     public void SetPrefab(int p) => m_prefab = p;
@@ -106,7 +98,6 @@ public class ZDO
     public bool HasOwner() => m_owner != 0;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
     public bool IsValid() => ZDOMan.instance != null && ZDOMan.instance.GetZDO(m_uid) == this;
-    public Vector2i GetSector() => ZoneSystem.GetZone(m_position);
 
     private T Get<T>(int hash, T def) => m_values.TryGetValue(hash, out var v) && v is T t ? t : def;
     public void Set(string name, int v) => Set(name.GetStableHashCode(), v);
@@ -122,9 +113,6 @@ public class ZDO
     public void Set(string name, Vector3 v) => m_values[name.GetStableHashCode()] = v;
     public void Set(int hash, Vector3 v) => m_values[hash] = v;
     public void Set(string name, Quaternion v) => m_values[name.GetStableHashCode()] = v;
-    public void Set(string name, byte[] v) => m_values[name.GetStableHashCode()] = v;
-    public void Set(int hash, byte[] v) => m_values[hash] = v;
-    public void Set(string name, ZDOID v) => m_values[name.GetStableHashCode()] = v;
     public int GetInt(string name, int def = 0) => Get(name.GetStableHashCode(), def);
     public int GetInt(int hash, int def = 0) => Get(hash, def);
     public float GetFloat(string name, float def = 0f) => Get(name.GetStableHashCode(), def);
@@ -138,9 +126,6 @@ public class ZDO
     public Vector3 GetVec3(string name, Vector3 def) => Get(name.GetStableHashCode(), def);
     public Vector3 GetVec3(int hash, Vector3 def) => Get(hash, def);
     public Quaternion GetQuaternion(string name, Quaternion def) => Get(name.GetStableHashCode(), def);
-    public byte[] GetByteArray(string name, byte[] def = null) => Get(name.GetStableHashCode(), def);
-    public byte[] GetByteArray(int hash, byte[] def = null) => Get(hash, def);
-    public ZDOID GetZDOID(string name) => Get(name.GetStableHashCode(), ZDOID.None);
 }
 
 /// <summary>Keeps every ZDO of the world by id.</summary>
@@ -194,35 +179,23 @@ public class ZPackage
     public ZPackage(string base64) : this(Convert.FromBase64String(base64)) { }
 
     public void Write(int v) => m_writer.Write(v);
-    public void Write(uint v) => m_writer.Write(v);
     public void Write(long v) => m_writer.Write(v);
     public void Write(float v) => m_writer.Write(v);
-    public void Write(double v) => m_writer.Write(v);
     public void Write(bool v) => m_writer.Write(v);
     public void Write(string v) => m_writer.Write(v ?? "");
     public void Write(byte[] v) { m_writer.Write(v.Length); m_writer.Write(v); }
-    public void Write(ZPackage p) => Write(p.GetArray());
     public void Write(Vector3 v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
-    public void Write(Quaternion v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); m_writer.Write(v.w); }
-    public void Write(ZDOID v) { m_writer.Write(v.UserID); m_writer.Write(v.ID); }
 
     public int ReadInt() => m_reader.ReadInt32();
-    public uint ReadUInt() => m_reader.ReadUInt32();
-    public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
-    public double ReadDouble() => m_reader.ReadDouble();
     public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
     public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
-    public Quaternion ReadQuaternion() => new Quaternion(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
-    public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
 
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
     public string GetBase64() => Convert.ToBase64String(GetArray());
     public int Size() => (int)m_stream.Length;
-    public void SetPos(int pos) => m_stream.Position = pos;
 }
 
 /// <summary>Routed RPCs inside the one process: a call to the server's id, to the local id or to everybody reaches the local handler.</summary>

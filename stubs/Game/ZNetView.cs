@@ -7,9 +7,7 @@ public class ZNetView : MonoBehaviour
 {
     public const long Everybody = 0L;
     public bool m_persistent;
-    public bool m_distant;
     public ZDO.ObjectType m_type;
-    public bool m_syncInitialScale;
     private ZDO m_zdo;
     private readonly Dictionary<int, Action<long, object[]>> m_functions = new Dictionary<int, Action<long, object[]>>();
 
@@ -40,13 +38,11 @@ public class ZNetView : MonoBehaviour
     public bool HasOwner() => m_zdo != null && m_zdo.HasOwner();
     public void ClaimOwnership() { if (m_zdo != null) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public void Destroy() { if (m_zdo != null) ZDOMan.instance.DestroyZDO(m_zdo); UnityEngine.Object.Destroy(gameObject); }
-    public bool IsOwnerOrServer() => IsOwner() || (ZNet.instance && ZNet.instance.IsServer());
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = (s, a) => f(s);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = (s, a) => f(s, (T)a[0]);
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = (s, a) => f(s, (T)a[0], (U)a[1]);
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = (s, a) => f(s, (T)a[0], (U)a[1], (V)a[2]);
-    public void Register<T, U, V, W>(string name, Action<long, T, U, V, W> f) => m_functions[name.GetStableHashCode()] = (s, a) => f(s, (T)a[0], (U)a[1], (V)a[2], (W)a[3]);
 
     // The one process holds every peer's copy, so a call to the owner, to everybody or to anyone reaches this handler.
     public void InvokeRPC(long target, string method, params object[] args)

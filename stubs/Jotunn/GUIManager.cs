@@ -29,7 +29,6 @@ namespace Jotunn.Managers
         }
 
         public static bool IsHeadless() => SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null;
-        public static bool InputBlocked => _blocks > 0;
         public static void BlockInput(bool block) { _blocks = Mathf.Max(0, _blocks + (block ? 1 : -1)); }
 
         private static GameObject Make(string name, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, float width, float height)
@@ -45,7 +44,6 @@ namespace Jotunn.Managers
         public GameObject CreateWoodpanel(Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, float width = 0f, float height = 0f, bool draggable = true)
         {
             var go = Make("Woodpanel", parent, anchorMin, anchorMax, position, width, height);
-            go.AddComponent<Image>();
             return go;
         }
 
@@ -60,7 +58,6 @@ namespace Jotunn.Managers
         public GameObject CreateButton(string text, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, float width = 160f, float height = 30f)
         {
             var go = Make("Button", parent, anchorMin, anchorMax, position, width, height);
-            go.AddComponent<Image>();
             go.AddComponent<Button>();
             CreateText(text, go.transform, Vector2.zero, Vector2.one, Vector2.zero, AveriaSerifBold, 16, ValheimOrange, true, Color.black, width, height, false);
             return go;
@@ -69,7 +66,6 @@ namespace Jotunn.Managers
         public GameObject CreateInputField(Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, InputField.ContentType contentType = InputField.ContentType.Standard, string placeholderText = "", int fontSize = 16, float width = 160f, float height = 30f)
         {
             var go = Make("InputField", parent, anchorMin, anchorMax, position, width, height);
-            go.AddComponent<Image>();
             var text = CreateText("", go.transform, Vector2.zero, Vector2.one, Vector2.zero, AveriaSerif, fontSize, ValheimBeige, false, Color.black, width, height, false);
             var f = go.AddComponent<InputField>();
             f.contentType = contentType;
@@ -84,7 +80,6 @@ namespace Jotunn.Managers
             var content = Make("Content", view.transform, new Vector2(0f, 1f), new Vector2(1f, 1f), Vector2.zero, width, 0f);
             content.AddComponent<VerticalLayoutGroup>();
             var sr = go.AddComponent<ScrollRect>();
-            sr.viewport = (RectTransform)view.transform;
             sr.content = (RectTransform)content.transform;
             sr.horizontal = showHorizontalScrollbar; sr.vertical = showVerticalScrollbar;
             return go;

@@ -3,38 +3,28 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class Shader : Object
-    {
-        public static Shader Find(string name) => new Shader { name = name };
-    }
-
     public class Material : Object
     {
-        public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
-        public Texture mainTexture { get; set; }
         private readonly Dictionary<string, Color> _colors = new Dictionary<string, Color>();
-        public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source) { shader = source.shader; color = source.color; mainTexture = source.mainTexture; }
+        public Material(Material source) { color = source.color; foreach (var kv in source._colors) _colors[kv.Key] = kv.Value; }
         public bool HasProperty(string name) => name == "_Color" || _colors.ContainsKey(name);
         public void SetColor(string name, Color c) { _colors[name] = c; if (name == "_Color") color = c; }
-        public Color GetColor(string name) => name == "_Color" ? color : (_colors.TryGetValue(name, out var c) ? c : Color.black);
     }
 
     public class Mesh : Object
     {
         public Vector3[] vertices { get; set; } = new Vector3[0];
-        public Vector3[] normals { get; set; } = new Vector3[0];
-        public Vector2[] uv { get; set; } = new Vector2[0];
-        public int[] triangles { get; set; } = new int[0];
-        public Bounds bounds { get; private set; }
-        public void RecalculateNormals() { normals = new Vector3[vertices.Length]; }
-        public void RecalculateBounds()
+        // The box around the vertices.
+        public Bounds bounds
         {
-            if (vertices.Length == 0) { bounds = default; return; }
-            var b = new Bounds(vertices[0], Vector3.zero);
-            foreach (var v in vertices) b.Encapsulate(v);
-            bounds = b;
+            get
+            {
+                if (vertices.Length == 0) return default;
+                var b = new Bounds(vertices[0], Vector3.zero);
+                foreach (var v in vertices) b.Encapsulate(v);
+                return b;
+            }
         }
     }
 
@@ -91,7 +81,6 @@ namespace UnityEngine
     public class Light : Behaviour
     {
         public Color color { get; set; } = Color.white;
-        public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
     }
 }

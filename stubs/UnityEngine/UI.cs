@@ -7,7 +7,6 @@ namespace UnityEngine
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum HorizontalWrapMode { Wrap, Overflow }
     public enum VerticalWrapMode { Truncate, Overflow }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 
     public class Font : Object
     {
@@ -55,13 +54,7 @@ namespace UnityEngine.UI
     public class Graphic : MonoBehaviour
     {
         public Color color { get; set; } = Color.white;
-        public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
-    }
-
-    public class Image : Graphic
-    {
-        public Sprite sprite { get; set; }
     }
 
     public class Text : Graphic
@@ -69,7 +62,6 @@ namespace UnityEngine.UI
         public string text { get; set; } = "";
         public Font font { get; set; }
         public int fontSize { get; set; } = 14;
-        public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public bool supportRichText { get; set; } = true;
         public HorizontalWrapMode horizontalOverflow { get; set; }
@@ -92,7 +84,6 @@ namespace UnityEngine.UI
     public class Selectable : MonoBehaviour
     {
         public bool interactable { get; set; } = true;
-        public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
     }
 
     public class Button : Selectable
@@ -105,14 +96,11 @@ namespace UnityEngine.UI
     {
         public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
         public class OnChangeEvent : UnityEvent<string> { }
-        public class SubmitEvent : UnityEvent<string> { }
         private string _text = "";
         public ContentType contentType { get; set; }
         public Text textComponent { get; set; }
         public int characterLimit { get; set; }
         public OnChangeEvent onValueChanged { get; } = new OnChangeEvent();
-        public SubmitEvent onEndEdit { get; } = new SubmitEvent();
-        public bool isFocused { get; set; }
         public string text
         {
             get => _text;
@@ -131,10 +119,8 @@ namespace UnityEngine.UI
     public class ScrollRect : MonoBehaviour
     {
         public RectTransform content { get; set; }
-        public RectTransform viewport { get; set; }
         public bool horizontal { get; set; }
         public bool vertical { get; set; } = true;
-        public float verticalNormalizedPosition { get; set; } = 1f;
     }
 
     public class LayoutElement : MonoBehaviour
@@ -143,7 +129,6 @@ namespace UnityEngine.UI
         public float preferredHeight { get; set; } = -1f;
         public float minWidth { get; set; } = -1f;
         public float preferredWidth { get; set; } = -1f;
-        public float flexibleWidth { get; set; } = -1f;
         public float flexibleHeight { get; set; } = -1f;
     }
 
@@ -151,7 +136,6 @@ namespace UnityEngine.UI
     {
         public float spacing { get; set; }
         public RectOffset padding { get; set; } = new RectOffset();
-        public TextAnchor childAlignment { get; set; }
         public bool childControlWidth { get; set; }
         public bool childControlHeight { get; set; }
         public bool childForceExpandWidth { get; set; } = true;
@@ -159,12 +143,6 @@ namespace UnityEngine.UI
     }
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 
-    public class ContentSizeFitter : MonoBehaviour
-    {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode verticalFit { get; set; }
-        public FitMode horizontalFit { get; set; }
-    }
 }
 
 namespace TMPro
@@ -187,7 +165,6 @@ namespace TMPro
         public float fontSize { get; set; } = 36f;
         public Color color { get; set; } = Color.white;
         public TextAlignmentOptions alignment { get; set; }
-        public bool enableWordWrapping { get; set; }
         public Color outlineColor { get; set; } = Color.black;
         public float outlineWidth { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
