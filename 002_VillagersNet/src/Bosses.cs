@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
 using UnityEngine;
-using Villagers.Core;
+using Villagers;
 
 namespace Villagers.Net
 {

@@ -5,7 +5,7 @@ using HarmonyLib;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using UnityEngine;
-using Villagers.Core;
+using Villagers;
 
 namespace Villagers.Net
 {
@@ -87,7 +87,7 @@ namespace Villagers.Net
                             }
                             return sb.Append(Bosses.Status()).Append("\n").Append(Trophies.Status()).Append("\n").Append(Monsters.Status()).Append("\n").Append(MicIn.ServerStatus()).ToString();
                         }
-                    case "vn_chatter": { if (p.Length < 2) return "usage: vn_chatter <Name>"; var v = Find(p[1]); if (!v) return p[1] + " is not loaded"; Villages.Speak(v, "Say something about your day."); return "asked " + Villages.Name(v) + " to speak"; }
+                    case "vn_chatter": { if (p.Length < 2) return "usage: vn_chatter <Name>"; var v = Find(p[1]); if (!v) return p[1] + " is not loaded"; Villages.Speak(v, "Say something about your day.", null, true); return "asked " + Villages.Name(v) + " to speak"; }
                     case "vn_mood":
                         {
                             if (p.Length < 3) return "usage: vn_mood <Name> <mood> [why]";

@@ -305,7 +305,7 @@ namespace Villagers.Net
 
         // Returns whether a line was actually produced (chat replies must suppress the static line when
         // the monster had its say).
-        static bool Talk(ZDOID id, Mob m, string ev, string player, bool important, string said = null)
+        static bool Talk(ZDOID id, Mob m, string ev, string player, bool important = false, string said = null)
         {
             float now = Time.time, range = CfgRange.Value;
             // Only players within range hear the line. Callers refresh _players first because it

@@ -18,7 +18,7 @@ namespace Villagers.Net
         /// </summary>
         public static void Apply(Harmony h)
         {
-            Try(h, AccessTools.Method(typeof(RosterBoard), nameof(RosterBoard.Stats)), null, nameof(RosterStats));
+            Try(h, AccessTools.Method(typeof(RosterBoard), "Stats"), null, nameof(RosterStats));
             Try(h, AccessTools.Method(typeof(VillagerBrain), nameof(VillagerBrain.GetHoverText)), null, nameof(Hover));
             Try(h, AccessTools.Method(typeof(Character), "OnDeath"), nameof(CharDeath), null);
             Try(h, AccessTools.Method(typeof(Player), "OnDeath"), nameof(PlayerDeath), null);

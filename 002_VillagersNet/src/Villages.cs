@@ -188,7 +188,7 @@ namespace Villagers.Net
                 string group = VillagerBrain.GroupOf(s);
 
                 // Woken by danger in the night: they sleep badly and may grumble about it.
-                if (t.Prev == State.GoingToBed && (s == State.Defending || s == State.Jumping) &&
+                if (t.Prev == State.Sleep && (s == State.Addon || s == State.Dodge) &&
                     VillagerBrain.IsSleepTime())
                 {
                     SetMood(b, "cranky", "woken by danger in the night", false);
@@ -206,7 +206,7 @@ namespace Villagers.Net
                 }
 
                 // Finished a harvesting stint and moved on.
-                if (t.Prev == State.Harvesting && s != State.Harvesting)
+                if (t.Prev == State.Farm && s != State.Farm)
                 {
                     int total = z.GetInt("vn_harvest", 0) + 1;
                     z.Set("vn_harvest", total);
@@ -257,7 +257,7 @@ namespace Villagers.Net
                 var eligible = new List<VillagerBrain>();
                 foreach (var b in villages)
                 {
-                    if (!Owned(b) || b.St == State.GoingToBed || b.St == State.Resting || b.St == State.Defending) continue;
+                    if (!Owned(b) || b.St == State.Sleep || b.St == State.Rest || b.St == State.Addon) continue;
                     if (Away(b)) continue;   // off on an expedition
                     if (NearestPlayer(b.transform.position, ps) >= NetPlugin.CfgPlayerRange.Value) continue;
                     ZDO z = Z(b);
@@ -285,24 +285,24 @@ namespace Villagers.Net
         {
             switch (s)
             {
-                case State.FellingTrees:
-                case State.ClimbTree: return "chopping trees";
-                case State.Mining:
-                case State.Quarrying: return "mining rock";
-                case State.Clearing: return "clearing stumps";
-                case State.Hauling: return "hauling goods to the storage boxes";
-                case State.PickingUp: return "picking up wood and loose items";
-                case State.Building: return "building";
-                case State.Harvesting: return "harvesting crops";
-                case State.Cooking: return "tending the smelter";
-                case State.Crafting: return "crafting at the workbench";
-                case State.Foraging: return "foraging";
-                case State.Repairing: return "repairing buildings";
-                case State.Sorting: return "sorting loot into chests";
-                case State.Resting: return "resting";
-                case State.GoingToBed: return "heading to bed";
-                case State.Jumping: return "jumping clear of a falling tree";
-                case State.Defending: return "defending the village";
+                case State.Chop:
+                case State.GoTree: return "chopping trees";
+                case State.Mine:
+                case State.GoRock: return "mining rock";
+                case State.Stump: return "clearing stumps";
+                case State.Haul: return "hauling goods to the storage boxes";
+                case State.Collect: return "picking up wood and loose items";
+                case State.Build: return "building";
+                case State.Farm: return "harvesting crops";
+                case State.Smelt: return "tending the smelter";
+                case State.Craft: return "crafting at the workbench";
+                case State.Forage: return "foraging";
+                case State.Repair: return "repairing buildings";
+                case State.Loot: return "sorting loot into chests";
+                case State.Rest: return "resting";
+                case State.Sleep: return "heading to bed";
+                case State.Dodge: return "jumping clear of a falling tree";
+                case State.Addon: return "defending the village";
                 default: return "taking a break, wandering around the village";
             }
         }
@@ -420,7 +420,7 @@ namespace Villagers.Net
             // Only the ones close enough to have heard it.
             var ps = PlayerPositions();
             // Twice the normal range, since a boss kill is news worth hearing from further off.
-            var hearer = villages.Where(v => v.St != State.GoingToBed && NearestPlayer(v.transform.position, ps) < NetPlugin.CfgPlayerRange.Value * 2f)
+            var hearer = villages.Where(v => v.St != State.Sleep && NearestPlayer(v.transform.position, ps) < NetPlugin.CfgPlayerRange.Value * 2f)
                 .OrderBy(_ => NetPlugin.Rng.Next()).FirstOrDefault();
             if (hearer)
                 Speak(hearer, "The players just killed the boss " + bossName + ". Celebrate.",
@@ -436,7 +436,7 @@ namespace Villagers.Net
             VillagerBrain best = null; float bestD = NetPlugin.CfgReplyRange.Value;
             foreach (var b in VillagersApi.AllVillagers())
             {
-                if (!Owned(b) || b.St == State.GoingToBed || Away(b)) continue;
+                if (!Owned(b) || b.St == State.Sleep || Away(b)) continue;
                 float d = Vector3.Distance(b.transform.position, pos);
                 if (d < bestD) { bestD = d; best = b; }
             }

@@ -11,6 +11,8 @@ public class EnvMan : MonoBehaviour
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
 
+    public int GetDay() => m_debugTimeOfDay ? 0 : (int)(Time.time / m_dayLengthSec);
+
     public float GetDayFraction()
     {
         if (m_debugTimeOfDay) return m_debugTime;

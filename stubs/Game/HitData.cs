@@ -11,7 +11,7 @@ public class HitData
     public Collider m_hitCollider;
     public short m_toolTier;
     public HitType m_hitType;
-    private ZDOID m_attacker;
+    public ZDOID m_attacker;
 
     public float GetTotalDamage() => m_damage.GetTotalDamage() + m_damage.m_chop + m_damage.m_pickaxe;
     public float GetTotalPhysicalDamage() => m_damage.m_damage + m_damage.m_blunt + m_damage.m_slash + m_damage.m_pierce;

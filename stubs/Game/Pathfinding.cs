@@ -17,7 +17,7 @@ public class Pathfinding : MonoBehaviour
 
     public static Pathfinding instance;
     private readonly Dictionary<AgentType, AgentSettings> m_agentSettings = new Dictionary<AgentType, AgentSettings>();
-    private readonly HashSet<Vector2i> m_poked = new HashSet<Vector2i>();
+    private readonly HashSet<Vector2s> m_poked = new HashSet<Vector2s>();
 
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }

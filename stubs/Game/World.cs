@@ -1,4 +1,4 @@
-// Stand-in for the game's world services: ZoneSystem (zones, heights, global keys), Game, ZLog, Vector2i and ZDOVars.
+// Stand-in for the game's world services: ZoneSystem (zones, heights, global keys), Game, ZLog, Vector2i, Vector2s and ZDOVars.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -6,6 +6,14 @@ public struct Vector2i
 {
     public int x, y;
     public Vector2i(int x, int y) { this.x = x; this.y = y; }
+    public override string ToString() => $"({x}, {y})";
+}
+
+/// <summary>A zone (sector) coordinate.</summary>
+public struct Vector2s
+{
+    public short x, y;
+    public Vector2s(int x, int y) { this.x = (short)x; this.y = (short)y; }
     public override string ToString() => $"({x}, {y})";
 }
 
@@ -19,7 +27,7 @@ public class ZoneSystem : MonoBehaviour
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
 
-    public static Vector2i GetZone(Vector3 p) => new Vector2i(Mathf.FloorToInt((p.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((p.z + c_ZoneSize / 2f) / c_ZoneSize));
+    public static Vector2s GetZone(Vector3 p) => new Vector2s(Mathf.FloorToInt((p.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((p.z + c_ZoneSize / 2f) / c_ZoneSize));
     public bool GetGlobalKey(string key) => m_globalKeys.Contains(key);
 
     // The world is flat ground at height 0.
@@ -30,7 +38,9 @@ public class Game : MonoBehaviour
 {
     public static Game instance;
     private bool m_shuttingDown;
+    private static bool m_paused;
     private void Awake() { instance = this; }
+    public static bool IsPaused() => m_paused;
     private void OnDestroy() { if (instance == this) instance = null; }
     public bool IsShuttingDown() => m_shuttingDown;
 }
@@ -48,6 +58,9 @@ public static class ZDOVars
     public static readonly int s_state = "state".GetStableHashCode();
     public static readonly int s_inUse = "InUse".GetStableHashCode();
     public static readonly int s_health = "health".GetStableHashCode();
+    public static readonly int s_maxHealth = "max_health".GetStableHashCode();
+    public static readonly int s_tamed = "tamed".GetStableHashCode();
+    public static readonly int s_alert = "alert".GetStableHashCode();
     public static readonly int s_spawnTime = "spawntime".GetStableHashCode();
     public static readonly int s_owner = "owner".GetStableHashCode();
     public static readonly int s_fuel = "fuel".GetStableHashCode();

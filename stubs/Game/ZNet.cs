@@ -18,6 +18,8 @@ public class ZNetPeer
     public Vector3 m_refPos;
     public ZDOID m_characterID;
     public Vector3 GetRefPos() => m_refPos;
+    // A peer is ready once its connection is up.
+    public bool IsReady() => m_socket != null;
 }
 
 public class ZNet : MonoBehaviour
@@ -27,6 +29,8 @@ public class ZNet : MonoBehaviour
     public bool m_dedicated;
     public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     private readonly List<string> m_adminList = new List<string>();
+    public string m_worldName = "world";
+    public int m_simulationDistance = 4;
     private static long s_uid;
     private double m_netTime;
 
@@ -47,7 +51,10 @@ public class ZNet : MonoBehaviour
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
     public ZNetPeer GetServerPeer() => m_isServer ? null : (m_peers.Count > 0 ? m_peers[0] : null);
-    public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
+    public bool IsAdmin(string hostName) => ListContainsId(m_adminList, hostName);
+    private bool ListContainsId(List<string> list, string id) => list.Contains(id);
+    public string GetWorldName() => m_worldName;
+    public int GetSyncedSimulationDistance() => m_simulationDistance;
 
     // The point around which the world keeps zones loaded: the local player's position.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -148,6 +155,15 @@ public class ZDOMan
         m_objects[zdo.m_uid] = zdo;
         return zdo;
     }
+    // The ZDOs whose zone lies within `area` zones of the given one.
+    public void FindSectorObjects(Vector2s sector, int area, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects)
+    {
+        foreach (var z in m_objects.Values)
+        {
+            var s = ZoneSystem.GetZone(z.GetPosition());
+            if (Math.Abs(s.x - sector.x) <= area && Math.Abs(s.y - sector.y) <= area) sectorObjects.Add(z);
+        }
+    }
     public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : (m_objects.TryGetValue(id, out var z) ? z : null);
     public void ForceSendZDO(long peerID, ZDOID id) { }
     public void DestroyZDO(ZDO zdo)
@@ -185,12 +201,14 @@ public class ZPackage
     public void Write(string v) => m_writer.Write(v ?? "");
     public void Write(byte[] v) { m_writer.Write(v.Length); m_writer.Write(v); }
     public void Write(Vector3 v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
+    public void Write(ZDOID id) { m_writer.Write(id.UserID); m_writer.Write(id.ID); }
 
     public int ReadInt() => m_reader.ReadInt32();
     public float ReadSingle() => m_reader.ReadSingle();
     public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
+    public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
     public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
 
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }

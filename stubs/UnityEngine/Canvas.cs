@@ -49,6 +49,22 @@ namespace UnityEngine
     public static class RectTransformUtility
     {
         public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam == null ? (Vector2)worldPoint : (Vector2)cam.WorldToScreenPoint(worldPoint);
+        // The screen point in the rectangle's own plane (an overlay canvas's world space is screen space).
+        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
+        {
+            localPoint = Vector2.zero;
+            Vector3 world = screenPoint;
+            if (cam != null)
+            {
+                // Where the camera's ray through the point meets the rectangle's plane.
+                Ray ray = cam.ScreenPointToRay(screenPoint);
+                float facing = Vector3.Dot(ray.direction, rect.forward);
+                if (Mathf.Abs(facing) < 1e-6f) return false;
+                world = ray.GetPoint(Vector3.Dot(rect.position - ray.origin, rect.forward) / facing);
+            }
+            localPoint = rect.InverseTransformPoint(world);
+            return true;
+        }
         public static bool RectangleContainsScreenPoint(RectTransform rt, Vector2 p, Camera cam = null)
         {
             var c = new Vector3[4]; rt.GetWorldCorners(c);

@@ -10,6 +10,13 @@ namespace UnityEngine
         public Material(Material source) { color = source.color; foreach (var kv in source._colors) _colors[kv.Key] = kv.Value; }
         public bool HasProperty(string name) => name == "_Color" || _colors.ContainsKey(name);
         public void SetColor(string name, Color c) { _colors[name] = c; if (name == "_Color") color = c; }
+        // Properties by id (as TMPro's ShaderUtilities gives them) and shader keywords.
+        private readonly Dictionary<int, object> _byId = new Dictionary<int, object>();
+        private readonly HashSet<string> _keywords = new HashSet<string>();
+        public bool HasProperty(int id) => _byId.ContainsKey(id);
+        public void SetColor(int id, Color c) => _byId[id] = c;
+        public void SetFloat(int id, float v) => _byId[id] = v;
+        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
     }
 
     public class Mesh : Object

@@ -55,6 +55,18 @@ namespace UnityEngine.UI
     {
         public Color color { get; set; } = Color.white;
         public RectTransform rectTransform => transform as RectTransform;
+        public bool raycastTarget { get; set; } = true;
+        public Canvas canvas => GetComponentInParent<Canvas>();
+    }
+
+    public class Image : Graphic
+    {
+        public Sprite sprite { get; set; }
+    }
+
+    public class RawImage : Graphic
+    {
+        public Texture texture { get; set; }
     }
 
     public class Text : Graphic
@@ -169,5 +181,27 @@ namespace TMPro
         public float outlineWidth { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
         public bool enabled { get; set; } = true;
+    }
+
+    public enum TextWrappingModes { NoWrap, Normal }
+
+    // Shader property ids of the text materials.
+    public static class ShaderUtilities
+    {
+        public static readonly int ID_UnderlayColor = "_UnderlayColor".GetHashCode();
+        public static readonly int ID_UnderlaySoftness = "_UnderlaySoftness".GetHashCode();
+        public static readonly int ID_UnderlayDilate = "_UnderlayDilate".GetHashCode();
+        public static readonly int ID_OutlineColor = "_OutlineColor".GetHashCode();
+        public static readonly int ID_OutlineWidth = "_OutlineWidth".GetHashCode();
+    }
+
+    public class TextMeshProUGUI : UnityEngine.UI.Graphic
+    {
+        public string text { get; set; } = "";
+        public TMP_FontAsset font { get; set; }
+        public float fontSize { get; set; } = 36f;
+        public TextAlignmentOptions alignment { get; set; }
+        public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
+        public Material fontSharedMaterial { get; set; }
     }
 }
