@@ -67,6 +67,7 @@ namespace Villagers.Example
             main.AddComponent<TextInput>();
             main.AddComponent<StoreGui>();
             main.AddComponent<Console>();
+            main.AddComponent<Chat>();
 
             // The small minimap sits in the top-right corner of an overlay canvas.
             var canvas = new GameObject("GUI");
@@ -80,8 +81,7 @@ namespace Villagers.Example
             map.m_smallRoot = small;
 
             BasePrefabs();
-            var player = new GameObject("Player").AddComponent<Player>();
-            Player.m_localPlayer = player;
+            new GameObject("Player").AddComponent<Player>().OnSpawned();
         }
 
         // The game's own prefabs that the plug-ins look up and clone, bare: only the components the plug-ins expect.

@@ -16,7 +16,7 @@ namespace Villagers.Net
     /// the game is just as alive with the LLM disabled.
     /// </summary>
     [BepInPlugin(Guid, "Villagers.Net (ValheimNet)", Version)]
-    [BepInDependency("valheimnet.villagers.core")]
+    [BepInDependency("milano.villagers.core")]
     [BepInDependency("com.jotunn.jotunn")]
     public class NetPlugin : BaseUnityPlugin
     {

@@ -14,6 +14,7 @@ public class Character : MonoBehaviour, Hoverable
     public float m_walkSpeed = 1.6f;
     public float m_runSpeed = 7f;
     public float m_speed = 2f;
+    public Transform m_head;
     protected ZNetView m_nview;
     protected ZSyncAnimation m_zanim;
     protected Vector3 m_moveDir;
@@ -21,6 +22,7 @@ public class Character : MonoBehaviour, Hoverable
     protected bool m_run;
     private int m_level = 1;
     private SEMan m_seman;
+    private HitData m_lastHit;
 
     protected virtual void Awake()
     {
@@ -77,6 +79,7 @@ public class Character : MonoBehaviour, Hoverable
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
     {
         if (IsDead()) return;
+        m_lastHit = hit;
         float hp = GetHealth() - hit.GetTotalDamage();
         if (hp <= 0f) { SetHealth(0f); return; }
         SetHealth(hp);
@@ -168,6 +171,13 @@ public class Player : Humanoid
     public override bool IsPlayer() => true;
     public static List<Player> GetAllPlayers() => s_players;
     public string GetPlayerName() => m_playerName;
+
+    // The game spawns the local player's body into the world.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnSpawned() { m_localPlayer = this; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void OnDeath() { base.OnDeath(); }
 
     // A piece is known when its name is in the player's known recipes; buildable when the inventory holds its cost.
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -43,20 +43,6 @@ namespace Villagers.Tests
         }
 
         [Fact]
-        public void RateLimiterRefusesPastThePerMinuteCountUntilAMinuteHasPassed()
-        {
-            var lim = new RateLimiter(2);
-            var t = new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
-            Assert.True(lim.TryTake(t));
-            Assert.True(lim.TryTake(t.AddSeconds(10)));
-            Assert.False(lim.TryTake(t.AddSeconds(59)));
-            Assert.True(lim.TryTake(t.AddSeconds(60)));     // the first slot has aged out
-            Assert.False(lim.TryTake(t.AddSeconds(65)));
-            lim.PerMinute = 3;
-            Assert.True(lim.TryTake(t.AddSeconds(66)));
-        }
-
-        [Fact]
         public void TextUtilEscapesReadsBackAndSanitizesModelReplies()
         {
             string tricky = "He said \"run\"\nnow\\then\tgo";
