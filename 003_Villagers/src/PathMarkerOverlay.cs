@@ -81,10 +81,10 @@ internal class PathMarkerOverlay : MonoBehaviour
                 // and (B,A) become (A,B), so the second visit skips it.
                 if (!drawn.Add(a.CompareTo(b) < 0 ? (a, b) : (b, a))) continue;
                 var check = PathMarker.Check(marker.Point, neighbour.Point);
-                var into = check.Status == PathMarker.LegStatus.Good ? good : check.Status == PathMarker.LegStatus.Warning ? warn : bad;
+                var into = check.Status == PathMarker.LegStatus.Clear ? good : check.Status == PathMarker.LegStatus.Warning ? warn : bad;
                 into.Beam(marker.Point + lift, neighbour.Point + lift, LineWidth, LineWidth, Vector3.up);
                 // a leg that isn't good marks the spot where it fails
-                if (check.Status != PathMarker.LegStatus.Good)
+                if (check.Status != PathMarker.LegStatus.Clear)
                     into.Beam(check.Point - Vector3.up * 0.2f, check.Point + Vector3.up * 1.6f, 0.12f, 0.12f, Vector3.forward);
             }
         }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using UnityEngine;
-using Villagers.Ai;
+using Villagers;
 
 namespace Villagers;
 

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using Villagers.Ai;
+using Villagers;
 
 namespace Villagers;
 
@@ -108,7 +108,7 @@ internal static class RockYield
 
     // the rock script on a prefab, if it has one
     private static Component RockOf(GameObject prefab) =>
-        (Component)prefab.GetComponent<MineRock5>() ?? prefab.GetComponent<MineRock>() ?? prefab.GetComponent<Destructible>();
+        (Component)prefab.GetComponent<MineRock5>() ?? (Component)prefab.GetComponent<MineRock>() ?? prefab.GetComponent<Destructible>();
 
     // the pickaxe works unless the rock is immune to it or ignores it
     private static bool PickaxeWorks(HitData.DamageModifiers modifiers)

@@ -1,5 +1,5 @@
 using UnityEngine;
-using Villagers.Ai;
+using Villagers;
 
 namespace Villagers;
 

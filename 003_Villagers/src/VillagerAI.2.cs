@@ -454,7 +454,7 @@ public partial class VillagerAI : BaseAI
             // being replaced by the plain no-work state.
             IdleWithoutWork(dt, state is VillagerState.ZoneTooFar or VillagerState.NeedsCultivator
                 ? state
-                : VillagerState.NoFarmWork);
+                : VillagerState.NothingToFarm);
             return;
         }
         // The fields are searched at most once every 4 s.
@@ -687,7 +687,7 @@ public partial class VillagerAI : BaseAI
                 return;
             }
             // Replants on the spot only with a cultivator, enough seeds, ground that suits it and
-            // the farm's permission; otherwise the spot is remembered for ReplantMemory seconds.
+            // the farm's permission; otherwise the spot is remembered for ReplantWindow seconds.
             if (cultivator != null && CountByName(_villager.GetInventory(), crop.SeedName) >= crop.SeedAmount
                 && FarmCrops.CanGrowAt(crop, at) && MayReplant(farm, crop, at))
             {
@@ -697,7 +697,7 @@ public partial class VillagerAI : BaseAI
             }
             else
             {
-                _replant.Add((at, crop, Time.time + ReplantMemory));
+                _replant.Add((at, crop, Time.time));
                 SetPhase(WorkPhase.FindTree);
             }
         }

@@ -63,7 +63,7 @@ public partial class VillagerAI : BaseAI
         // without asking ApproachPiece again each frame.
         bool close = _atPantry && FootprintDistance(SolidBounds(_pantry), transform.position) <= 2.5f;
         _atPantry = close || ApproachPiece(dt, _pantry);
-        _villager.SetState(_atPantry ? VillagerState.CareEating : VillagerState.GoingToEat);
+        _villager.SetState(_atPantry ? VillagerState.Eating : VillagerState.GoingToEat);
         if (!_atPantry) return true;
 
         LookAt(_pantry.transform.position);
@@ -112,7 +112,7 @@ public partial class VillagerAI : BaseAI
         if (food >= ModConfig.EatBelow.Value || Time.time < _eatRetry) return false;
         // A worker in the middle of a job does not stop to eat unless food has dropped below 15;
         // delivering or idle workers may eat at the normal threshold.
-        if (_villager.HasJob() && _phase != WorkPhase.None && _phase != WorkPhase.Deliver && food >= 15) return false;
+        if (_villager.HasJob() && _phase != WorkPhase.FindTree && _phase != WorkPhase.Deliver && food >= 15) return false;
 
         _pantry = FindPantry(out bool anyPantry);
         if (_pantry == null)
@@ -164,7 +164,7 @@ public partial class VillagerAI : BaseAI
     {
         bool stone = workplace.Kind == JobKind.Stonecutter;
         ItemDrop.ItemData? tool = workplace.GetBestTool();
-        if (tool is null) { StopWork(); IdleWithoutWork(dt, stone ? VillagerState.Sleeping : VillagerState.GoTree); return; } // Stonecutter -> Sleeping, Woodcutter -> GoTree
+        if (tool is null) { StopWork(); IdleWithoutWork(dt, stone ? VillagerState.NeedsPickaxe : VillagerState.NeedsAxe); return; }
 
         // Carried wood is delivered before anything else
         if (_villager.GetCarriedItems().Any(IsWood))
@@ -181,7 +181,7 @@ public partial class VillagerAI : BaseAI
         if (product is null)
         {
             _phase = WorkPhase.FindTree;
-            var state = chosen is null ? VillagerState.FindingTree : chosen.Tier <= tier ? VillagerState.RawMaterialExhausted : stone ? VillagerState.RawMaterialExhaustedAndMissingAxe : VillagerState.RawMaterialExhaustedAndMissingPickaxe;
+            var state = chosen is null ? VillagerState.NothingToWork : chosen.Tier <= tier ? VillagerState.LodgeFull : stone ? VillagerState.NoRocks : VillagerState.NoTrees;
             IdleWithoutWork(dt, state);
             return;
         }
@@ -649,7 +649,7 @@ public partial class VillagerAI : BaseAI
                 FetchForErrand(dt, shed);
                 break;
             case StokerStep.Carry:
-                _villager.SetState(_errand == StokerErrand.Collect ? VillagerState.Collecting : VillagerState.Carrying);
+                _villager.SetState(_errand == StokerErrand.Collect ? VillagerState.StokerCollecting : VillagerState.StokerCarrying);
                 if (ApproachPiece(dt, _station.GetComponentInParent<ZNetView>()))
                 {
                     _step = _errand == StokerErrand.Collect ? StokerStep.Pickup : StokerStep.Work;

@@ -247,7 +247,7 @@ public partial class VillagerAI : BaseAI
         if (_workTimer > 0f)
         {
             IdleWithoutWork(dt, _villager.GetState() == VillagerState.ZoneTooFar
-                ? VillagerState.ZoneTooFar : VillagerState.LookingForRock);
+                ? VillagerState.ZoneTooFar : VillagerState.NoRocks);
             return;
         }
         // The next rescan happens in 5 s.

@@ -25,7 +25,7 @@ public partial class VillagerAI : BaseAI
     private float _treeReportTime = -1000f;
     private float _forestSaveTime = -1000f;
     private float _farmReportTime = -1000f;
-    private readonly List<(Vector3 pos, FarmCrops.Crop crop, float time)> _replant = new();
+    private readonly List<(Vector3 Position, FarmCrops.Crop crop, float HarvestedAt)> _replant = new();
     private float _seatReportTime = -1000f;
     private float _eatRetry = -1000f;
     private long _sortNight = -1;
@@ -628,9 +628,9 @@ public partial class VillagerAI : BaseAI
         // near duplicates.
         if (_phase is WorkPhase.GoToPlot or WorkPhase.Sow or WorkPhase.FetchSeeds
             && _plotCrop != null
-            && !_replant.Any(r => Utils.DistanceXZ(r.pos, _plot) < 0.3f))
+            && !_replant.Any(r => Utils.DistanceXZ(r.Position, _plot) < 0.3f))
         {
-            _replant.Add((_plot, _plotCrop, Time.time + ReplantMemory));
+            _replant.Add((_plot, _plotCrop, Time.time));
         }
         // Only the working phases release their target; delivering or other phases keep going
         // after the interruption.

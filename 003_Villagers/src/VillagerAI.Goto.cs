@@ -537,7 +537,7 @@ namespace Villagers
       if (tool == null)
       {
         StopWork();
-        IdleWithoutWork(dt, stone ? VillagerState.NoPickaxe : VillagerState.NoAxe);
+        IdleWithoutWork(dt, stone ? VillagerState.NeedsPickaxe : VillagerState.NeedsAxe);
         return;
       }
       if (_phase != WorkPhase.FindTree)

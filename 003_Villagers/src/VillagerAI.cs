@@ -63,7 +63,7 @@ public partial class VillagerAI : BaseAI
     // Walks to a point: on the villagers' own map first, on the game's map
     // when only that one has a way there, and along planned waypoints when
     // neither has. Returns true once it is there or has given up.
-    private bool GoTo(float dt, Vector3 target, float distance, bool run)
+    private bool GoTo(float dt, Vector3 target, float distance, bool run = false)
     {
         string Left(float left) => left == float.MaxValue ? "not mapped" : $"{left:0.0} m short";
 

@@ -96,7 +96,7 @@ namespace Villagers
         private void OnDestroy()
         {
             _watcher?.Dispose();
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
         }
     }
 }

@@ -132,7 +132,7 @@ internal static class WorkProducts
                 {
                     // Tries MineRock5 first, then MineRock, then Destructible. Only the first of
                     // these found on a prefab is checked.
-                    var rock = (Component)prefab.GetComponent<MineRock5>() ?? prefab.GetComponent<MineRock>() ?? prefab.GetComponent<Destructible>();
+                    var rock = (Component)prefab.GetComponent<MineRock5>() ?? (Component)prefab.GetComponent<MineRock>() ?? prefab.GetComponent<Destructible>();
                     if (rock != null && RockYield.IsRock(rock) && RockYield.Expected(rock).Keys.Any(i => i.name == itemName))
                         tier = Mathf.Min(tier, RockYield.MinToolTier(rock));
                 }

@@ -11,6 +11,11 @@ public class EnvMan : MonoBehaviour
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
 
+    public float m_temperature = 15f;
+
+    public static bool IsCold() => instance != null && instance.m_temperature < 5f;
+    public static bool IsFreezing() => instance != null && instance.m_temperature < -5f;
+
     public float GetDayFraction()
     {
         if (m_debugTimeOfDay) return m_debugTime;

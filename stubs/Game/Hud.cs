@@ -4,7 +4,27 @@ using UnityEngine;
 public class Minimap : MonoBehaviour
 {
     public enum MapMode { None, Small, Large }
+    public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea }
+
+    public class PinData
+    {
+        public string m_name;
+        public PinType m_type;
+        public Vector3 m_pos;
+        public bool m_save;
+        public bool m_checked;
+    }
+
     public static Minimap instance;
+    public readonly System.Collections.Generic.List<PinData> m_pins = new System.Collections.Generic.List<PinData>();
+
+    public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, string author = "")
+    {
+        var pin = new PinData { m_name = name, m_type = type, m_pos = pos, m_save = save, m_checked = isChecked };
+        m_pins.Add(pin);
+        return pin;
+    }
+    public void RemovePin(PinData pin) => m_pins.Remove(pin);
     public MapMode m_mode = MapMode.Small;
     public GameObject m_smallRoot;
 

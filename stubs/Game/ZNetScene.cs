@@ -7,7 +7,7 @@ public class ZNetScene : MonoBehaviour
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
     public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
-    public readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
+    private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
 
     private void Awake()
     {
@@ -19,6 +19,17 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var p) ? p : null;
+
+    /// <summary>Destroys a networked object (and with it its ZDO).</summary>
+    public void Destroy(GameObject go) => Object.Destroy(go);
+
+    /// <summary>The live object whose ZNetView holds the ZDO with this id.</summary>
+    public GameObject FindInstance(ZDOID id)
+    {
+        foreach (var view in FindObjectsOfType<ZNetView>())
+            if (view.IsValid() && view.GetZDO().m_uid == id) return view.gameObject;
+        return null;
+    }
 }
 
 public interface Hoverable

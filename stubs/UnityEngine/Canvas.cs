@@ -20,6 +20,11 @@ namespace UnityEngine
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public int cullingMask { get; set; } = -1;
+        public float depth { get; set; }
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public Color backgroundColor { get; set; }
+        public RenderTexture targetTexture { get; set; }
+        public void Render() { }
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
 

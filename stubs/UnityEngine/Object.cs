@@ -14,6 +14,17 @@ namespace UnityEngine
         private static int _nextId;
         private int _id = ++_nextId;
         internal bool _destroyed;
+        // Every object made, weakly held, for Resources.FindObjectsOfTypeAll.
+        private static readonly List<WeakReference<Object>> s_made = new List<WeakReference<Object>>();
+
+        public Object() { lock (s_made) { if (s_made.Count > 4096 && s_made.Count % 4096 == 0) s_made.RemoveAll(w => !w.TryGetTarget(out _)); s_made.Add(new WeakReference<Object>(this)); } }
+
+        internal static List<Object> AllObjects()
+        {
+            var list = new List<Object>();
+            lock (s_made) foreach (var w in s_made) if (w.TryGetTarget(out var o) && !o._destroyed) list.Add(o);
+            return list;
+        }
         private string _name = "";
 
         public virtual string name { get => _name; set => _name = value ?? ""; }
@@ -89,6 +100,7 @@ namespace UnityEngine
             }
             var o = (Object)original.MemberwiseClone();
             o._id = ++_nextId;
+            lock (s_made) s_made.Add(new WeakReference<Object>(o));
             o.name = original.name + "(Clone)";
             return o;
         }

@@ -42,6 +42,8 @@ namespace UnityEngine
         public void SetPixels(Color[] colors) { Check(); if (colors.Length != _px.Length) throw new ArgumentException("SetPixels: wrong array size"); Array.Copy(colors, _px, colors.Length); }
         public void SetPixels(int x, int y, int w, int h, Color[] colors) { for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) SetPixel(x + i, y + j, colors[j * w + i]); }
         public void SetPixels32(Color32[] colors) { Check(); for (int i = 0; i < colors.Length && i < _px.Length; i++) _px[i] = colors[i]; }
+        // Reads from the active render target; nothing is drawn, so the pixels read are clear.
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true) { for (int y = 0; y < (int)source.height; y++) for (int x = 0; x < (int)source.width; x++) SetPixel(destX + x, destY + y, Color.clear); }
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }

@@ -1,0 +1,38 @@
+// Stand-in for TextMesh Pro: text fields keep their text and settings; nothing is drawn.
+using UnityEngine;
+
+namespace TMPro
+{
+    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, Justified = 520, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, Midline = 4610, MidlineLeft = 4609, MidlineRight = 4612, CenterGeoAligned = 34 }
+    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
+    [System.Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
+    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
+
+    public class TMP_FontAsset : ScriptableObject { }
+
+    public class TMP_Text : UnityEngine.UI.MaskableGraphic
+    {
+        public virtual string text { get; set; } = "";
+        public TMP_FontAsset font { get; set; }
+        public float fontSize { get; set; } = 36f;
+        public float fontSizeMin { get; set; }
+        public float fontSizeMax { get; set; }
+        public bool enableAutoSizing { get; set; }
+        public FontStyles fontStyle { get; set; }
+        public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
+        public bool richText { get; set; } = true;
+        public bool enableWordWrapping { get; set; } = true;
+        public TextWrappingModes textWrappingMode { get => enableWordWrapping ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; set => enableWordWrapping = value != TextWrappingModes.NoWrap; }
+        public TextOverflowModes overflowMode { get; set; }
+        public float lineSpacing { get; set; }
+        public float characterSpacing { get; set; }
+        public Vector4 margin { get; set; }
+        public float outlineWidth { get; set; }
+        public Color32 outlineColor { get; set; }
+        public Color32 faceColor { get; set; }
+        public void SetText(string t) => text = t;
+        public void ForceMeshUpdate() { }
+    }
+
+    public class TextMeshProUGUI : TMP_Text { }
+}
