@@ -50,15 +50,33 @@ namespace Villagers.Example
         // What the game builds when a world loads: its managers, the HUD and the local player.
         private static void StartWorld()
         {
+            // The managers wake together once the scene's prefabs and the item database are filled.
             var main = new GameObject("_GameMain");
-            main.AddComponent<ZNetScene>();
+            main.SetActive(false);
+            main.AddComponent<ZNet>();
+            var scene = main.AddComponent<ZNetScene>();
+            var db = main.AddComponent<ObjectDB>();
+            BasePrefabs.Register(scene, db);
+            main.AddComponent<ZoneSystem>();
+            main.AddComponent<Pathfinding>();
             main.AddComponent<EnvMan>();
             main.AddComponent<Menu>();
             main.AddComponent<Hud>();
+            main.AddComponent<MessageHud>();
             main.AddComponent<InventoryGui>();
             main.AddComponent<TextInput>();
             main.AddComponent<StoreGui>();
             main.AddComponent<Console>();
+            main.AddComponent<Chat>();
+            main.AddComponent<Game>();
+            main.SetActive(true);
+
+            // Flat ground: one meadow heightmap with its terrain collider at height 0.
+            var ground = new GameObject("Terrain") { layer = LayerMask.NameToLayer("terrain") };
+            ground.AddComponent<Heightmap>();
+            var floor = ground.AddComponent<BoxCollider>();
+            floor.center = new Vector3(0f, -0.5f, 0f);
+            floor.size = new Vector3(10000f, 1f, 10000f);
 
             // The small minimap sits in the top-right corner of an overlay canvas.
             var canvas = new GameObject("GUI");
@@ -71,8 +89,9 @@ namespace Villagers.Example
             var map = new GameObject("Minimap").AddComponent<Minimap>();
             map.m_smallRoot = small;
 
-            var player = new GameObject("Player").AddComponent<Player>();
-            Player.m_localPlayer = player;
+            var player = new GameObject("Player");
+            player.AddComponent<ZNetView>();
+            Player.m_localPlayer = player.AddComponent<Player>();
         }
 
         public static void Step(int frames = 1)

@@ -51,6 +51,18 @@ public class Terminal : MonoBehaviour
         }
     }
 
+    private static bool m_terminalInitialized;
+
+    /// <summary>Registers the game's own commands once, when the first console or chat wakes.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    protected void InitTerminal()
+    {
+        if (m_terminalInitialized) return;
+        m_terminalInitialized = true;
+        new ConsoleCommand("spawn", "spawn <prefab> [count] - place a prefab a few metres ahead", global::Console.Spawn);
+        new ConsoleCommand("use", "use <prefab> - interact with the nearest instance, as the Use key does", global::Console.Use);
+    }
+
     /// <summary>Every line the console, and the chat that shares its output, has printed.</summary>
     public static event Action<string> Printed;
 
@@ -80,13 +92,12 @@ public class Console : Terminal
     protected virtual void Awake()
     {
         instance = this;
-        new ConsoleCommand("spawn", "spawn <prefab> [count] - place a prefab a few metres ahead", Spawn);
-        new ConsoleCommand("use", "use <prefab> - interact with the nearest instance, as the Use key does", Use);
+        InitTerminal();
     }
     public static bool IsVisible() => instance && instance.m_visible;
     public void Print(string text) => AddString(text);
 
-    private static void Spawn(ConsoleEventArgs args)
+    internal static void Spawn(ConsoleEventArgs args)
     {
         var player = Player.m_localPlayer;
         GameObject prefab = args.Length > 1 && ZNetScene.instance ? ZNetScene.instance.GetPrefab(args[1]) : null;
@@ -100,7 +111,7 @@ public class Console : Terminal
         args.Context.AddString("Spawning object " + args[1]);
     }
 
-    private static void Use(ConsoleEventArgs args)
+    internal static void Use(ConsoleEventArgs args)
     {
         var player = Player.m_localPlayer;
         if (!player || args.Length < 2) { args.Context.AddString("usage: use <prefab>"); return; }

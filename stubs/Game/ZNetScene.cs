@@ -9,6 +9,7 @@ public class ZNetScene : MonoBehaviour
     public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Awake()
     {
         instance = this;
