@@ -61,7 +61,14 @@ namespace Villagers.Example
             ward.layer = piece;
             Child(ward, "AreaMarker", 0).AddComponent<CircleProjector>();
 
-            scene.m_prefabs.AddRange(new[] { player, chest, ward });
+            // A wooden beam: a piece whose look carries the game's wood material.
+            var beam = Make("wood_beam", typeof(ZNetView), typeof(Piece), typeof(WearNTear));
+            beam.layer = piece;
+            var look = Child(beam, "new", piece);
+            look.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "wood_beam" };
+            look.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Piece")) { name = "woodwall" };
+
+            scene.m_prefabs.AddRange(new[] { player, chest, ward, beam });
 
             // Items: coins, and the hammer with the table of pieces it builds.
             var coins = Item("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Material, 999);
@@ -70,8 +77,12 @@ namespace Villagers.Example
             table.m_pieces.Add(chest);
             table.m_pieces.Add(ward);
             hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
-            db.m_items.AddRange(new[] { coins, hammer });
-            scene.m_prefabs.AddRange(new[] { coins, hammer });
+            var items = new List<GameObject> { coins, hammer };
+            // The building materials the pieces' recipes name.
+            foreach (var (name, token) in new[] { ("Wood", "$item_wood"), ("Stone", "$item_stone"), ("FineWood", "$item_finewood"), ("Resin", "$item_resin"), ("DeerHide", "$item_deerhide") })
+                items.Add(Item(name, token, ItemDrop.ItemData.ItemType.Material, 50));
+            db.m_items.AddRange(items);
+            scene.m_prefabs.AddRange(items);
         }
     }
 }

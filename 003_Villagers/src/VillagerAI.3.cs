@@ -130,7 +130,7 @@ public partial class VillagerAI : BaseAI
         // Then new plantings, the most needed kinds first, each kept to its share.
         foreach (var crop in FarmCrops.All.Where(c => Has(stock, c))
                      .OrderByDescending(c => CropNeed(farm, closedPlanted, c))
-                     .ThenByDescending(c => c.Priority))
+                     .ThenByDescending(c => farm.CropPriority(c)))
         {
             // At most 8 candidates are gathered, because only the first 8 are tried below.
             if (candidates.Count >= 8)
@@ -143,7 +143,7 @@ public partial class VillagerAI : BaseAI
         // Then any kind the seed allows, until there are enough plots to choose from.
         foreach (var crop in FarmCrops.All.Where(c => Has(stock, c))
                      .OrderByDescending(c => CropNeed(farm, planted, c))
-                     .ThenByDescending(c => c.Priority))
+                     .ThenByDescending(c => farm.CropPriority(c)))
         {
             if (candidates.Count >= 8)
             {

@@ -10,12 +10,12 @@ namespace Villagers
   {
     // Seeds to count when deciding whether to replant: everything in the
     // work chest plus what the farmer carries.
-    Dictionary<string, int> SeedStock(Workplace farm, bool includeCarriedFood)
+    Dictionary<string, int> SeedStock(Workplace farm, bool replant)
     {
       var stock = new Dictionary<string, int>();
       if (farm.Inventory != null) Add(farm.Inventory.GetAllItems());
       Add(_villager.GetCarriedItems().Where(
-        i => includeCarriedFood || !FarmCrops.IsProduce(i) || FarmCrops.IsPureSeed(i)));
+        i => replant || !FarmCrops.IsProduce(i) || FarmCrops.IsPureSeed(i)));
       return stock;
       void Add(IEnumerable<ItemDrop.ItemData> items)
       {

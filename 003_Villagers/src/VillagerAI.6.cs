@@ -268,7 +268,7 @@ public partial class VillagerAI : BaseAI
             var zone = areas
                 .Where(a => FindMinableRocks([a], pickaxe.m_shared.m_toolTier).Any() ||
                             FindLeftoverWood([a], false, RockYield.AllItemNames) != null)
-                .OrderBy(a => Utils.DistanceXZ(a.Point, transform.position))
+                .OrderBy(a => Utils.DistanceXZ(a.center, transform.position))
                 .Select(a => ((Vector3 Point, float Radius)?)a)
                 .FirstOrDefault();
             if (zone == null)

@@ -159,16 +159,6 @@ public partial class VillagerAI : BaseAI
     private float _errandTime;
     private float _stokerTimer;
 
-    // Caretaker
-    private CareErrand _care;
-    private CareStep _careStep;
-    private Component _careTarget;
-    private ItemDrop.ItemData _careTool;
-    private string _careItem;
-    private int _careAmount;
-    private float _careTime;
-    private float _careTimer;
-
     // Night sorting
     private SortStep _sortStep;
     private float _sortTime;

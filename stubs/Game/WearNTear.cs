@@ -13,4 +13,13 @@ public class WearNTear : MonoBehaviour
     private void Awake() { s_allInstances.Add(this); }
     private void OnDestroy() { s_allInstances.Remove(this); }
     public static List<WearNTear> GetAllInstances() => s_allInstances;
+
+    /// <summary>Back to full health (kept in the ZDO); false when it was not damaged.</summary>
+    public bool Repair()
+    {
+        var view = GetComponent<ZNetView>();
+        if (view == null || !view.IsValid() || view.GetZDO().GetFloat(ZDOVars.s_health, m_health) >= m_health) return false;
+        view.GetZDO().Set(ZDOVars.s_health, m_health);
+        return true;
+    }
 }

@@ -10,6 +10,9 @@ public class ZRoutedRpc
 
     public ZRoutedRpc() { instance = this; }
 
+    /// <summary>The server's peer id: this process is the server.</summary>
+    public long GetServerPeerID() => ZDOMan.GetSessionID();
+
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = (s, a) => f(s);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = (s, a) => f(s, (T)a[0]);
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = (s, a) => f(s, (T)a[0], (U)a[1]);

@@ -157,7 +157,7 @@ internal class VillageHallPanel : MonoBehaviour
         bool busy = v.HasJob();
         JobKind kind = v.GetJobKind();
         row.Name.text = v.GetHoverName();
-        row.Talent.text = talent != null ? talent.Rich() : "";
+        row.Talent.text = talent != null ? talent.Rich(false) : "";
         row.Job.text = !busy ? "<color=#FFB060>No job</color>"
             : Workplace.WorkerTitleOf(kind) + (talent != null && talent.Kind == kind ? $" <color=#8FE08F>+{talent.Bonus * 100f:0}%</color>" : "");
         row.Doing.text = v.DescribeStateText();
@@ -289,7 +289,7 @@ internal class VillageHallPanel : MonoBehaviour
         _sideTitle.text = "WORK FOR " + v.GetHoverName().ToUpperInvariant();
         _summary.text = "";
         SetChoicesVisible(true);
-        _choiceInfo.text = (talent != null ? talent.Rich(full: true) + "\n" : "")
+        _choiceInfo.text = (talent != null ? talent.Rich(true) + "\n" : "")
                            + (v.HasJob() ? "Now: " + Workplace.WorkerTitleOf(v.GetJobKind()) : "<color=#FFB060>Now: no job</color>");
 
         // The current job comes first, then jobs that match the talent, then jobs that are free

@@ -324,7 +324,7 @@ namespace Villagers.Visuals
       foreach (KeyValuePair<Material, MeshBuilder> kv in builders)
         ModelKit.Emit(model.transform, "farm_" + (m++), kv.Value, kv.Key);
       foreach ((Vector3 center, Vector3 size) in colliders)
-        ModelKit.AddBoxCollider(model.transform, center, size);
+        ModelKit.AddBoxCollider(model.transform, center, size, Quaternion.identity);
       VillagersPlugin.Log.LogInfo("Village farm built (thatched shed, potting bench, vegetable bed, straw bales); straw "
         + (straw != null ? straw.name : "painted") + ", cloth " + (burlap != null ? burlap.name : "painted") + ".");
     }

@@ -58,7 +58,7 @@ namespace Villagers.Visuals
             return CopyVisual(source, parent, keepColliders);
         }
 
-        internal static GameObject CopyVisual(GameObject prefab, Transform parent, bool keepColliders)
+        internal static GameObject CopyVisual(GameObject prefab, Transform parent, bool keepColliders = false)
         {
             // Instantiated with worldPositionStays false, so the prefab's local transform is kept
             // relative to the parent.
