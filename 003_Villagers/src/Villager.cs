@@ -211,7 +211,7 @@ public class Villager : Humanoid, Interactable
     internal string Describe()
     {
         var bed = VillageWorld.GetPiece<Bed>(GetBedId());
-        return $"{GetHoverName()}: state {GetState()}, owner {DescribeOwner()}, job {(HasJob() ? "woodcutter" : "none")}, " +
+        return $"{GetHoverName()}: state {GetState()}, owner {DescribeOwner()}, job {(HasJob() ? Workplace.WorkerTitleOf(GetJobKind()).ToLowerInvariant() : "none")}, " +
                $"bed {(!HasBed() ? "none" : bed ? "loaded" : "not loaded")}, attached {_attachPoint != null}, " +
                $"inBed {InBed()}, sitting {_sitting}, anim attach_bed {m_animator.GetBool(BedAnimation)}, " +
                $"anim emote_sit {m_animator.GetBool(SitAnimation)}, walk {GetWalk()}, " +

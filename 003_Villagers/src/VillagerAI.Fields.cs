@@ -203,9 +203,10 @@ public partial class VillagerAI : BaseAI
             StopMoving();
             return true;
         }
-        // The nearest point of the outline, at its foot, is the point walked to.
+        // The nearest point of the outline, at its foot, is walked to; the walk stops half a metre
+        // short, well inside NextToPiece, since the piece itself blocks the last step.
         Vector3 near = bounds.ClosestPoint(new Vector3(transform.position.x, bounds.min.y, transform.position.z));
-        GoTo(dt, near, NextToPiece - 1f + 0.5f);
+        GoTo(dt, near, 0.5f);
         return FootprintDistance(bounds, transform.position) <= NextToPiece;
     }
 

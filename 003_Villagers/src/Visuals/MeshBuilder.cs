@@ -14,6 +14,11 @@ namespace Villagers.Visuals
         private readonly List<Vector3> _vertices = new List<Vector3>();
         private readonly List<Vector3> _normals = new List<Vector3>();
         private readonly List<int> _triangles = new List<int>();
+        private readonly List<Vector2> _uvs = new List<Vector2>();
+
+        // Texture coordinates: metres projected on the plane the face is most turned to, so a
+        // wood or stone texture keeps its scale on every part.
+        private const float UvScale = 0.5f;
 
         /// <summary>True while nothing has been added; callers skip building an empty mesh.</summary>
         internal bool IsEmpty => _triangles.Count == 0;
@@ -212,6 +217,9 @@ namespace Villagers.Visuals
             _normals.Add(normal);
             _normals.Add(normal);
             _normals.Add(normal);
+            _uvs.Add(Project(a, normal));
+            _uvs.Add(Project(b, normal));
+            _uvs.Add(Project(c, normal));
             // In the engine's left-handed space a, b, c with Cross(b - a, c - a) towards the viewer
             // runs clockwise, which is the front face.
             _triangles.Add(start);
@@ -227,6 +235,7 @@ namespace Villagers.Visuals
             if (_vertices.Count > 65535) mesh.indexFormat = IndexFormat.UInt32;
             mesh.SetVertices(_vertices);
             mesh.SetNormals(_normals);
+            mesh.SetUVs(0, _uvs);
             mesh.SetTriangles(_triangles, 0);
             mesh.RecalculateBounds();
             return mesh;
@@ -243,6 +252,15 @@ namespace Villagers.Visuals
         {
             Triangle(a0, a1, b1, axisPoint);
             Triangle(a0, b1, b0, axisPoint);
+        }
+
+        private static Vector2 Project(Vector3 point, Vector3 normal)
+        {
+            float x = Mathf.Abs(normal.x), y = Mathf.Abs(normal.y), z = Mathf.Abs(normal.z);
+            Vector2 flat = y >= x && y >= z ? new Vector2(point.x, point.z)
+                : x >= z ? new Vector2(point.z, point.y)
+                : new Vector2(point.x, point.y);
+            return flat * UvScale;
         }
 
         private static float Radius(float[] radii, int i)
