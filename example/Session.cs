@@ -48,35 +48,33 @@ namespace Villagers.Example
         }
 
         // What the game builds when a world loads: its managers, the HUD and the local player.
+        // The scene and the item database wake once the base prefabs are in them, as when the game loads them.
         private static void StartWorld()
         {
-            // The managers wake together once the scene's prefabs and the item database are filled.
+            new ZDOMan();
             var main = new GameObject("_GameMain");
-            main.SetActive(false);
             main.AddComponent<ZNet>();
-            var scene = main.AddComponent<ZNetScene>();
-            var db = main.AddComponent<ObjectDB>();
-            BasePrefabs.Register(scene, db);
             main.AddComponent<ZoneSystem>();
+            main.AddComponent<Game>();
             main.AddComponent<Pathfinding>();
+            var db = new GameObject("_ObjectDB");
+            db.SetActive(false);
+            var scene = new GameObject("_ZNetScene");
+            scene.SetActive(false);
+            BasePrefabs(scene.AddComponent<ZNetScene>(), db.AddComponent<ObjectDB>());
+            scene.SetActive(true);
+            db.SetActive(true);
+            main.AddComponent<MessageHud>();
+            main.AddComponent<EnemyHud>();
             main.AddComponent<EnvMan>();
             main.AddComponent<Menu>();
             main.AddComponent<Hud>();
-            main.AddComponent<MessageHud>();
             main.AddComponent<InventoryGui>();
             main.AddComponent<TextInput>();
             main.AddComponent<StoreGui>();
             main.AddComponent<Console>();
             main.AddComponent<Chat>();
-            main.AddComponent<Game>();
-            main.SetActive(true);
-
-            // Flat ground: one meadow heightmap with its terrain collider at height 0.
-            var ground = new GameObject("Terrain") { layer = LayerMask.NameToLayer("terrain") };
-            ground.AddComponent<Heightmap>();
-            var floor = ground.AddComponent<BoxCollider>();
-            floor.center = new Vector3(0f, -0.5f, 0f);
-            floor.size = new Vector3(10000f, 1f, 10000f);
+            new GameObject("Terrain").AddComponent<Heightmap>();
 
             // The small minimap sits in the top-right corner of an overlay canvas.
             var canvas = new GameObject("GUI");
@@ -92,6 +90,73 @@ namespace Villagers.Example
             var player = new GameObject("Player");
             player.AddComponent<ZNetView>();
             Player.m_localPlayer = player.AddComponent<Player>();
+        }
+
+        // The game's own prefabs that the plug-ins look up and clone, bare: only the components the plug-ins expect.
+        // They sit under an inactive root, so their components sleep until an instance is made.
+        private static void BasePrefabs(ZNetScene scene, ObjectDB db)
+        {
+            var root = new GameObject("_Prefabs");
+            root.SetActive(false);
+            GameObject Make(string name, params Type[] components)
+            {
+                var go = new GameObject(name, components);
+                go.transform.SetParent(root.transform, false);
+                return go;
+            }
+            GameObject Piece(string name, params Type[] components)
+            {
+                var go = Make(name, components);
+                go.layer = LayerMask.NameToLayer("piece");
+                go.AddComponent<ZNetView>().m_persistent = true;
+                go.AddComponent<Piece>().m_name = name;
+                go.AddComponent<BoxCollider>();
+                scene.m_prefabs.Add(go);
+                return go;
+            }
+            GameObject Item(string name, ItemDrop.ItemData.ItemType type, int stack)
+            {
+                var go = Make(name, typeof(ZNetView), typeof(BoxCollider));
+                var drop = go.AddComponent<ItemDrop>();
+                drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
+                drop.m_itemData.m_shared.m_itemType = type;
+                drop.m_itemData.m_shared.m_maxStackSize = stack;
+                drop.m_itemData.m_dropPrefab = go;
+                scene.m_prefabs.Add(go);
+                db.m_items.Add(go);
+                return go;
+            }
+
+            foreach (var n in new[] { "Wood", "Stone", "Resin", "Flint", "SurtlingCore", "FineWood", "DeerHide" }) Item(n, ItemDrop.ItemData.ItemType.Material, 50);
+            Item("Coins", ItemDrop.ItemData.ItemType.Material, 999);
+            Item("ArmorRagsChest", ItemDrop.ItemData.ItemType.Chest, 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_armor = 2f;
+            Item("ArmorRagsLegs", ItemDrop.ItemData.ItemType.Legs, 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_armor = 2f;
+            var hammer = Item("Hammer", ItemDrop.ItemData.ItemType.Tool, 1);
+            hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hammer.AddComponent<PieceTable>();
+
+            Piece("piece_workbench", typeof(CraftingStation)).GetComponent<CraftingStation>().m_name = "$piece_workbench";
+            var ward = Piece("guard_stone", typeof(PrivateArea), typeof(WearNTear));
+            new GameObject("AreaMarker", typeof(CircleProjector)).transform.SetParent(ward.transform, false);
+            Piece("sign", typeof(Sign), typeof(WearNTear));
+            var brazier = Piece("piece_brazierfloor01", typeof(Fireplace), typeof(CinderSpawner), typeof(Aoe), typeof(EffectArea), typeof(SmokeSpawner));
+            var fire = brazier.GetComponent<Fireplace>();
+            fire.m_enabledObject = new GameObject("_enabled");
+            fire.m_enabledObject.transform.SetParent(brazier.transform, false);
+            var portal = Piece("portal_wood", typeof(TeleportWorld));
+            new GameObject("trigger", typeof(TeleportWorldTrigger)).transform.SetParent(portal.transform, false);
+            Piece("piece_chest_wood", typeof(Container), typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
+            Piece("wood_door", typeof(Door), typeof(WearNTear));
+            Piece("wood_gate", typeof(Door), typeof(WearNTear));
+            Piece("wood_floor_1x1", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
+            Piece("wood_beam_1", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
+            // The wooden beam's look carries the game's wood material.
+            Piece("wood_beam", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer))
+                .GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Piece")) { name = "woodwall" };
+            scene.m_prefabs.Add(Make("CargoCrate", typeof(ZNetView), typeof(Container), typeof(BoxCollider)));
+            var body = Make("Player", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider), typeof(Player), typeof(Skills), typeof(VisEquipment), typeof(ZSyncAnimation));
+            body.GetComponent<ZNetView>().m_persistent = true;
+            new GameObject("Visual", typeof(Animator)).transform.SetParent(body.transform, false);
+            scene.m_prefabs.Add(body);
         }
 
         public static void Step(int frames = 1)

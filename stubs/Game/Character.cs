@@ -1,11 +1,11 @@
 // Stand-in for the game's characters: Character, Humanoid and Player (the local player is Player.m_localPlayer).
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Character : MonoBehaviour, Hoverable
 {
     public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned, TrainingDummy }
-
     public static readonly List<Character> s_characters = new List<Character>();
     public string m_name = "";
     public Faction m_faction = Faction.AnimalsVeg;
@@ -15,55 +15,58 @@ public class Character : MonoBehaviour, Hoverable
     public float m_health = 10f;
     public float m_walkSpeed = 1.6f;
     public float m_runSpeed = 7f;
-    public float m_speed = 4f;
+    public float m_speed = 2f;
     protected ZNetView m_nview;
+    protected ZSyncAnimation m_zanim;
     protected Rigidbody m_body;
     protected Collider m_collider;
     protected Animator m_animator;
-    protected ZSyncAnimation m_zanim;
     protected BaseAI m_baseAI;
     protected VisEquipment m_visEquipment;
-    private Vector3 m_moveDir;
-    private bool m_run;
     private bool m_walk;
-    private bool m_dead;
-    private float m_currentHealth = -1f;
+    protected Vector3 m_moveDir;
+    protected Vector3 m_lookDir = Vector3.forward;
+    protected bool m_run;
+    private int m_level = 1;
+    private SEMan m_seman;
 
     protected virtual void Awake()
     {
         s_characters.Add(this);
         m_nview = GetComponent<ZNetView>();
+        m_zanim = GetComponent<ZSyncAnimation>();
         m_body = GetComponent<Rigidbody>();
         m_collider = GetComponent<Collider>();
         m_animator = GetComponentInChildren<Animator>();
-        m_zanim = GetComponent<ZSyncAnimation>();
         m_baseAI = GetComponent<BaseAI>();
         m_visEquipment = GetComponent<VisEquipment>();
+        m_seman = new SEMan();
+        if (m_nview && m_nview.GetZDO() != null && m_nview.GetZDO().GetFloat(ZDOVars.s_health, -1f) < 0f) m_nview.GetZDO().Set(ZDOVars.s_health, GetMaxHealth());
     }
     protected virtual void OnDestroy() { s_characters.Remove(this); }
     protected virtual void Start() { }
+    private void FixedUpdate() { CustomFixedUpdate(Time.fixedDeltaTime); }
 
-    // Walks along the move direction at the walking, running or normal speed.
-    private void FixedUpdate()
+    // Walks along the move direction each frame at walk or run speed.
+    protected virtual void Update()
     {
-        CustomFixedUpdate(Time.fixedDeltaTime);
-        if (m_dead || IsAttached() || m_moveDir.sqrMagnitude < 1e-6f) return;
-        float speed = m_run ? m_runSpeed : m_walk ? m_walkSpeed : m_speed;
-        transform.position += m_moveDir * speed * Time.deltaTime;
+        if (IsDead() || IsAttached() || m_moveDir == Vector3.zero) return;
+        transform.position += m_moveDir * (m_run ? m_runSpeed : m_walkSpeed) * Time.deltaTime;
     }
 
     public static List<Character> GetAllCharacters() => s_characters;
     public virtual bool IsPlayer() => false;
-    public virtual void OnDeath() { m_dead = true; if (m_nview != null && m_nview.IsValid()) Destroy(gameObject); }
+    public virtual string GetHoverText() => GetHoverName();
+    public virtual string GetHoverName()
+    {
+        string over = m_nview && m_nview.GetZDO() != null ? m_nview.GetZDO().GetString(ZDOVars.s_overrideHoverName) : "";
+        return over.Length > 0 ? over : m_name;
+    }
     public virtual bool IsAttached() => false;
     public virtual bool InBed() => false;
     public virtual void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, Vector3 detachOffset, Transform cameraPos = null) { }
     public virtual void AttachStop() { }
     public virtual void CustomFixedUpdate(float fixedDeltaTime) { }
-    public virtual string GetHoverText() => GetHoverName();
-    public virtual string GetHoverName() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetString(ZDOVars.s_overrideHoverName).Length > 0 ? m_nview.GetZDO().GetString(ZDOVars.s_overrideHoverName) : m_name;
-    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
-
     public Faction GetFaction() => m_faction;
     public bool IsTamed() => m_tamed;
     public BaseAI GetBaseAI() => m_baseAI;
@@ -71,16 +74,57 @@ public class Character : MonoBehaviour, Hoverable
     public Vector3 GetCenterPoint() => transform.position + Vector3.up * 1f;
     public Vector3 GetEyePoint() => transform.position + Vector3.up * 1.6f;
     public bool IsOnGround() => true;
-    public void Jump(bool force = false) { if (m_body != null) m_body.velocity += Vector3.up * 8f; }
     public void SetWalk(bool walk) => m_walk = walk;
     public bool GetWalk() => m_walk;
-    public void SetRun(bool run) => m_run = run;
-    public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
     public Vector3 GetMoveDir() => m_moveDir;
+    public ZNetView GetNView() => m_nview;
+    public SEMan GetSEMan() => m_seman;
+    public int GetLevel() => m_level;
+    public void SetLevel(int level) { m_level = level; if (m_nview && m_nview.GetZDO() != null) m_nview.GetZDO().Set("level", level); }
+    public bool IsBoss() => m_boss;
+
+    public float GetMaxHealth() => m_nview && m_nview.GetZDO() != null ? m_nview.GetZDO().GetFloat("max_health", m_health) : m_health;
+    public void SetMaxHealth(float hp) { if (m_nview && m_nview.GetZDO() != null) m_nview.GetZDO().Set("max_health", hp); if (GetHealth() > hp) SetHealth(hp); }
+    public float GetHealth() => m_nview && m_nview.GetZDO() != null ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, GetMaxHealth()) : m_health;
+    public float GetHealthPercentage() => GetHealth() / GetMaxHealth();
+    public void SetHealth(float hp)
+    {
+        if (m_nview && m_nview.GetZDO() != null) m_nview.GetZDO().Set(ZDOVars.s_health, Mathf.Clamp(hp, 0f, GetMaxHealth()));
+        if (hp <= 0f) OnDeath();
+    }
+    public void Heal(float hp, bool showText = true) { if (!IsDead()) SetHealth(Mathf.Min(GetHealth() + hp, GetMaxHealth())); }
     public bool IsDead() => m_dead;
-    public float GetMaxHealth() => m_health;
-    public float GetHealth() => m_currentHealth < 0f ? m_health : m_currentHealth;
-    public void SetHealth(float health) { m_currentHealth = Mathf.Clamp(health, 0f, m_health); if (m_currentHealth <= 0f && !m_dead) OnDeath(); }
+    private bool m_dead;
+
+    public void SetMoveDir(Vector3 dir) { m_moveDir = dir; }
+    public void SetLookDir(Vector3 dir, float transitionTime = 0f) { if (dir != Vector3.zero) { m_lookDir = dir.normalized; transform.rotation = Quaternion.LookRotation(m_lookDir); } }
+    public void SetRun(bool run) { m_run = run; }
+    public void Jump(bool force = false) { transform.position += Vector3.up * 0.5f; }
+
+    public void Damage(HitData hit)
+    {
+        if (IsDead()) return;
+        ApplyDamage(hit, true, true);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
+    {
+        if (IsDead()) return;
+        float hp = GetHealth() - hit.GetTotalDamage();
+        if (hp <= 0f) { SetHealth(0f); return; }
+        SetHealth(hp);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual void OnDeath()
+    {
+        if (m_dead) return;
+        m_dead = true;
+        if (m_nview) m_nview.Destroy(); else Destroy(gameObject);
+    }
+
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { if (MessageHud.instance) MessageHud.instance.ShowMessage(type, msg); }
 }
 
 public class Humanoid : Character
@@ -97,39 +141,43 @@ public class Humanoid : Character
     public ItemSet[] m_randomSets = new ItemSet[0];
     public RandomItem[] m_randomItems = new RandomItem[0];
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
-    protected ItemDrop.ItemData m_rightItem;
-    protected ItemDrop.ItemData m_leftItem;
-    protected ItemDrop.ItemData m_chestItem;
-    protected ItemDrop.ItemData m_legItem;
-    protected ItemDrop.ItemData m_helmetItem;
-    protected ItemDrop.ItemData m_shoulderItem;
 
+    // Each body gets its own inventory when it wakes.
     protected override void Awake()
     {
+        m_inventory = new Inventory("Inventory", null, 8, 4);
         base.Awake();
-        if (m_visEquipment != null) SetupVisEquipment(m_visEquipment, false);
+        if (m_visEquipment) SetupVisEquipment(m_visEquipment, false);
     }
+    protected ItemDrop.ItemData m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem;
 
-    public Inventory GetInventory() => m_inventory;
     protected virtual void SetupVisEquipment(VisEquipment visEq, bool isRagdoll) { }
 
-    /// <summary>Puts the item in the slot its type belongs to.</summary>
+    public Inventory GetInventory() => m_inventory;
+    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
+    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item.m_equipped;
+
+    // Wears the item in the slot its type fits (hands, chest, legs, head, shoulders), taking off what was there.
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
-        if (item == null) return false;
+        if (item == null || !item.IsEquipable()) return false;
         switch (item.m_shared.m_itemType)
         {
-            case ItemDrop.ItemData.ItemType.Helmet: UnequipItem(m_helmetItem, false); m_helmetItem = item; break;
-            case ItemDrop.ItemData.ItemType.Chest: UnequipItem(m_chestItem, false); m_chestItem = item; break;
-            case ItemDrop.ItemData.ItemType.Legs: UnequipItem(m_legItem, false); m_legItem = item; break;
-            case ItemDrop.ItemData.ItemType.Shoulder: UnequipItem(m_shoulderItem, false); m_shoulderItem = item; break;
-            case ItemDrop.ItemData.ItemType.Shield: UnequipItem(m_leftItem, false); m_leftItem = item; break;
-            default: UnequipItem(m_rightItem, false); m_rightItem = item; break;
+            case ItemDrop.ItemData.ItemType.Chest: Swap(ref m_chestItem, item); break;
+            case ItemDrop.ItemData.ItemType.Legs: Swap(ref m_legItem, item); break;
+            case ItemDrop.ItemData.ItemType.Helmet: Swap(ref m_helmetItem, item); break;
+            case ItemDrop.ItemData.ItemType.Shoulder: Swap(ref m_shoulderItem, item); break;
+            case ItemDrop.ItemData.ItemType.Shield: case ItemDrop.ItemData.ItemType.Torch: Swap(ref m_leftItem, item); break;
+            default: Swap(ref m_rightItem, item); break;
         }
-        item.m_equipped = true;
         return true;
     }
-
+    private static void Swap(ref ItemDrop.ItemData slot, ItemDrop.ItemData item)
+    {
+        if (slot != null) slot.m_equipped = false;
+        slot = item;
+        item.m_equipped = true;
+    }
     public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null) return;
@@ -141,16 +189,15 @@ public class Humanoid : Character
         if (m_shoulderItem == item) m_shoulderItem = null;
         item.m_equipped = false;
     }
-
     public void UnequipAllItems()
     {
         foreach (var item in new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem }) UnequipItem(item, false);
     }
 
-    /// <summary>Adds the prefab's item to the inventory.</summary>
+    /// <summary>Adds the prefab's item to the inventory (and wears it); the item added, or null.</summary>
     public ItemDrop.ItemData PickupPrefab(GameObject prefab, int stackSize = 0, bool autoequip = true)
     {
-        var drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+        var drop = prefab ? prefab.GetComponent<ItemDrop>() : null;
         if (drop == null) return null;
         var item = drop.m_itemData.Clone();
         item.m_dropPrefab = prefab;
@@ -158,35 +205,45 @@ public class Humanoid : Character
         int before = m_inventory.NrOfItems();
         if (!m_inventory.AddItem(item)) return null;
         var added = m_inventory.NrOfItems() > before ? m_inventory.GetAllItems()[m_inventory.NrOfItems() - 1] : m_inventory.GetAllItems().Find(i => i.m_shared.m_name == item.m_shared.m_name);
-        if (autoequip && added != null && added.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Material) EquipItem(added);
+        if (autoequip && added != null) EquipItem(added);
         return added;
+    }
+
+    public void HideHandItems(bool onlyRightHand = false, bool animation = true) { }
+    protected void ShowHandItems(bool onlyRightHand = false, bool animation = true) { }
+
+    // Picks up an item drop into the inventory.
+    public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
+    {
+        var drop = go ? go.GetComponent<ItemDrop>() : null;
+        if (drop == null || !m_inventory.AddItem(drop.m_itemData)) return false;
+        var nv = go.GetComponent<ZNetView>();
+        if (nv) nv.Destroy(); else Destroy(go);
+        return true;
     }
 }
 
 public class Player : Humanoid
 {
+    public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
     public static Player m_localPlayer;
     public static readonly List<Player> s_players = new List<Player>();
-    private long m_playerID = 1L;
-    private string m_playerName = "Player";
-    private GameObject m_hovering;
-    private bool m_placeMode;
+    public string m_playerName = "Player";
 
     protected override void Awake() { base.Awake(); s_players.Add(this); }
     protected override void OnDestroy() { base.OnDestroy(); s_players.Remove(this); if (m_localPlayer == this) m_localPlayer = null; }
 
     public override bool IsPlayer() => true;
     public static List<Player> GetAllPlayers() => s_players;
-    public long GetPlayerID() => m_playerID;
     public string GetPlayerName() => m_playerName;
+    private long m_playerID = 1L;
+    private GameObject m_hovering;
+    private bool m_placeMode;
+    public long GetPlayerID() => m_playerID;
     public GameObject GetHoverObject() => m_hovering;
     public void SetHoverObject(GameObject go) => m_hovering = go;
     public bool InPlaceMode() => m_placeMode;
     public void SetPlaceMode(bool on) => m_placeMode = on;
-    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
-    {
-        if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
-    }
 
     public static Player GetClosestPlayer(Vector3 point, float maxRange)
     {
@@ -199,4 +256,15 @@ public class Player : Humanoid
         }
         return best;
     }
+
+    // A piece is known when its name is in the player's known recipes; buildable when the inventory holds its cost.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool HaveRequirements(Piece piece, RequirementMode mode)
+    {
+        if (mode == RequirementMode.IsKnown) return m_knownRecipes.Contains(piece.m_name);
+        foreach (var r in piece.m_resources)
+            if (r.m_resItem && m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount) return false;
+        return true;
+    }
+    private readonly HashSet<string> m_knownRecipes = new HashSet<string>();
 }

@@ -6,7 +6,7 @@ using UnityEngine.AI;
 
 public class Pathfinding : MonoBehaviour
 {
-    public enum AgentType { Humanoid = 1, TrollSize, HugeSize, HorseSize, HumanoidNoSwim, HumanoidAvoidWater, Fish, HumanoidBig, BigFish, GoblinBruteSize, HumanoidBigNoSwim, Abomination, SeekerQueen }
+    public enum AgentType { None, Humanoid, TrollSize, HugeSize, HorseSize, HumanoidNoSwim, HumanoidAvoidWater, Fish, HumanoidBig, BigFish, GoblinBruteSize, HumanoidBigNoSwim, Abomination, SeekerQueen }
 
     public class AgentSettings
     {
@@ -77,7 +77,7 @@ public class Pathfinding : MonoBehaviour
     private static NavMeshBuildSettings WithId(NavMeshBuildSettings s, int id) { s.agentTypeID = id; return s; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private AgentSettings GetSettings(AgentType agentType) => m_agentSettings.TryGetValue(agentType, out var s) ? s : null;
+    private AgentSettings GetSettings(AgentType agentType) => m_agentSettings.TryGetValue(agentType, out var s) ? s : AddAgent(agentType);
 
     private Vector3Int GetTileID(Vector3 point, AgentType agentType) =>
         new Vector3Int(Mathf.FloorToInt((point.x + m_tileSize / 2f) / m_tileSize), Mathf.FloorToInt((point.z + m_tileSize / 2f) / m_tileSize), (int)agentType);
@@ -144,6 +144,19 @@ public class Pathfinding : MonoBehaviour
         if (Physics.Raycast(p, Vector3.down, out RaycastHit hit, 10000f, layers, QueryTriggerInteraction.Ignore))
             hits.Add(hit.point);
     }
+
+    // Marks the tile around the point as wanted, building it if it is not yet.
+    private void PokePoint(Vector3 point, AgentType agentType) => PokeTile(GetTileID(point, agentType));
+
+    public bool FindValidPoint(out Vector3 point, Vector3 center, float range, AgentType agentType)
+    {
+        point = center;
+        if (!NavMesh.SamplePosition(center, out var hit, range, NavMesh.AllAreas)) return false;
+        point = hit.position;
+        return true;
+    }
+
+    public bool HavePath(Vector3 from, Vector3 to, AgentType agentType) => GetPath(from, to, new List<Vector3>(), agentType);
 
     /// <summary>A straight path from one point to the other, once the tiles under both ends are built.</summary>
     public bool GetPath(Vector3 from, Vector3 to, List<Vector3> path, AgentType agentType, bool requireFullPath = false, bool cleanup = true, bool havePath = false)

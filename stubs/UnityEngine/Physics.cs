@@ -12,12 +12,19 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        private static readonly string[] Names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "effect", "character", "piece", "terrain", "item", "ghost", "character_trigger", "static_solid", "piece_nonsolid", "character_ghost", "hitbox", "skybox", "Default_small", "WaterVolume", "weapon", "blocker", "pathblocker", "viewblock", "character_net", "character_noenv", "vehicle", "", "", "smoke" };
+        private static readonly List<string> Names = new List<string> { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "effect", "character", "piece", "terrain", "item", "ghost", "character_trigger", "static_solid", "piece_nonsolid", "character_ghost", "hitbox", "skybox", "Default_small", "WaterVolume", "weapon", "blocker", "pathblocker", "viewblock", "character_net", "character_noenv", "vehicle", "", "", "smoke" };
         public int value;
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
-        public static int NameToLayer(string name) => Array.IndexOf(Names, name) is int i && i >= 0 && name.Length > 0 ? i : -1;
-        public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
+        // The game's layers by number; a name it does not have takes the next free number.
+        public static int NameToLayer(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return -1;
+            int i = Names.IndexOf(name);
+            if (i < 0) { Names.Add(name); i = Names.Count - 1; }
+            return i;
+        }
+        public static string LayerToName(int layer) => layer >= 0 && layer < Names.Count ? Names[layer] : "";
         public static int GetMask(params string[] names)
         {
             int m = 0;
@@ -198,6 +205,38 @@ namespace UnityEngine
             Array.Copy(all, results, n);
             return n;
         }
+        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        {
+            var list = new List<Collider>();
+            var seg = point1 - point0;
+            foreach (var c in Live(layerMask, q))
+            {
+                var b = c.bounds;
+                float t = seg.sqrMagnitude > 0f ? Mathf.Clamp01(Vector3.Dot(b.center - point0, seg) / seg.sqrMagnitude) : 0f;
+                var onSeg = point0 + seg * t;
+                if ((b.ClosestPoint(onSeg) - onSeg).magnitude <= radius) list.Add(c);
+            }
+            return list.ToArray();
+        }
+
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -1)
+        {
+            var dir = direction.normalized;
+            var hits = new List<RaycastHit>();
+            foreach (var c in Live(layerMask, QueryTriggerInteraction.UseGlobal))
+            {
+                var b = c.bounds;
+                float along = Mathf.Clamp(Vector3.Dot(b.center - origin, dir), 0f, maxDistance);
+                var p = origin + dir * along;
+                if ((b.ClosestPoint(p) - p).magnitude > radius + 1e-3f) continue;
+                hits.Add(new RaycastHit { point = b.ClosestPoint(p), normal = -dir, distance = along, collider = c });
+            }
+            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
+            return hits.ToArray();
+        }
+
+        public static void SyncTransforms() { }
+
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => OverlapSphere(position, radius, layerMask, q).Length > 0;
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {

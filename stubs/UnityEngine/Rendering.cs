@@ -4,7 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum RenderTextureFormat { ARGB32, Depth, ARGBHalf, Default = 7 }
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
     public enum LightType { Spot, Directional, Point, Area }
     public enum LightShadows { None, Hard, Soft }
@@ -163,27 +162,39 @@ namespace UnityEngine
         public int cullingMask { get; set; } = -1;
     }
 
-    public class RenderTexture : Texture
-    {
-        public static RenderTexture active { get; set; }
-        public int depth { get; set; }
-        public int antiAliasing { get; set; } = 1;
-        public RenderTextureFormat format { get; set; }
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; this.depth = depth; this.format = format; }
-        public bool Create() => true;
-        public void Release() { }
-        public bool IsCreated() => true;
-    }
-
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
+        public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public Vector4 border { get; private set; }
+        public float pixelsPerUnit { get; private set; } = 100f;
+        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, pivot = pivot };
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+    }
+
+    public class SpriteRenderer : Renderer
+    {
+        public Sprite sprite { get; set; }
+        public Color color { get; set; } = Color.white;
+        public int sortingOrder { get; set; }
+    }
+
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+
+    public static class Primitives
+    {
+        // A unit primitive: a mesh filter, a renderer and a box collider.
+        internal static GameObject Create(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
+            go.AddComponent<MeshRenderer>();
+            go.AddComponent<BoxCollider>();
+            return go;
+        }
     }
 
     public class ScriptableObject : Object
@@ -197,44 +208,11 @@ namespace UnityEngine
         public float progress => isDone ? 1f : 0f;
     }
 
-    public static class Resources
-    {
-        // Every live object of the type (assets of the game stand-in are live objects too).
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object
-        {
-            var list = new List<T>();
-            foreach (var o in Object.AllObjects()) if (o is T t) list.Add(t);
-            return list.ToArray();
-        }
-        public static T Load<T>(string path) where T : Object => null;
-        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
-    }
-
-    public static class Random
-    {
-        private static System.Random s_rng = new System.Random();
-        public static void InitState(int seed) => s_rng = new System.Random(seed);
-        public static float value => (float)s_rng.NextDouble();
-        public static float Range(float min, float max) => min + (float)s_rng.NextDouble() * (max - min);
-        public static int Range(int min, int max) => max <= min ? min : s_rng.Next(min, max);
-        public static Vector2 insideUnitCircle { get { float a = Range(0f, Mathf.PI * 2f), r = Mathf.Sqrt(value); return new Vector2(Mathf.Cos(a) * r, Mathf.Sin(a) * r); } }
-        public static Vector3 onUnitSphere { get { var v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); return v.sqrMagnitude < 1e-6f ? Vector3.up : v.normalized; } }
-        public static Vector3 insideUnitSphere => onUnitSphere * Mathf.Pow(value, 1f / 3f);
-        public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
-        public static Color ColorHSV() => Color.HSVToRGB(value, value, value);
-    }
-
-    public static class SystemInfo
-    {
-        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
-        public static bool SupportsRenderTextureFormat(RenderTextureFormat f) => true;
-    }
 }
 
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21, Metal = 16 }
     public enum IndexFormat { UInt16, UInt32 }
 }
 

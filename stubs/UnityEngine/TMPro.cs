@@ -35,4 +35,22 @@ namespace TMPro
     }
 
     public class TextMeshProUGUI : TMP_Text { }
+
+    public static class TMP_Settings
+    {
+        public static TMP_FontAsset defaultFontAsset { get; set; }
+    }
+
+    public class TextMeshPro : Component
+    {
+        public string text { get; set; } = "";
+        public TMP_FontAsset font { get; set; }
+        public float fontSize { get; set; } = 36f;
+        public Color color { get; set; } = Color.white;
+        public TextAlignmentOptions alignment { get; set; }
+        public Color outlineColor { get; set; } = Color.black;
+        public float outlineWidth { get; set; }
+        public RectTransform rectTransform => transform as RectTransform;
+        public bool enabled { get; set; } = true;
+    }
 }

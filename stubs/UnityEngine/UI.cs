@@ -1,29 +1,47 @@
-// Stand-in for UnityEngine.UI, UnityEngine.Events and UnityEngine.EventSystems: the widgets keep their state; a click runs the listeners.
-using System;
+// Stand-in for UnityEngine.UI, UnityEngine.Events and UnityEngine.EventSystems: widgets keep their values and events; a click runs the listeners; nothing is drawn.
 using System.Collections.Generic;
+using UnityEngine.Events;
+
+namespace UnityEngine
+{
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum HorizontalWrapMode { Wrap, Overflow }
+    public enum VerticalWrapMode { Truncate, Overflow }
+
+    public class Font : Object
+    {
+        public Font() { }
+        public Font(string name) { this.name = name; }
+    }
+
+    public class RectOffset
+    {
+        public int left, right, top, bottom;
+        public RectOffset() { }
+        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
+    }
+}
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
-
     public class UnityEvent
     {
-        private readonly List<UnityAction> _listeners = new List<UnityAction>();
-        public void AddListener(UnityAction a) { if (a != null) _listeners.Add(a); }
-        public void RemoveListener(UnityAction a) => _listeners.Remove(a);
-        public void RemoveAllListeners() => _listeners.Clear();
-        public void Invoke() { foreach (var a in _listeners.ToArray()) a(); }
+        private readonly List<UnityAction> _calls = new List<UnityAction>();
+        public void AddListener(UnityAction a) { if (a != null) _calls.Add(a); }
+        public void RemoveListener(UnityAction a) => _calls.Remove(a);
+        public void RemoveAllListeners() => _calls.Clear();
+        public void Invoke() { foreach (var a in _calls.ToArray()) a(); }
     }
-
-    public class UnityEvent<T0>
+    public class UnityEvent<T>
     {
-        private readonly List<UnityAction<T0>> _listeners = new List<UnityAction<T0>>();
-        public void AddListener(UnityAction<T0> a) { if (a != null) _listeners.Add(a); }
-        public void RemoveListener(UnityAction<T0> a) => _listeners.Remove(a);
-        public void RemoveAllListeners() => _listeners.Clear();
-        public void Invoke(T0 v) { foreach (var a in _listeners.ToArray()) a(v); }
+        private readonly List<UnityAction<T>> _calls = new List<UnityAction<T>>();
+        public void AddListener(UnityAction<T> a) { if (a != null) _calls.Add(a); }
+        public void RemoveListener(UnityAction<T> a) => _calls.Remove(a);
+        public void RemoveAllListeners() => _calls.Clear();
+        public void Invoke(T v) { foreach (var a in _calls.ToArray()) a(v); }
     }
+    public delegate void UnityAction();
+    public delegate void UnityAction<T>(T arg);
 }
 
 namespace UnityEngine.EventSystems
@@ -41,8 +59,14 @@ namespace UnityEngine.EventSystems
 
 namespace UnityEngine.UI
 {
-    using UnityEngine.Events;
     using UnityEngine.EventSystems;
+
+    public struct ColorBlock
+    {
+        public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
+        public float colorMultiplier, fadeDuration;
+        public static ColorBlock defaultColorBlock => new ColorBlock { normalColor = Color.white, highlightedColor = Color.white, pressedColor = Color.white, selectedColor = Color.white, disabledColor = Color.white, colorMultiplier = 1f, fadeDuration = 0.1f };
+    }
 
     public class Graphic : UIBehaviour
     {
@@ -94,16 +118,28 @@ namespace UnityEngine.UI
         public Sprite disabledSprite { get; set; }
     }
 
-    public struct ColorBlock
+    public class Text : Graphic
     {
-        public Color normalColor { get; set; }
-        public Color highlightedColor { get; set; }
-        public Color pressedColor { get; set; }
-        public Color selectedColor { get; set; }
-        public Color disabledColor { get; set; }
-        public float colorMultiplier { get; set; }
-        public float fadeDuration { get; set; }
-        public static ColorBlock defaultColorBlock => new ColorBlock { normalColor = Color.white, highlightedColor = Color.white, pressedColor = Color.white, selectedColor = Color.white, disabledColor = Color.gray, colorMultiplier = 1f, fadeDuration = 0.1f };
+        public string text { get; set; } = "";
+        public Font font { get; set; }
+        public int fontSize { get; set; } = 14;
+        public TextAnchor alignment { get; set; }
+        public bool supportRichText { get; set; } = true;
+        public HorizontalWrapMode horizontalOverflow { get; set; }
+        public VerticalWrapMode verticalOverflow { get; set; }
+        public bool resizeTextForBestFit { get; set; }
+        // The height the text needs: its line count (wrapping at the rect width) times the line height.
+        public float preferredHeight
+        {
+            get
+            {
+                float w = rectTransform != null && rectTransform.sizeDelta.x > 0f ? rectTransform.sizeDelta.x : 400f;
+                int perLine = Mathf.Max(1, (int)(w / (fontSize * 0.5f)));
+                int lines = 0;
+                foreach (var l in (text ?? "").Split('\n')) lines += 1 + l.Length / perLine;
+                return lines * fontSize * 1.15f;
+            }
+        }
     }
 
     public class Selectable : UIBehaviour
@@ -139,4 +175,56 @@ namespace UnityEngine.UI
     }
 
     public class GraphicRaycaster : UIBehaviour { public bool ignoreReversedGraphics { get; set; } = true; }
+
+    public class InputField : Selectable
+    {
+        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+        public class OnChangeEvent : UnityEvent<string> { }
+        private string _text = "";
+        public ContentType contentType { get; set; }
+        public Text textComponent { get; set; }
+        public int characterLimit { get; set; }
+        public OnChangeEvent onValueChanged { get; } = new OnChangeEvent();
+        public string text
+        {
+            get => _text;
+            set
+            {
+                string v = value ?? "";
+                if (characterLimit > 0 && v.Length > characterLimit) v = v.Substring(0, characterLimit);
+                if (v == _text) return;
+                _text = v;
+                if (textComponent != null) textComponent.text = v;
+                onValueChanged.Invoke(v);
+            }
+        }
+    }
+
+    public class ScrollRect : MonoBehaviour
+    {
+        public RectTransform content { get; set; }
+        public bool horizontal { get; set; }
+        public bool vertical { get; set; } = true;
+    }
+
+    public class LayoutElement : MonoBehaviour
+    {
+        public float minHeight { get; set; } = -1f;
+        public float preferredHeight { get; set; } = -1f;
+        public float minWidth { get; set; } = -1f;
+        public float preferredWidth { get; set; } = -1f;
+        public float flexibleHeight { get; set; } = -1f;
+    }
+
+    public class HorizontalOrVerticalLayoutGroup : MonoBehaviour
+    {
+        public float spacing { get; set; }
+        public RectOffset padding { get; set; } = new RectOffset();
+        public bool childControlWidth { get; set; }
+        public bool childControlHeight { get; set; }
+        public bool childForceExpandWidth { get; set; } = true;
+        public bool childForceExpandHeight { get; set; } = true;
+    }
+    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+
 }
