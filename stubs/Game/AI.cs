@@ -135,7 +135,6 @@ public class MonsterAI : BaseAI
     public Character GetTargetCreature() => m_targetCreature;
     public void SetTarget(Character target) => m_targetCreature = target;
     public bool IsSleeping() => m_sleeping;
-    public void SetSleeping(bool sleeping) => m_sleeping = sleeping;
 }
 
 public class EnemyHud : MonoBehaviour

@@ -241,9 +241,7 @@ public class Player : Humanoid
     private bool m_placeMode;
     public long GetPlayerID() => m_playerID;
     public GameObject GetHoverObject() => m_hovering;
-    public void SetHoverObject(GameObject go) => m_hovering = go;
     public bool InPlaceMode() => m_placeMode;
-    public void SetPlaceMode(bool on) => m_placeMode = on;
 
     public static Player GetClosestPlayer(Vector3 point, float maxRange)
     {

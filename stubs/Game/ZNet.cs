@@ -115,7 +115,6 @@ public class ZDO
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 p) => m_position = p;
     public void SetRotation(Quaternion r) => m_rotation = r;
-    public Quaternion GetRotation() => m_rotation;
 
     /// <summary>The pair of keys a ZDOID is stored under (its user and its id).</summary>
     public static KeyValuePair<int, int> GetHashZDOID(string name) =>

@@ -94,8 +94,6 @@ namespace UnityEngine.AI
         internal Vector3[] _corners = new Vector3[0];
         public Vector3[] corners => _corners;
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-        public int GetCornersNonAlloc(Vector3[] results) { int n = Math.Min(results.Length, _corners.Length); Array.Copy(_corners, results, n); return n; }
-        public void ClearCorners() { _corners = new Vector3[0]; status = NavMeshPathStatus.PathInvalid; }
     }
 
     public static class NavMesh
@@ -122,16 +120,9 @@ namespace UnityEngine.AI
         }
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, NavMeshQueryFilter filter, NavMeshPath path) => CalculatePath(sourcePosition, targetPosition, filter.areaMask, path);
 
-        public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, int areaMask)
-        {
-            hit = new NavMeshHit { position = targetPosition, distance = Vector3.Distance(sourcePosition, targetPosition) };
-            return false;
-        }
 
         public static NavMeshDataInstance AddNavMeshData(NavMeshData data) => new NavMeshDataInstance { valid = true, owner = data };
-        public static void RemoveNavMeshData(NavMeshDataInstance instance) { }
         public static NavMeshLinkInstance AddLink(NavMeshLinkData link) => new NavMeshLinkInstance { valid = true };
-        public static void RemoveLink(NavMeshLinkInstance link) { }
         public static NavMeshBuildSettings CreateSettings() => new NavMeshBuildSettings { agentTypeID = s_nextAgent++, agentRadius = 0.5f, agentHeight = 2f, agentClimb = 0.4f, agentSlope = 45f };
         private static int s_nextAgent = 1;
     }

@@ -6,7 +6,6 @@ namespace UnityEngine
 {
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
     public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
     public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
 
     public class Mesh : Object
@@ -41,14 +40,12 @@ namespace UnityEngine
             foreach (int i in t) if (i < 0 || i >= _vertices.Length) throw new ArgumentException("Mesh triangles: index " + i + " out of bounds");
             var r = new int[t.Count]; t.CopyTo(r, 0); return r;
         }
-        public int[] GetTriangles(int submesh) => (int[])_subMeshes[submesh].Clone();
         public void SetTriangles(int[] t, int submesh) { subMeshCount = Math.Max(subMeshCount, submesh + 1); _subMeshes[submesh] = CheckIndices(t); }
         public void SetTriangles(List<int> t, int submesh) { subMeshCount = Math.Max(subMeshCount, submesh + 1); _subMeshes[submesh] = CheckIndices(t); }
         public void SetTriangles(List<int> t, int submesh, bool calculateBounds) => SetTriangles(t, submesh);
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetNormals(List<Vector3> n) => normals = n.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); }
-        public void SetColors(List<Color> c) => colors = c.ToArray();
         public void Clear() { _vertices = new Vector3[0]; _normals = new Vector3[0]; _uv = new Vector2[0]; _colors = new Color[0]; _subMeshes.Clear(); _subMeshes.Add(new int[0]); bounds = default; }
         public void RecalculateBounds()
         {
@@ -57,23 +54,6 @@ namespace UnityEngine
             foreach (var v in _vertices) b.Encapsulate(v);
             bounds = b;
         }
-        // Face normals of the triangles, summed per vertex.
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[_vertices.Length];
-            var t = triangles;
-            for (int i = 0; i + 2 < t.Length; i += 3)
-            {
-                Vector3 f = Vector3.Cross(_vertices[t[i + 1]] - _vertices[t[i]], _vertices[t[i + 2]] - _vertices[t[i]]);
-                n[t[i]] += f; n[t[i + 1]] += f; n[t[i + 2]] += f;
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            _normals = n;
-        }
-        public void RecalculateTangents() { }
-        public void Optimize() { }
-        public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
     }
 
     public class Shader : Object
@@ -108,13 +88,9 @@ namespace UnityEngine
         public Color GetColor(string name) => _props.TryGetValue(name, out var v) && v is Color c ? c : Color.white;
         public void SetFloat(string name, float f) => _props[name] = f;
         public float GetFloat(string name) => _props.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public void SetInt(string name, int i) => _props[name] = (float)i;
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetTexture(string name, Texture t) => _props[name] = t;
         public Texture GetTexture(string name) => _props.TryGetValue(name, out var v) ? v as Texture : null;
         public void EnableKeyword(string k) => _keywords.Add(k);
-        public void DisableKeyword(string k) => _keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
     }
 
     public class Renderer : Component
@@ -157,8 +133,6 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public LightShadows shadows { get; set; }
         public int cullingMask { get; set; } = -1;
     }
 
@@ -232,9 +206,6 @@ namespace UnityEngine
         public void SetBool(string name, bool value) => _params[name] = value;
         public float GetFloat(string name) => _params.TryGetValue(name, out var v) && v is float f ? f : 0f;
         public void SetFloat(string name, float value) => _params[name] = value;
-        public int GetInteger(string name) => _params.TryGetValue(name, out var v) && v is int i ? i : 0;
-        public void SetInteger(string name, int value) => _params[name] = value;
         public void SetTrigger(string name) => _params[name] = true;
-        public void ResetTrigger(string name) => _params.Remove(name);
     }
 }

@@ -15,23 +15,16 @@ namespace TMPro
         public virtual string text { get; set; } = "";
         public TMP_FontAsset font { get; set; }
         public float fontSize { get; set; } = 36f;
-        public float fontSizeMin { get; set; }
-        public float fontSizeMax { get; set; }
-        public bool enableAutoSizing { get; set; }
         public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public bool richText { get; set; } = true;
         public bool enableWordWrapping { get; set; } = true;
         public TextWrappingModes textWrappingMode { get => enableWordWrapping ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; set => enableWordWrapping = value != TextWrappingModes.NoWrap; }
         public TextOverflowModes overflowMode { get; set; }
-        public float lineSpacing { get; set; }
-        public float characterSpacing { get; set; }
         public Vector4 margin { get; set; }
         public float outlineWidth { get; set; }
         public Color32 outlineColor { get; set; }
-        public Color32 faceColor { get; set; }
         public void SetText(string t) => text = t;
-        public void ForceMeshUpdate() { }
     }
 
     public class TextMeshProUGUI : TMP_Text { }

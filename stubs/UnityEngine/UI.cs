@@ -52,7 +52,6 @@ namespace UnityEngine.EventSystems
         public static EventSystem current { get; set; }
         public GameObject currentSelectedGameObject { get; private set; }
         public void SetSelectedGameObject(GameObject go) => currentSelectedGameObject = go;
-        public bool IsPointerOverGameObject() => false;
     }
     public interface IEventSystemHandler { }
 }
@@ -74,7 +73,6 @@ namespace UnityEngine.UI
         public bool raycastTarget { get; set; } = true;
         public Material material { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
-        public void SetAllDirty() { }
     }
 
     public class MaskableGraphic : Graphic { public bool maskable { get; set; } = true; }
@@ -84,15 +82,12 @@ namespace UnityEngine.UI
         public enum Type { Simple, Sliced, Tiled, Filled }
         public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
         public Sprite sprite { get; set; }
-        public Sprite overrideSprite { get => sprite; set => sprite = value; }
         public Type type { get; set; }
         public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
         public int fillOrigin { get; set; }
         public float fillAmount { get => _fill; set => _fill = Mathf.Clamp01(value); }
         private float _fill = 1f;
         public bool preserveAspect { get; set; }
-        public bool fillCenter { get; set; } = true;
-        public float pixelsPerUnitMultiplier { get; set; } = 1f;
     }
 
     public class RawImage : MaskableGraphic
@@ -106,7 +101,6 @@ namespace UnityEngine.UI
     {
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
-        public bool useGraphicAlpha { get; set; } = true;
     }
     public class Outline : Shadow { }
 
@@ -159,22 +153,19 @@ namespace UnityEngine.UI
     {
         public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
-        // What a pointer click does: an interactable, active button runs its listeners.
-        public void Press() { if (IsInteractable()) onClick.Invoke(); }
     }
+
+    public class GraphicRaycaster : UIBehaviour { }
 
     public class CanvasScaler : UIBehaviour
     {
         public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
-        public ScreenMatchMode screenMatchMode { get; set; }
         public float matchWidthOrHeight { get; set; }
         public float scaleFactor { get; set; } = 1f;
     }
 
-    public class GraphicRaycaster : UIBehaviour { public bool ignoreReversedGraphics { get; set; } = true; }
 
     public class InputField : Selectable
     {
