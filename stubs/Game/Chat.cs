@@ -1,4 +1,4 @@
-// Stand-in for the game's chat window and talker: chat lines go to the shared console output, NPC head texts are kept.
+// Stand-in for the game's chat window and talker: chat lines print through the console's output, NPC head texts are kept.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -20,9 +20,9 @@ public class Chat : Terminal
     }
     public static Chat instance;
     public readonly List<NpcText> m_npcTexts = new List<NpcText>();
-    private bool m_focus;
+    private bool m_hasFocus;
 
-    private void Awake() { instance = this; }
+    private void Awake() { instance = this; InitTerminal(); }
     private void OnDestroy() { if (instance == this) instance = null; }
     // Head texts fade after their time to live.
     private void Update()
@@ -31,7 +31,7 @@ public class Chat : Terminal
         m_npcTexts.RemoveAll(t => t.m_ttl <= 0f || !t.m_talker);
     }
 
-    public bool HasFocus() => m_focus;
+    public bool HasFocus() => m_hasFocus;
 
     // The local player says the text; in the one process everybody hears it at once.
     [MethodImpl(MethodImplOptions.NoInlining)]

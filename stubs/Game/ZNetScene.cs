@@ -7,8 +7,9 @@ public class ZNetScene : MonoBehaviour
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
     public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
-    public readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
+    private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Awake()
     {
         instance = this;

@@ -6,6 +6,7 @@ using UnityEngine;
 public class ZNetView : MonoBehaviour
 {
     public const long Everybody = 0L;
+    public static bool m_forceDisableInit;
     public bool m_persistent;
     public ZDO.ObjectType m_type;
     private ZDO m_zdo;
@@ -14,7 +15,7 @@ public class ZNetView : MonoBehaviour
     // A new instance gets a new ZDO at its position, owned by this peer, and joins ZNetScene.
     private void Awake()
     {
-        if (ZDOMan.instance == null) return;
+        if (m_forceDisableInit || ZDOMan.instance == null) return;
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
         m_zdo.Persistent = m_persistent;
         m_zdo.Type = m_type;

@@ -1,4 +1,4 @@
-// Stand-in for small engine services: Random, Resources, SystemInfo, ColorUtility, Graphics, RenderTexture and AI.NavMesh.
+// Stand-in for small engine services: Random, Resources, SystemInfo and ColorUtility.
 using System;
 using System.Collections.Generic;
 
@@ -19,7 +19,7 @@ namespace UnityEngine
         {
             get { float a = Range(0f, Mathf.PI * 2f), r = Mathf.Sqrt(value); return new Vector2(Mathf.Cos(a) * r, Mathf.Sin(a) * r); }
         }
-        public static Vector3 insideUnitSphere => onUnitSphere * value;
+        public static Vector3 insideUnitSphere => onUnitSphere * Mathf.Pow(value, 1f / 3f);
         public static Vector3 onUnitSphere
         {
             get { var v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); return v.magnitude < 1e-4f ? Vector3.up : v.normalized; }
@@ -28,7 +28,13 @@ namespace UnityEngine
 
     public static class Resources
     {
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>();
+        // Every live object of the type, in the scene or not (the game stand-in's assets are live objects too).
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object
+        {
+            var list = new List<T>();
+            foreach (var o in Object.AllObjects()) if (o is T t) list.Add(t);
+            return list.ToArray();
+        }
     }
 
     public static class SystemInfo
@@ -44,38 +50,5 @@ namespace UnityEngine
             Color32 k = c;
             return $"{k.r:X2}{k.g:X2}{k.b:X2}";
         }
-    }
-}
-
-namespace UnityEngine.AI
-{
-    public struct NavMeshHit
-    {
-        public Vector3 position;
-        public bool hit;
-    }
-
-    public struct NavMeshBuildSettings
-    {
-        public int agentTypeID;
-    }
-
-    public struct NavMeshQueryFilter
-    {
-        public int agentTypeID { get; set; }
-        public int areaMask { get; set; }
-    }
-
-    // Navigation gives straight paths: any point is on the mesh where it is.
-    public static class NavMesh
-    {
-        public const int AllAreas = -1;
-        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
-        {
-            hit = new NavMeshHit { position = sourcePosition, hit = true };
-            return true;
-        }
-        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, NavMeshQueryFilter filter)
-            => SamplePosition(sourcePosition, out hit, maxDistance, filter.areaMask);
     }
 }

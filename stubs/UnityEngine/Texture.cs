@@ -43,7 +43,7 @@ namespace UnityEngine
         public void SetPixels(int x, int y, int w, int h, Color[] colors) { for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) SetPixel(x + i, y + j, colors[j * w + i]); }
         public void SetPixels32(Color32[] colors) { Check(); for (int i = 0; i < colors.Length && i < _px.Length; i++) _px[i] = colors[i]; }
         // Copies a block of the active render texture into this texture at (destX, destY).
-        public void ReadPixels(Rect source, int destX, int destY)
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
         {
             var rt = RenderTexture.active;
             if (rt == null) return;
@@ -63,16 +63,22 @@ namespace UnityEngine
 
 namespace UnityEngine
 {
-    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
 
     /// <summary>A render target that keeps its pixels; Graphics.Blit copies a texture into it.</summary>
     public class RenderTexture : Texture
     {
         internal Texture2D Pixels;
         public static RenderTexture active { get; set; }
+        public int depth { get; set; }
+        public int antiAliasing { get; set; } = 1;
+        public RenderTextureFormat format { get; set; }
+        public bool Create() => true;
+        public void Release() { }
+        public bool IsCreated() => true;
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format = RenderTextureFormat.Default)
         {
-            this.width = width; this.height = height; Pixels = new Texture2D(width, height);
+            this.width = width; this.height = height; this.depth = depth; this.format = format; Pixels = new Texture2D(width, height);
         }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default) => new RenderTexture(width, height, depthBuffer, format);
         public static void ReleaseTemporary(RenderTexture temp) { }
