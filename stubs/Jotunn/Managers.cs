@@ -135,8 +135,12 @@ namespace Jotunn.Managers
         public static CommandManager Instance { get; } = new CommandManager();
 
         // The command's arguments are the typed words after its name.
+        private readonly HashSet<string> _names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+        // A name already added by another mod keeps its first owner; the later one is refused.
         public void AddConsoleCommand(ConsoleCommand cmd)
         {
+            if (!_names.Add(cmd.Name)) { Debug.LogWarning("[Jotunn] console command " + cmd.Name + " was already added by another mod"); return; }
             new Terminal.ConsoleCommand(cmd.Name, cmd.Help, args => cmd.Run(args.Args.Skip(1).ToArray()), cmd.IsCheat);
         }
     }
