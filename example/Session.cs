@@ -15,6 +15,8 @@ namespace Villagers.Example
         public const float FrameSeconds = 0.05f;
         public static bool Started { get; private set; }
         public static string Root { get; private set; }
+        /// <summary>The stand-in for the outside servers, on a free loopback port.</summary>
+        public static global::Servers.Host Servers { get; private set; }
 
         /// <summary>Each line the console, chat and log print.</summary>
         public static event Action<string> Output;
@@ -41,6 +43,14 @@ namespace Villagers.Example
             Paths.SetRoot(Root, AppContext.BaseDirectory);
             Application.logMessageReceived += (m, st, t) => Emit(m);
             Terminal.Printed += Emit;
+
+            // The outside servers, on this machine: Villagers.Net's chat completions, text to speech and
+            // speech to text are named in its config before it loads.
+            Servers = global::Servers.Host.Start();
+            var net = new BepInEx.Configuration.ConfigFile(Path.Combine(Paths.ConfigPath, "valheimnet.villagers.net.cfg"), false);
+            net.Bind("LLM", "Url", Servers.ChatUrl).Value = Servers.ChatUrl;
+            net.Bind("Voice", "ServerTtsUrl", Servers.SpeechUrl).Value = Servers.SpeechUrl;
+            net.Bind("OpenMic", "ServerWhisperUrl", Servers.TranscribeUrl).Value = Servers.TranscribeUrl;
 
             Chainloader.Start(PluginFiles());
             StartWorld();

@@ -23,6 +23,15 @@ namespace Villagers.Tests
                 Directory.CreateDirectory(Path.Combine(root, "config"));
                 // An old install's day-dial file, to be carried over under the new name.
                 File.WriteAllText(Path.Combine(root, "config", "olduser.villagers.daydial.cfg"), "[DayDial]\nOffsetY = 12\n");
+                // A voice cache left from earlier sessions, 12 lines of 1 MB an hour apart, over a 10 MB limit.
+                File.WriteAllText(Path.Combine(root, "config", "valheimnet.villagers.net.cfg"), "[Voice]\nCacheMB = 10\n");
+                string tts = Directory.CreateDirectory(Path.Combine(root, "cache", "ValheimNet", "tts")).FullName;
+                for (int i = 0; i < 12; i++)
+                {
+                    string f = Path.Combine(tts, "old" + i.ToString("00") + ".wav");
+                    using (var s = File.Create(f)) s.SetLength(1 << 20);
+                    File.SetLastWriteTimeUtc(f, System.DateTime.UtcNow.AddHours(i - 24));
+                }
                 Session.Start(root);
             }
         }

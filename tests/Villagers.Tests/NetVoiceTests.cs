@@ -1,0 +1,111 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using BepInEx;
+using UnityEngine;
+using Villagers.Example;
+using Villagers.Net;
+using Xunit;
+
+namespace Villagers.Tests
+{
+    public class NetVoiceTests
+    {
+        // Steps frames at about twice real time until the condition holds: HTTP answers arrive on worker threads.
+        static bool StepUntil(Func<bool> done, double seconds = 30)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!done())
+            {
+                if (sw.Elapsed.TotalSeconds > seconds) return false;
+                Session.Step();
+                Thread.Sleep(25);
+            }
+            return true;
+        }
+
+        static string Said(string name)
+        {
+            lock (Session.Lines) return Session.Lines.LastOrDefault(l => l.StartsWith("[ValheimNet] " + name + ": "))?.Substring(("[ValheimNet] " + name + ": ").Length);
+        }
+
+        // A named villager at a village stone of its own at the spot, awake, with its persona; Leave removes both.
+        static VillagerBrain Villager(Vector3 spot, out GameObject stone)
+        {
+            Player.m_localPlayer.transform.position = spot;
+            var before = VillagersApi.AllVillagers();
+            Session.Type("spawn vv_village_stone");
+            stone = UnityEngine.Object.FindObjectsOfType<VillageStone>().OrderBy(s => Vector3.Distance(s.transform.position, spot)).First().gameObject;
+            Session.Type("vv_wake 3600");
+            Session.Type("vv_spawn 1");
+            var v = VillagersApi.AllVillagers().Except(before).Single();
+            Assert.True(StepUntil(() => Villages.Voice(v).StartsWith("kokoro:")), "no persona and voice");
+            return v;
+        }
+
+        static void Leave(params GameObject[] gos)
+        {
+            foreach (var go in gos) ZNetScene.instance.Destroy(go);
+            Player.m_localPlayer.transform.position = Vector3.zero;
+            Session.Step(2);
+        }
+
+        // The speech stand-in's raw audio for a sentence, as the microphone hears it (16 kHz mono).
+        static float[] Spoken(string text)
+        {
+            byte[] wav;
+            using (var http = new System.Net.Http.HttpClient())
+                wav = http.PostAsync(Session.Servers.SpeechUrl, new System.Net.Http.StringContent("{\"input\":" + TextUtil.Json(text) + ",\"voice\":\"af_bella\"}", Encoding.UTF8, "application/json"))
+                    .Result.Content.ReadAsByteArrayAsync().Result;
+            int rate = BitConverter.ToInt32(wav, 24), n = (wav.Length - 44) / 2;
+            var x = new float[(long)n * Microphone.Frequency / rate];
+            for (int i = 0; i < x.Length; i++)
+            {
+                double p = (double)i * rate / Microphone.Frequency; int k = Math.Min((int)p, n - 2); double f = p - k;
+                x[i] = (float)((BitConverter.ToInt16(wav, 44 + 2 * k) * (1 - f) + BitConverter.ToInt16(wav, 46 + 2 * k) * f) / 32768.0);
+            }
+            return x;
+        }
+
+        [Fact]
+        public void ShownLinesAreSpokenThroughTheSpeechServerProcessedCachedAndPlayedAtTheSpeaker()
+        {
+            World.Boot();
+            // The cache was trimmed to CacheMB (10) at load: the two oldest of the twelve old lines went.
+            string tts = Path.Combine(Paths.CachePath, "ValheimNet", "tts");
+            Assert.False(File.Exists(Path.Combine(tts, "old00.wav")) || File.Exists(Path.Combine(tts, "old01.wav")));
+            Assert.True(Enumerable.Range(2, 10).All(i => File.Exists(Path.Combine(tts, "old" + i.ToString("00") + ".wav"))));
+
+            var v = Villager(new Vector3(600f, 0f, 600f), out var stone);
+            try
+            {
+                string name = Villages.Name(v), voice = Villages.Voice(v);
+                Session.Type("vn_chatter " + name);
+                AudioSource src = null;
+                Assert.True(StepUntil(() => (src = v.GetComponentsInChildren<AudioSource>().FirstOrDefault(s => s.isPlaying)) != null), "no voice played");
+                string line = Said(name);
+                Assert.NotNull(line);
+                Assert.True(World.Logged("voice ready (built-in fx"));
+
+                // One 3D source at the speaker's head, fading out linearly to the villager display range.
+                Assert.Equal(1f, src.spatialBlend);
+                Assert.Equal(AudioRolloffMode.Linear, src.rolloffMode);
+                Assert.Equal(NetPlugin.CfgVillagerShowRange.Value, src.maxDistance);
+                // The clip is the speech server's audio (24 kHz, 60 ms a character) resampled by the voice's pitch,
+                // and it is what the cache holds under the line's key.
+                var req = Voice.Describe(voice, "none", false);
+                Assert.Equal(24000, src.clip.frequency);
+                Assert.InRange(src.clip.length, line.Length * 0.06f / req.pitch * 0.9f, line.Length * 0.06f / req.pitch * 1.1f);
+                var cached = VoiceDsp.ReadWav(File.ReadAllBytes(Path.Combine(tts, Voice.Key(voice, "none", line, false) + ".wav")));
+                var played = new float[src.clip.samples];
+                src.clip.GetData(played, 0);
+                Assert.Equal(cached.x.Length, played.Length);
+                Assert.True(cached.x.Zip(played, (a, b) => Math.Abs(a - b)).Max() < 1e-3f);
+            }
+            finally { Leave(v.gameObject, stone); }
+        }
+    }
+}
