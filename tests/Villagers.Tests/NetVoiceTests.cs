@@ -27,9 +27,10 @@ namespace Villagers.Tests
             return true;
         }
 
-        static string Said(string name)
+        // What the villager said since line number `from` of the session's output.
+        static string Said(string name, int from)
         {
-            lock (Session.Lines) return Session.Lines.LastOrDefault(l => l.StartsWith("[ValheimNet] " + name + ": "))?.Substring(("[ValheimNet] " + name + ": ").Length);
+            lock (Session.Lines) return Session.Lines.Skip(from).LastOrDefault(l => l.StartsWith("[ValheimNet] " + name + ": "))?.Substring(("[ValheimNet] " + name + ": ").Length);
         }
 
         // A named villager at a village stone of its own at the spot, awake, with its persona; Leave removes both.
@@ -83,10 +84,11 @@ namespace Villagers.Tests
             try
             {
                 string name = Villages.Name(v), voice = Villages.Voice(v);
+                int from = Session.Lines.Count;
                 Session.Type("vn_chatter " + name);
                 AudioSource src = null;
                 Assert.True(StepUntil(() => (src = v.GetComponentsInChildren<AudioSource>().FirstOrDefault(s => s.isPlaying)) != null), "no voice played");
-                string line = Said(name);
+                string line = Said(name, from);
                 Assert.NotNull(line);
                 Assert.True(World.Logged("voice ready (built-in fx"));
 
@@ -104,6 +106,38 @@ namespace Villagers.Tests
                 src.clip.GetData(played, 0);
                 Assert.Equal(cached.x.Length, played.Length);
                 Assert.True(cached.x.Zip(played, (a, b) => Math.Abs(a - b)).Max() < 1e-3f);
+            }
+            finally { Leave(v.gameObject, stone); }
+        }
+
+        [Fact]
+        public void OpenMicSendsWhatItHearsAsChatThatTheVillagerAnswersAndDropsEchoesAndFragments()
+        {
+            World.Boot();
+            var v = Villager(new Vector3(-600f, 0f, 600f), out var stone);
+            try
+            {
+                string name = Villages.Name(v);
+                // The mic listens from the start; the toggle key turns it off and on again.
+                Input.Press(KeyCode.Insert);
+                Session.Step(2);
+                Assert.True(World.Logged("open mic off"));
+                Input.Press(KeyCode.Insert);
+                Assert.True(StepUntil(() => MicIn.ClientStatus().Contains("via=game mic")), "game mic not started");
+
+                string heard = "tell me about the old mill";
+                int from = Session.Lines.Count;
+                Microphone.Hear(Spoken(heard));
+                Assert.True(StepUntil(() => World.Logged("[ValheimNet] voice " + Player.m_localPlayer.GetPlayerName() + ": " + heard)), "transcript not sent as voice chat");
+                string reply = null;
+                Assert.True(StepUntil(() => (reply = Said(name, from)) != null), name + " did not answer");
+
+                // A lone word, and the villager's own answer heard back through the mic, are not sent.
+                Microphone.Hear(Spoken("villagers"));
+                Assert.True(StepUntil(() => World.Logged("mic: dropped 'villagers' (too few words)")));
+                string echo = string.Join(" ", reply.Split(' ').Take(4));
+                Microphone.Hear(Spoken(echo));
+                Assert.True(StepUntil(() => World.Logged("mic: dropped '" + echo + "' (echo of a recent line)")));
             }
             finally { Leave(v.gameObject, stone); }
         }
