@@ -141,5 +141,53 @@ namespace Villagers.Tests
             }
             finally { Leave(v.gameObject, stone); }
         }
+
+        [Fact]
+        public void TitleScreenShowsTheBadgeAndVillagerHoverAndRosterShowPersonaAndMood()
+        {
+            World.Boot();
+            // The title screen as the game builds it at its start: a menu panel on an overlay canvas, its buttons low.
+            var gui = new GameObject("GuiRoot");
+            gui.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+            var menu = new GameObject("MainMenu", typeof(RectTransform));
+            var mrt = (RectTransform)menu.transform;
+            mrt.SetParent(gui.transform, false);
+            mrt.sizeDelta = new Vector2(Screen.width, Screen.height);
+            mrt.position = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
+            var list = new GameObject("MenuList", typeof(RectTransform));
+            var lrt = (RectTransform)list.transform;
+            lrt.SetParent(mrt, false);
+            lrt.sizeDelta = new Vector2(300f, Screen.height * 0.5f);
+            lrt.position = new Vector3(Screen.width / 2f, Screen.height * 0.4f, 0f);
+            var fs = new GameObject("FejdStartup").AddComponent<FejdStartup>();
+            fs.m_mainMenu = menu;
+            fs.m_menuList = list;
+            try
+            {
+                Assert.True(StepUntil(() => mrt.Find("ValheimNetBadge")), "no badge");
+                var badge = (RectTransform)mrt.Find("ValheimNetBadge");
+                Assert.Equal(new[] { "ValheimNet", "v0.6.3" }, badge.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Select(t => t.text));
+                Assert.Equal(40f, badge.localEulerAngles.z, 3);
+                Assert.True(World.Logged("menu badge placed (screen+lifted)"));
+                menu.SetActive(false);
+                Assert.True(StepUntil(() => !badge.gameObject.activeSelf));
+            }
+            finally { UnityEngine.Object.Destroy(fs.gameObject); UnityEngine.Object.Destroy(gui); }
+
+            var v = Villager(new Vector3(600f, 0f, -600f), out var stone);
+            Session.Type("spawn vv_roster_board");
+            var board = UnityEngine.Object.FindObjectsOfType<RosterBoard>().Single();
+            try
+            {
+                string name = Villages.Name(v), pers = Villages.Pers(v);
+                Session.Type("vn_mood " + name + " restless the wind is up");
+                Assert.EndsWith("\n<size=80%>" + pers + ", feeling restless</size>", v.GetHoverText());
+                Session.Type("use vv_roster_board");
+                Assert.True(StepUntil(() => RosterUI.Text.Contains(name)));
+                Assert.Contains("Personality: <b>" + pers + "</b> (", RosterUI.Text);
+                Assert.Contains("Mood today: <b>restless</b> - the wind is up", RosterUI.Text);
+            }
+            finally { Leave(v.gameObject, stone, board.gameObject); }
+        }
     }
 }
