@@ -14,7 +14,7 @@ namespace Villagers.Tests
 {
     public class NetVoiceTests
     {
-        // Steps frames at about twice real time until the condition holds: HTTP answers arrive on worker threads.
+        // Steps frames at about real time until the condition holds: HTTP answers arrive on worker threads.
         static bool StepUntil(Func<bool> done, double seconds = 30)
         {
             var sw = Stopwatch.StartNew();
@@ -22,7 +22,7 @@ namespace Villagers.Tests
             {
                 if (sw.Elapsed.TotalSeconds > seconds) return false;
                 Session.Step();
-                Thread.Sleep(25);
+                Thread.Sleep(50);
             }
             return true;
         }
