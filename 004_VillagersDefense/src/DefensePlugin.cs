@@ -60,8 +60,8 @@ namespace Villagers.Defense
                 b.Target = s.Shelter() ?? s.gameObject;
                 return true;
             }
-            b.Job = Job.Combat;
-            b.EquipFor(Job.Combat, s, 0);
+            b.Job = Job.Guard;
+            b.EquipFor(Job.Guard, s, 0);
             b.Target = threat.gameObject;
             if (b.Near(threat.gameObject, 2.6f))
             {

@@ -62,7 +62,7 @@ namespace Villagers.Talk
                     NpcMemory.Remember(npcId, speaker + " said: " + text + " | I replied: " + reply);
                 }
                 catch (Exception e) { Debug.LogWarning("[Villagers] LLM: " + e.Message); reply = Fallback(); }
-                finally { _inFlight.TryRemove(npcId, out _); }
+                finally { _inFlight.TryRemove(npcId, out bool _); }
                 // The reply is queued rather than invoked here so the callback runs on the Unity
                 // main thread when Pump is called.
                 _results.Enqueue(() => onReply(reply));

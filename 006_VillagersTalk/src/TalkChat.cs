@@ -2,7 +2,7 @@ using System.Collections;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using UnityEngine;
-using Villagers.Core;
+using Villagers;
 
 namespace Villagers.Talk
 {

@@ -2,7 +2,7 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using Jotunn.Managers;
 using UnityEngine;
-using Villagers.Core;
+using Villagers;
 
 namespace Villagers.Talk
 {

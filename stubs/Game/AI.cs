@@ -19,6 +19,15 @@ public class BaseAI : MonoBehaviour
 
     protected virtual void Awake() { m_character = GetComponent<Character>(); }
 
+    // Two characters are enemies when they stand on different sides; the players' side holds
+    // the players, what they spawned and what they tamed.
+    public static bool IsEnemy(Character a, Character b)
+    {
+        if (!a || !b || a == b) return false;
+        Character.Faction Side(Character c) => c.IsTamed() || c.GetFaction() == Character.Faction.PlayerSpawned ? Character.Faction.Players : c.GetFaction();
+        return Side(a) != Side(b);
+    }
+
     private void Update() { UpdateAI(Time.deltaTime); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -48,6 +48,20 @@ public class Character : MonoBehaviour, Hoverable
     public int GetLevel() => m_level;
     public void SetLevel(int level) { m_level = level; if (m_nview && m_nview.GetZDO() != null) m_nview.GetZDO().Set("level", level); }
     public bool IsBoss() => m_boss;
+    public Faction GetFaction() => m_faction;
+    public bool IsTamed() => m_nview && m_nview.GetZDO() != null && m_nview.GetZDO().GetBool("tamed", false);
+
+    // Starts an attack with the weapon in the right hand: a living target within reach takes the weapon's damage.
+    public bool StartAttack(Character target, bool secondaryAttack)
+    {
+        var weapon = (this as Humanoid)?.GetCurrentWeapon();
+        if (weapon == null || IsDead() || !target || target.IsDead() || Vector3.Distance(transform.position, target.transform.position) > AttackReach) return false;
+        var hit = new HitData { m_damage = weapon.GetDamage(), m_point = target.transform.position, m_dir = (target.transform.position - transform.position).normalized, m_hitType = HitData.HitType.EnemyHit };
+        hit.SetAttacker(this);
+        target.Damage(hit);
+        return true;
+    }
+    public const float AttackReach = 3f;
 
     public float GetMaxHealth() => m_nview && m_nview.GetZDO() != null ? m_nview.GetZDO().GetFloat("max_health", m_health) : m_health;
     public void SetMaxHealth(float hp) { if (m_nview && m_nview.GetZDO() != null) m_nview.GetZDO().Set("max_health", hp); if (GetHealth() > hp) SetHealth(hp); }

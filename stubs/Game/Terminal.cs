@@ -117,3 +117,9 @@ public class Console : Terminal
         best.Interact(player, false, false);
     }
 }
+
+public class Chat : Terminal
+{
+    public static Chat instance;
+    private void Awake() { instance = this; }
+}

@@ -25,6 +25,7 @@ public class ZNet : MonoBehaviour
     public static ZNet instance;
     public bool m_isServer = true;
     public bool m_dedicated;
+    public string m_worldName = "World";
     public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     private readonly List<string> m_adminList = new List<string>();
     private static long s_uid;
@@ -41,6 +42,7 @@ public class ZNet : MonoBehaviour
 
     public static long GetUID() => s_uid;
     public bool IsServer() => m_isServer;
+    public string GetWorldName() => m_worldName;
     public bool IsDedicated() => m_dedicated;
     public double GetTimeSeconds() => m_netTime;
     public DateTime GetTime() => new DateTime(2000, 1, 1).AddSeconds(m_netTime);
