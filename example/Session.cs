@@ -15,6 +15,8 @@ namespace Villagers.Example
         public const float FrameSeconds = 0.05f;
         public static bool Started { get; private set; }
         public static string Root { get; private set; }
+        /// <summary>The stand-in for the outside servers, on a free loopback port.</summary>
+        public static global::Servers.Host Servers { get; private set; }
 
         /// <summary>Each line the console, chat and log print.</summary>
         public static event Action<string> Output;
@@ -42,6 +44,10 @@ namespace Villagers.Example
             Application.logMessageReceived += (m, st, t) => Emit(m);
             Terminal.Printed += Emit;
 
+            // The text-generation server the talk plug-in asks, on this machine, named in its config.
+            Servers = global::Servers.Host.Start();
+            new BepInEx.Configuration.ConfigFile(Path.Combine(Paths.ConfigPath, "milano.villagers.talk.cfg"), false).Bind("LLM", "KoboldUrl", Servers.GenerateUrl).Value = Servers.GenerateUrl;
+
             Chainloader.Start(PluginFiles());
             StartWorld();
             Loop.Step(FrameSeconds);
@@ -67,6 +73,7 @@ namespace Villagers.Example
             main.AddComponent<TextInput>();
             main.AddComponent<StoreGui>();
             main.AddComponent<Console>();
+            main.AddComponent<Chat>();
 
             // The small minimap sits in the top-right corner of an overlay canvas.
             var canvas = new GameObject("GUI");
@@ -139,6 +146,18 @@ namespace Villagers.Example
             Piece("wood_floor_1x1", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
             Piece("wood_beam_1", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
             ZNetScene.instance.AddPrefab(Make("CargoCrate", typeof(ZNetView), typeof(Container), typeof(BoxCollider)));
+            var club = Item("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).GetComponent<ItemDrop>().m_itemData.m_shared;
+            club.m_skillType = Skills.SkillType.Clubs;
+            club.m_damages.m_blunt = 12f;
+            club.m_useDurability = true;
+            Piece("bed", typeof(Bed));
+            var greyling = Make("Greyling", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider));
+            var g = greyling.AddComponent<Humanoid>();
+            greyling.AddComponent<MonsterAI>();
+            g.m_name = "$enemy_greyling";
+            g.m_faction = Character.Faction.ForestMonsters;
+            g.m_health = 20f;
+            ZNetScene.instance.AddPrefab(greyling);
             var body = Make("Player", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider), typeof(Player), typeof(Skills), typeof(VisEquipment), typeof(ZSyncAnimation));
             body.GetComponent<ZNetView>().m_persistent = true;
             ZNetScene.instance.AddPrefab(body);

@@ -372,6 +372,7 @@ namespace Villagers
                     ZLog.Log("[Villagers] " + Npc + " woken by danger");
                 }
                 Detach("danger");
+                NavI.Clear(); // the old route would out-steer the API's Target
                 St = State.Addon;
                 return;
             }

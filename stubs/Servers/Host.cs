@@ -23,9 +23,12 @@ namespace Servers
         public string TranscribeUrl => BaseUrl + "api/extra/transcribe";
         /// <summary>Requests answered so far, all endpoints.</summary>
         public int Served => _served;
+        /// <summary>The body of the last request answered, so a caller can see what was asked.</summary>
+        public string LastRequest => _lastRequest;
 
         private HttpListener _http;
         private int _served;
+        private volatile string _lastRequest;
 
         public static Host Start(int port = 0)
         {
@@ -77,6 +80,7 @@ namespace Servers
                 byte[] body;
                 using (var ms = new MemoryStream()) { c.Request.InputStream.CopyTo(ms); body = ms.ToArray(); }
                 string path = c.Request.Url.AbsolutePath.TrimEnd('/');
+                _lastRequest = Encoding.UTF8.GetString(body);
                 if (c.Request.HttpMethod != "POST") { status = 405; answer = Encoding.UTF8.GetBytes("{\"error\":\"POST only\"}"); }
                 else if (path == "/api/v1/generate") answer = Encoding.UTF8.GetBytes(Replies.Generate(Encoding.UTF8.GetString(body)));
                 else if (path == "/v1/chat/completions") answer = Encoding.UTF8.GetBytes(Replies.Chat(Encoding.UTF8.GetString(body)));
