@@ -54,6 +54,7 @@ namespace Villagers.Example
         }
 
         // What the game builds when a world loads: its managers, the HUD and the local player.
+        // The scene and the item database wake once the base prefabs are in them, as when the game loads them.
         private static void StartWorld()
         {
             new ZDOMan();
@@ -62,8 +63,13 @@ namespace Villagers.Example
             main.AddComponent<ZoneSystem>();
             main.AddComponent<Game>();
             main.AddComponent<Pathfinding>();
-            main.AddComponent<ObjectDB>();
-            main.AddComponent<ZNetScene>();
+            var db = new GameObject("_ObjectDB");
+            db.SetActive(false);
+            var scene = new GameObject("_ZNetScene");
+            scene.SetActive(false);
+            BasePrefabs(scene.AddComponent<ZNetScene>(), db.AddComponent<ObjectDB>());
+            scene.SetActive(true);
+            db.SetActive(true);
             main.AddComponent<MessageHud>();
             main.AddComponent<EnemyHud>();
             main.AddComponent<EnvMan>();
@@ -74,6 +80,7 @@ namespace Villagers.Example
             main.AddComponent<StoreGui>();
             main.AddComponent<Console>();
             main.AddComponent<Chat>();
+            new GameObject("Terrain").AddComponent<Heightmap>();
 
             // The small minimap sits in the top-right corner of an overlay canvas.
             var canvas = new GameObject("GUI");
@@ -86,14 +93,14 @@ namespace Villagers.Example
             var map = new GameObject("Minimap").AddComponent<Minimap>();
             map.m_smallRoot = small;
 
-            BasePrefabs();
-            var player = new GameObject("Player").AddComponent<Player>();
-            Player.m_localPlayer = player;
+            var player = new GameObject("Player");
+            player.AddComponent<ZNetView>();
+            player.AddComponent<Player>().OnSpawned();
         }
 
         // The game's own prefabs that the plug-ins look up and clone, bare: only the components the plug-ins expect.
         // They sit under an inactive root, so their components sleep until an instance is made.
-        private static void BasePrefabs()
+        private static void BasePrefabs(ZNetScene scene, ObjectDB db)
         {
             var root = new GameObject("_Prefabs");
             root.SetActive(false);
@@ -106,10 +113,11 @@ namespace Villagers.Example
             GameObject Piece(string name, params Type[] components)
             {
                 var go = Make(name, components);
+                go.layer = LayerMask.NameToLayer("piece");
                 go.AddComponent<ZNetView>().m_persistent = true;
                 go.AddComponent<Piece>().m_name = name;
                 go.AddComponent<BoxCollider>();
-                ZNetScene.instance.AddPrefab(go);
+                scene.m_prefabs.Add(go);
                 return go;
             }
             GameObject Item(string name, ItemDrop.ItemData.ItemType type, int stack)
@@ -120,19 +128,21 @@ namespace Villagers.Example
                 drop.m_itemData.m_shared.m_itemType = type;
                 drop.m_itemData.m_shared.m_maxStackSize = stack;
                 drop.m_itemData.m_dropPrefab = go;
-                ZNetScene.instance.AddPrefab(go);
-                ObjectDB.instance.AddItem(go);
+                scene.m_prefabs.Add(go);
+                db.m_items.Add(go);
                 return go;
             }
 
-            foreach (var n in new[] { "Wood", "Stone", "Resin", "Flint", "SurtlingCore" }) Item(n, ItemDrop.ItemData.ItemType.Material, 50);
+            foreach (var n in new[] { "Wood", "Stone", "Resin", "Flint", "SurtlingCore", "FineWood", "DeerHide" }) Item(n, ItemDrop.ItemData.ItemType.Material, 50);
+            Item("Coins", ItemDrop.ItemData.ItemType.Material, 999);
             Item("ArmorRagsChest", ItemDrop.ItemData.ItemType.Chest, 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_armor = 2f;
             Item("ArmorRagsLegs", ItemDrop.ItemData.ItemType.Legs, 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_armor = 2f;
             var hammer = Item("Hammer", ItemDrop.ItemData.ItemType.Tool, 1);
             hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hammer.AddComponent<PieceTable>();
 
             Piece("piece_workbench", typeof(CraftingStation)).GetComponent<CraftingStation>().m_name = "$piece_workbench";
-            Piece("guard_stone", typeof(PrivateArea), typeof(WearNTear));
+            var ward = Piece("guard_stone", typeof(PrivateArea), typeof(WearNTear));
+            new GameObject("AreaMarker", typeof(CircleProjector)).transform.SetParent(ward.transform, false);
             Piece("sign", typeof(Sign), typeof(WearNTear));
             var brazier = Piece("piece_brazierfloor01", typeof(Fireplace), typeof(CinderSpawner), typeof(Aoe), typeof(EffectArea), typeof(SmokeSpawner));
             var fire = brazier.GetComponent<Fireplace>();
@@ -145,7 +155,10 @@ namespace Villagers.Example
             Piece("wood_gate", typeof(Door), typeof(WearNTear));
             Piece("wood_floor_1x1", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
             Piece("wood_beam_1", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
-            ZNetScene.instance.AddPrefab(Make("CargoCrate", typeof(ZNetView), typeof(Container), typeof(BoxCollider)));
+            // The wooden beam's look carries the game's wood material.
+            Piece("wood_beam", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer))
+                .GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Piece")) { name = "woodwall" };
+            scene.m_prefabs.Add(Make("CargoCrate", typeof(ZNetView), typeof(Container), typeof(BoxCollider)));
             var club = Item("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).GetComponent<ItemDrop>().m_itemData.m_shared;
             club.m_skillType = Skills.SkillType.Clubs;
             club.m_damages.m_blunt = 12f;
@@ -157,10 +170,11 @@ namespace Villagers.Example
             g.m_name = "$enemy_greyling";
             g.m_faction = Character.Faction.ForestMonsters;
             g.m_health = 20f;
-            ZNetScene.instance.AddPrefab(greyling);
+            scene.m_prefabs.Add(greyling);
             var body = Make("Player", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider), typeof(Player), typeof(Skills), typeof(VisEquipment), typeof(ZSyncAnimation));
             body.GetComponent<ZNetView>().m_persistent = true;
-            ZNetScene.instance.AddPrefab(body);
+            new GameObject("Visual", typeof(Animator)).transform.SetParent(body.transform, false);
+            scene.m_prefabs.Add(body);
         }
 
         public static void Step(int frames = 1)

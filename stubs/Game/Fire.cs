@@ -5,7 +5,9 @@ using UnityEngine;
 
 public class Fireplace : MonoBehaviour
 {
+    public string m_name = "Fire";
     public float m_maxFuel = 10f;
+    public float m_startFuel = 3f;
     private float m_secPerFuel = 3f;
     public bool m_infiniteFuel;
     public bool m_canRefill = true;
@@ -16,10 +18,12 @@ public class Fireplace : MonoBehaviour
     public GameObject m_enabledObjectHigh;
     private ZNetView m_nview;
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         if (!m_nview || m_nview.GetZDO() == null) return;
+        if (m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, -1f) < 0f) m_nview.GetZDO().Set(ZDOVars.s_fuel, m_startFuel);
         m_nview.Register("RPC_AddFuel", RPC_AddFuel);
     }
 
@@ -43,72 +47,116 @@ public class Fireplace : MonoBehaviour
 
 public class Smelter : MonoBehaviour
 {
-    [Serializable]
-    public class ItemConversion
-    {
-        public ItemDrop m_from;
-        public ItemDrop m_to;
-    }
+    [System.Serializable]
+    public class ItemConversion { public ItemDrop m_from; public ItemDrop m_to; }
+
+    public string m_name = "Smelter";
     public ItemDrop m_fuelItem;
+    public int m_maxFuel = 10;
     public int m_maxOre = 10;
-    public int m_maxFuel = 20;
-    private int m_fuelPerProduct = 2;
+    public int m_fuelPerProduct = 1;
+    public float m_secPerProduct = 10f;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
+    public Transform m_outputPoint;
     private ZNetView m_nview;
+    private float m_timer;
+    private static readonly int s_queue = "queue_items".GetStableHashCode();
+    private static readonly int s_output = "output_item".GetStableHashCode();
 
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        if (!m_nview || m_nview.GetZDO() == null) return;
+        if (m_nview == null || !m_nview.IsValid()) return;
         m_nview.Register("RPC_AddFuel", RPC_AddFuel);
         m_nview.Register<string, bool>("RPC_AddOre", RPC_AddOre);
         m_nview.Register("RPC_EmptyProcessed", RPC_EmptyProcessed);
     }
 
+    private ZDO Zdo => m_nview.GetZDO();
+
     private void RPC_AddFuel(long sender)
     {
-        var z = m_nview.GetZDO();
-        if (z.GetFloat(ZDOVars.s_fuel) + 1f <= m_maxFuel) z.Set(ZDOVars.s_fuel, z.GetFloat(ZDOVars.s_fuel) + 1f);
+        float fuel = Zdo.GetFloat(ZDOVars.s_fuel);
+        if (fuel <= m_maxFuel - 1) Zdo.Set(ZDOVars.s_fuel, fuel + 1f);
     }
 
-    // Ore is queued, then (fuel allowing) converted at once into its processed item, held until emptied.
-    private void RPC_AddOre(long sender, string name, bool dummy)
+    private void RPC_AddOre(long sender, string name, bool unused)
     {
-        var z = m_nview.GetZDO();
-        var conv = m_conversion.Find(c => c.m_from && c.m_from.gameObject.name == name);
-        if (conv == null || z.GetInt(ZDOVars.s_queued) >= m_maxOre) return;
-        z.Set(ZDOVars.s_queued, z.GetInt(ZDOVars.s_queued) + 1);
-        if (z.GetFloat(ZDOVars.s_fuel) < m_fuelPerProduct) return;
-        z.Set(ZDOVars.s_fuel, z.GetFloat(ZDOVars.s_fuel) - m_fuelPerProduct);
-        z.Set(ZDOVars.s_queued, z.GetInt(ZDOVars.s_queued) - 1);
-        z.Set("processed_" + conv.m_to.gameObject.name, z.GetInt("processed_" + conv.m_to.gameObject.name) + 1);
+        if (Zdo.GetInt(ZDOVars.s_queued) >= m_maxOre || m_conversion.Find(c => c.m_from != null && c.m_from.gameObject.name == name) == null) return;
+        string queue = Zdo.GetString(s_queue);
+        Zdo.Set(s_queue, queue.Length == 0 ? name : queue + "," + name);
+        Zdo.Set(ZDOVars.s_queued, Zdo.GetInt(ZDOVars.s_queued) + 1);
     }
 
     private void RPC_EmptyProcessed(long sender)
     {
-        var z = m_nview.GetZDO();
-        foreach (var c in m_conversion)
-        {
-            if (!c.m_to) continue;
-            string key = "processed_" + c.m_to.gameObject.name;
-            for (int n = z.GetInt(key); n > 0; n--) Instantiate(c.m_to.gameObject, transform.position + transform.forward + Vector3.up, Quaternion.identity);
-            z.Set(key, 0);
-        }
+        int amount = Zdo.GetInt(ZDOVars.s_spawnAmount);
+        var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Zdo.GetString(s_output)) : null;
+        if (amount <= 0 || prefab == null) return;
+        var drop = Instantiate(prefab, m_outputPoint != null ? m_outputPoint.position : transform.position + Vector3.up, Quaternion.identity).GetComponent<ItemDrop>();
+        if (drop != null) drop.m_itemData.m_stack = amount;
+        Zdo.Set(ZDOVars.s_spawnAmount, 0);
+    }
+
+    // One queued ore becomes its product every m_secPerProduct seconds while there is fuel.
+    private void Update()
+    {
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
+        string queue = Zdo.GetString(s_queue);
+        if (queue.Length == 0 || (m_fuelItem != null && Zdo.GetFloat(ZDOVars.s_fuel) < m_fuelPerProduct)) { m_timer = 0f; return; }
+        m_timer += Time.deltaTime;
+        if (m_timer < m_secPerProduct) return;
+        m_timer = 0f;
+        int comma = queue.IndexOf(',');
+        string ore = comma < 0 ? queue : queue.Substring(0, comma);
+        Zdo.Set(s_queue, comma < 0 ? "" : queue.Substring(comma + 1));
+        Zdo.Set(ZDOVars.s_queued, Mathf.Max(0, Zdo.GetInt(ZDOVars.s_queued) - 1));
+        if (m_fuelItem != null) Zdo.Set(ZDOVars.s_fuel, Zdo.GetFloat(ZDOVars.s_fuel) - m_fuelPerProduct);
+        var conversion = m_conversion.Find(c => c.m_from != null && c.m_from.gameObject.name == ore);
+        if (conversion == null || conversion.m_to == null) return;
+        string output = conversion.m_to.gameObject.name;
+        if (Zdo.GetString(s_output) != output && Zdo.GetInt(ZDOVars.s_spawnAmount) > 0) RPC_EmptyProcessed(0L);
+        Zdo.Set(s_output, output);
+        Zdo.Set(ZDOVars.s_spawnAmount, Zdo.GetInt(ZDOVars.s_spawnAmount) + 1);
     }
 }
 
-/// <summary>Effects to play; the stand-in plays none (nothing is rendered or heard).</summary>
-[Serializable]
+[System.Serializable]
 public class EffectList
 {
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1) => new GameObject[0];
+    [System.Serializable]
+    public class EffectData { public GameObject m_prefab; public bool m_enabled = true; public bool m_attach; }
+
+    public EffectData[] m_effectPrefabs = new EffectData[0];
+
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
+    {
+        var made = new List<GameObject>();
+        foreach (var e in m_effectPrefabs)
+            if (e.m_enabled && e.m_prefab != null)
+                made.Add(e.m_attach && baseParent != null ? UnityEngine.Object.Instantiate(e.m_prefab, basePos, baseRot, baseParent) : UnityEngine.Object.Instantiate(e.m_prefab, basePos, baseRot));
+        return made.ToArray();
+    }
 }
 
 public class EffectArea : MonoBehaviour
 {
-    [Flags]
+    [System.Flags]
     public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8, Teleport = 16, NoMonsters = 32, WarmCozyArea = 64, PrivateProperty = 128 }
-    public Type m_type;
+
+    private static readonly List<EffectArea> s_allAreas = new List<EffectArea>();
+    public Type m_type = Type.None;
+    public float m_radius = 3f;
+
+    private void Awake() { s_allAreas.Add(this); }
+    private void OnDestroy() { s_allAreas.Remove(this); }
+
+    public static EffectArea IsPointInsideArea(Vector3 p, Type type, float radius = 0f)
+    {
+        foreach (var a in s_allAreas)
+            if ((a.m_type & type) != 0 && Vector3.Distance(a.transform.position, p) <= a.m_radius + radius) return a;
+        return null;
+    }
 }
 
 public class Aoe : MonoBehaviour

@@ -14,6 +14,8 @@ public struct DamageTypes
 public class Attack
 {
     public string m_attackAnimation = "";
+    public int m_attackRandomAnimations;
+    public int m_attackChainLevels;
 }
 
 public class ItemDrop : MonoBehaviour
@@ -50,7 +52,7 @@ public class ItemDrop : MonoBehaviour
     [Serializable]
     public class ItemData
     {
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo = 9, Customization, Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir }
+        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo = 9, Customization, Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable, Trinket }
 
         [Serializable]
         public class SharedData
@@ -69,6 +71,8 @@ public class ItemDrop : MonoBehaviour
             public float m_armor;
             public float m_blockPower;
             public float m_food;
+            public float m_foodStamina;
+            public float m_foodEitr;
             public Skills.SkillType m_skillType;
             public DamageTypes m_damages;
             public Attack m_attack = new Attack();
@@ -81,6 +85,7 @@ public class ItemDrop : MonoBehaviour
         public float m_durability = 100f;
         public int m_quality = 1;
         public bool m_equipped;
+        public int m_worldLevel;
         public string m_crafterName = "";
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
         public GameObject m_dropPrefab;
@@ -97,6 +102,8 @@ public class ItemDrop : MonoBehaviour
             || m_shared.m_itemType == ItemType.Bow || m_shared.m_itemType == ItemType.Shield || m_shared.m_itemType == ItemType.Helmet || m_shared.m_itemType == ItemType.Chest
             || m_shared.m_itemType == ItemType.Legs || m_shared.m_itemType == ItemType.Shoulder || m_shared.m_itemType == ItemType.Torch || m_shared.m_itemType == ItemType.Utility;
         public DamageTypes GetDamage() => m_shared.m_damages;
+        public float GetArmor() => m_shared.m_armor;
+        public float GetBaseBlockPower() => m_shared.m_blockPower;
         public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[0] : null;
         public bool IsWeapon() => m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.Bow || m_shared.m_itemType == ItemType.Tool || m_shared.m_itemType == ItemType.Torch;
     }
@@ -110,7 +117,33 @@ public class ObjectDB : MonoBehaviour
     public List<Recipe> m_recipes = new List<Recipe>();
     private readonly Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
 
-    private void Awake() { instance = this; foreach (var i in m_items) m_itemByHash[i.name.GetStableHashCode()] = i; }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void Awake() { instance = this; UpdateRegisters(); }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void CopyOtherDB(ObjectDB other)
+    {
+        m_items = new List<GameObject>(other.m_items);
+        m_recipes = new List<Recipe>(other.m_recipes);
+        UpdateRegisters();
+    }
+
+    public void UpdateRegisters()
+    {
+        m_itemByHash.Clear();
+        foreach (var i in m_items) if (i) m_itemByHash[i.name.GetStableHashCode()] = i;
+    }
+
+    public List<ItemDrop> GetAllItems(ItemDrop.ItemData.ItemType type, string startWith)
+    {
+        var list = new List<ItemDrop>();
+        foreach (var item in m_items)
+        {
+            var drop = item ? item.GetComponent<ItemDrop>() : null;
+            if (drop != null && drop.m_itemData.m_shared.m_itemType == type && item.name.StartsWith(startWith)) list.Add(drop);
+        }
+        return list;
+    }
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public void AddItem(GameObject prefab)

@@ -11,6 +11,11 @@ public interface IDestructible
     void Damage(HitData hit);
 }
 
+public class DropOnDestroyed : MonoBehaviour
+{
+    public DropTable m_dropWhenDestroyed = new DropTable();
+}
+
 [Serializable]
 public class DropTable
 {
@@ -19,17 +24,46 @@ public class DropTable
     {
         public GameObject m_item;
         public int m_stackMin;
+        public int m_stackMax;
+        public float m_weight;
+        public bool m_dontScale;
     }
+
     public List<DropData> m_drops = new List<DropData>();
+    public int m_dropMin = 1;
+    public int m_dropMax = 1;
     public float m_dropChance = 1f;
+    public bool m_oneOfEach;
+
+    public bool IsEmpty() => m_drops.Count == 0;
+
+    /// <summary>A roll of the table: with its chance, between min and max picks by weight, each a stack between its bounds.</summary>
+    public List<ItemDrop.ItemData> GetDropListItems()
+    {
+        var list = new List<ItemDrop.ItemData>();
+        if (m_drops.Count == 0 || UnityEngine.Random.value > m_dropChance) return list;
+        var left = new List<DropData>(m_drops);
+        int picks = UnityEngine.Random.Range(m_dropMin, m_dropMax + 1);
+        for (int i = 0; i < picks && left.Count > 0; i++)
+        {
+            float total = 0f;
+            foreach (var d in left) total += d.m_weight;
+            float r = UnityEngine.Random.Range(0f, total);
+            DropData pick = left[left.Count - 1];
+            foreach (var d in left) { if (r <= d.m_weight) { pick = d; break; } r -= d.m_weight; }
+            if (m_oneOfEach) left.Remove(pick);
+            var drop = pick.m_item != null ? pick.m_item.GetComponent<ItemDrop>() : null;
+            if (drop == null) continue;
+            var item = drop.m_itemData.Clone();
+            item.m_dropPrefab = pick.m_item;
+            item.m_stack = Mathf.Max(1, UnityEngine.Random.Range(pick.m_stackMin, pick.m_stackMax + 1));
+            list.Add(item);
+        }
+        return list;
+    }
 }
 
-public class DropOnDestroyed : MonoBehaviour
-{
-    public DropTable m_dropWhenDestroyed = new DropTable();
-}
-
-// A health pool in the ZDO; at zero the object is removed and its drops fall.
+// A health pool in the ZDO; at zero the object is removed, its drops fall and what it turns into appears.
 public abstract class HealthObject : MonoBehaviour, IDestructible
 {
     public float m_health = 10f;
@@ -38,6 +72,7 @@ public abstract class HealthObject : MonoBehaviour, IDestructible
     protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); }
     protected abstract DropTable Drops { get; }
     protected abstract float DamageOf(HitData hit);
+    protected virtual void OnDestroyed() { }
 
     public void Damage(HitData hit)
     {
@@ -51,23 +86,26 @@ public abstract class HealthObject : MonoBehaviour, IDestructible
             foreach (var d in table.m_drops)
                 for (int i = 0; i < Mathf.Max(1, d.m_stackMin); i++)
                     if (d.m_item) Instantiate(d.m_item, transform.position + Vector3.up * 0.5f, Quaternion.identity);
+        OnDestroyed();
         m_nview.Destroy();
     }
 }
 
 public class Destructible : HealthObject
 {
-    [Serializable]
-    public struct DamageModifiers { public HitData.DamageModifier m_chop, m_pickaxe; }
     public DestructibleType m_destructibleType = DestructibleType.Default;
-    public DamageModifiers m_damages;
+    public HitData.DamageModifiers m_damages;
+    public GameObject m_spawnWhenDestroyed;
     protected override DropTable Drops => GetComponent<DropOnDestroyed>()?.m_dropWhenDestroyed;
     protected override float DamageOf(HitData hit) => hit.GetTotalDamage();
+    protected override void OnDestroyed() { if (m_spawnWhenDestroyed) Instantiate(m_spawnWhenDestroyed, transform.position, transform.rotation); }
 }
 
 public class MineRock : HealthObject
 {
     public DropTable m_dropItems = new DropTable();
+    public HitData.DamageModifiers m_damageModifiers;
+    public GameObject m_areaRoot;
     protected override DropTable Drops => m_dropItems;
     protected override float DamageOf(HitData hit) => hit.m_damage.m_pickaxe;
 }
@@ -75,6 +113,7 @@ public class MineRock : HealthObject
 public class MineRock5 : HealthObject
 {
     public DropTable m_dropItems = new DropTable();
+    public HitData.DamageModifiers m_damageModifiers;
     private readonly List<Collider> m_hitAreas = new List<Collider>();
     protected override DropTable Drops => m_dropItems;
     protected override float DamageOf(HitData hit) => hit.m_damage.m_pickaxe;
@@ -84,24 +123,36 @@ public class MineRock5 : HealthObject
 public class TreeBase : HealthObject
 {
     public DropTable m_dropWhenDestroyed = new DropTable();
+    public GameObject m_logPrefab;
+    public GameObject m_stubPrefab;
     protected override DropTable Drops => m_dropWhenDestroyed;
     protected override float DamageOf(HitData hit) => hit.m_damage.m_chop;
+    protected override void OnDestroyed() { if (m_logPrefab) Instantiate(m_logPrefab, transform.position, transform.rotation); }
 }
 
 public class TreeLog : HealthObject
 {
     public DropTable m_dropWhenDestroyed = new DropTable();
+    public GameObject m_subLogPrefab;
+    public Transform[] m_subLogPoints = new Transform[0];
     protected override DropTable Drops => m_dropWhenDestroyed;
     protected override float DamageOf(HitData hit) => hit.m_damage.m_chop;
+    protected override void OnDestroyed()
+    {
+        if (m_subLogPrefab) foreach (var p in m_subLogPoints) if (p) Instantiate(m_subLogPrefab, p.position, p.rotation);
+    }
 }
 
 public class Plant : MonoBehaviour
 {
     public enum Status { Healthy, NoSun, NotCultivated, WrongBiome, NoSpace, TooHot, TooCold }
+    public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
     public GameObject[] m_grownPrefabs = new GameObject[0];
     public float m_growRadius = 0.5f;
     public float m_attachDistance;
     public bool m_needCultivatedGround;
+    public bool m_tolerateCold;
+    public bool m_tolerateHeat;
     public Status GetStatus() => Status.Healthy;
 }
 
@@ -109,8 +160,11 @@ public class Pickable : MonoBehaviour
 {
     public GameObject m_itemPrefab;
     public int m_amount = 1;
+    public int m_minAmountScaled = 1;
+    public bool m_dontScale;
     public float m_respawnTimeMinutes;
     public DropTable m_extraDrops = new DropTable();
+    public EffectList m_pickEffector = new EffectList();
     private ZNetView m_nview;
 
     private void Awake()
@@ -122,6 +176,8 @@ public class Pickable : MonoBehaviour
             m_nview.Register<bool>("RPC_SetPicked", RPC_SetPicked);
         }
     }
+
+    public bool CanBePicked() => m_nview && m_nview.GetZDO() != null && !m_nview.GetZDO().GetBool(ZDOVars.s_picked);
 
     // The owner drops the item and marks itself picked.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -139,14 +195,44 @@ public class Pickable : MonoBehaviour
     }
 }
 
+/// <summary>The terrain: one flat meadow; cultivated patches are kept as a list of discs.</summary>
 public class Heightmap : MonoBehaviour
 {
+    [Flags]
+    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512, All = 895 }
+
     public static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
-    private readonly HashSet<Vector2i> m_cultivated = new HashSet<Vector2i>();
+    public float m_width = 10000f;
+    public Biome m_biome = Biome.Meadows;
+    private readonly List<(Vector3 center, float radius)> m_cultivated = new List<(Vector3, float)>();
+
     private void Awake() { s_heightmaps.Add(this); }
     private void OnDestroy() { s_heightmaps.Remove(this); }
-    public static Heightmap FindHeightmap(Vector3 point) => s_heightmaps.Count > 0 ? s_heightmaps[0] : null;
-    public bool IsCultivated(Vector3 p) => m_cultivated.Contains(new Vector2i(Mathf.RoundToInt(p.x), Mathf.RoundToInt(p.z)));
+
+    public static Heightmap FindHeightmap(Vector3 point)
+    {
+        foreach (var h in s_heightmaps)
+            if (Mathf.Abs(point.x - h.transform.position.x) <= h.m_width / 2f && Mathf.Abs(point.z - h.transform.position.z) <= h.m_width / 2f) return h;
+        return null;
+    }
+
+    public Biome GetBiome(Vector3 point) => m_biome;
+    public void Cultivate(Vector3 center, float radius) => m_cultivated.Add((center, radius));
+    public bool IsCultivated(Vector3 point)
+    {
+        foreach (var c in m_cultivated) if (Utils.DistanceXZ(c.center, point) <= c.radius) return true;
+        return false;
+    }
+
+    /// <summary>The ground height under the point (terrain colliders, else the map's own level).</summary>
+    public bool GetWorldHeight(Vector3 point, out float height)
+    {
+        height = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(point) : transform.position.y;
+        return true;
+    }
+
+    /// <summary>Green where the ground is cultivated, plain ground otherwise.</summary>
+    public Color GetPaintMask(Vector3 point) => IsCultivated(point) ? new Color(0f, 1f, 0f, 0f) : new Color(0f, 0f, 0f, 0f);
 }
 
 public class CharacterDrop : MonoBehaviour
