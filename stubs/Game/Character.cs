@@ -95,7 +95,7 @@ public class Character : MonoBehaviour, Hoverable
         target.Damage(hit);
         return true;
     }
-    public const float AttackReach = 3f;
+    private const float AttackReach = 3f;
 
     public float GetMaxHealth() => m_nview && m_nview.GetZDO() != null ? m_nview.GetZDO().GetFloat("max_health", m_health) : m_health;
     public void SetMaxHealth(float hp) { if (m_nview && m_nview.GetZDO() != null) m_nview.GetZDO().Set("max_health", hp); if (GetHealth() > hp) SetHealth(hp); }
