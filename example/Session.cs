@@ -44,9 +44,10 @@ namespace Villagers.Example
             Application.logMessageReceived += (m, st, t) => Emit(m);
             Terminal.Printed += Emit;
 
-            // The outside servers, on this machine: Villagers.Net's chat completions, text to speech and
-            // speech to text are named in its config before it loads.
+            // The outside servers, on this machine, named in the plug-ins' configs before they load: the talk
+            // plug-in's text generation; Villagers.Net's chat completions, text to speech and speech to text.
             Servers = global::Servers.Host.Start();
+            new BepInEx.Configuration.ConfigFile(Path.Combine(Paths.ConfigPath, "milano.villagers.talk.cfg"), false).Bind("LLM", "KoboldUrl", Servers.GenerateUrl).Value = Servers.GenerateUrl;
             var net = new BepInEx.Configuration.ConfigFile(Path.Combine(Paths.ConfigPath, "valheimnet.villagers.net.cfg"), false);
             net.Bind("LLM", "Url", Servers.ChatUrl).Value = Servers.ChatUrl;
             net.Bind("Voice", "ServerTtsUrl", Servers.SpeechUrl).Value = Servers.SpeechUrl;
@@ -163,6 +164,18 @@ namespace Villagers.Example
             Piece("wood_beam", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer))
                 .GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Piece")) { name = "woodwall" };
             scene.m_prefabs.Add(Make("CargoCrate", typeof(ZNetView), typeof(Container), typeof(BoxCollider)));
+            var club = Item("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).GetComponent<ItemDrop>().m_itemData.m_shared;
+            club.m_skillType = Skills.SkillType.Clubs;
+            club.m_damages.m_blunt = 12f;
+            club.m_useDurability = true;
+            Piece("bed", typeof(Bed));
+            var greyling = Make("Greyling", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider));
+            var g = greyling.AddComponent<Humanoid>();
+            greyling.AddComponent<MonsterAI>();
+            g.m_name = "$enemy_greyling";
+            g.m_faction = Character.Faction.ForestMonsters;
+            g.m_health = 20f;
+            scene.m_prefabs.Add(greyling);
             var body = Make("Player", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider), typeof(Player), typeof(Skills), typeof(VisEquipment), typeof(ZSyncAnimation));
             body.GetComponent<ZNetView>().m_persistent = true;
             new GameObject("Visual", typeof(Animator)).transform.SetParent(body.transform, false);
