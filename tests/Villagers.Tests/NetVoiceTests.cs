@@ -125,6 +125,8 @@ namespace Villagers.Tests
                 Input.Press(KeyCode.Insert);
                 Assert.True(StepUntil(() => MicIn.ClientStatus().Contains("via=game mic")), "game mic not started");
 
+                // The player walks up to the villager and speaks.
+                Player.m_localPlayer.transform.position = v.transform.position + Vector3.forward * 2f;
                 string heard = "tell me about the old mill";
                 int from = Session.Lines.Count;
                 Microphone.Hear(Spoken(heard));
