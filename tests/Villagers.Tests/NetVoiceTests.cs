@@ -33,14 +33,13 @@ namespace Villagers.Tests
             lock (Session.Lines) return Session.Lines.Skip(from).LastOrDefault(l => l.StartsWith("[ValheimNet] " + name + ": "))?.Substring(("[ValheimNet] " + name + ": ").Length);
         }
 
-        // A named villager at a village stone of its own at the spot, awake, with its persona; Leave removes both.
+        // A named villager at a village stone of its own at the spot, with its persona; Leave removes both.
         static VillagerBrain Villager(Vector3 spot, out GameObject stone)
         {
             Player.m_localPlayer.transform.position = spot;
             var before = VillagersApi.AllVillagers();
             Session.Type("spawn vv_village_stone");
             stone = UnityEngine.Object.FindObjectsOfType<VillageStone>().OrderBy(s => Vector3.Distance(s.transform.position, spot)).First().gameObject;
-            Session.Type("vv_wake 3600");
             Session.Type("vv_spawn 1");
             var v = VillagersApi.AllVillagers().Except(before).Single();
             Assert.True(StepUntil(() => Villages.Voice(v).StartsWith("kokoro:")), "no persona and voice");
@@ -114,6 +113,8 @@ namespace Villagers.Tests
         public void OpenMicSendsWhatItHearsAsChatThatTheVillagerAnswersAndDropsEchoesAndFragments()
         {
             World.Boot();
+            // Villagers answer only while awake: a minute of day is forced for this one.
+            Session.Type("vv_wake 60");
             var v = Villager(new Vector3(-600f, 0f, 600f), out var stone);
             try
             {
