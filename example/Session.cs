@@ -138,6 +138,7 @@ namespace Villagers.Example
             Piece("wood_gate", typeof(Door), typeof(WearNTear));
             Piece("wood_floor_1x1", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
             Piece("wood_beam_1", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
+            Piece("bed", typeof(Bed), typeof(WearNTear));
             ZNetScene.instance.AddPrefab(Make("CargoCrate", typeof(ZNetView), typeof(Container), typeof(BoxCollider)));
             var body = Make("Player", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider), typeof(Player), typeof(Skills), typeof(VisEquipment), typeof(ZSyncAnimation));
             body.GetComponent<ZNetView>().m_persistent = true;

@@ -1,0 +1,102 @@
+using System.Linq;
+using UnityEngine;
+using Villagers.Example;
+using Xunit;
+
+namespace Villagers.Tests
+{
+    // Each job runs around its own spot, far (over 250 m) from the others, so villages never meet.
+    public class CoreJobsTests
+    {
+        // Stands the player at a spot facing north; `spawn` then places things 2 m ahead.
+        private static void StandAt(float x, float z = 0f)
+        {
+            var p = Player.m_localPlayer;
+            p.transform.position = new Vector3(x, 0f, z);
+            p.transform.rotation = Quaternion.identity;
+        }
+
+        // Types `spawn <prefab>` and returns the new instance's component, nearest the player.
+        private static T Spawn<T>(string prefab) where T : Component
+        {
+            var before = Object.FindObjectsOfType<T>().ToList();
+            Session.Type("spawn " + prefab);
+            return Object.FindObjectsOfType<T>().Where(c => !before.Contains(c))
+                .OrderBy(c => Vector3.Distance(c.transform.position, Player.m_localPlayer.transform.position)).First();
+        }
+
+        private static string ItemName(string prefab) => ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+
+        private static VillagerBrain[] VillagersNear(Vector3 at) =>
+            VillagersApi.AllVillagers().Where(v => v && Vector3.Distance(v.transform.position, at) < 100f).ToArray();
+
+        [Fact]
+        public void VillageStoneClaimsItsRadiusAndFindsBedsChestsVillagersAndGraves()
+        {
+            World.Boot();
+            StandAt(1000f);
+            var stone = Spawn<VillageStone>("vv_village_stone");
+            StandAt(1010f);
+            var bed = Spawn<Bed>("bed");
+            var chest = Spawn<Container>("piece_chest_wood");
+            StandAt(1000f, -90f);
+            var farChest = Spawn<Container>("piece_chest_wood");
+            StandAt(1000f);
+            Session.Type("vv_spawn 1");
+            var v = VillagersNear(stone.transform.position).Single();
+
+            Assert.Same(stone, VillageStone.Nearest(v.transform.position));
+            Assert.Null(VillageStone.Nearest(new Vector3(1000f, 0f, 70f)));
+            Assert.Contains(bed, stone.VillageBeds());
+            Assert.Contains(chest, stone.Chests());
+            Assert.DoesNotContain(farChest, stone.Chests());
+            Assert.Contains("Villagers: 1 / beds: 1", stone.GetHoverText());
+
+            Session.Type("vv_grave Ghostly 5");
+            Assert.Contains(stone.Graves(), g => g.name == "Ghostly");
+            Assert.Contains("Ghostly: back in", stone.GetHoverText());
+        }
+
+        [Fact]
+        public void SummoningAltarRecruitsIntoAFreeBedAndRefundsWithoutOne()
+        {
+            World.Boot();
+            StandAt(1300f);
+            var stone = Spawn<VillageStone>("vv_village_stone");
+            StandAt(1305f);
+            Spawn<Bed>("bed");
+            StandAt(1300f, -6f);
+            Spawn<SummonAltar>("vv_summon_altar");
+            var inv = Player.m_localPlayer.GetInventory();
+            inv.AddItem(ObjectDB.instance.GetItemPrefab("vv_seidr_swamp"), 1);
+            inv.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 20);
+            inv.AddItem(ObjectDB.instance.GetItemPrefab("Resin"), 10);
+
+            Session.Type("use vv_summon_altar");
+            var v = VillagersNear(stone.transform.position).Single();
+            Assert.Equal(3, v.Tier);
+            Assert.Contains(v.Npc, Recruitment.Male.Concat(Recruitment.Female));
+            Assert.False(string.IsNullOrEmpty(v.NView.GetZDO().GetString("vv_hair", "")));
+            Assert.Equal(v.Trait, v.NView.GetZDO().GetInt("vv_trait", -1));
+            Assert.Equal(0, inv.CountItems(ItemName("vv_seidr_swamp")));
+            Assert.Equal(10, inv.CountItems("$item_wood"));
+
+            // The only bed is now taken: the altar turns the next offering away before taking it.
+            inv.AddItem(ObjectDB.instance.GetItemPrefab("vv_seidr_meadows"), 1);
+            Session.Type("use vv_summon_altar");
+            Assert.Single(VillagersNear(stone.transform.position));
+            Assert.Equal(10, inv.CountItems("$item_wood"));
+            Assert.True(World.Logged("No free bed"));
+
+            // A summon that reaches the server while no bed is free (a client's stale view) is refused and refunded.
+            Session.Type("vv_stone 1");
+            Assert.Equal(2, inv.CountItems(ItemName("vv_seidr_meadows")));
+            Object.FindObjectsOfType<SummonAltar>().Single(a => Vector3.Distance(a.transform.position, stone.transform.position) < 20f)
+                .GetComponent<ZNetView>().InvokeRPC("vv_summon", 5);
+            Assert.Single(VillagersNear(stone.transform.position));
+            Assert.Equal(1, inv.CountItems(ItemName("vv_seidr_plains")));
+            Assert.Equal(20, inv.CountItems("$item_wood"));
+            Assert.Equal(10, inv.CountItems("$item_resin"));
+        }
+    }
+}
