@@ -139,6 +139,30 @@ namespace Villagers.Example
             Piece("wood_floor_1x1", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
             Piece("wood_beam_1", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
             Piece("bed", typeof(Bed), typeof(WearNTear));
+
+            // Tools the villagers start with or fetch, and the world's wood and stone sources.
+            GameObject Tool(string name, Skills.SkillType skill, int tier, float chop, float pickaxe)
+            {
+                var go = Item(name, ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1);
+                var shared = go.GetComponent<ItemDrop>().m_itemData.m_shared;
+                shared.m_skillType = skill;
+                shared.m_toolTier = tier;
+                shared.m_useDurability = true;
+                shared.m_damages.m_chop = chop;
+                shared.m_damages.m_pickaxe = pickaxe;
+                return go;
+            }
+            Tool("AxeStone", Skills.SkillType.Axes, 0, 15f, 0f);
+            Tool("PickaxeAntler", Skills.SkillType.Pickaxes, 0, 0f, 15f);
+            Tool("Club", Skills.SkillType.Clubs, 0, 0f, 0f).GetComponent<ItemDrop>().m_itemData.m_shared.m_damages.m_blunt = 12f;
+            var tree = Make("Beech1", typeof(ZNetView), typeof(BoxCollider), typeof(TreeBase));
+            tree.GetComponent<TreeBase>().m_health = 30f;
+            tree.GetComponent<TreeBase>().m_dropWhenDestroyed.m_drops.Add(new DropTable.DropData { m_item = ObjectDB.instance.GetItemPrefab("Wood"), m_stackMin = 3 });
+            ZNetScene.instance.AddPrefab(tree);
+            var rock = Make("rock1", typeof(ZNetView), typeof(BoxCollider), typeof(MineRock));
+            rock.GetComponent<MineRock>().m_health = 30f;
+            rock.GetComponent<MineRock>().m_dropItems.m_drops.Add(new DropTable.DropData { m_item = ObjectDB.instance.GetItemPrefab("Stone"), m_stackMin = 3 });
+            ZNetScene.instance.AddPrefab(rock);
             ZNetScene.instance.AddPrefab(Make("CargoCrate", typeof(ZNetView), typeof(Container), typeof(BoxCollider)));
             var body = Make("Player", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider), typeof(Player), typeof(Skills), typeof(VisEquipment), typeof(ZSyncAnimation));
             body.GetComponent<ZNetView>().m_persistent = true;

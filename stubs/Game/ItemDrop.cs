@@ -25,6 +25,9 @@ public class ItemDrop : MonoBehaviour
     {
         s_instances.Add(this);
         if (!m_itemData.m_dropPrefab) m_itemData.m_dropPrefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(Utils.GetPrefabName(gameObject)) : null;
+        // A new drop records when it was spawned (world time in ticks).
+        var nv = GetComponent<ZNetView>();
+        if (nv && nv.GetZDO() != null && nv.GetZDO().GetLong(ZDOVars.s_spawnTime) == 0 && ZNet.instance) nv.GetZDO().Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().Ticks);
     }
     private void OnDestroy() { s_instances.Remove(this); }
 

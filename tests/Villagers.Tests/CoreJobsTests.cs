@@ -98,5 +98,56 @@ namespace Villagers.Tests
             Assert.Equal(20, inv.CountItems("$item_wood"));
             Assert.Equal(10, inv.CountItems("$item_resin"));
         }
+
+        // Steps game time in frames of dt seconds.
+        private static void Run(float seconds, float dt = 0.2f)
+        {
+            for (float t = 0f; t < seconds; t += dt) Loop.Step(dt);
+        }
+
+        // Steps game time in frames of dt seconds until the condition holds (or the time runs out).
+        private static bool RunUntil(System.Func<bool> done, float seconds, float dt = 0.2f)
+        {
+            for (float t = 0f; t < seconds && !done(); t += dt) Loop.Step(dt);
+            return done();
+        }
+
+        [Fact]
+        public void VillagerChopsMinesCollectsAndHaulsIntoStorage()
+        {
+            World.Boot();
+            StandAt(1600f);
+            var stone = Spawn<VillageStone>("vv_village_stone");
+            StandAt(1604f);
+            var chest = Spawn<Container>("piece_chest_wood");
+            StandAt(1608f);
+            Spawn<Bed>("bed");
+            StandAt(1600f, 10f);
+            var tree = Spawn<TreeBase>("Beech1");
+            StandAt(1590f, 8f);
+            var rock = Spawn<MineRock>("rock1");
+            // A Storage Box for wood, out of ground-pickup range of the tree, that the player starts with one piece.
+            StandAt(1600f, -30f);
+            var box = Spawn<StorageBox>("vv_storage_box");
+            var inv = Player.m_localPlayer.GetInventory();
+            inv.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 1);
+            box.UseItem(Player.m_localPlayer, inv.GetAllItems().First(i => i.m_shared.m_name == "$item_wood"));
+            Session.Step(5);
+            Assert.Equal(1, box.Amount);
+
+            StandAt(1600f);
+            Session.Type("vv_wake 3600");
+            Session.Type("vv_spawn 1");
+            var v = VillagersNear(stone.transform.position).Single();
+            Assert.True(RunUntil(() => !tree && !rock && box.Amount > 1 && chest.GetInventory().CountItems("$item_stone") > 0 && v.CarriedWood == 0, 240f),
+                $"{v.Status()} box={box.Amount} chest={chest.GetInventory().NrOfItems()}");
+            // The starter tools wore with use; the wood went to the box, the stone to the chest.
+            Assert.Contains(v.Body.GetInventory().GetAllItems(), i => HumanBody.IsTool(i, Job.Woodcutter) && i.m_durability < i.GetMaxDurability());
+            Assert.Contains(v.Body.GetInventory().GetAllItems(), i => HumanBody.IsTool(i, Job.Miner) && i.m_durability < i.GetMaxDurability());
+            Assert.True(World.Logged("Wood by " + v.Npc));
+            Assert.Equal(0, chest.GetInventory().CountItems("$item_wood"));
+            Assert.Equal(4, box.Amount);
+            Assert.Equal(3, chest.GetInventory().CountItems("$item_stone"));
+        }
     }
 }
