@@ -543,6 +543,7 @@ namespace Villagers
                     Body.Heal(Body.GetMaxHealth() * 0.03f, false);
                     Pose(true);
                 }
+                else { NavTick(); }
                 // The 0.999 threshold leaves room for float rounding, so he is not stuck waiting
                 // for an exact 1.0.
                 if (Body.GetHealthPercentage() >= 0.999f)

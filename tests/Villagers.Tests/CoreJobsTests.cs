@@ -149,5 +149,85 @@ namespace Villagers.Tests
             Assert.Equal(4, box.Amount);
             Assert.Equal(3, chest.GetInventory().CountItems("$item_stone"));
         }
+
+        [Fact]
+        public void StorageBoxTakesOneItemTypeThroughItsRpcsAndPicksUpMatchingDrops()
+        {
+            World.Boot();
+            StandAt(2200f);
+            var box = Spawn<StorageBox>("vv_storage_box");
+            var player = Player.m_localPlayer;
+            var inv = player.GetInventory();
+            inv.RemoveAll();
+            inv.AddItem(ObjectDB.instance.GetItemPrefab("Flint"), 30);
+            inv.AddItem(ObjectDB.instance.GetItemPrefab("Resin"), 4);
+
+            // Deposit: the hotbar item goes in whole and sets the box's type; another type is turned away.
+            box.UseItem(player, inv.GetAllItems().First(i => i.m_shared.m_name == "$item_flint"));
+            Session.Step(5);
+            Assert.Equal("Flint", box.Prefab);
+            Assert.Equal(30, box.Amount);
+            Assert.Equal(0, inv.CountItems("$item_flint"));
+            box.UseItem(player, inv.GetAllItems().First(i => i.m_shared.m_name == "$item_resin"));
+            Session.Step(5);
+            Assert.Equal(30, box.Amount);
+            Assert.Equal(4, inv.CountItems("$item_resin"));
+            Assert.True(World.Logged("This box holds"));
+
+            // Withdraw (Use): a stack comes out in front of the box and into the player's inventory.
+            Session.Type("use vv_storage_box");
+            Assert.Equal(0, box.Amount);
+            Assert.Equal(30, inv.CountItems("$item_flint"));
+
+            // Matching drops on the ground nearby go into the box once they have lain for the delay; others stay.
+            var flint = Object.Instantiate(ObjectDB.instance.GetItemPrefab("Flint"), box.transform.position + new Vector3(6f, 0f, 0f), Quaternion.identity);
+            flint.GetComponent<ItemDrop>().SetStack(7);
+            var resin = Object.Instantiate(ObjectDB.instance.GetItemPrefab("Resin"), box.transform.position + new Vector3(6f, 0f, 1f), Quaternion.identity);
+            Session.Step(20);
+            Assert.Equal(0, box.Amount);
+            Assert.True(RunUntil(() => box.Amount == 7, 10f));
+            Assert.False(flint);
+            Assert.True(resin);
+            resin.GetComponent<ZNetView>().Destroy();
+        }
+
+        [Fact]
+        public void VillagersTakeBedsSleepAtNightHealThereAndRestWhenHurt()
+        {
+            World.Boot();
+            StandAt(2500f);
+            var stone = Spawn<VillageStone>("vv_village_stone");
+            StandAt(2506f);
+            var bedA = Spawn<Bed>("bed");
+            StandAt(2494f);
+            var bedB = Spawn<Bed>("bed");
+            StandAt(2500f);
+            Session.Type("vv_wake 3600");
+            Session.Type("vv_spawn 2");
+            var vs = VillagersNear(stone.transform.position);
+            Assert.Equal(2, vs.Length);
+            long BedOf(VillagerBrain v) => v.NView.GetZDO().GetLong("vv_bed", 0);
+
+            // Badly hurt by day: he rests at his bed until healed, then goes back to work.
+            var hurt = vs[0];
+            hurt.Body.SetHealth(hurt.Body.GetMaxHealth() * 0.4f);
+            Assert.True(RunUntil(() => hurt.St == State.Rest, 5f));
+            Assert.True(RunUntil(() => hurt.St != State.Rest, 60f));
+            Assert.True(hurt.Body.GetHealthPercentage() >= 0.999f);
+
+            // At night both walk to their own beds, lie down and heal there.
+            vs[1].Body.SetHealth(vs[1].Body.GetMaxHealth() * 0.7f);
+            Session.Type("vv_sleep 600");
+            Assert.True(RunUntil(() => vs.All(v => v.St == State.Sleep && v.Status().Contains("(asleep)")), 60f), vs[0].Status() + " / " + vs[1].Status());
+            Assert.Equal(new[] { bedA, bedB }.Select(b => (long)b.GetComponent<ZNetView>().GetZDO().m_uid.ID).OrderBy(x => x), vs.Select(BedOf).OrderBy(x => x));
+            foreach (var v in vs)
+            {
+                var bed = new[] { bedA, bedB }.Single(b => b.GetComponent<ZNetView>().GetZDO().m_uid.ID == BedOf(v));
+                Assert.True(Vector3.Distance(v.transform.position, bed.transform.position) < 1.5f);
+            }
+            Assert.True(RunUntil(() => vs[1].Body.GetHealthPercentage() >= 0.999f, 30f));
+            Session.Type("vv_wake 3600");
+            Assert.True(RunUntil(() => vs.All(v => v.St != State.Sleep), 5f));
+        }
     }
 }
