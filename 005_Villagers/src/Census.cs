@@ -48,6 +48,12 @@ namespace Villagers
             if (s && s.Nv && s.Nv.IsValid())
                 s.Nv.GetZDO().Set("vv_known", string.Join(";", d.Values.Select(g => g.Ser()).ToArray()));
         }
+        public static void Forget(string nm)
+        {
+            var s = Keeper(); if (!s) return;
+            var d = Known(s);
+            if (d.Remove(nm)) SaveKnown(s, d);
+        }
         public static void Remember(Death.Grave g)
         {
             // Does nothing when no stone exists or the grave has no name.

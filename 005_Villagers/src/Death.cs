@@ -169,7 +169,8 @@ namespace Villagers
                 MessageHud.instance?.MessageAll(MessageHud.MessageType.Center, msg);
                 ZLog.Log($"[Villagers] {msg} at {pos:F0}; {n} items left in a crate. " +
                     (Permadeath ? "Permadeath." : $"Respawns in {RespawnDays} day(s)."));
-                if (Permadeath) return;
+                // A villager gone for good leaves the census too, so it is never re-queued as lost.
+                if (Permadeath) { Census.Forget(vb.Npc); return; }
                 // Due is an absolute network time; for example RespawnDays 1 with 1800 s days
                 // comes to now + 1800 s.
                 var due = (double)ZNet.instance.GetTimeSeconds() + RespawnDays * DayLen();

@@ -36,9 +36,9 @@ namespace Villagers
             // No stone or no prefab name counts as having a home, so such items are never filtered
             // out of the carried count.
             if (!s || string.IsNullOrEmpty(prefab)) return true;
-            // Answers are shared by all villagers and keyed by prefab name only, so a different
-            // stone within the 5 s window gets the cached answer too.
-            if (_homeT.TryGetValue(prefab, out var t) && Time.time - t < 5f) return _homeOk[prefab];
+            // Answers are shared by all villagers of a stone and keyed by stone and prefab name.
+            string key = s.GetInstanceID() + ":" + prefab;
+            if (_homeT.TryGetValue(key, out var t) && Time.time - t < 5f) return _homeOk[key];
             // First choice is a sorting box that accepts this prefab; the chest scan below is the
             // fallback.
             bool ok = StorageBox.Accepting(s, prefab, s.transform.position, null, out _) != null;
@@ -59,8 +59,8 @@ namespace Villagers
             }
             // Both outcomes are cached, so a full village is rechecked at most every 5 s per
             // prefab.
-            _homeT[prefab] = Time.time;
-            _homeOk[prefab] = ok;
+            _homeT[key] = Time.time;
+            _homeOk[key] = ok;
             return ok;
         }
         /// <summary>

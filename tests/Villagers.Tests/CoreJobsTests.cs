@@ -229,5 +229,66 @@ namespace Villagers.Tests
             Session.Type("vv_wake 3600");
             Assert.True(RunUntil(() => vs.All(v => v.St != State.Sleep), 5f));
         }
+
+        [Fact]
+        public void DeadVillagerLeavesACrateAndAGraveReturnsWeakenedAndTheCensusRequeuesTheLost()
+        {
+            World.Boot();
+            StandAt(2800f);
+            var stone = Spawn<VillageStone>("vv_village_stone");
+            StandAt(2805f);
+            Spawn<Bed>("bed");
+            StandAt(2795f);
+            Spawn<Bed>("bed");
+            StandAt(2800f);
+            Session.Type("vv_wake 3600");
+            Session.Type("vv_spawn 1");
+            var v = VillagersNear(stone.transform.position).Single();
+            string name = v.Npc;
+            v.Body.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 5);
+            var at = v.transform.position;
+
+            var hit = new HitData();
+            hit.m_damage.m_slash = 1000f;
+            v.Body.Damage(hit);
+            Session.Step(5);
+            Assert.False(v);
+            var crate = Object.FindObjectsOfType<Container>().Single(c => c.GetComponent<ZNetView>().GetZDO().GetString("vv_deathcrate", "") == name);
+            Assert.True(Vector3.Distance(crate.transform.position, at) < 1f);
+            Assert.Equal(5, crate.GetInventory().CountItems("$item_wood"));
+            var grave = stone.Graves().Single(g => g.name == name);
+            double wait = Death.RespawnDays * EnvMan.instance.m_dayLengthSec;
+            Assert.InRange(grave.due - ZNet.instance.GetTimeSeconds(), wait - 1, wait);
+
+            // After RespawnDays the villager is back at the stone, weakened.
+            Assert.True(RunUntil(() => VillagersNear(stone.transform.position).Any(x => x.Npc == name), (float)wait + 30f, 1f));
+            var back = VillagersNear(stone.transform.position).Single(x => x.Npc == name);
+            Assert.True(back.Weakened);
+            Assert.True(back.Body.GetMaxHealth() < 100f * Death.WeakHealth + 1f, back.Body.GetMaxHealth().ToString());
+            Session.Step(120);
+            Assert.DoesNotContain(stone.Graves(), g => g.name == name);
+
+            // A villager whose body is lost without dying is re-queued by the census.
+            Session.Type("vv_census");
+            back.NView.Destroy();
+            Session.Type("vv_census");
+            Assert.Contains(Census.Keeper().Graves(), g => g.name == name && g.due == 0);
+            Assert.True(RunUntil(() => VillagersApi.AllVillagers().Any(x => x.Npc == name), 30f, 1f));
+            Assert.True(RunUntil(() => !Census.Keeper().Graves().Any(g => g.name == name), 30f, 1f));
+
+            // With Permadeath a dead villager is gone: no grave, no return.
+            Death.Permadeath = true;
+            try
+            {
+                var again = VillagersApi.AllVillagers().Single(x => x.Npc == name);
+                again.Body.Damage(hit);
+                Session.Step(5);
+                Assert.DoesNotContain(VillageStone.All.SelectMany(s => s.Graves()), g => g.name == name);
+                Session.Type("vv_census");
+                Run(60f, 1f);
+                Assert.DoesNotContain(VillagersApi.AllVillagers(), x => x && x.Npc == name);
+            }
+            finally { Death.Permadeath = false; }
+        }
     }
 }
