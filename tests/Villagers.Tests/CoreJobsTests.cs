@@ -290,5 +290,54 @@ namespace Villagers.Tests
             }
             finally { Death.Permadeath = false; }
         }
+
+        [Fact]
+        public void AddOnApiReportsSpawnsDepositsAndCanTakeOverATick()
+        {
+            World.Boot();
+            StandAt(3100f);
+            var stone = Spawn<VillageStone>("vv_village_stone");
+            StandAt(3105f);
+            Spawn<Bed>("bed");
+            var chest = Spawn<Container>("piece_chest_wood");
+            StandAt(3100f);
+            Session.Type("vv_wake 3600");
+            var spawned = new System.Collections.Generic.List<VillagerBrain>();
+            var deposits = new System.Collections.Generic.List<int>();
+            int overridden = 0;
+            System.Action<VillagerBrain> onSpawn = b => spawned.Add(b);
+            System.Action<VillagerBrain, int> onDeposit = (b, n) => deposits.Add(n);
+            System.Func<VillagerBrain, VillageStone, bool> takeOver = (b, s) => s == stone && ++overridden > 0;
+            VillagersApi.VillagerSpawned += onSpawn;
+            VillagersApi.WoodDeposited += onDeposit;
+            try
+            {
+                Session.Type("vv_spawn 1");
+                var v = VillagersNear(stone.transform.position).Single();
+                Assert.Equal(new[] { v }, spawned);
+                Assert.Contains(v, VillagersApi.AllVillagers());
+                Assert.Same(stone, VillagersApi.NearestVillage(v.transform.position));
+                Assert.Equal(ZNet.GetUID(), VillagersApi.ServerPeerId());
+
+                // Cargo in hand goes to the chest, and the deposit is reported.
+                v.Body.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 6);
+                Assert.True(RunUntil(() => deposits.Count > 0, 60f), v.Status());
+                Assert.Equal(6, deposits.Sum());
+                Assert.Equal(6, chest.GetInventory().CountItems("$item_wood"));
+
+                // An add-on that takes over the tick holds the villager in its own state.
+                VillagersApi.OverrideTick += takeOver;
+                Assert.True(RunUntil(() => v.St == State.Addon, 5f));
+                Assert.True(overridden > 0);
+                VillagersApi.OverrideTick -= takeOver;
+                Assert.True(RunUntil(() => v.St != State.Addon, 5f));
+            }
+            finally
+            {
+                VillagersApi.VillagerSpawned -= onSpawn;
+                VillagersApi.WoodDeposited -= onDeposit;
+                VillagersApi.OverrideTick -= takeOver;
+            }
+        }
     }
 }
