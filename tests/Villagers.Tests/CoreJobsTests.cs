@@ -339,5 +339,43 @@ namespace Villagers.Tests
                 VillagersApi.OverrideTick -= takeOver;
             }
         }
+
+        [Fact]
+        public void JobBoardPanelShowsStockAndSavesTargetsThatTheServerApplies()
+        {
+            World.Boot();
+            StandAt(3400f);
+            var stone = Spawn<VillageStone>("vv_village_stone");
+            StandAt(3404f);
+            var chest = Spawn<Container>("piece_chest_wood");
+            chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 12);
+            StandAt(3400f, 6f);
+            var board = Spawn<JobBoard>("vv_job_board");
+            Session.Step(80);
+
+            Session.Type("use vv_job_board");
+            Assert.True(JobBoardUI.IsOpen);
+            var row = Object.FindObjectsOfType<UnityEngine.UI.Text>().Single(t => t.text.EndsWith(">Wood</size></color>") && t.gameObject.activeInHierarchy).transform.parent;
+            var texts = row.GetComponentsInChildren<UnityEngine.UI.Text>();
+            var fields = row.GetComponentsInChildren<UnityEngine.UI.InputField>();
+            Assert.Equal("12", texts[1].text);
+            Assert.Equal(new[] { "200", "50" }, fields.Select(f => f.text));
+
+            // Edit Max and Min and Save: the board's targets change through vv_setTargets and the panel closes.
+            fields[0].text = "20";
+            fields[1].text = "5";
+            Object.FindObjectsOfType<UnityEngine.UI.Button>().Single(b => b.GetComponentInChildren<UnityEngine.UI.Text>().text == "Save").onClick.Invoke();
+            Session.Step(2);
+            Assert.False(JobBoardUI.IsOpen);
+            Assert.Equal(20, board.Targets()["Wood"].max);
+            Assert.Equal(5, board.Targets()["Wood"].min);
+            Assert.Equal(1, JobBoard.Need(stone, "Wood"));
+
+            // The server recounts the village's stock.
+            chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 10);
+            Session.Step(80);
+            Assert.Equal(22, board.Current("Wood"));
+            Assert.Equal(0, JobBoard.Need(stone, "Wood"));
+        }
     }
 }
