@@ -10,6 +10,8 @@ namespace UnityEngine
         public GameObject gameObject => _gameObject;
         public Transform transform => _gameObject?.transform;
         public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
+        // A component's name is its GameObject's name.
+        public override string name { get => _gameObject != null ? _gameObject.name : base.name; set { if (_gameObject != null) _gameObject.name = value; else base.name = value; } }
 
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
         public Component GetComponent(Type t) => _gameObject.GetComponent(t);

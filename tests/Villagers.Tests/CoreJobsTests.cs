@@ -377,5 +377,50 @@ namespace Villagers.Tests
             Assert.Equal(22, board.Current("Wood"));
             Assert.Equal(0, JobBoard.Need(stone, "Wood"));
         }
+
+        [Fact]
+        public void RosterBoardListsEachVillagerAndResetsAStuckOne()
+        {
+            World.Boot();
+            StandAt(3700f);
+            var stone = Spawn<VillageStone>("vv_village_stone");
+            StandAt(3705f);
+            Spawn<Bed>("bed");
+            StandAt(3700f, 6f);
+            var board = Spawn<RosterBoard>("vv_roster_board");
+            Session.Type("vv_wake 3600");
+            Session.Type("vv_spawn 1 4");
+            var v = VillagersNear(stone.transform.position).Single();
+            v.Body.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Resin"), 3);
+
+            Session.Type("use vv_roster_board");
+            Assert.True(RosterUI.IsOpen);
+            string text = Object.FindObjectsOfType<UnityEngine.UI.Text>().Select(t => t.text).Single(t => t.StartsWith("1 villager(s)"));
+            Assert.Contains($"<b>{v.Npc}</b>   HP {v.Body.GetHealth():0} / max {v.Body.GetMaxHealth():0}", text);
+            Assert.Contains($"{v.St} - job {v.Job}", text);
+            Assert.Contains("Tier 4 (Mountain)  Perk: " + (v.Trait == 0 ? "None" : v.TraitName), text);
+            Assert.Contains("Gear: ", text);
+            Assert.Contains("armorragschest", text);
+            Assert.Contains("Carrying: 3 ", text);
+
+            // The window's Reset button sends a villager stuck far out back to the stone.
+            v.transform.position = stone.transform.position + new Vector3(120f, 0f, 0f);
+            Object.FindObjectsOfType<UnityEngine.UI.Button>().Single(b => b.GetComponentInChildren<UnityEngine.UI.Text>().text == "Reset " + v.Npc).onClick.Invoke();
+            Assert.True(Vector3.Distance(v.transform.position, stone.transform.position) < 5f);
+            Assert.Contains(v.Npc, RosterUI.Status);
+
+            // A reset request over vv_roster_reset, as a remote player near the board sends it.
+            v.transform.position = stone.transform.position + new Vector3(120f, 0f, 0f);
+            var pkg = new ZPackage();
+            pkg.Write(v.Npc); pkg.Write(board.transform.position); pkg.Write("Remote");
+            ((Jotunn.Entities.CustomRPC)typeof(RosterBoard).GetField("_reset", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null))
+                .SendPackage(VillagersApi.ServerPeerId(), pkg);
+            Session.Step(5);
+            Assert.True(Vector3.Distance(v.transform.position, stone.transform.position) < 5f);
+            Assert.Contains(v.Npc, RosterUI.Status);
+
+            Object.FindObjectsOfType<UnityEngine.UI.Button>().Single(b => b.GetComponentInChildren<UnityEngine.UI.Text>().text == "Close" && b.transform.parent.name == "vv_roster").onClick.Invoke();
+            Assert.False(RosterUI.IsOpen);
+        }
     }
 }
