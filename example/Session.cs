@@ -98,8 +98,10 @@ namespace Villagers.Example
             }
             GameObject Piece(string name, params Type[] components)
             {
-                var go = Make(name, components);
+                // The view comes first, as on the game's prefabs, so the components find their ZDO when they wake.
+                var go = Make(name);
                 go.AddComponent<ZNetView>().m_persistent = true;
+                foreach (var t in components) go.AddComponent(t);
                 go.AddComponent<Piece>().m_name = name;
                 go.AddComponent<BoxCollider>();
                 ZNetScene.instance.AddPrefab(go);
@@ -163,6 +165,21 @@ namespace Villagers.Example
             rock.GetComponent<MineRock>().m_health = 30f;
             rock.GetComponent<MineRock>().m_dropItems.m_drops.Add(new DropTable.DropData { m_item = ObjectDB.instance.GetItemPrefab("Stone"), m_stackMin = 3 });
             ZNetScene.instance.AddPrefab(rock);
+
+            // A fire pit, a smelter and a crop with its seedling, for the villagers' upkeep jobs.
+            foreach (var n in new[] { "Coal", "CopperOre", "Copper", "Carrot", "CarrotSeeds" }) Item(n, ItemDrop.ItemData.ItemType.Material, 50);
+            GameObject ItemOf(string name) => ObjectDB.instance.GetItemPrefab(name);
+            var pit = Piece("fire_pit", typeof(Fireplace), typeof(WearNTear)).GetComponent<Fireplace>();
+            pit.m_fuelItem = ItemOf("Wood").GetComponent<ItemDrop>();
+            var smelter = Piece("smelter", typeof(Smelter), typeof(WearNTear)).GetComponent<Smelter>();
+            smelter.m_fuelItem = ItemOf("Coal").GetComponent<ItemDrop>();
+            smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = ItemOf("CopperOre").GetComponent<ItemDrop>(), m_to = ItemOf("Copper").GetComponent<ItemDrop>() });
+            var crop = Make("Pickable_Carrot", typeof(ZNetView), typeof(BoxCollider), typeof(Pickable));
+            crop.GetComponent<Pickable>().m_itemPrefab = ItemOf("Carrot");
+            ZNetScene.instance.AddPrefab(crop);
+            var sapling = Piece("sapling_carrot", typeof(Plant));
+            sapling.GetComponent<Plant>().m_grownPrefabs = new[] { crop };
+            sapling.GetComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = ItemOf("CarrotSeeds").GetComponent<ItemDrop>(), m_amount = 1 } };
             ZNetScene.instance.AddPrefab(Make("CargoCrate", typeof(ZNetView), typeof(Container), typeof(BoxCollider)));
             var body = Make("Player", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider), typeof(Player), typeof(Skills), typeof(VisEquipment), typeof(ZSyncAnimation));
             body.GetComponent<ZNetView>().m_persistent = true;

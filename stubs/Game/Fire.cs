@@ -53,8 +53,12 @@ public class Smelter : MonoBehaviour
     public int m_maxOre = 10;
     public int m_maxFuel = 20;
     private int m_fuelPerProduct = 2;
+    private float m_secPerProduct = 10f;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     private ZNetView m_nview;
+    private float m_progress;
+    private static readonly int s_queuedOre = "queuedOre".GetStableHashCode();
+    private static readonly int s_spawnOre = "SpawnOre".GetStableHashCode();
 
     private void Awake()
     {
@@ -71,29 +75,40 @@ public class Smelter : MonoBehaviour
         if (z.GetFloat(ZDOVars.s_fuel) + 1f <= m_maxFuel) z.Set(ZDOVars.s_fuel, z.GetFloat(ZDOVars.s_fuel) + 1f);
     }
 
-    // Ore is queued, then (fuel allowing) converted at once into its processed item, held until emptied.
+    // Ore of one kind is queued (up to m_maxOre).
     private void RPC_AddOre(long sender, string name, bool dummy)
     {
         var z = m_nview.GetZDO();
         var conv = m_conversion.Find(c => c.m_from && c.m_from.gameObject.name == name);
-        if (conv == null || z.GetInt(ZDOVars.s_queued) >= m_maxOre) return;
-        z.Set(ZDOVars.s_queued, z.GetInt(ZDOVars.s_queued) + 1);
-        if (z.GetFloat(ZDOVars.s_fuel) < m_fuelPerProduct) return;
+        int queued = z.GetInt(ZDOVars.s_queued);
+        if (conv == null || queued >= m_maxOre || (queued > 0 && z.GetString(s_queuedOre) != name)) return;
+        z.Set(s_queuedOre, name);
+        z.Set(ZDOVars.s_queued, queued + 1);
+    }
+
+    // Every m_secPerProduct, one queued ore and m_fuelPerProduct fuel become one processed item, held until emptied.
+    private void Update()
+    {
+        if (!m_nview || m_nview.GetZDO() == null || !m_nview.IsOwner()) return;
+        var z = m_nview.GetZDO();
+        if (z.GetInt(ZDOVars.s_queued) <= 0 || z.GetFloat(ZDOVars.s_fuel) < m_fuelPerProduct) { m_progress = 0f; return; }
+        if ((m_progress += Time.deltaTime) < m_secPerProduct) return;
+        m_progress = 0f;
+        string ore = z.GetString(s_queuedOre);
+        if (z.GetInt(ZDOVars.s_spawnAmount) > 0 && z.GetString(s_spawnOre) != ore) RPC_EmptyProcessed(0L);
         z.Set(ZDOVars.s_fuel, z.GetFloat(ZDOVars.s_fuel) - m_fuelPerProduct);
         z.Set(ZDOVars.s_queued, z.GetInt(ZDOVars.s_queued) - 1);
-        z.Set("processed_" + conv.m_to.gameObject.name, z.GetInt("processed_" + conv.m_to.gameObject.name) + 1);
+        z.Set(s_spawnOre, ore);
+        z.Set(ZDOVars.s_spawnAmount, z.GetInt(ZDOVars.s_spawnAmount) + 1);
     }
 
     private void RPC_EmptyProcessed(long sender)
     {
         var z = m_nview.GetZDO();
-        foreach (var c in m_conversion)
-        {
-            if (!c.m_to) continue;
-            string key = "processed_" + c.m_to.gameObject.name;
-            for (int n = z.GetInt(key); n > 0; n--) Instantiate(c.m_to.gameObject, transform.position + transform.forward + Vector3.up, Quaternion.identity);
-            z.Set(key, 0);
-        }
+        var conv = m_conversion.Find(c => c.m_from && c.m_from.gameObject.name == z.GetString(s_spawnOre));
+        if (conv != null && conv.m_to)
+            for (int n = z.GetInt(ZDOVars.s_spawnAmount); n > 0; n--) Instantiate(conv.m_to.gameObject, transform.position + transform.forward + Vector3.up, Quaternion.identity);
+        z.Set(ZDOVars.s_spawnAmount, 0);
     }
 }
 

@@ -422,5 +422,43 @@ namespace Villagers.Tests
             Object.FindObjectsOfType<UnityEngine.UI.Button>().Single(b => b.GetComponentInChildren<UnityEngine.UI.Text>().text == "Close" && b.transform.parent.name == "vv_roster").onClick.Invoke();
             Assert.False(RosterUI.IsOpen);
         }
+
+        [Fact]
+        public void VillagersHarvestAndReplantCropsFeedTheFireAndRunTheSmelter()
+        {
+            World.Boot();
+            StandAt(4000f);
+            var stone = Spawn<VillageStone>("vv_village_stone");
+            StandAt(4005f);
+            Spawn<Bed>("bed");
+            StandAt(4000f, 4f);
+            var chest = Spawn<Container>("piece_chest_wood");
+            foreach (var (item, n) in new[] { ("Wood", 20), ("CopperOre", 3), ("Coal", 10) })
+                chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item), n);
+            StandAt(3990f, 6f);
+            var fire = Spawn<Fireplace>("fire_pit");
+            StandAt(4010f, 6f);
+            var smelter = Spawn<Smelter>("smelter");
+            StandAt(4000f, 14f);
+            var crop = Spawn<Pickable>("Pickable_Carrot");
+            var cropAt = crop.transform.position;
+            StandAt(4000f);
+            Session.Type("vv_wake 3600");
+            Session.Type("vv_spawn 1");
+            var v = VillagersNear(stone.transform.position).Single();
+            var inv = chest.GetInventory();
+
+            Assert.True(RunUntil(() => inv.CountItems("$item_copper") == 3 && inv.CountItems("$item_carrot") == 1 && v.CarriedWood == 0, 300f), v.Status());
+            // The crop was picked and a seedling planted in its place.
+            Assert.False(crop);
+            Assert.Contains(Object.FindObjectsOfType<Plant>(), p => Vector3.Distance(p.transform.position, cropAt) < 0.1f);
+            // The smelter took the ore and coal from the chest and its output was emptied and stored.
+            Assert.Equal(0, inv.CountItems("$item_copperore"));
+            Assert.True(inv.CountItems("$item_coal") < 10);
+            Assert.Equal(0, smelter.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_spawnAmount));
+            // The fire was fed with wood from storage.
+            Assert.True(World.Logged(v.Npc + " at fire_pit: added "));
+            Assert.True(inv.CountItems("$item_wood") < 20);
+        }
     }
 }
