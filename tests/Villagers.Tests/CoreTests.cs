@@ -58,6 +58,7 @@ namespace Villagers.Tests
             World.Boot();
             var before = VillagersApi.AllVillagers();
             var others = UnityEngine.Object.FindObjectsOfType<VillageStone>();
+            Player.m_localPlayer.transform.position = Vector3.zero;   // other tests build their villages far from here
             Session.Type("spawn vv_village_stone");
             var stone = UnityEngine.Object.FindObjectsOfType<VillageStone>().Except(others).Single();
             Session.Type("vv_spawn 2");
