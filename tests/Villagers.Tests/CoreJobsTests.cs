@@ -460,5 +460,43 @@ namespace Villagers.Tests
             Assert.True(World.Logged(v.Npc + " at fire_pit: added "));
             Assert.True(inv.CountItems("$item_wood") < 20);
         }
+
+        [Fact]
+        public void OpenDoorsCloseAfterTheDelayWhenNobodyIsNearAndTheMapShowsVillagersAndGraves()
+        {
+            World.Boot();
+            StandAt(4300f);
+            var door = Spawn<Door>("wood_door");
+            var state = door.GetComponent<ZNetView>().GetZDO();
+            Session.Type("use wood_door");
+            Assert.Equal(1, state.GetInt(ZDOVars.s_state));
+            // Someone standing in the doorway holds it open.
+            var player = Player.m_localPlayer;
+            player.transform.position = door.transform.position - Vector3.up;
+            Run(AutoDoor.Delay + 3f);
+            Assert.Equal(1, state.GetInt(ZDOVars.s_state));
+            StandAt(4300f);
+            Assert.True(RunUntil(() => state.GetInt(ZDOVars.s_state) == 0, 3f));
+            Assert.True(World.Logged("[Villagers][door] auto-closed wood_door"));
+
+            // Map pins: one per villager, one per grave with its countdown.
+            StandAt(4320f);
+            var stone = Spawn<VillageStone>("vv_village_stone");
+            StandAt(4325f);
+            Spawn<Bed>("bed");
+            Spawn<Bed>("bed");
+            StandAt(4320f);
+            Session.Type("vv_spawn 1");
+            var v = VillagersNear(stone.transform.position).Single();
+            Session.Type("vv_grave Hrafn 10");
+            Session.Step(50);
+            var pins = (System.Collections.Generic.List<Minimap.PinData>)World.Get(Minimap.instance, "m_pins");
+            var pin = pins.Single(p => p.m_name == v.Npc);
+            Assert.Equal(Minimap.PinType.Icon3, pin.m_type);
+            Assert.True(Vector3.Distance(pin.m_pos, v.transform.position) < 3f);
+            var grave = pins.Single(p => p.m_name.StartsWith("Hrafn (dead, back in "));
+            Assert.Equal(Minimap.PinType.Death, grave.m_type);
+            Assert.Equal(stone.transform.position, grave.m_pos);
+        }
     }
 }
