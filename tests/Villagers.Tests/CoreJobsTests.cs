@@ -498,5 +498,55 @@ namespace Villagers.Tests
             Assert.Equal(Minimap.PinType.Death, grave.m_type);
             Assert.Equal(stone.transform.position, grave.m_pos);
         }
+
+        [Fact]
+        public void DedicatedServerPicksUpFlagFilesFromTheConfigFolder()
+        {
+            World.Boot();
+            StandAt(4600f);
+            Spawn<VillageStone>("vv_village_stone");
+            StandAt(4605f);
+            Spawn<Bed>("bed");
+            Spawn<Bed>("bed");
+            string Flag(string name, string text = "")
+            {
+                System.IO.File.WriteAllText(System.IO.Path.Combine(BepInEx.Paths.ConfigPath, name), text);
+                Run(2.5f);
+                return System.IO.Path.Combine(BepInEx.Paths.ConfigPath, name);
+            }
+            ZNet.instance.m_dedicated = true;
+            try
+            {
+                Assert.False(System.IO.File.Exists(Flag("vv_sleep.flag", "300")));
+                Assert.True(VillagerBrain.IsSleepTime());
+                Flag("vv_wake.flag", "3600");
+                Assert.False(VillagerBrain.IsSleepTime());
+                Assert.True(World.Logged("test flag vv_wake.flag: forcing wake for 3600 s"));
+
+                var keeper = Census.Keeper();
+                var before = VillagersApi.AllVillagers();
+                Flag("vv_spawn.flag", "1 2");
+                var recruit = VillagersApi.AllVillagers().Except(before).Single();
+                Assert.Equal(2, recruit.Tier);
+                Assert.Same(keeper, VillageStone.Nearest(recruit.transform.position));
+                Assert.True(World.Logged($"spawn flag: recruited {recruit.Npc} (tier 2)"));
+
+                Flag("vv_roster.flag");
+                Assert.True(World.Logged("[Villagers][roster] test dump:"));
+                Assert.True(World.Logged("[Villagers][census] census: "));
+
+                Flag("vv_requeue.flag", "Ormhild f");
+                Assert.Contains(keeper.Graves(), g => g.name == "Ormhild" && g.female == 1);
+
+                Flag("vv_expedition.flag", "recall " + recruit.Npc);
+                Assert.True(World.Logged("[Villagers][expedition] test flag: recall " + recruit.Npc + " -> "));
+
+                Assert.False(System.IO.File.Exists(Flag("vv_shutdown.flag")));
+                Assert.True(World.Logged("World saved"));
+                Assert.True(World.Logged("[Villagers] world saved (sync) for shutdown"));
+                Assert.True(Application.quitting);
+            }
+            finally { ZNet.instance.m_dedicated = false; }
+        }
     }
 }
