@@ -548,5 +548,49 @@ namespace Villagers.Tests
             }
             finally { ZNet.instance.m_dedicated = false; }
         }
+
+        [Fact]
+        public void ExpeditionPortalSendsVillagersAwayAndTheyReturnWithAHaul()
+        {
+            World.Boot();
+            StandAt(4900f);
+            var stone = Spawn<VillageStone>("vv_village_stone");
+            StandAt(4905f);
+            Spawn<Bed>("bed");
+            Spawn<Bed>("bed");
+            var chest = Spawn<Container>("piece_chest_wood");
+            chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 50);
+            chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 50);
+            StandAt(4895f, 10f);
+            var portal = Spawn<ExpeditionPortal>("vv_expedition_portal");
+            StandAt(4900f);
+            Session.Type("vv_wake 3600");
+            Session.Type("vv_spawn 2");
+            var vs = VillagersNear(stone.transform.position);
+            int State(VillagerBrain x) => x.NView.GetZDO().GetInt(ExpeditionPortal.KState, 0);
+
+            // Forced: the villager walks to the portal, is away for the trip, and comes back with a haul.
+            var a = vs[0];
+            Session.Type($"vv_expedition send {a.Npc} 20");
+            Assert.Equal(1, State(a));
+            Assert.True(RunUntil(() => State(a) == 2, 60f));
+            Assert.True(World.Logged($"[Villagers][expedition] {a.Npc}: DEPARTED through the portal"));
+            Assert.True(RunUntil(() => State(a) == 0, 30f));
+            Assert.True(World.Logged($"[Villagers][expedition] {a.Npc}: RETURNED through the portal"));
+            Assert.True(a.NView.GetZDO().GetFloat(ExpeditionPortal.KCd, 0f) > 0f);
+            Assert.True(Vector3.Distance(a.transform.position, portal.transform.position) < 3f);
+            Assert.True(a.CarriedWood > 0 || World.Logged($"{a.Npc} deposited"));
+
+            // Automatic: with a Job Board, the other villager goes for the board's biggest shortfall (stone; wood is stocked).
+            StandAt(4900f, 6f);
+            Spawn<JobBoard>("vv_job_board");
+            var b = vs[1];
+            Assert.True(RunUntil(() => State(b) != 0, 40f));
+            Assert.Equal("Stone", b.NView.GetZDO().GetString(ExpeditionPortal.KTarget, ""));
+            Assert.True(RunUntil(() => State(b) == 2, 60f));
+            Session.Type($"vv_expedition recall {b.Npc}");
+            Assert.True(RunUntil(() => State(b) == 0, 5f));
+            Assert.True(World.Logged($"[Villagers][expedition] {b.Npc}: RETURNED through the portal"));
+        }
     }
 }
