@@ -174,6 +174,11 @@ namespace Villagers.Example
             var smelter = Piece("smelter", typeof(Smelter), typeof(WearNTear)).GetComponent<Smelter>();
             smelter.m_fuelItem = ItemOf("Coal").GetComponent<ItemDrop>();
             smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = ItemOf("CopperOre").GetComponent<ItemDrop>(), m_to = ItemOf("Copper").GetComponent<ItemDrop>() });
+            // A flint axe crafted at the workbench, the one recipe the villagers' crafting can draw on.
+            Tool("AxeFlint", Skills.SkillType.Axes, 1, 25f, 0f);
+            var axeRecipe = new Recipe { name = "Recipe_AxeFlint", m_item = ItemOf("AxeFlint").GetComponent<ItemDrop>(), m_craftingStation = ZNetScene.instance.GetPrefab("piece_workbench").GetComponent<CraftingStation>() };
+            axeRecipe.m_resources = new[] { new Piece.Requirement { m_resItem = ItemOf("Wood").GetComponent<ItemDrop>(), m_amount = 4 }, new Piece.Requirement { m_resItem = ItemOf("Flint").GetComponent<ItemDrop>(), m_amount = 2 } };
+            ObjectDB.instance.m_recipes.Add(axeRecipe);
             var crop = Make("Pickable_Carrot", typeof(ZNetView), typeof(BoxCollider), typeof(Pickable));
             crop.GetComponent<Pickable>().m_itemPrefab = ItemOf("Carrot");
             ZNetScene.instance.AddPrefab(crop);

@@ -592,5 +592,51 @@ namespace Villagers.Tests
             Assert.True(RunUntil(() => State(b) == 0, 5f));
             Assert.True(World.Logged($"[Villagers][expedition] {b.Npc}: RETURNED through the portal"));
         }
+
+        [Fact]
+        public void WhenEnabledVillagersCraftAtTheWorkbenchAndBuildTheHut()
+        {
+            World.Boot();
+            var placed = new System.Collections.Generic.List<GameObject>();
+            System.Action<VillageStone, GameObject> onPlaced = (st, go) => placed.Add(go);
+            // The config's Crafting.Enabled and Building.Enabled, and a two-piece hut blueprint as read from Blueprints/hut4x4.vvbp.
+            Crafting.Enabled = true;
+            VillageStone.BuildingEnabled = true;
+            CorePlugin.Hut = Blueprint.Parse("hut4x4", "# floor, then a beam on it\nwood_floor_1x1;0;0;0;0\nwood_beam_1;0;1;0;90\n");
+            VillagersApi.PiecePlaced += onPlaced;
+            try
+            {
+                StandAt(5200f);
+                var stone = Spawn<VillageStone>("vv_village_stone");
+                StandAt(5205f);
+                Spawn<Bed>("bed");
+                StandAt(5200f, -6f);
+                var chest = Spawn<Container>("piece_chest_wood");
+                chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 20);
+                chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Flint"), 5);
+                StandAt(5190f, -6f);
+                Spawn<CraftingStation>("piece_workbench");
+                StandAt(5200f);
+                Session.Type("vv_wake 3600");
+                Session.Type("vv_spawn 1");
+                var v = VillagersNear(stone.transform.position).Single();
+                var inv = chest.GetInventory();
+
+                Assert.True(RunUntil(() => inv.CountItems("$item_axeflint") == 1 && placed.Count == 2, 200f), v.Status() + " placed " + placed.Count);
+                Assert.Equal(16, inv.CountItems("$item_wood"));
+                Assert.Equal(3, inv.CountItems("$item_flint"));
+                Assert.Equal(v.Npc, inv.GetAllItems().Single(i => i.m_shared.m_name == "$item_axeflint").m_crafterName);
+                Assert.Equal(new[] { "wood_floor_1x1", "wood_beam_1" }, placed.Select(Utils.GetPrefabName));
+                Assert.True(Vector3.Distance(placed[0].transform.position, stone.transform.position + stone.transform.forward * 8f) < 0.01f);
+                Assert.Equal("2/2", stone.BuildProgress());
+            }
+            finally
+            {
+                Crafting.Enabled = false;
+                VillageStone.BuildingEnabled = false;
+                CorePlugin.Hut = null;
+                VillagersApi.PiecePlaced -= onPlaced;
+            }
+        }
     }
 }
