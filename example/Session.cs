@@ -15,6 +15,8 @@ namespace Villagers.Example
         public const float FrameSeconds = 0.05f;
         public static bool Started { get; private set; }
         public static string Root { get; private set; }
+        /// <summary>The stand-in for the outside servers, on a free loopback port.</summary>
+        public static global::Servers.Host Servers { get; private set; }
 
         /// <summary>Each line the console, chat and log print.</summary>
         public static event Action<string> Output;
@@ -42,12 +44,17 @@ namespace Villagers.Example
             Application.logMessageReceived += (m, st, t) => Emit(m);
             Terminal.Printed += Emit;
 
+            // The text-generation server the talk plug-in asks, on this machine, named in its config.
+            Servers = global::Servers.Host.Start();
+            new BepInEx.Configuration.ConfigFile(Path.Combine(Paths.ConfigPath, "milano.villagers.talk.cfg"), false).Bind("LLM", "KoboldUrl", Servers.GenerateUrl).Value = Servers.GenerateUrl;
+
             Chainloader.Start(PluginFiles());
             StartWorld();
             Loop.Step(FrameSeconds);
         }
 
         // What the game builds when a world loads: its managers, the HUD and the local player.
+        // The scene and the item database wake once the base prefabs are in them, as when the game loads them.
         private static void StartWorld()
         {
             new ZDOMan();
@@ -56,8 +63,13 @@ namespace Villagers.Example
             main.AddComponent<ZoneSystem>();
             main.AddComponent<Game>();
             main.AddComponent<Pathfinding>();
-            main.AddComponent<ObjectDB>();
-            main.AddComponent<ZNetScene>();
+            var db = new GameObject("_ObjectDB");
+            db.SetActive(false);
+            var scene = new GameObject("_ZNetScene");
+            scene.SetActive(false);
+            BasePrefabs(scene.AddComponent<ZNetScene>(), db.AddComponent<ObjectDB>());
+            scene.SetActive(true);
+            db.SetActive(true);
             main.AddComponent<MessageHud>();
             main.AddComponent<EnemyHud>();
             main.AddComponent<EnvMan>();
@@ -67,6 +79,8 @@ namespace Villagers.Example
             main.AddComponent<TextInput>();
             main.AddComponent<StoreGui>();
             main.AddComponent<Console>();
+            main.AddComponent<Chat>();
+            new GameObject("Terrain").AddComponent<Heightmap>();
 
             // The small minimap sits in the top-right corner of an overlay canvas.
             var canvas = new GameObject("GUI");
@@ -79,14 +93,14 @@ namespace Villagers.Example
             var map = new GameObject("Minimap").AddComponent<Minimap>();
             map.m_smallRoot = small;
 
-            BasePrefabs();
-            var player = new GameObject("Player").AddComponent<Player>();
-            Player.m_localPlayer = player;
+            var player = new GameObject("Player");
+            player.AddComponent<ZNetView>();
+            player.AddComponent<Player>().OnSpawned();
         }
 
         // The game's own prefabs that the plug-ins look up and clone, bare: only the components the plug-ins expect.
         // They sit under an inactive root, so their components sleep until an instance is made.
-        private static void BasePrefabs()
+        private static void BasePrefabs(ZNetScene scene, ObjectDB db)
         {
             var root = new GameObject("_Prefabs");
             root.SetActive(false);
@@ -100,11 +114,12 @@ namespace Villagers.Example
             {
                 // The view comes first, as on the game's prefabs, so the components find their ZDO when they wake.
                 var go = Make(name);
+                go.layer = LayerMask.NameToLayer("piece");
                 go.AddComponent<ZNetView>().m_persistent = true;
                 foreach (var t in components) go.AddComponent(t);
                 go.AddComponent<Piece>().m_name = name;
                 go.AddComponent<BoxCollider>();
-                ZNetScene.instance.AddPrefab(go);
+                scene.m_prefabs.Add(go);
                 return go;
             }
             GameObject Item(string name, ItemDrop.ItemData.ItemType type, int stack)
@@ -115,19 +130,22 @@ namespace Villagers.Example
                 drop.m_itemData.m_shared.m_itemType = type;
                 drop.m_itemData.m_shared.m_maxStackSize = stack;
                 drop.m_itemData.m_dropPrefab = go;
-                ZNetScene.instance.AddPrefab(go);
-                ObjectDB.instance.AddItem(go);
+                scene.m_prefabs.Add(go);
+                db.m_items.Add(go);
                 return go;
             }
 
-            foreach (var n in new[] { "Wood", "Stone", "Resin", "Flint", "SurtlingCore" }) Item(n, ItemDrop.ItemData.ItemType.Material, 50);
+            foreach (var n in new[] { "Wood", "Stone", "Resin", "Flint", "SurtlingCore", "FineWood", "DeerHide" }) Item(n, ItemDrop.ItemData.ItemType.Material, 50);
+            Item("Coins", ItemDrop.ItemData.ItemType.Material, 999);
             Item("ArmorRagsChest", ItemDrop.ItemData.ItemType.Chest, 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_armor = 2f;
             Item("ArmorRagsLegs", ItemDrop.ItemData.ItemType.Legs, 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_armor = 2f;
             var hammer = Item("Hammer", ItemDrop.ItemData.ItemType.Tool, 1);
             hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hammer.AddComponent<PieceTable>();
 
-            Piece("piece_workbench", typeof(CraftingStation)).GetComponent<CraftingStation>().m_name = "$piece_workbench";
-            Piece("guard_stone", typeof(PrivateArea), typeof(WearNTear));
+            var workbench = Piece("piece_workbench", typeof(CraftingStation)).GetComponent<CraftingStation>();
+            workbench.m_name = "$piece_workbench";
+            var ward = Piece("guard_stone", typeof(PrivateArea), typeof(WearNTear));
+            new GameObject("AreaMarker", typeof(CircleProjector)).transform.SetParent(ward.transform, false);
             Piece("sign", typeof(Sign), typeof(WearNTear));
             var brazier = Piece("piece_brazierfloor01", typeof(Fireplace), typeof(CinderSpawner), typeof(Aoe), typeof(EffectArea), typeof(SmokeSpawner));
             var fire = brazier.GetComponent<Fireplace>();
@@ -140,9 +158,25 @@ namespace Villagers.Example
             Piece("wood_gate", typeof(Door), typeof(WearNTear));
             Piece("wood_floor_1x1", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
             Piece("wood_beam_1", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
-            Piece("bed", typeof(Bed), typeof(WearNTear));
+            // The wooden beam's look carries the game's wood material.
+            Piece("wood_beam", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer))
+                .GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Piece")) { name = "woodwall" };
+            scene.m_prefabs.Add(Make("CargoCrate", typeof(ZNetView), typeof(Container), typeof(BoxCollider)));
+            var club = Item("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).GetComponent<ItemDrop>().m_itemData.m_shared;
+            club.m_skillType = Skills.SkillType.Clubs;
+            club.m_damages.m_blunt = 12f;
+            club.m_useDurability = true;
+            Piece("bed", typeof(Bed));
+            var greyling = Make("Greyling", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider));
+            var g = greyling.AddComponent<Humanoid>();
+            greyling.AddComponent<MonsterAI>();
+            g.m_name = "$enemy_greyling";
+            g.m_faction = Character.Faction.ForestMonsters;
+            g.m_health = 20f;
+            scene.m_prefabs.Add(greyling);
 
             // Tools the villagers start with or fetch, and the world's wood and stone sources.
+            GameObject ItemOf(string name) => db.m_items.Find(i => i.name == name);
             GameObject Tool(string name, Skills.SkillType skill, int tier, float chop, float pickaxe)
             {
                 var go = Item(name, ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1);
@@ -156,19 +190,17 @@ namespace Villagers.Example
             }
             Tool("AxeStone", Skills.SkillType.Axes, 0, 15f, 0f);
             Tool("PickaxeAntler", Skills.SkillType.Pickaxes, 0, 0f, 15f);
-            Tool("Club", Skills.SkillType.Clubs, 0, 0f, 0f).GetComponent<ItemDrop>().m_itemData.m_shared.m_damages.m_blunt = 12f;
             var tree = Make("Beech1", typeof(ZNetView), typeof(BoxCollider), typeof(TreeBase));
             tree.GetComponent<TreeBase>().m_health = 30f;
-            tree.GetComponent<TreeBase>().m_dropWhenDestroyed.m_drops.Add(new DropTable.DropData { m_item = ObjectDB.instance.GetItemPrefab("Wood"), m_stackMin = 3 });
-            ZNetScene.instance.AddPrefab(tree);
+            tree.GetComponent<TreeBase>().m_dropWhenDestroyed.m_drops.Add(new DropTable.DropData { m_item = ItemOf("Wood"), m_stackMin = 3 });
+            scene.m_prefabs.Add(tree);
             var rock = Make("rock1", typeof(ZNetView), typeof(BoxCollider), typeof(MineRock));
             rock.GetComponent<MineRock>().m_health = 30f;
-            rock.GetComponent<MineRock>().m_dropItems.m_drops.Add(new DropTable.DropData { m_item = ObjectDB.instance.GetItemPrefab("Stone"), m_stackMin = 3 });
-            ZNetScene.instance.AddPrefab(rock);
+            rock.GetComponent<MineRock>().m_dropItems.m_drops.Add(new DropTable.DropData { m_item = ItemOf("Stone"), m_stackMin = 3 });
+            scene.m_prefabs.Add(rock);
 
             // A fire pit, a smelter and a crop with its seedling, for the villagers' upkeep jobs.
             foreach (var n in new[] { "Coal", "CopperOre", "Copper", "Carrot", "CarrotSeeds" }) Item(n, ItemDrop.ItemData.ItemType.Material, 50);
-            GameObject ItemOf(string name) => ObjectDB.instance.GetItemPrefab(name);
             var pit = Piece("fire_pit", typeof(Fireplace), typeof(WearNTear)).GetComponent<Fireplace>();
             pit.m_fuelItem = ItemOf("Wood").GetComponent<ItemDrop>();
             var smelter = Piece("smelter", typeof(Smelter), typeof(WearNTear)).GetComponent<Smelter>();
@@ -176,19 +208,19 @@ namespace Villagers.Example
             smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = ItemOf("CopperOre").GetComponent<ItemDrop>(), m_to = ItemOf("Copper").GetComponent<ItemDrop>() });
             // A flint axe crafted at the workbench, the one recipe the villagers' crafting can draw on.
             Tool("AxeFlint", Skills.SkillType.Axes, 1, 25f, 0f);
-            var axeRecipe = new Recipe { name = "Recipe_AxeFlint", m_item = ItemOf("AxeFlint").GetComponent<ItemDrop>(), m_craftingStation = ZNetScene.instance.GetPrefab("piece_workbench").GetComponent<CraftingStation>() };
+            var axeRecipe = new Recipe { name = "Recipe_AxeFlint", m_item = ItemOf("AxeFlint").GetComponent<ItemDrop>(), m_craftingStation = workbench };
             axeRecipe.m_resources = new[] { new Piece.Requirement { m_resItem = ItemOf("Wood").GetComponent<ItemDrop>(), m_amount = 4 }, new Piece.Requirement { m_resItem = ItemOf("Flint").GetComponent<ItemDrop>(), m_amount = 2 } };
-            ObjectDB.instance.m_recipes.Add(axeRecipe);
+            db.m_recipes.Add(axeRecipe);
             var crop = Make("Pickable_Carrot", typeof(ZNetView), typeof(BoxCollider), typeof(Pickable));
             crop.GetComponent<Pickable>().m_itemPrefab = ItemOf("Carrot");
-            ZNetScene.instance.AddPrefab(crop);
+            scene.m_prefabs.Add(crop);
             var sapling = Piece("sapling_carrot", typeof(Plant));
             sapling.GetComponent<Plant>().m_grownPrefabs = new[] { crop };
             sapling.GetComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = ItemOf("CarrotSeeds").GetComponent<ItemDrop>(), m_amount = 1 } };
-            ZNetScene.instance.AddPrefab(Make("CargoCrate", typeof(ZNetView), typeof(Container), typeof(BoxCollider)));
             var body = Make("Player", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider), typeof(Player), typeof(Skills), typeof(VisEquipment), typeof(ZSyncAnimation));
             body.GetComponent<ZNetView>().m_persistent = true;
-            ZNetScene.instance.AddPrefab(body);
+            new GameObject("Visual", typeof(Animator)).transform.SetParent(body.transform, false);
+            scene.m_prefabs.Add(body);
         }
 
         public static void Step(int frames = 1)

@@ -11,6 +11,13 @@ public class EnvMan : MonoBehaviour
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
 
+    public int GetDay() => m_debugTimeOfDay ? 0 : (int)(Time.time / m_dayLengthSec);
+
+    public float m_temperature = 15f;
+
+    public static bool IsCold() => instance != null && instance.m_temperature < 5f;
+    public static bool IsFreezing() => instance != null && instance.m_temperature < -5f;
+
     public float GetDayFraction()
     {
         if (m_debugTimeOfDay) return m_debugTime;

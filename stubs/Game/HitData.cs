@@ -5,13 +5,20 @@ public class HitData
 {
     public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
     public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact, Cart, Tree, Self, Structural, Turret, Boat, Stalagtite, Catapult, CinderFire, AshlandsOcean }
+    [System.Serializable]
+    public struct DamageModifiers
+    {
+        public DamageModifier m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+    }
+
     public DamageTypes m_damage;
+    public Skills.SkillType m_skill;
     public Vector3 m_point;
     public Vector3 m_dir;
     public Collider m_hitCollider;
     public short m_toolTier;
     public HitType m_hitType;
-    private ZDOID m_attacker;
+    public ZDOID m_attacker;
 
     public float GetTotalDamage() => m_damage.GetTotalDamage() + m_damage.m_chop + m_damage.m_pickaxe;
     public float GetTotalPhysicalDamage() => m_damage.m_damage + m_damage.m_blunt + m_damage.m_slash + m_damage.m_pierce;

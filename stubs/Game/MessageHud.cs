@@ -7,7 +7,7 @@ public class MessageHud : MonoBehaviour
     public static MessageHud instance;
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
-    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)
+    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool showNotifier = false, bool show = true)
     {
         if (Console.instance) Console.instance.Print(text); else Debug.Log(text);
     }

@@ -18,6 +18,8 @@ public class ZNetPeer
     public Vector3 m_refPos;
     public ZDOID m_characterID;
     public Vector3 GetRefPos() => m_refPos;
+    // A peer is ready once its connection is up.
+    public bool IsReady() => m_socket != null;
 }
 
 public class ZNet : MonoBehaviour
@@ -27,6 +29,8 @@ public class ZNet : MonoBehaviour
     public bool m_dedicated;
     public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     private readonly List<string> m_adminList = new List<string>();
+    public string m_worldName = "world";
+    public int m_simulationDistance = 4;
     private static long s_uid;
     private double m_netTime;
 
@@ -47,7 +51,10 @@ public class ZNet : MonoBehaviour
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
     public ZNetPeer GetServerPeer() => m_isServer ? null : (m_peers.Count > 0 ? m_peers[0] : null);
-    public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
+    public bool IsAdmin(string hostName) => ListContainsId(m_adminList, hostName);
+    private bool ListContainsId(List<string> list, string id) => list.Contains(id);
+    public string GetWorldName() => m_worldName;
+    public int GetSyncedSimulationDistance() => m_simulationDistance;
 
     // The point around which the world keeps zones loaded: the local player's position.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -57,9 +64,32 @@ public class ZNet : MonoBehaviour
     }
 
     private void SaveWorld(bool sync) { Debug.Log("World saved"); }
+
+    public struct PlayerInfo
+    {
+        public string m_name;
+        public string m_host;
+        public ZDOID m_characterID;
+        public bool m_publicPosition;
+        public Vector3 m_position;
+    }
+
+    public long GetServerPeerID() => GetUID();
+
+    /// <summary>The players of the session: the local ones, each with its character's id.</summary>
+    public List<PlayerInfo> GetPlayerList()
+    {
+        var list = new List<PlayerInfo>();
+        foreach (var p in Player.GetAllPlayers())
+        {
+            var view = p.GetComponent<ZNetView>();
+            list.Add(new PlayerInfo { m_name = p.GetPlayerName(), m_characterID = view != null && view.IsValid() ? view.GetZDO().m_uid : ZDOID.None, m_position = p.transform.position, m_publicPosition = true });
+        }
+        return list;
+    }
 }
 
-public struct ZDOID : IEquatable<ZDOID>
+public struct ZDOID : IEquatable<ZDOID>, IComparable<ZDOID>
 {
     public static readonly ZDOID None = default;
     public long UserID { get; }
@@ -69,6 +99,7 @@ public struct ZDOID : IEquatable<ZDOID>
     public bool Equals(ZDOID o) => UserID == o.UserID && ID == o.ID;
     public override bool Equals(object o) => o is ZDOID z && Equals(z);
     public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID;
+    public int CompareTo(ZDOID other) => UserID != other.UserID ? UserID.CompareTo(other.UserID) : ID.CompareTo(other.ID);
     public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
     public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
     public override string ToString() => UserID + ":" + ID;
@@ -91,6 +122,19 @@ public class ZDO
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 p) => m_position = p;
     public void SetRotation(Quaternion r) => m_rotation = r;
+
+    /// <summary>The pair of keys a ZDOID is stored under (its user and its id).</summary>
+    public static KeyValuePair<int, int> GetHashZDOID(string name) =>
+        new KeyValuePair<int, int>((name + "_u").GetStableHashCode(), (name + "_i").GetStableHashCode());
+    public void Set(KeyValuePair<int, int> hash, ZDOID id) { m_values[hash.Key] = id.UserID; m_values[hash.Value] = (long)id.ID; }
+    public ZDOID GetZDOID(KeyValuePair<int, int> hash) =>
+        m_values.TryGetValue(hash.Key, out var u) && m_values.TryGetValue(hash.Value, out var i) ? new ZDOID((long)u, (uint)(long)i) : ZDOID.None;
+    public void Set(string name, byte[] v) => m_values[name.GetStableHashCode()] = v;
+    public void Set(int hash, byte[] v) => m_values[hash] = v;
+    public byte[] GetByteArray(string name, byte[] def = null) => Get(name.GetStableHashCode(), def);
+    public byte[] GetByteArray(int hash, byte[] def = null) => Get(hash, def);
+    public void Set(int hash, Quaternion v) => m_values[hash] = v;
+    public Quaternion GetQuaternion(int hash, Quaternion def) => Get(hash, def);
     public int GetPrefab() => m_prefab;
     public void SetPrefab(int p) => m_prefab = p;
     public long GetOwner() => m_owner;
@@ -134,7 +178,7 @@ public class ZDOMan
     public static ZDOMan instance;
     private static readonly long s_sessionID = new System.Random().Next(1, int.MaxValue);
     private uint m_nextId;
-    private readonly Dictionary<ZDOID, ZDO> m_objects = new Dictionary<ZDOID, ZDO>();
+    private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
 
     public ZDOMan() { instance = this; }
     public static long GetSessionID() => s_sessionID;
@@ -145,14 +189,23 @@ public class ZDOMan
         zdo.SetPosition(position);
         zdo.SetPrefab(prefab);
         zdo.SetOwner(s_sessionID);
-        m_objects[zdo.m_uid] = zdo;
+        m_objectsByID[zdo.m_uid] = zdo;
         return zdo;
     }
-    public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : (m_objects.TryGetValue(id, out var z) ? z : null);
+    // The ZDOs whose zone lies within `area` zones of the given one.
+    public void FindSectorObjects(Vector2s sector, int area, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects)
+    {
+        foreach (var z in m_objectsByID.Values)
+        {
+            var s = ZoneSystem.GetZone(z.GetPosition());
+            if (Math.Abs(s.x - sector.x) <= area && Math.Abs(s.y - sector.y) <= area) sectorObjects.Add(z);
+        }
+    }
+    public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : (m_objectsByID.TryGetValue(id, out var z) ? z : null);
     public void ForceSendZDO(long peerID, ZDOID id) { }
     public void DestroyZDO(ZDO zdo)
     {
-        if (zdo == null || !m_objects.Remove(zdo.m_uid)) return;
+        if (zdo == null || !m_objectsByID.Remove(zdo.m_uid)) return;
         var inst = ZNetScene.instance ? ZNetScene.instance.FindInstance(zdo) : null;
         if (inst) ZNetScene.instance.Forget(inst);
     }
@@ -161,8 +214,8 @@ public class ZDOMan
     public bool GetAllZDOsWithPrefabIterative(string prefab, List<ZDO> zdos, ref int index)
     {
         int hash = prefab.GetStableHashCode();
-        foreach (var z in m_objects.Values) if (z.GetPrefab() == hash && !zdos.Contains(z)) zdos.Add(z);
-        index = m_objects.Count;
+        foreach (var z in m_objectsByID.Values) if (z.GetPrefab() == hash && !zdos.Contains(z)) zdos.Add(z);
+        index = m_objectsByID.Count;
         return true;
     }
 }
@@ -185,6 +238,10 @@ public class ZPackage
     public void Write(string v) => m_writer.Write(v ?? "");
     public void Write(byte[] v) { m_writer.Write(v.Length); m_writer.Write(v); }
     public void Write(Vector3 v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
+    public void Write(uint v) => m_writer.Write(v);
+    public void Write(Quaternion v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); m_writer.Write(v.w); }
+    public void Write(ZDOID v) { m_writer.Write(v.UserID); m_writer.Write(v.ID); }
+    public void Write(ZPackage p) => Write(p.GetArray());
 
     public int ReadInt() => m_reader.ReadInt32();
     public float ReadSingle() => m_reader.ReadSingle();
@@ -192,6 +249,13 @@ public class ZPackage
     public string ReadString() => m_reader.ReadString();
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
     public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
+    public uint ReadUInt() => m_reader.ReadUInt32();
+    public long ReadLong() => m_reader.ReadInt64();
+    public Quaternion ReadQuaternion() => new Quaternion(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
+    public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
+    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
+    public void SetPos(int pos) => m_stream.Position = pos;
+    public int GetPos() => (int)m_stream.Position;
 
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
     public string GetBase64() => Convert.ToBase64String(GetArray());

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI and TMPro: widgets keep their values and events; nothing is drawn.
+// Stand-in for UnityEngine.UI, UnityEngine.Events and UnityEngine.EventSystems: widgets keep their values and events; a click runs the listeners; nothing is drawn.
 using System.Collections.Generic;
 using UnityEngine.Events;
 
@@ -27,14 +27,16 @@ namespace UnityEngine.Events
     public class UnityEvent
     {
         private readonly List<UnityAction> _calls = new List<UnityAction>();
-        public void AddListener(UnityAction a) => _calls.Add(a);
+        public void AddListener(UnityAction a) { if (a != null) _calls.Add(a); }
+        public void RemoveListener(UnityAction a) => _calls.Remove(a);
         public void RemoveAllListeners() => _calls.Clear();
         public void Invoke() { foreach (var a in _calls.ToArray()) a(); }
     }
     public class UnityEvent<T>
     {
         private readonly List<UnityAction<T>> _calls = new List<UnityAction<T>>();
-        public void AddListener(UnityAction<T> a) => _calls.Add(a);
+        public void AddListener(UnityAction<T> a) { if (a != null) _calls.Add(a); }
+        public void RemoveListener(UnityAction<T> a) => _calls.Remove(a);
         public void RemoveAllListeners() => _calls.Clear();
         public void Invoke(T v) { foreach (var a in _calls.ToArray()) a(v); }
     }
@@ -42,8 +44,22 @@ namespace UnityEngine.Events
     public delegate void UnityAction<T>(T arg);
 }
 
+namespace UnityEngine.EventSystems
+{
+    public class UIBehaviour : MonoBehaviour { }
+    public class EventSystem : UIBehaviour
+    {
+        public static EventSystem current { get; set; }
+        public GameObject currentSelectedGameObject { get; private set; }
+        public void SetSelectedGameObject(GameObject go) => currentSelectedGameObject = go;
+    }
+    public interface IEventSystemHandler { }
+}
+
 namespace UnityEngine.UI
 {
+    using UnityEngine.EventSystems;
+
     public struct ColorBlock
     {
         public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
@@ -51,10 +67,50 @@ namespace UnityEngine.UI
         public static ColorBlock defaultColorBlock => new ColorBlock { normalColor = Color.white, highlightedColor = Color.white, pressedColor = Color.white, selectedColor = Color.white, disabledColor = Color.white, colorMultiplier = 1f, fadeDuration = 0.1f };
     }
 
-    public class Graphic : MonoBehaviour
+    public class Graphic : UIBehaviour
     {
         public Color color { get; set; } = Color.white;
+        public bool raycastTarget { get; set; } = true;
+        public Material material { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
+        public Canvas canvas => GetComponentInParent<Canvas>();
+    }
+
+    public class MaskableGraphic : Graphic { public bool maskable { get; set; } = true; }
+
+    public class Image : MaskableGraphic
+    {
+        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
+        public Sprite sprite { get; set; }
+        public Type type { get; set; }
+        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
+        public int fillOrigin { get; set; }
+        public float fillAmount { get => _fill; set => _fill = Mathf.Clamp01(value); }
+        private float _fill = 1f;
+        public bool preserveAspect { get; set; }
+    }
+
+    public class RawImage : MaskableGraphic
+    {
+        public Texture texture { get; set; }
+        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
+    }
+
+    public class BaseMeshEffect : UIBehaviour { }
+    public class Shadow : BaseMeshEffect
+    {
+        public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
+        public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
+    }
+    public class Outline : Shadow { }
+
+    public struct SpriteState
+    {
+        public Sprite highlightedSprite { get; set; }
+        public Sprite pressedSprite { get; set; }
+        public Sprite selectedSprite { get; set; }
+        public Sprite disabledSprite { get; set; }
     }
 
     public class Text : Graphic
@@ -81,16 +137,36 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Selectable : MonoBehaviour
+    public class Selectable : UIBehaviour
     {
+        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public Transition transition { get; set; } = Transition.ColorTint;
+        public SpriteState spriteState { get; set; }
+        public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
+        public Graphic targetGraphic { get; set; }
         public bool interactable { get; set; } = true;
+        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
+        public virtual void Select() { if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject); }
+        public bool IsInteractable() => interactable && isActiveAndEnabled;
     }
 
     public class Button : Selectable
     {
         public class ButtonClickedEvent : UnityEvent { }
-        public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
+        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
     }
+
+    public class GraphicRaycaster : UIBehaviour { }
+
+    public class CanvasScaler : UIBehaviour
+    {
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public ScaleMode uiScaleMode { get; set; }
+        public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
+        public float matchWidthOrHeight { get; set; }
+        public float scaleFactor { get; set; } = 1f;
+    }
+
 
     public class InputField : Selectable
     {
@@ -143,31 +219,4 @@ namespace UnityEngine.UI
     }
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 
-}
-
-namespace TMPro
-{
-    using UnityEngine;
-
-    public enum TextAlignmentOptions { Center = 514, Left = 513, Right = 516, Top = 258, Bottom = 1026 }
-
-    public class TMP_FontAsset : Object { }
-
-    public static class TMP_Settings
-    {
-        public static TMP_FontAsset defaultFontAsset { get; set; }
-    }
-
-    public class TextMeshPro : Component
-    {
-        public string text { get; set; } = "";
-        public TMP_FontAsset font { get; set; }
-        public float fontSize { get; set; } = 36f;
-        public Color color { get; set; } = Color.white;
-        public TextAlignmentOptions alignment { get; set; }
-        public Color outlineColor { get; set; } = Color.black;
-        public float outlineWidth { get; set; }
-        public RectTransform rectTransform => transform as RectTransform;
-        public bool enabled { get; set; } = true;
-    }
 }

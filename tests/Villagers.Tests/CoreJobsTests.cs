@@ -6,8 +6,11 @@ using Xunit;
 namespace Villagers.Tests
 {
     // Each job runs around its own spot, far (over 250 m) from the others, so villages never meet.
-    public class CoreJobsTests
+    public class CoreJobsTests : System.IDisposable
     {
+        // Each test hands the player back at the origin, where the world started.
+        public void Dispose() => StandAt(0f);
+
         // Stands the player at a spot facing north; `spawn` then places things 2 m ahead.
         private static void StandAt(float x, float z = 0f)
         {
@@ -23,6 +26,13 @@ namespace Villagers.Tests
             Session.Type("spawn " + prefab);
             return Object.FindObjectsOfType<T>().Where(c => !before.Contains(c))
                 .OrderBy(c => Vector3.Distance(c.transform.position, Player.m_localPlayer.transform.position)).First();
+        }
+
+        // Takes a grave this test queued off its stone and out of the census, so it never returns into another test.
+        private static void ForgetGrave(VillageStone stone, string name)
+        {
+            stone.Nv.GetZDO().Set("vv_graves", string.Join(";", stone.Graves().Where(g => g.name != name).Select(g => g.Ser())));
+            Census.Forget(name);
         }
 
         private static string ItemName(string prefab) => ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
@@ -55,6 +65,7 @@ namespace Villagers.Tests
             Session.Type("vv_grave Ghostly 5");
             Assert.Contains(stone.Graves(), g => g.name == "Ghostly");
             Assert.Contains("Ghostly: back in", stone.GetHoverText());
+            ForgetGrave(stone, "Ghostly");
         }
 
         [Fact]
@@ -401,7 +412,7 @@ namespace Villagers.Tests
             Assert.Contains("Tier 4 (Mountain)  Perk: " + (v.Trait == 0 ? "None" : v.TraitName), text);
             Assert.Contains("Gear: ", text);
             Assert.Contains("armorragschest", text);
-            Assert.Contains("Carrying: 3 ", text);
+            Assert.Matches("Carrying: [^\\n]*\\b3 [^,\\n]*resin", text);
 
             // The window's Reset button sends a villager stuck far out back to the stone.
             v.transform.position = stone.transform.position + new Vector3(120f, 0f, 0f);
@@ -497,6 +508,7 @@ namespace Villagers.Tests
             var grave = pins.Single(p => p.m_name.StartsWith("Hrafn (dead, back in "));
             Assert.Equal(Minimap.PinType.Death, grave.m_type);
             Assert.Equal(stone.transform.position, grave.m_pos);
+            ForgetGrave(stone, "Hrafn");
         }
 
         [Fact]
@@ -537,6 +549,7 @@ namespace Villagers.Tests
 
                 Flag("vv_requeue.flag", "Ormhild f");
                 Assert.Contains(keeper.Graves(), g => g.name == "Ormhild" && g.female == 1);
+                ForgetGrave(keeper, "Ormhild");
 
                 Flag("vv_expedition.flag", "recall " + recruit.Npc);
                 Assert.True(World.Logged("[Villagers][expedition] test flag: recall " + recruit.Npc + " -> "));
