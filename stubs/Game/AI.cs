@@ -96,7 +96,9 @@ public class BaseAI : MonoBehaviour
             m_lastFindPathResult = Pathfinding.instance ? Pathfinding.instance.GetPath(transform.position, point, m_path, m_pathAgentType) : false;
             if (!m_lastFindPathResult) m_path.Clear();
         }
-        while (m_path.Count > 0 && Utils.DistanceXZ(m_path[0], transform.position) < 0.5f) m_path.RemoveAt(0);
+        // A corner within this frame's step is reached (a fast frame would otherwise overshoot it and turn back).
+        float step = (run ? m_character.m_runSpeed : m_character.m_walkSpeed) * dt;
+        while (m_path.Count > 0 && Utils.DistanceXZ(m_path[0], transform.position) < Mathf.Max(0.5f, step)) m_path.RemoveAt(0);
         MoveTowards((m_path.Count > 0 ? m_path[0] : point) - transform.position, run);
         return false;
     }

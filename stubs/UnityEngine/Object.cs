@@ -138,6 +138,16 @@ namespace UnityEngine
                     return nl;
                 }
             }
+            // Other collections (lists of values, dictionaries, sets) are copied too, so a clone never shares one with its original.
+            if (v is IDictionary d && v.GetType().IsGenericType)
+            {
+                var nd = (IDictionary)Activator.CreateInstance(v.GetType());
+                foreach (DictionaryEntry e in d) nd[e.Key] = e.Value;
+                return nd;
+            }
+            if (v != null && v.GetType().IsGenericType && (v is IList || v.GetType().GetGenericTypeDefinition() == typeof(HashSet<>)))
+                return Activator.CreateInstance(v.GetType(), v);
+            if (v is Array va) return va.Clone();
             if (v != null && IsCopiedData(v.GetType()))
             {
                 var copy = Activator.CreateInstance(v.GetType(), true);
