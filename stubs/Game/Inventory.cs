@@ -59,7 +59,8 @@ public class Inventory
         }
         while (left > 0 && FindEmptySlot(out var pos))
         {
-            var part = item.Clone();
+            // An item that goes whole into one slot is kept itself, as the game keeps it (callers equip what they added).
+            var part = left == item.m_stack && left <= item.m_shared.m_maxStackSize ? item : item.Clone();
             part.m_stack = Math.Min(left, item.m_shared.m_maxStackSize);
             part.m_gridPos = pos;
             m_inventory.Add(part);

@@ -59,7 +59,7 @@ namespace Villagers.Tests
 
             Session.Type("vv_clear");
             bed.GetComponent<ZNetView>().Destroy();
-            if (ownStone) VillageStone.All.Single(s => s).GetComponent<ZNetView>().Destroy();
+            if (ownStone) VillageStone.Nearest(Player.m_localPlayer.transform.position).GetComponent<ZNetView>().Destroy();
             Session.Step();
         }
     }

@@ -41,7 +41,7 @@ namespace Villagers.Tests
             int served = Session.Servers.Served;
 
             Session.Type("vv_clear");
-            bool ownStone = VillageStone.All.Count(s => s) == 0;
+            bool ownStone = !VillageStone.Nearest(player.transform.position);
             if (ownStone) Session.Type("spawn vv_village_stone");
             Session.Type("vv_spawn 1");
             var v = VillagersApi.AllVillagers().Single();
@@ -74,7 +74,7 @@ namespace Villagers.Tests
 
             player.transform.position = home;
             Session.Type("vv_clear");
-            if (ownStone) VillageStone.All.Single(s => s).GetComponent<ZNetView>().Destroy();
+            if (ownStone) VillageStone.Nearest(home).GetComponent<ZNetView>().Destroy();
             Session.Step();
         }
     }
