@@ -15,6 +15,8 @@ namespace Villagers.Example
         public const float FrameSeconds = 0.05f;
         public static bool Started { get; private set; }
         public static string Root { get; private set; }
+        /// <summary>The stand-in for the outside servers, on a free loopback port.</summary>
+        public static global::Servers.Host Servers { get; private set; }
 
         /// <summary>Each line the console, chat and log print.</summary>
         public static event Action<string> Output;
@@ -41,6 +43,10 @@ namespace Villagers.Example
             Paths.SetRoot(Root, AppContext.BaseDirectory);
             Application.logMessageReceived += (m, st, t) => Emit(m);
             Terminal.Printed += Emit;
+
+            // The outside servers the plug-ins call, on this machine, named in their config files before they load.
+            Servers = global::Servers.Host.Start();
+            new BepInEx.Configuration.ConfigFile(Path.Combine(Paths.ConfigPath, "valheimnet.villagers.net.cfg"), false).Bind("LLM", "Url", Servers.ChatUrl).Value = Servers.ChatUrl;
 
             Chainloader.Start(PluginFiles());
             StartWorld();
@@ -153,6 +159,21 @@ namespace Villagers.Example
             Piece("wood_beam", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer))
                 .GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Piece")) { name = "woodwall" };
             scene.m_prefabs.Add(Make("CargoCrate", typeof(ZNetView), typeof(Container), typeof(BoxCollider)));
+            // Creatures and the item stand that Villagers.Net keys on by prefab name: a boss and two monster families.
+            GameObject Creature(string name, float health)
+            {
+                var go = Make(name);
+                go.AddComponent<ZNetView>();
+                var c = go.AddComponent<Character>();
+                c.m_name = name;
+                c.m_health = health;
+                scene.m_prefabs.Add(go);
+                return go;
+            }
+            Creature("Eikthyr", 500f).GetComponent<Character>().m_boss = true;
+            Creature("Greydwarf", 40f);
+            Creature("Troll", 600f);
+            Piece("itemstand", typeof(ItemStand));
             var body = Make("Player", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider), typeof(Player), typeof(Skills), typeof(VisEquipment), typeof(ZSyncAnimation));
             body.GetComponent<ZNetView>().m_persistent = true;
             new GameObject("Visual", typeof(Animator)).transform.SetParent(body.transform, false);

@@ -43,6 +43,7 @@ public class Character : MonoBehaviour, Hoverable
         m_baseAI = GetComponent<BaseAI>();
         m_visEquipment = GetComponent<VisEquipment>();
         m_seman = new SEMan();
+        if (m_nview && m_nview.GetZDO() != null && m_nview.GetZDO().GetFloat(ZDOVars.s_maxHealth, -1f) < 0f) m_nview.GetZDO().Set(ZDOVars.s_maxHealth, m_health);
         if (m_nview && m_nview.GetZDO() != null && m_nview.GetZDO().GetFloat(ZDOVars.s_health, -1f) < 0f) m_nview.GetZDO().Set(ZDOVars.s_health, GetMaxHealth());
     }
     protected virtual void OnDestroy() { s_characters.Remove(this); }

@@ -270,8 +270,12 @@ public class ZRoutedRpc
     private readonly bool m_server;
     private readonly Dictionary<int, Action<long, object[]>> m_functions = new Dictionary<int, Action<long, object[]>>();
 
+    // The id calls leave from: this process's own, or a remote peer's while the process plays that peer's end.
+    private long m_id;
+
     public ZRoutedRpc(bool server) { m_server = server; instance = this; }
 
+    public void SetUID(long uid) => m_id = uid;
     public long GetServerPeerID() => ZNet.GetUID();
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = (s, a) => f(s);
@@ -281,11 +285,12 @@ public class ZRoutedRpc
 
     public void InvokeRoutedRPC(long target, string method, params object[] args)
     {
-        if (target != Everybody && target != ZNet.GetUID()) return;
+        // A connected peer's end runs the same plug-ins in this process, so a call to it reaches the local handler too.
+        if (target != Everybody && target != ZNet.GetUID() && (!ZNet.instance || ZNet.instance.GetPeer(target) == null)) return;
         if (!m_functions.TryGetValue(method.GetStableHashCode(), out var f)) return;
         var copy = new object[args.Length];
         for (int i = 0; i < args.Length; i++) copy[i] = args[i] is ZPackage p ? new ZPackage(p.GetArray()) : args[i];
-        f(ZNet.GetUID(), copy);
+        f(m_id != 0 ? m_id : ZNet.GetUID(), copy);
     }
     public void InvokeRoutedRPC(string method, params object[] args) => InvokeRoutedRPC(GetServerPeerID(), method, args);
 }
