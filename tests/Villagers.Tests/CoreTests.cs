@@ -56,12 +56,13 @@ namespace Villagers.Tests
         public void AdminCommandsReachTheServerAndSpawnVillagersAtTheStone()
         {
             World.Boot();
-            int before = VillagersApi.AllVillagers().Length;
+            var before = VillagersApi.AllVillagers();
             Session.Type("spawn vv_village_stone");
-            var stone = UnityEngine.Object.FindObjectsOfType<VillageStone>().Single();
+            // Other tests place their stones at spots of their own.
+            var stone = UnityEngine.Object.FindObjectsOfType<VillageStone>().OrderBy(s => Vector3.Distance(s.transform.position, Player.m_localPlayer.transform.position)).First();
             Session.Type("vv_spawn 2");
-            var spawned = VillagersApi.AllVillagers();
-            Assert.Equal(before + 2, spawned.Length);
+            var spawned = VillagersApi.AllVillagers().Except(before).ToArray();
+            Assert.Equal(2, spawned.Length);
             Assert.All(spawned, v => Assert.True(Vector3.Distance(v.transform.position, stone.transform.position) < 8f));
 
             Session.Type("vv_status");

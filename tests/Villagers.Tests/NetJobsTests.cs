@@ -51,7 +51,8 @@ namespace Villagers.Tests
         private static string Said(string speaker)
         {
             lock (Session.Lines)
-                return Session.Lines.LastOrDefault(l => l.StartsWith("[ValheimNet] " + speaker + ": "))?.Substring(15 + speaker.Length);
+                return Session.Lines.Where(l => l.StartsWith("[ValheimNet] " + speaker + ": ")).Select(l => l.Substring(15 + speaker.Length))
+                    .LastOrDefault(l => !l.Contains("personality "));
         }
 
         // Stands the player at a spot of its own and places a Village Stone with villagers there.
@@ -81,6 +82,18 @@ namespace Villagers.Tests
         {
             NetPlugin.CfgPerMin.Value = perMinute;
             NetPlugin.ApplyConfig();
+        }
+
+        // Whether the line is one of the line bank's for the key, with its slots filled.
+        private static bool FromBank(string line, string keyPrefix, params string[] fills)
+        {
+            foreach (var l in File.ReadAllLines(Path.Combine(NetPlugin.ConfigDir, "lines.txt")).Where(l => l.StartsWith(keyPrefix)))
+            {
+                string t = l.Substring(l.IndexOf('|') + 1).Trim();
+                for (int i = 0; i + 1 < fills.Length; i += 2) t = t.Replace("{" + fills[i] + "}", fills[i + 1]);
+                if (t == line) return true;
+            }
+            return false;
         }
 
         [Fact]
@@ -129,6 +142,208 @@ namespace Villagers.Tests
             finally
             {
                 if (peer != null) ZNet.instance.m_peers.Remove(peer);
+                Limit(4);
+                Player.m_localPlayer.transform.position = home;
+            }
+        }
+
+        [Fact]
+        public void VillagersGetPersonasMoodsChatterAndReplies()
+        {
+            World.Boot();
+            var home = Player.m_localPlayer.transform.position;
+            float interval = NetPlugin.CfgInterval.Value;
+            Limit(30);
+            try
+            {
+                var vs = Village(new Vector3(0f, 0f, 400f), 2);
+                VillagerBrain a = vs[0], b = vs[1];
+                string an = Villages.Name(a), bn = Villages.Name(b);
+                var za = a.NView.GetZDO();
+
+                // A persona and voice, kept in personas.txt and restored by name.
+                string pers = Villages.Pers(a), voice = Villages.Voice(a);
+                Assert.True(Personas.IsValid(pers));
+                Assert.StartsWith("kokoro:", voice);
+                Assert.Contains(an + "|" + pers + "|" + voice, File.ReadAllLines(Path.Combine(NetPlugin.ConfigDir, ZNet.instance.GetWorldName(), "personas.txt")));
+                za.Set("vn_pers", ""); za.Set("vn_voice", "");
+                Session.Step(30);
+                Assert.Equal(pers, Villages.Pers(a));
+                Assert.Equal(voice, Villages.Voice(a));
+                Assert.True(World.Logged(an + ": restored personality " + pers));
+                // The day's mood.
+                Assert.True(World.Logged(an + " wakes up "));
+                Assert.Equal(Villages.Today, za.GetInt("vn_mood_day", -1));
+
+                // Ambient chatter near the player, written by the LLM.
+                NetPlugin.CfgInterval.Value = 1f;
+                Assert.True(StepUntil(() => Said(an) != null || Said(bn) != null, 3000));
+                Assert.StartsWith("You said: Say something to yourself", Said(an) ?? Said(bn));
+                NetPlugin.CfgInterval.Value = interval;
+
+                // Chat within 8 m: the nearest villager answers.
+                Player.m_localPlayer.transform.position = b.transform.position;
+                Chat.instance.SendText(Talker.Type.Normal, "how goes the work");
+                Assert.True(StepUntil(() => Said(bn) == "You said: how goes the work? Aye, work indeed."));
+
+                // Events: a boss killed, a villager badly hurt, a friend died.
+                Session.Type("vn_mood " + an + " content");
+                Session.Type("vn_mood " + bn + " content");
+                Session.Type("vv_mob Eikthyr");
+                Hurt(Nearest<Character>("Eikthyr"), 100000f, Player.m_localPlayer);
+                Session.Step(5);
+                Assert.Equal("happy", Villages.Mood(a));
+                Assert.Equal("the Eikthyr was slain", Villages.Why(b));
+                Assert.True(StepUntil(() => World.Logged(": You said: The players just killed the boss Eikthyr. Celebrate? Aye, Celebrate indeed.")));
+                Hurt(b.Body, b.Body.GetMaxHealth() * 0.7f);
+                Assert.True(StepUntil(() => Said(bn) == "You said: You just got badly hurt? Aye, hurt indeed."));
+                Assert.Equal("hurt", Villages.Mood(b));
+                Hurt(a.Body, 100000f);
+                Assert.True(StepUntil(() => Said(bn) == "You said: Your fellow villager " + an + " just died. React? Aye, React indeed."));
+                Assert.Equal("grieving", Villages.Mood(b));
+                Assert.Equal(an + " died", Villages.Why(b));
+
+                // With the LLM off, and when it fails, the line comes from the line bank.
+                NetPlugin.CfgLlm.Value = false;
+                NetPlugin.ApplyConfig();
+                Session.Type("vn_chatter " + bn);
+                Assert.True(FromBank(Said(bn), "villager.", "name", bn, "friend", an), Said(bn));
+                int said = Count("[ValheimNet] " + bn + ": ");
+                NetPlugin.CfgLlm.Value = true;
+                NetPlugin.CfgUrl.Value = "http://127.0.0.1:1/v1/chat/completions";
+                NetPlugin.ApplyConfig();
+                int failed = Llm.Failed;
+                Session.Type("vn_chatter " + bn);
+                Assert.True(StepUntil(() => Llm.Failed > failed && Count("[ValheimNet] " + bn + ": ") > said));
+                Assert.True(FromBank(Said(bn), "villager.", "name", bn, "friend", an));
+            }
+            finally
+            {
+                NetPlugin.CfgInterval.Value = interval;
+                NetPlugin.CfgLlm.Value = true;
+                NetPlugin.CfgUrl.Value = Session.Servers.ChatUrl;
+                Limit(4);
+                Llm.DownUntil = DateTime.MinValue;
+                Player.m_localPlayer.transform.position = home;
+            }
+        }
+
+        // The last line a trophy head said that is one of the bank's lines for the event.
+        private static string Trophy(string ev)
+        {
+            lock (Session.Lines)
+                return Session.Lines.Where(l => l.StartsWith("[ValheimNet] ") && l.Contains(" (trophy): ")).Select(l => l.Substring(l.IndexOf(" (trophy): ") + 11))
+                    .LastOrDefault(l => new[] { "eikthyr", "elder", "generic" }.Any(k => FromBank(l, "trophy." + k + "." + ev, "player", "Astrid")));
+        }
+
+        [Fact]
+        public void BossesTrophiesAndMonstersTalk()
+        {
+            World.Boot();
+            var home = Player.m_localPlayer.transform.position;
+            var at = new Vector3(0f, 0f, -400f);
+            ZNetPeer peer = null;
+            Limit(30);
+            try
+            {
+                // A boss: taunts on spawn, at a health step, on a player's death, answers chat, and dies.
+                Player.m_localPlayer.transform.position = at;
+                peer = Join("Astrid", at);
+                Session.Type("vv_mob Eikthyr");
+                Assert.True(World.Logged("Eikthyr (spawn): "));
+                var boss = Nearest<Character>("Eikthyr");
+                Hurt(boss, boss.GetMaxHealth() * 0.55f, Player.m_localPlayer);
+                Assert.True(StepUntil(() => World.Logged("Eikthyr (hp50): ")));
+                Up(peer, "pdeath");
+                Assert.True(World.Logged("Eikthyr (pdeath): "));
+                Chat.instance.SendText(Talker.Type.Normal, "you are small");
+                Assert.True(StepUntil(() => World.Logged("Eikthyr (reply to Player): You said: you are small? Aye, small indeed.")));
+                Hurt(boss, 100000f, Player.m_localPlayer);
+                Session.Step(2);
+                Assert.True(World.Logged("Eikthyr (death): "));
+
+                // Trophy heads on item stands: a newcomer is greeted, heads bicker, roast a respawn, answer chat.
+                Session.Type("spawn itemstand 2");
+                var stands = UnityEngine.Object.FindObjectsOfType<ItemStand>().OrderBy(s => Vector3.Distance(s.transform.position, at)).Take(2).ToArray();
+                ((ZNetView)World.Get(stands[0], "m_nview")).GetZDO().Set("item", "TrophyEikthyr");
+                Session.Step(80);
+                ((ZNetView)World.Get(stands[1], "m_nview")).GetZDO().Set("item", "TrophyTheElder");
+                Assert.True(StepUntil(() => World.Logged("trophy placed: The Elder")));
+                Assert.True(StepUntil(() => World.Logged("Eikthyr (trophy): ")));
+                Assert.True(StepUntil(() => World.Logged("(trophy): You said: Mock "), 400));
+                Assert.True(StepUntil(() => World.Logged("(trophy): You said: You said: Mock "), 200));
+                Assert.True(StepUntil(() => Trophy("idle") != null, 2400));
+                Up(peer, "respawn");
+                Assert.Contains("Astrid", Trophy("respawn"));
+                Chat.instance.SendText(Talker.Type.Normal, "nice antlers");
+                Assert.True(StepUntil(() => World.Logged("(trophy): You said: nice antlers? Aye, antlers indeed.")));
+
+                // Monsters: aggro, hitting the player, low health, answering chat, a kill and a death.
+                at += new Vector3(60f, 0f, 0f);
+                Player.m_localPlayer.transform.position = peer.m_refPos = at;
+                Session.Type("vv_mob Greydwarf 3");
+                var gs = UnityEngine.Object.FindObjectsOfType<Character>().Where(c => Utils.GetPrefabName(c.gameObject) == "Greydwarf" && Vector3.Distance(c.transform.position, at) < 10f).ToArray();
+                Session.Step(80);
+                gs[0].GetNView().GetZDO().Set(ZDOVars.s_alert, true);
+                Assert.True(StepUntil(() => World.Logged("Greydwarf (aggro): ")));
+                Session.Step(170);
+                Hurt(Player.m_localPlayer, 1f, gs[1]);
+                Assert.True(World.Logged("Greydwarf (hit): "));
+                Session.Step(170);
+                Hurt(gs[2], gs[2].GetMaxHealth() * 0.8f, Player.m_localPlayer);
+                Assert.True(StepUntil(() => World.Logged("Greydwarf (lowhp): ")));
+                Chat.instance.SendText(Talker.Type.Normal, "your mother was a stump");
+                Assert.True(StepUntil(() => World.Logged("Greydwarf (reply): You said: your mother was a stump? Aye, stump indeed."), 400));
+                Up(peer, "mkill", Patches.Zid(gs[0].GetNView().GetZDO().m_uid));
+                Assert.True(World.Logged("Greydwarf (kill): "));
+                Hurt(gs[1], 100000f, Player.m_localPlayer);
+                Session.Step(2);
+                Assert.True(World.Logged("Greydwarf (death): "));
+            }
+            finally
+            {
+                if (peer != null) ZNet.instance.m_peers.Remove(peer);
+                Limit(4);
+                Player.m_localPlayer.transform.position = home;
+            }
+        }
+
+        [Fact]
+        public void LinesReachPlayersThatSaidHelloWithinRange()
+        {
+            World.Boot();
+            var home = Player.m_localPlayer.transform.position;
+            var peers = new List<ZNetPeer>();
+            Limit(30);
+            try
+            {
+                var v = Village(new Vector3(-400f, 0f, 0f), 1).Single();
+                string name = Villages.Name(v), tag = "<color=#ffd966>" + name + "</color>: ";
+                peers.Add(Join("Sigrid", v.transform.position));
+                peers.Add(Join("Ulf", v.transform.position));
+                Up(peers[0], "hello", NetPlugin.Version);
+
+                // The host shows the line, and so does the client of the one peer that said hello.
+                int shown = Count(tag);
+                Session.Type("vn_chatter " + name);
+                Assert.True(StepUntil(() => Count(tag) >= shown + 2));
+                Session.Step(5);
+                Assert.Equal(shown + 2, Count(tag));
+                string line = Said(name);
+                Assert.Contains(Chat.instance.m_npcTexts, t => t.m_talker == v.gameObject && t.m_text == line && t.m_cullDistance == 30f);
+
+                // Out of the villager range nothing is shown, though the line is said.
+                Player.m_localPlayer.transform.position = v.transform.position + Vector3.forward * 60f;
+                int said = Count("[ValheimNet] " + name + ": ");
+                shown = Count(tag);
+                Session.Type("vn_chatter " + name);
+                Assert.True(StepUntil(() => Count("[ValheimNet] " + name + ": ") > said));
+                Session.Step(5);
+                Assert.Equal(shown, Count(tag));
+            }
+            finally
+            {
+                foreach (var p in peers) ZNet.instance.m_peers.Remove(p);
                 Limit(4);
                 Player.m_localPlayer.transform.position = home;
             }
