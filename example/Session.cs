@@ -44,8 +44,10 @@ namespace Villagers.Example
             Application.logMessageReceived += (m, st, t) => Emit(m);
             Terminal.Printed += Emit;
 
-            // The outside servers the plug-ins call, on this machine, named in their config files before they load.
+            // The outside servers the plug-ins call, on this machine, named in their config files before they load:
+            // text generation for the talk plug-in, chat completions for Villagers.Net.
             Servers = global::Servers.Host.Start();
+            new BepInEx.Configuration.ConfigFile(Path.Combine(Paths.ConfigPath, "milano.villagers.talk.cfg"), false).Bind("LLM", "KoboldUrl", Servers.GenerateUrl).Value = Servers.GenerateUrl;
             new BepInEx.Configuration.ConfigFile(Path.Combine(Paths.ConfigPath, "valheimnet.villagers.net.cfg"), false).Bind("LLM", "Url", Servers.ChatUrl).Value = Servers.ChatUrl;
 
             Chainloader.Start(PluginFiles());
@@ -174,6 +176,18 @@ namespace Villagers.Example
             Creature("Greydwarf", 40f);
             Creature("Troll", 600f);
             Piece("itemstand", typeof(ItemStand));
+            var club = Item("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).GetComponent<ItemDrop>().m_itemData.m_shared;
+            club.m_skillType = Skills.SkillType.Clubs;
+            club.m_damages.m_blunt = 12f;
+            club.m_useDurability = true;
+            Piece("bed", typeof(Bed));
+            var greyling = Make("Greyling", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider));
+            var g = greyling.AddComponent<Humanoid>();
+            greyling.AddComponent<MonsterAI>();
+            g.m_name = "$enemy_greyling";
+            g.m_faction = Character.Faction.ForestMonsters;
+            g.m_health = 20f;
+            scene.m_prefabs.Add(greyling);
             var body = Make("Player", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider), typeof(Player), typeof(Skills), typeof(VisEquipment), typeof(ZSyncAnimation));
             body.GetComponent<ZNetView>().m_persistent = true;
             new GameObject("Visual", typeof(Animator)).transform.SetParent(body.transform, false);
