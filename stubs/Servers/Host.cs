@@ -26,9 +26,18 @@ namespace Servers
         /// <summary>The body of the last request answered, so a caller can see what was asked.</summary>
         public string LastRequest => _lastRequest;
 
+        /// <summary>Requests answered so far at one endpoint (its URL), and the body of the last one there:
+        /// the plug-ins share this one server.</summary>
+        public int ServedAt(string url) { lock (_byPath) return _byPath.TryGetValue(PathOf(url), out var n) ? n : 0; }
+        public string LastRequestAt(string url) { lock (_byPath) return _lastByPath.TryGetValue(PathOf(url), out var b) ? b : null; }
+
         private HttpListener _http;
         private int _served;
         private volatile string _lastRequest;
+        private readonly System.Collections.Generic.Dictionary<string, int> _byPath = new System.Collections.Generic.Dictionary<string, int>();
+        private readonly System.Collections.Generic.Dictionary<string, string> _lastByPath = new System.Collections.Generic.Dictionary<string, string>();
+
+        static string PathOf(string url) => new Uri(url).AbsolutePath.TrimEnd('/');
 
         public static Host Start(int port = 0)
         {
@@ -75,12 +84,14 @@ namespace Servers
             int status = 200;
             string type = "application/json";
             byte[] answer;
+            string path = "";
             try
             {
                 byte[] body;
                 using (var ms = new MemoryStream()) { c.Request.InputStream.CopyTo(ms); body = ms.ToArray(); }
-                string path = c.Request.Url.AbsolutePath.TrimEnd('/');
+                path = c.Request.Url.AbsolutePath.TrimEnd('/');
                 _lastRequest = Encoding.UTF8.GetString(body);
+                lock (_byPath) _lastByPath[path] = _lastRequest;
                 if (c.Request.HttpMethod != "POST") { status = 405; answer = Encoding.UTF8.GetBytes("{\"error\":\"POST only\"}"); }
                 else if (path == "/api/v1/generate") answer = Encoding.UTF8.GetBytes(Replies.Generate(Encoding.UTF8.GetString(body)));
                 else if (path == "/v1/chat/completions") answer = Encoding.UTF8.GetBytes(Replies.Chat(Encoding.UTF8.GetString(body)));
@@ -103,6 +114,7 @@ namespace Servers
             }
             catch (Exception) { }
             Interlocked.Increment(ref _served);
+            lock (_byPath) _byPath[path] = (_byPath.TryGetValue(path, out var n) ? n : 0) + 1;
         }
     }
 }

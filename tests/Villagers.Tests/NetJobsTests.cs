@@ -40,18 +40,39 @@ namespace Villagers.Tests
             Session.Step(2);
         }
 
+        private static HashSet<ZNetView> Objects() => new HashSet<ZNetView>(UnityEngine.Object.FindObjectsOfType<ZNetView>());
+
+        // Takes away what the test placed (stones, villagers, creatures, stands), so other tests find the world as it was.
+        private static void Sweep(HashSet<ZNetView> had)
+        {
+            foreach (var nv in Objects().Where(o => o && !had.Contains(o) && !o.GetComponent<Player>())) nv.Destroy();
+            Session.Step();
+        }
+
+        // Steps frames until done; answers from the servers stand-in come in real time, so after the
+        // frames are used up it keeps stepping, more slowly, for up to 20 s.
         private static bool StepUntil(Func<bool> done, int frames = 200)
         {
-            for (int i = 0; i < frames && !done(); i++) Session.Step();
+            var until = DateTime.UtcNow.AddSeconds(20);
+            for (int i = 0; !done() && (i < frames || DateTime.UtcNow < until); i++)
+            {
+                if (i >= frames) System.Threading.Thread.Sleep(20);
+                Session.Step();
+            }
             return done();
         }
 
         private static int Count(string text) { lock (Session.Lines) return Session.Lines.Count(l => l.Contains(text)); }
 
+        // What the speaker said last since its village was placed (an earlier villager may have had the same name).
+        private static int _from;
+
+        private static bool Logged(string text) { lock (Session.Lines) return Session.Lines.Skip(_from).Any(l => l.Contains(text)); }
+
         private static string Said(string speaker)
         {
             lock (Session.Lines)
-                return Session.Lines.Where(l => l.StartsWith("[ValheimNet] " + speaker + ": ")).Select(l => l.Substring(15 + speaker.Length))
+                return Session.Lines.Skip(_from).Where(l => l.StartsWith("[ValheimNet] " + speaker + ": ")).Select(l => l.Substring(15 + speaker.Length))
                     .LastOrDefault(l => !l.Contains("personality "));
         }
 
@@ -59,6 +80,7 @@ namespace Villagers.Tests
         private static VillagerBrain[] Village(Vector3 at, int count)
         {
             Player.m_localPlayer.transform.position = at;
+            lock (Session.Lines) _from = Session.Lines.Count;
             var before = VillagersApi.AllVillagers();
             Session.Type("spawn vv_village_stone");
             Session.Type("vv_spawn " + count);
@@ -101,6 +123,7 @@ namespace Villagers.Tests
         {
             World.Boot();
             var home = Player.m_localPlayer.transform.position;
+            var had = Objects();
             ZNetPeer peer = null;
             Limit(30);
             try
@@ -109,41 +132,42 @@ namespace Villagers.Tests
                 string name = Villages.Name(v);
 
                 Session.Type("vn_status");
-                Assert.True(World.Logged("  " + name + ": " + Villages.Pers(v) + ", mood " + Villages.Mood(v)));
+                Assert.True(Logged("  " + name + ": " + Villages.Pers(v) + ", mood " + Villages.Mood(v)));
                 Session.Type("vn_mood " + name + " gloomy rain all day");
                 Assert.Equal("gloomy", Villages.Mood(v));
-                Assert.True(World.Logged(name + " is now gloomy (rain all day)"));
+                Assert.True(Logged(name + " is now gloomy (rain all day)"));
                 Session.Type("vn_reroll " + name);
-                Assert.True(World.Logged(name + ": " + Villages.Pers(v) + ", voice " + Villages.Voice(v)));
+                Assert.True(Logged(name + ": " + Villages.Pers(v) + ", voice " + Villages.Voice(v)));
                 Session.Type("vn_taunt eikthyr hp50");
                 Session.Type("vn_mtaunt troll kill");
-                Assert.True(World.Logged("[eikthyr hp50] ") && World.Logged("[troll kill] "));
-                Assert.False(World.Logged("(no line for"));
+                Assert.True(Logged("[eikthyr hp50] ") && Logged("[troll kill] "));
+                Assert.False(Logged("(no line for"));
                 Session.Type("vn_chatter " + name);
-                Assert.True(World.Logged("asked " + name + " to speak"));
+                Assert.True(Logged("asked " + name + " to speak"));
                 Assert.True(StepUntil(() => Said(name) == "You said: Say something about your day? Aye, day indeed."));
                 Session.Type("vn_llm Greet the jarl");
-                Assert.True(StepUntil(() => World.Logged(" ms: You said: Reply in one short line? Aye, line indeed.")));
+                Assert.True(StepUntil(() => Logged(" ms: You said: Reply in one short line? Aye, line indeed.")));
 
                 // A remote player sends the same lines up over vn_up; the answers come back over vn_cmdreply.
                 peer = Join("Astrid", v.transform.position);
                 Up(peer, "cmd", "vn_mood " + name + " happy");
-                Assert.True(World.Logged("vn_mood: admin only"));
+                Assert.True(Logged("vn_mood: admin only"));
                 Assert.Equal("gloomy", Villages.Mood(v));
                 Up(peer, "cmd", "vn_mtaunt greydwarf aggro");
-                Assert.True(World.Logged("[greydwarf aggro] "));
+                Assert.True(Logged("[greydwarf aggro] "));
                 var admins = (List<string>)World.Get(ZNet.instance, "m_adminList");
                 admins.Add(peer.m_socket.GetHostName());
                 try { Up(peer, "cmd", "vn_mood " + name + " happy"); }
                 finally { admins.Remove(peer.m_socket.GetHostName()); }
                 Assert.Equal("happy", Villages.Mood(v));
-                Assert.True(World.Logged(name + " is now happy (set by Astrid)"));
+                Assert.True(Logged(name + " is now happy (set by Astrid)"));
             }
             finally
             {
                 if (peer != null) ZNet.instance.m_peers.Remove(peer);
                 Limit(4);
                 Player.m_localPlayer.transform.position = home;
+                Sweep(had);
             }
         }
 
@@ -152,6 +176,7 @@ namespace Villagers.Tests
         {
             World.Boot();
             var home = Player.m_localPlayer.transform.position;
+            var had = Objects();
             float interval = NetPlugin.CfgInterval.Value;
             Limit(30);
             try
@@ -170,9 +195,9 @@ namespace Villagers.Tests
                 Session.Step(30);
                 Assert.Equal(pers, Villages.Pers(a));
                 Assert.Equal(voice, Villages.Voice(a));
-                Assert.True(World.Logged(an + ": restored personality " + pers));
+                Assert.True(Logged(an + ": restored personality " + pers));
                 // The day's mood.
-                Assert.True(World.Logged(an + " wakes up "));
+                Assert.True(Logged(an + " wakes up "));
                 Assert.Equal(Villages.Today, za.GetInt("vn_mood_day", -1));
 
                 // Ambient chatter near the player, written by the LLM.
@@ -194,8 +219,11 @@ namespace Villagers.Tests
                 Session.Step(5);
                 Assert.Equal("happy", Villages.Mood(a));
                 Assert.Equal("the Eikthyr was slain", Villages.Why(b));
-                Assert.True(StepUntil(() => World.Logged(": You said: The players just killed the boss Eikthyr. Celebrate? Aye, Celebrate indeed.")));
-                Hurt(b.Body, b.Body.GetMaxHealth() * 0.7f);
+                Assert.True(StepUntil(() => Logged(": You said: The players just killed the boss Eikthyr. Celebrate? Aye, Celebrate indeed.")));
+                // Badly hurt: from full health to below 40%.
+                b.Body.SetHealth(b.Body.GetMaxHealth());
+                Session.Step(25);
+                b.Body.SetHealth(b.Body.GetMaxHealth() * 0.3f);
                 Assert.True(StepUntil(() => Said(bn) == "You said: You just got badly hurt? Aye, hurt indeed."));
                 Assert.Equal("hurt", Villages.Mood(b));
                 Hurt(a.Body, 100000f);
@@ -225,6 +253,7 @@ namespace Villagers.Tests
                 Limit(4);
                 Llm.DownUntil = DateTime.MinValue;
                 Player.m_localPlayer.transform.position = home;
+                Sweep(had);
             }
         }
 
@@ -241,7 +270,9 @@ namespace Villagers.Tests
         {
             World.Boot();
             var home = Player.m_localPlayer.transform.position;
+            var had = Objects();
             var at = new Vector3(0f, 0f, -400f);
+            lock (Session.Lines) _from = Session.Lines.Count;
             ZNetPeer peer = null;
             Limit(30);
             try
@@ -250,17 +281,17 @@ namespace Villagers.Tests
                 Player.m_localPlayer.transform.position = at;
                 peer = Join("Astrid", at);
                 Session.Type("vv_mob Eikthyr");
-                Assert.True(World.Logged("Eikthyr (spawn): "));
+                Assert.True(Logged("Eikthyr (spawn): "));
                 var boss = Nearest<Character>("Eikthyr");
                 Hurt(boss, boss.GetMaxHealth() * 0.55f, Player.m_localPlayer);
-                Assert.True(StepUntil(() => World.Logged("Eikthyr (hp50): ")));
+                Assert.True(StepUntil(() => Logged("Eikthyr (hp50): ")));
                 Up(peer, "pdeath");
-                Assert.True(World.Logged("Eikthyr (pdeath): "));
+                Assert.True(Logged("Eikthyr (pdeath): "));
                 Chat.instance.SendText(Talker.Type.Normal, "you are small");
-                Assert.True(StepUntil(() => World.Logged("Eikthyr (reply to Player): You said: you are small? Aye, small indeed.")));
+                Assert.True(StepUntil(() => Logged("Eikthyr (reply to Player): You said: you are small? Aye, small indeed.")));
                 Hurt(boss, 100000f, Player.m_localPlayer);
                 Session.Step(2);
-                Assert.True(World.Logged("Eikthyr (death): "));
+                Assert.True(Logged("Eikthyr (death): "));
 
                 // Trophy heads on item stands: a newcomer is greeted, heads bicker, roast a respawn, answer chat.
                 Session.Type("spawn itemstand 2");
@@ -268,15 +299,15 @@ namespace Villagers.Tests
                 ((ZNetView)World.Get(stands[0], "m_nview")).GetZDO().Set("item", "TrophyEikthyr");
                 Session.Step(80);
                 ((ZNetView)World.Get(stands[1], "m_nview")).GetZDO().Set("item", "TrophyTheElder");
-                Assert.True(StepUntil(() => World.Logged("trophy placed: The Elder")));
-                Assert.True(StepUntil(() => World.Logged("Eikthyr (trophy): ")));
-                Assert.True(StepUntil(() => World.Logged("(trophy): You said: Mock "), 400));
-                Assert.True(StepUntil(() => World.Logged("(trophy): You said: You said: Mock "), 200));
+                Assert.True(StepUntil(() => Logged("trophy placed: The Elder")));
+                Assert.True(StepUntil(() => Logged("Eikthyr (trophy): ")));
+                Assert.True(StepUntil(() => Logged("(trophy): You said: Mock "), 400));
+                Assert.True(StepUntil(() => Logged("(trophy): You said: You said: Mock "), 200));
                 Assert.True(StepUntil(() => Trophy("idle") != null, 2400));
                 Up(peer, "respawn");
                 Assert.Contains("Astrid", Trophy("respawn"));
                 Chat.instance.SendText(Talker.Type.Normal, "nice antlers");
-                Assert.True(StepUntil(() => World.Logged("(trophy): You said: nice antlers? Aye, antlers indeed.")));
+                Assert.True(StepUntil(() => Logged("(trophy): You said: nice antlers? Aye, antlers indeed.")));
 
                 // Monsters: aggro, hitting the player, low health, answering chat, a kill and a death.
                 at += new Vector3(60f, 0f, 0f);
@@ -285,26 +316,27 @@ namespace Villagers.Tests
                 var gs = UnityEngine.Object.FindObjectsOfType<Character>().Where(c => Utils.GetPrefabName(c.gameObject) == "Greydwarf" && Vector3.Distance(c.transform.position, at) < 10f).ToArray();
                 Session.Step(80);
                 gs[0].GetNView().GetZDO().Set(ZDOVars.s_alert, true);
-                Assert.True(StepUntil(() => World.Logged("Greydwarf (aggro): ")));
+                Assert.True(StepUntil(() => Logged("Greydwarf (aggro): ")));
                 Session.Step(170);
                 Hurt(Player.m_localPlayer, 1f, gs[1]);
-                Assert.True(World.Logged("Greydwarf (hit): "));
+                Assert.True(Logged("Greydwarf (hit): "));
                 Session.Step(170);
                 Hurt(gs[2], gs[2].GetMaxHealth() * 0.8f, Player.m_localPlayer);
-                Assert.True(StepUntil(() => World.Logged("Greydwarf (lowhp): ")));
+                Assert.True(StepUntil(() => Logged("Greydwarf (lowhp): ")));
                 Chat.instance.SendText(Talker.Type.Normal, "your mother was a stump");
-                Assert.True(StepUntil(() => World.Logged("Greydwarf (reply): You said: your mother was a stump? Aye, stump indeed."), 400));
+                Assert.True(StepUntil(() => Logged("Greydwarf (reply): You said: your mother was a stump? Aye, stump indeed."), 400));
                 Up(peer, "mkill", Patches.Zid(gs[0].GetNView().GetZDO().m_uid));
-                Assert.True(World.Logged("Greydwarf (kill): "));
+                Assert.True(Logged("Greydwarf (kill): "));
                 Hurt(gs[1], 100000f, Player.m_localPlayer);
                 Session.Step(2);
-                Assert.True(World.Logged("Greydwarf (death): "));
+                Assert.True(Logged("Greydwarf (death): "));
             }
             finally
             {
                 if (peer != null) ZNet.instance.m_peers.Remove(peer);
                 Limit(4);
                 Player.m_localPlayer.transform.position = home;
+                Sweep(had);
             }
         }
 
@@ -313,6 +345,7 @@ namespace Villagers.Tests
         {
             World.Boot();
             var home = Player.m_localPlayer.transform.position;
+            var had = Objects();
             var peers = new List<ZNetPeer>();
             Limit(30);
             try
@@ -346,6 +379,7 @@ namespace Villagers.Tests
                 foreach (var p in peers) ZNet.instance.m_peers.Remove(p);
                 Limit(4);
                 Player.m_localPlayer.transform.position = home;
+                Sweep(had);
             }
         }
     }

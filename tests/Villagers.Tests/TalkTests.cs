@@ -38,7 +38,7 @@ namespace Villagers.Tests
             Assert.Equal(Session.Servers.GenerateUrl, LlmBridge.KoboldUrl);
             var player = Player.m_localPlayer;
             Vector3 home = player.transform.position;
-            int served = Session.Servers.Served;
+            int served = Session.Servers.ServedAt(Session.Servers.GenerateUrl);
 
             Session.Type("vv_clear");
             bool ownStone = VillageStone.All.Count(s => s) == 0;
@@ -49,7 +49,7 @@ namespace Villagers.Tests
             // Nobody within 8 m: nothing is sent.
             player.transform.position = v.transform.position + new Vector3(40f, 0f, 0f);
             Assert.Null(Talk("vv anyone there", v.Npc, 1));
-            Assert.Equal(served, Session.Servers.Served);
+            Assert.Equal(served, Session.Servers.ServedAt(Session.Servers.GenerateUrl));
 
             // Next to the villager: the server's reply to what was said shows in the chat, and the exchange is remembered.
             player.transform.position = v.transform.position;
@@ -60,17 +60,17 @@ namespace Villagers.Tests
             // The next prompt recalls it.
             player.transform.position = v.transform.position;
             Assert.EndsWith("You said: what did I say? Aye, say indeed.", Talk("vv what did I say", v.Npc));
-            Assert.Contains("Player said: hello there | I replied: You said: hello there? Aye, there indeed.", Session.Servers.LastRequest);
+            Assert.Contains("Player said: hello there | I replied: You said: hello there? Aye, there indeed.", Session.Servers.LastRequestAt(Session.Servers.GenerateUrl));
             Assert.Equal(2, File.ReadAllLines(memory).Length);
 
             // Past MaxPerMinute the rate-limit answer comes back at once, without asking the server.
             for (int i = 2; i < LlmBridge.MaxPerMinute; i++) { player.transform.position = v.transform.position; Assert.NotNull(Talk("vv again " + i, v.Npc)); }
-            served = Session.Servers.Served;
+            served = Session.Servers.ServedAt(Session.Servers.GenerateUrl);
             player.transform.position = v.transform.position;
             string canned = Talk("vv one more", v.Npc, 0);
             Assert.NotNull(canned);
             Assert.DoesNotContain("You said", canned);
-            Assert.Equal(served, Session.Servers.Served);
+            Assert.Equal(served, Session.Servers.ServedAt(Session.Servers.GenerateUrl));
 
             player.transform.position = home;
             Session.Type("vv_clear");
