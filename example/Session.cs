@@ -144,7 +144,10 @@ namespace Villagers.Example
             fire.m_enabledObject.transform.SetParent(brazier.transform, false);
             var portal = Piece("portal_wood", typeof(TeleportWorld));
             new GameObject("trigger", typeof(TeleportWorldTrigger)).transform.SetParent(portal.transform, false);
-            Piece("piece_chest_wood", typeof(Container), typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
+            // The chest's collision box is one of its parts (a child), as its model is.
+            var chest = Piece("piece_chest_wood", typeof(Container), typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
+            UnityEngine.Object.DestroyImmediate(chest.GetComponent<BoxCollider>());
+            new GameObject("chest_collider", typeof(BoxCollider)) { layer = chest.layer }.transform.SetParent(chest.transform, false);
             Piece("wood_door", typeof(Door), typeof(WearNTear));
             Piece("wood_gate", typeof(Door), typeof(WearNTear));
             Piece("wood_floor_1x1", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));

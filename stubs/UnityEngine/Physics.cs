@@ -125,7 +125,7 @@ namespace UnityEngine
             if (ignore) s_ignored.Add(key); else s_ignored.Remove(key);
         }
 
-        // Slab test of a ray against a collider's world box.
+        // Slab test of a ray against a collider's world box, entered from outside.
         internal static bool RayBox(Collider c, Vector3 o, Vector3 d, float max, out RaycastHit hit)
         {
             hit = default;
@@ -142,6 +142,8 @@ namespace UnityEngine
                 tmax = Math.Min(tmax, t2);
                 if (tmin > tmax) return false;
             }
+            // A ray that starts inside the box does not hit it.
+            if (n == Vector3.zero) return false;
             hit = new RaycastHit { point = o + d * tmin, distance = tmin, normal = n, collider = c };
             return true;
         }

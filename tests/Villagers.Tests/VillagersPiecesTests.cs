@@ -46,5 +46,65 @@ namespace Villagers.Tests
             Assert.True(World.Logged("Config reloaded."));
             EditConfig("LodgeRequirements", "Wood:20,Stone:6", () => Cost(lodge) == "Wood:20,Stone:6");
         }
+
+        private static GameObject Place(string prefab, Vector3 at)
+        {
+            Player.m_localPlayer.transform.position = at;
+            Session.Type("spawn " + prefab);
+            var placed = UnityEngine.Object.FindObjectsOfType<Piece>().Where(p => Utils.GetPrefabName(p.gameObject) == prefab)
+                .OrderBy(p => Vector3.Distance(p.transform.position, at + new Vector3(0f, 1f, 2f))).First();
+            // What the game does to a piece the player places.
+            placed.SetCreator(Player.m_localPlayer.GetPlayerID());
+            return placed.gameObject;
+        }
+
+        private static object Setting(string key) => World.Plugin<VillagersPlugin>().Config.First(e => e.Key.Key == key).Value.BoxedValue;
+
+        private static string LastLine() { lock (Session.Lines) return Session.Lines.Last(l => !l.StartsWith("[")); }
+
+        [Fact]
+        public void PathMarkersLinkUnlinkHideAndShowEachLegsStatus()
+        {
+            World.Boot();
+            const string marker = "VillagePathMarker_Velsavik";
+            // A floor under the first leg, a chest across the third; spawn puts things 2 m ahead and 1 m up.
+            Place("wood_floor_1x1", new Vector3(400f, -1f, 398.4f));
+            var a = Place(marker, new Vector3(400f, 0f, 398f));
+            var b = Place(marker, new Vector3(400f, 0f, 398.8f));
+            Assert.Equal("Path marker linked to the previous one: clear", LastLine());
+            var c = Place(marker, new Vector3(400f, 0f, 404.8f));
+            Assert.Equal("Path marker linked to the previous one: no floor", LastLine());
+            Place("piece_chest_wood", new Vector3(400f, 0.5f, 407.8f));
+            var d = Place(marker, new Vector3(400f, 0f, 410.8f));
+            Assert.StartsWith("Path marker linked to the previous one: blocked by", LastLine());
+            Assert.Contains("Linked to 2 marker(s), <color=#FF6060>1 blocked</color>", c.GetComponent<PathMarker>().GetHoverText());
+
+            // While linking, the overlay draws each leg in its status's colour, and the posts and the road being made.
+            Session.Step(10);
+            var overlay = GameObject.Find("villagers_path_marker_links").GetComponentsInChildren<MeshRenderer>().Select(r => r.sharedMaterial.name);
+            Assert.Equal(new[] { "villagers_overlay_green", "villagers_overlay_yellow", "villagers_overlay_red", "villagers_overlay_blue" }, overlay);
+
+            // Use on the last marker stops linking, again starts from it, and on the previous one removes their link.
+            Session.Type("use " + marker);
+            Assert.Equal("Linking stopped", LastLine());
+            Session.Type("use " + marker);
+            Assert.Equal("Linking from this marker: use the next marker", LastLine());
+            Player.m_localPlayer.transform.position = c.transform.position;
+            Session.Type("use " + marker);
+            Assert.Equal("Link removed", LastLine());
+            Assert.Contains("Linked to 1 marker(s)\n", c.GetComponent<PathMarker>().GetHoverText());
+            Session.Type("use " + marker);
+            Assert.Equal("Linking stopped", LastLine());
+
+            // The toggle key hides the markers' discs, and shows them again.
+            Input.Press(KeyCode.F8);
+            Session.Step();
+            Assert.Equal(false, Setting("MarkersVisible"));
+            Assert.DoesNotContain(a.GetComponentsInChildren<Renderer>(true), r => r.enabled);
+            Input.Press(KeyCode.F8);
+            Session.Step();
+            Assert.Equal(true, Setting("MarkersVisible"));
+            Assert.All(a.GetComponentsInChildren<Renderer>(true), r => Assert.True(r.enabled));
+        }
     }
 }
