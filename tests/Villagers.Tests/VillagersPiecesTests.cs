@@ -106,5 +106,30 @@ namespace Villagers.Tests
             Assert.Equal(true, Setting("MarkersVisible"));
             Assert.All(a.GetComponentsInChildren<Renderer>(true), r => Assert.True(r.enabled));
         }
+
+        [Fact]
+        public void StorehousePropsSwitchOnAsItsStockFills()
+        {
+            World.Boot();
+            var store = Place("VillageStorehouse_Velsavik", new Vector3(-400f, 0f, 400f));
+            var inventory = store.GetComponent<Container>().GetInventory();
+            Func<string, bool[]> shown = group => store.GetComponentsInChildren<Transform>(true).Where(t => t.name.StartsWith("storeprop_" + group + "_"))
+                .OrderBy(t => t.name).Select(t => t.gameObject.activeSelf).ToArray();
+            Session.Step(50);
+            Assert.Equal(new[] { false, false }, shown("wood"));
+
+            // 32 slots: a group shows all its props at half of them; any stack shows at least one.
+            inventory.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 50);
+            inventory.AddItem(ObjectDB.instance.GetItemPrefab("Resin"), 10);
+            Session.Step(50);
+            Assert.Equal(new[] { true, false }, shown("wood"));
+            Assert.Equal(new[] { true, false, false, false, false, false, false }, shown("goods"));
+            Assert.Equal(new[] { false, false }, shown("stone"));
+            inventory.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 400);
+            inventory.AddItem(ObjectDB.instance.GetItemPrefab("Stone"), 50);
+            Session.Step(50);
+            Assert.Equal(new[] { true, true }, shown("wood"));
+            Assert.Equal(new[] { true, false }, shown("stone"));
+        }
     }
 }
