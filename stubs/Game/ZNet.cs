@@ -18,6 +18,8 @@ public class ZNetPeer
     public Vector3 m_refPos;
     public ZDOID m_characterID;
     public Vector3 GetRefPos() => m_refPos;
+    /// <summary>The routed calls sent to this remote peer, in order.</summary>
+    public readonly List<(string method, object[] args)> m_routed = new List<(string, object[])>();
 }
 
 public class ZNet : MonoBehaviour
@@ -49,6 +51,15 @@ public class ZNet : MonoBehaviour
     public ZNetPeer GetServerPeer() => m_isServer ? null : (m_peers.Count > 0 ? m_peers[0] : null);
     public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
 
+    /// <summary>Host side: a remote peer joins with its player, as the server's handshake adds it.</summary>
+    public ZNetPeer Connect(long uid, string playerName)
+    {
+        var peer = new ZNetPeer { m_uid = uid, m_playerName = playerName, m_characterID = new ZDOID(uid, 1) };
+        m_peers.Add(peer);
+        return peer;
+    }
+    public void Disconnect(ZNetPeer peer) => m_peers.Remove(peer);
+
     // The point around which the world keeps zones loaded: the local player's position.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public Vector3 GetReferencePosition()
@@ -78,6 +89,8 @@ public class ZNet : MonoBehaviour
             var view = p.GetComponent<ZNetView>();
             list.Add(new PlayerInfo { m_name = p.GetPlayerName(), m_characterID = view != null && view.IsValid() ? view.GetZDO().m_uid : ZDOID.None, m_position = p.transform.position, m_publicPosition = true });
         }
+        foreach (var peer in m_peers)
+            list.Add(new PlayerInfo { m_name = peer.m_playerName, m_characterID = peer.m_characterID, m_position = peer.m_refPos, m_publicPosition = true });
         return list;
     }
 }
@@ -246,7 +259,8 @@ public class ZPackage
     public int Size() => (int)m_stream.Length;
 }
 
-/// <summary>Routed RPCs inside the one process: a call to the server's id, to the local id or to everybody reaches the local handler.</summary>
+/// <summary>Routed RPCs inside the one process: a call to the server's id, to the local id or to everybody reaches the local handler;
+/// a call to a remote peer (or everybody) is kept in that peer's list.</summary>
 public class ZRoutedRpc
 {
     public const long Everybody = 0L;
@@ -265,11 +279,23 @@ public class ZRoutedRpc
 
     public void InvokeRoutedRPC(long target, string method, params object[] args)
     {
-        if (target != Everybody && target != ZNet.GetUID()) return;
-        if (!m_functions.TryGetValue(method.GetStableHashCode(), out var f)) return;
+        if (ZNet.instance != null)
+            foreach (var peer in ZNet.instance.GetPeers())
+                if (target == Everybody || target == peer.m_uid) peer.m_routed.Add((method, Copy(args)));
+        if (target == Everybody || target == ZNet.GetUID()) HandleRoutedRPC(ZNet.GetUID(), method, args);
+    }
+
+    /// <summary>A routed call arriving here from a peer (the local one, or a remote peer as the host hands it in).</summary>
+    public void HandleRoutedRPC(long sender, string method, params object[] args)
+    {
+        if (m_functions.TryGetValue(method.GetStableHashCode(), out var f)) f(sender, Copy(args));
+    }
+
+    private static object[] Copy(object[] args)
+    {
         var copy = new object[args.Length];
         for (int i = 0; i < args.Length; i++) copy[i] = args[i] is ZPackage p ? new ZPackage(p.GetArray()) : args[i];
-        f(ZNet.GetUID(), copy);
+        return copy;
     }
     public void InvokeRoutedRPC(string method, params object[] args) => InvokeRoutedRPC(GetServerPeerID(), method, args);
 }

@@ -131,5 +131,65 @@ namespace Villagers.Tests
             Assert.Equal(new[] { true, true }, shown("wood"));
             Assert.Equal(new[] { true, false }, shown("stone"));
         }
+
+        [Fact]
+        public void ConsoleCommandsAndConfigSync()
+        {
+            World.Boot();
+            Player.m_localPlayer.transform.position = new Vector3(-400f, 0f, -400f);
+            Session.Type("villagers");
+            Session.Type("villager_path");
+            Session.Type("spawn Villager_Velsavik");
+            Session.Step(20);
+            Session.Type("villagers");
+            Session.Type("villager_path");
+            Session.Type("villager_map 5");
+            lock (Session.Lines) foreach (var l in Session.Lines.TakeLast(40)) System.Console.WriteLine(l);
+        }
+
+        [Fact]
+        public void MapPinsDeathPinsPeersAndAnOrphanedHorn()
+        {
+            World.Boot();
+            var pins = (System.Collections.Generic.List<Minimap.PinData>)World.Get(Minimap.instance, "m_pins");
+            Player.m_localPlayer.transform.position = new Vector3(-400f, 0f, 0f);
+            Session.Type("spawn Villager_Velsavik");
+            var villager = UnityEngine.Object.FindObjectsOfType<Villager>().OrderBy(v => Vector3.Distance(v.transform.position, new Vector3(-400f, 1f, 2f))).First();
+            string name = villager.GetHoverName();
+            Session.Step(25);
+            Assert.Contains(pins, p => p.m_type == Minimap.PinType.Icon3 && p.m_name == name && Vector3.Distance(p.m_pos, villager.transform.position) < 0.1f);
+
+            // Killed: every peer hears of it, a death pin marks the spot, and its map pin goes.
+            var hit = new HitData();
+            hit.m_damage.m_blunt = 10000f;
+            villager.Damage(hit);
+            Session.Step(25);
+            Assert.True(World.Logged("Villager " + name + " has died"));
+            Assert.Contains(pins, p => p.m_type == Minimap.PinType.Death && p.m_name == name + " (villager)");
+            Assert.DoesNotContain(pins, p => p.m_type == Minimap.PinType.Icon3 && p.m_name == name);
+
+            // Two players join: one with an older version of the part, one without it.
+            var older = ZNet.instance.Connect(7001, "Astrid");
+            var without = ZNet.instance.Connect(7002, "Bjorn");
+            Session.Step(45);
+            Assert.Contains(without.m_routed, c => c.method == "velsavik_villagers_hello" && (string)c.args[0] == VillagersPlugin.PluginVersion);
+            ZRoutedRpc.instance.HandleRoutedRPC(older.m_uid, "velsavik_villagers_hello", "0.23.0");
+            Session.Step(45);
+            Assert.True(World.Logged("[Villagers] Astrid has Villagers-Velsavik 0.23.0 instead of 0.24.0"));
+            Assert.False(World.Logged("[Villagers] Bjorn does not have"));
+            Session.Step(450);
+            Assert.True(World.Logged("[Villagers] Bjorn does not have Villagers-Velsavik"));
+
+            // A horn the older peer owns, with a newcomer on the way: a player nearby takes it over.
+            var horn = Place("VillageHorn_Velsavik", new Vector3(-400f, 0f, 10f)).GetComponent<ZNetView>().GetZDO();
+            horn.SetOwner(older.m_uid);
+            horn.Set("velsavik_horn_pending", ZNet.instance.GetTime().Ticks + TimeSpan.TicksPerHour);
+            Session.Step(45);
+            Assert.True(horn.IsOwner());
+            Assert.True(World.Logged("taken over: its owner cannot bring the newcomer."));
+            horn.Set("velsavik_horn_pending", 0L);
+            ZNet.instance.Disconnect(older);
+            ZNet.instance.Disconnect(without);
+        }
     }
 }
