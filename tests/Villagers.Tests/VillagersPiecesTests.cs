@@ -132,19 +132,68 @@ namespace Villagers.Tests
             Assert.Equal(new[] { true, false }, shown("stone"));
         }
 
+        // The shared settings a config package carries, by key.
+        private static System.Collections.Generic.Dictionary<string, string> Unpack(ZPackage package)
+        {
+            var values = new System.Collections.Generic.Dictionary<string, string>();
+            for (int n = package.ReadInt(); n > 0; n--) { package.ReadString(); values[package.ReadString()] = package.ReadString(); }
+            return values;
+        }
+
+        private static int Reloads() { lock (Session.Lines) return Session.Lines.Count(l => l.Contains("Config reloaded.")); }
+
         [Fact]
         public void ConsoleCommandsAndConfigSync()
         {
             World.Boot();
             Player.m_localPlayer.transform.position = new Vector3(-400f, 0f, -400f);
-            Session.Type("villagers");
-            Session.Type("villager_path");
+            Session.Type("villager_path Nobody");
+            Assert.Equal("No villager named Nobody loaded.", LastLine());
             Session.Type("spawn Villager_Velsavik");
-            Session.Step(20);
-            Session.Type("villagers");
-            Session.Type("villager_path");
-            Session.Type("villager_map 5");
-            lock (Session.Lines) foreach (var l in Session.Lines.TakeLast(40)) System.Console.WriteLine(l);
+            string name = UnityEngine.Object.FindObjectsOfType<Villager>().OrderBy(v => Vector3.Distance(v.transform.position, new Vector3(-400f, 1f, -398f))).First().GetHoverName();
+            Session.Type("villager_path " + name);
+            Assert.StartsWith(name + ": at (-400.00, 1.00, -398.00); through doors: gets there (2 m); without opening doors: gets there", LastLine());
+            Session.Type("villager_map 5 " + name);
+            Assert.Equal("Walking map within 5 m: 81 reachable (green), 0 cut off (red). Shown for 60 s.", LastLine());
+
+            // A client asks the server for the shared settings; a change in the server's file goes to every client.
+            var client = ZNet.instance.Connect(7003, "Sigrid");
+            ZRoutedRpc.instance.HandleRoutedRPC(client.m_uid, "velsavik_villagers_config_request");
+            var sent = Unpack((ZPackage)client.m_routed.Last(c => c.method == "velsavik_villagers_config").args[0]);
+            Assert.Equal("Wood:20,Stone:6", sent["LodgeRequirements"]);
+            Assert.False(sent.ContainsKey("MarkersVisible"));
+            int reloads = Reloads();
+            EditConfig("HornRequirements", "Wood:4", () => Reloads() > reloads);
+            Assert.Equal("Wood:4", Unpack((ZPackage)client.m_routed.Last(c => c.method == "velsavik_villagers_config").args[0])["HornRequirements"]);
+            ZNet.instance.Disconnect(client);
+
+            // As a client: the server's values win over the file, a local-only one is not taken, and a reload of the file keeps them.
+            var lodge = ZNetScene.instance.GetPrefab("WoodcutterLodge_Velsavik");
+            var values = new ZPackage();
+            values.Write(2);
+            foreach (var (section, key, value) in new[] { ("5 - Woodcutter", "LodgeRequirements", "Wood:3"), ("2 - Behaviour", "MarkersVisible", "false") })
+            {
+                values.Write(section); values.Write(key); values.Write(value);
+            }
+            ZNet.instance.m_isServer = false;
+            try
+            {
+                ZRoutedRpc.instance.HandleRoutedRPC(client.m_uid, "velsavik_villagers_config", values);
+                Assert.True(World.Logged("Server settings received: 1 shared entries, 1 differ from this file."));
+                Assert.Equal("Wood:3", Cost(lodge));
+                Assert.Equal(true, Setting("MarkersVisible"));
+                reloads = Reloads();
+                EditConfig("HornRequirements", "Wood:5", () => Reloads() > reloads);
+                Assert.Equal("Wood:3", Cost(lodge));
+                Assert.Contains("LodgeRequirements = Wood:20,Stone:6", File.ReadAllText(Path.Combine(Session.Root, "config", VillagersPlugin.PluginGuid + ".cfg")));
+            }
+            finally
+            {
+                ZNet.instance.m_isServer = true;
+            }
+            reloads = Reloads();
+            EditConfig("HornRequirements", "FineWood:10,DeerHide:2", () => Reloads() > reloads);
+            Assert.Equal("Wood:20,Stone:6", Cost(lodge));
         }
 
         [Fact]
