@@ -15,6 +15,8 @@ namespace Villagers.Example
         public const float FrameSeconds = 0.05f;
         public static bool Started { get; private set; }
         public static string Root { get; private set; }
+        /// <summary>The stand-in for the outside servers, on a free loopback port.</summary>
+        public static global::Servers.Host Servers { get; private set; }
 
         /// <summary>Each line the console, chat and log print.</summary>
         public static event Action<string> Output;
@@ -41,6 +43,10 @@ namespace Villagers.Example
             Paths.SetRoot(Root, AppContext.BaseDirectory);
             Application.logMessageReceived += (m, st, t) => Emit(m);
             Terminal.Printed += Emit;
+
+            // The text-generation server the talk plug-in asks, on this machine, named in its config.
+            Servers = global::Servers.Host.Start();
+            new BepInEx.Configuration.ConfigFile(Path.Combine(Paths.ConfigPath, "milano.villagers.talk.cfg"), false).Bind("LLM", "KoboldUrl", Servers.GenerateUrl).Value = Servers.GenerateUrl;
 
             Chainloader.Start(PluginFiles());
             StartWorld();
@@ -89,7 +95,7 @@ namespace Villagers.Example
 
             var player = new GameObject("Player");
             player.AddComponent<ZNetView>();
-            Player.m_localPlayer = player.AddComponent<Player>();
+            player.AddComponent<Player>().OnSpawned();
         }
 
         // The game's own prefabs that the plug-ins look up and clone, bare: only the components the plug-ins expect.
@@ -156,6 +162,18 @@ namespace Villagers.Example
             Piece("wood_beam", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer))
                 .GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Piece")) { name = "woodwall" };
             scene.m_prefabs.Add(Make("CargoCrate", typeof(ZNetView), typeof(Container), typeof(BoxCollider)));
+            var club = Item("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).GetComponent<ItemDrop>().m_itemData.m_shared;
+            club.m_skillType = Skills.SkillType.Clubs;
+            club.m_damages.m_blunt = 12f;
+            club.m_useDurability = true;
+            Piece("bed", typeof(Bed));
+            var greyling = Make("Greyling", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider));
+            var g = greyling.AddComponent<Humanoid>();
+            greyling.AddComponent<MonsterAI>();
+            g.m_name = "$enemy_greyling";
+            g.m_faction = Character.Faction.ForestMonsters;
+            g.m_health = 20f;
+            scene.m_prefabs.Add(greyling);
             var body = Make("Player", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider), typeof(Player), typeof(Skills), typeof(VisEquipment), typeof(ZSyncAnimation));
             body.GetComponent<ZNetView>().m_persistent = true;
             new GameObject("Visual", typeof(Animator)).transform.SetParent(body.transform, false);

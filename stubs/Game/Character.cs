@@ -16,6 +16,7 @@ public class Character : MonoBehaviour, Hoverable
     public float m_walkSpeed = 1.6f;
     public float m_runSpeed = 7f;
     public float m_speed = 2f;
+    public Transform m_head;
     protected ZNetView m_nview;
     protected ZSyncAnimation m_zanim;
     protected Rigidbody m_body;
@@ -29,6 +30,7 @@ public class Character : MonoBehaviour, Hoverable
     protected bool m_run;
     private int m_level = 1;
     private SEMan m_seman;
+    private HitData m_lastHit;
 
     protected virtual void Awake()
     {
@@ -83,6 +85,18 @@ public class Character : MonoBehaviour, Hoverable
     public void SetLevel(int level) { m_level = level; if (m_nview && m_nview.GetZDO() != null) m_nview.GetZDO().Set("level", level); }
     public bool IsBoss() => m_boss;
 
+    // Starts an attack with the weapon in the right hand: a living target within reach takes the weapon's damage.
+    public bool StartAttack(Character target, bool secondaryAttack)
+    {
+        var weapon = (this as Humanoid)?.GetCurrentWeapon();
+        if (weapon == null || IsDead() || !target || target.IsDead() || Vector3.Distance(transform.position, target.transform.position) > AttackReach) return false;
+        var hit = new HitData { m_damage = weapon.GetDamage(), m_point = target.transform.position, m_dir = (target.transform.position - transform.position).normalized, m_hitType = HitData.HitType.EnemyHit };
+        hit.SetAttacker(this);
+        target.Damage(hit);
+        return true;
+    }
+    private const float AttackReach = 3f;
+
     public float GetMaxHealth() => m_nview && m_nview.GetZDO() != null ? m_nview.GetZDO().GetFloat("max_health", m_health) : m_health;
     public void SetMaxHealth(float hp) { if (m_nview && m_nview.GetZDO() != null) m_nview.GetZDO().Set("max_health", hp); if (GetHealth() > hp) SetHealth(hp); }
     public float GetHealth() => m_nview && m_nview.GetZDO() != null ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, GetMaxHealth()) : m_health;
@@ -111,6 +125,7 @@ public class Character : MonoBehaviour, Hoverable
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
     {
         if (IsDead()) return;
+        m_lastHit = hit;
         float hp = GetHealth() - hit.GetTotalDamage();
         if (hp <= 0f) { SetHealth(0f); return; }
         SetHealth(hp);
@@ -254,6 +269,13 @@ public class Player : Humanoid
         }
         return best;
     }
+
+    // The game spawns the local player's body into the world.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnSpawned() { m_localPlayer = this; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void OnDeath() { base.OnDeath(); }
 
     // A piece is known when its name is in the player's known recipes; buildable when the inventory holds its cost.
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -24,10 +24,21 @@ namespace TMPro
         public Vector4 margin { get; set; }
         public float outlineWidth { get; set; }
         public Color32 outlineColor { get; set; }
+        public Material fontSharedMaterial { get; set; }
         public void SetText(string t) => text = t;
     }
 
     public class TextMeshProUGUI : TMP_Text { }
+
+    // Shader property ids of the text materials.
+    public static class ShaderUtilities
+    {
+        public static readonly int ID_UnderlayColor = Shader.PropertyToID("_UnderlayColor");
+        public static readonly int ID_UnderlaySoftness = Shader.PropertyToID("_UnderlaySoftness");
+        public static readonly int ID_UnderlayDilate = Shader.PropertyToID("_UnderlayDilate");
+        public static readonly int ID_OutlineColor = Shader.PropertyToID("_OutlineColor");
+        public static readonly int ID_OutlineWidth = Shader.PropertyToID("_OutlineWidth");
+    }
 
     public static class TMP_Settings
     {

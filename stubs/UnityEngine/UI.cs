@@ -73,6 +73,7 @@ namespace UnityEngine.UI
         public bool raycastTarget { get; set; } = true;
         public Material material { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
+        public Canvas canvas => GetComponentInParent<Canvas>();
     }
 
     public class MaskableGraphic : Graphic { public bool maskable { get; set; } = true; }
