@@ -147,6 +147,8 @@ namespace Villagers.Tests
         {
             World.Boot();
             Player.m_localPlayer.transform.position = new Vector3(-400f, 0f, -400f);
+            Session.Type("villagers Nobody");
+            Assert.Equal("No villager loaded named Nobody.", LastLine());
             Session.Type("villager_path Nobody");
             Assert.Equal("No villager named Nobody loaded.", LastLine());
             Session.Type("spawn Villager_Velsavik");
