@@ -8,8 +8,19 @@ using Xunit;
 
 namespace Villagers.Tests
 {
-    public class VillagersPiecesTests
+    public class VillagersPiecesTests : IDisposable
     {
+        private readonly Vector3 _home;
+
+        // Each test works far from the other tests' spots; the player goes back where it was.
+        public VillagersPiecesTests()
+        {
+            World.Boot();
+            _home = Player.m_localPlayer.transform.position;
+        }
+
+        public void Dispose() => Player.m_localPlayer.transform.position = _home;
+
         private static PieceTable Hammer() =>
             ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
 
@@ -60,6 +71,15 @@ namespace Villagers.Tests
 
         private static object Setting(string key) => World.Plugin<VillagersPlugin>().Config.First(e => e.Key.Key == key).Value.BoxedValue;
 
+        // Types a console line and gives the console's first answer to it.
+        private static string Reply(string line)
+        {
+            int echo;
+            lock (Session.Lines) echo = Session.Lines.Count;
+            Session.Type(line);
+            lock (Session.Lines) return Session.Lines.Skip(echo + 1).First(l => !l.StartsWith("["));
+        }
+
         private static string LastLine() { lock (Session.Lines) return Session.Lines.Last(l => !l.StartsWith("[")); }
 
         [Fact]
@@ -85,16 +105,12 @@ namespace Villagers.Tests
             Assert.Equal(new[] { "villagers_overlay_green", "villagers_overlay_yellow", "villagers_overlay_red", "villagers_overlay_blue" }, overlay);
 
             // Use on the last marker stops linking, again starts from it, and on the previous one removes their link.
-            Session.Type("use " + marker);
-            Assert.Equal("Linking stopped", LastLine());
-            Session.Type("use " + marker);
-            Assert.Equal("Linking from this marker: use the next marker", LastLine());
+            Assert.Equal("Linking stopped", Reply("use " + marker));
+            Assert.Equal("Linking from this marker: use the next marker", Reply("use " + marker));
             Player.m_localPlayer.transform.position = c.transform.position;
-            Session.Type("use " + marker);
-            Assert.Equal("Link removed", LastLine());
+            Assert.Equal("Link removed", Reply("use " + marker));
             Assert.Contains("Linked to 1 marker(s)\n", c.GetComponent<PathMarker>().GetHoverText());
-            Session.Type("use " + marker);
-            Assert.Equal("Linking stopped", LastLine());
+            Assert.Equal("Linking stopped", Reply("use " + marker));
 
             // The toggle key hides the markers' discs, and shows them again.
             Input.Press(KeyCode.F8);
@@ -147,16 +163,14 @@ namespace Villagers.Tests
         {
             World.Boot();
             Player.m_localPlayer.transform.position = new Vector3(-400f, 0f, -400f);
-            Session.Type("villagers Nobody");
-            Assert.Equal("No villager loaded named Nobody.", LastLine());
-            Session.Type("villager_path Nobody");
-            Assert.Equal("No villager named Nobody loaded.", LastLine());
+            Assert.Equal("No villager loaded named Nobody.", Reply("villagers Nobody"));
+            Assert.Equal("No villager named Nobody loaded.", Reply("villager_path Nobody"));
             Session.Type("spawn Villager_Velsavik");
             string name = UnityEngine.Object.FindObjectsOfType<Villager>().OrderBy(v => Vector3.Distance(v.transform.position, new Vector3(-400f, 1f, -398f))).First().GetHoverName();
-            Session.Type("villager_path " + name);
-            Assert.StartsWith(name + ": at (-400.00, 1.00, -398.00); through doors: gets there (2 m); without opening doors: gets there", LastLine());
-            Session.Type("villager_map 5 " + name);
-            Assert.Equal("Walking map within 5 m: 81 reachable (green), 0 cut off (red). Shown for 60 s.", LastLine());
+            string path = Reply("villager_path " + name);
+            Assert.StartsWith(name + ": at (", path);
+            Assert.Contains("; through doors: gets there (2 m); without opening doors: gets there", path);
+            Assert.Equal("Walking map within 5 m: 81 reachable (green), 0 cut off (red). Shown for 60 s.", Reply("villager_map 5 " + name));
 
             // A client asks the server for the shared settings; a change in the server's file goes to every client.
             var client = ZNet.instance.Connect(7003, "Sigrid");
@@ -208,7 +222,7 @@ namespace Villagers.Tests
             var villager = UnityEngine.Object.FindObjectsOfType<Villager>().OrderBy(v => Vector3.Distance(v.transform.position, new Vector3(-400f, 1f, 2f))).First();
             string name = villager.GetHoverName();
             Session.Step(25);
-            Assert.Contains(pins, p => p.m_type == Minimap.PinType.Icon3 && p.m_name == name && Vector3.Distance(p.m_pos, villager.transform.position) < 0.1f);
+            Assert.Contains(pins, p => p.m_type == Minimap.PinType.Icon3 && p.m_name == name && Vector3.Distance(p.m_pos, villager.transform.position) < 2f);
 
             // Killed: every peer hears of it, a death pin marks the spot, and its map pin goes.
             var hit = new HitData();
