@@ -253,6 +253,21 @@ namespace Villagers.Tests
             Assert.True(horn.IsOwner());
             Assert.True(World.Logged("taken over: its owner cannot bring the newcomer."));
             horn.Set("velsavik_horn_pending", 0L);
+
+            // A villager the peer without the part holds: the hall's order to leave its job takes it over first.
+            Place("VillageHall_Velsavik", new Vector3(-400f, 0f, 20f));
+            Session.Type("spawn Villager_Velsavik");
+            var orphan = UnityEngine.Object.FindObjectsOfType<Villager>().OrderBy(v => Vector3.Distance(v.transform.position, new Vector3(-400f, 1f, 22f))).First();
+            var orphanZdo = orphan.GetComponent<ZNetView>().GetZDO();
+            orphanZdo.SetOwner(without.m_uid);
+            Session.Type("use VillageHall_Velsavik");
+            var panel = UnityEngine.Object.FindObjectOfType<Villagers.UI.VillageHallPanel>();
+            Func<string, UnityEngine.UI.Button> button = n => ((GameObject)World.Get(panel, "_canvas")).GetComponentsInChildren<UnityEngine.UI.Button>(true).First(b => b.name == n);
+            button("job_button").onClick.Invoke();
+            button("no_job").onClick.Invoke();
+            Assert.True(orphanZdo.IsOwner());
+            Assert.True(World.Logged(orphan.GetHoverName() + " leaves its job"));
+            button("close").onClick.Invoke();
             ZNet.instance.Disconnect(older);
             ZNet.instance.Disconnect(without);
         }
