@@ -69,7 +69,6 @@ namespace Villagers.Tests
             return placed.gameObject;
         }
 
-        private static object Setting(string key) => World.Plugin<VillagersPlugin>().Config.First(e => e.Key.Key == key).Value.BoxedValue;
 
         // Types a console line and gives the console's first answer to it.
         private static string Reply(string line)
@@ -115,11 +114,11 @@ namespace Villagers.Tests
             // The toggle key hides the markers' discs, and shows them again.
             Input.Press(KeyCode.F8);
             Session.Step();
-            Assert.Equal(false, Setting("MarkersVisible"));
+            Assert.False(ModConfig.MarkersVisible.Value);
             Assert.DoesNotContain(a.GetComponentsInChildren<Renderer>(true), r => r.enabled);
             Input.Press(KeyCode.F8);
             Session.Step();
-            Assert.Equal(true, Setting("MarkersVisible"));
+            Assert.True(ModConfig.MarkersVisible.Value);
             Assert.All(a.GetComponentsInChildren<Renderer>(true), r => Assert.True(r.enabled));
         }
 
@@ -197,7 +196,7 @@ namespace Villagers.Tests
                 ZRoutedRpc.instance.HandleRoutedRPC(client.m_uid, "velsavik_villagers_config", values);
                 Assert.True(World.Logged("Server settings received: 1 shared entries, 1 differ from this file."));
                 Assert.Equal("Wood:3", Cost(lodge));
-                Assert.Equal(true, Setting("MarkersVisible"));
+                Assert.True(ModConfig.MarkersVisible.Value);
                 reloads = Reloads();
                 EditConfig("HornRequirements", "Wood:5", () => Reloads() > reloads);
                 Assert.Equal("Wood:3", Cost(lodge));
