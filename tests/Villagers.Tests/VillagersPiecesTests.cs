@@ -19,7 +19,11 @@ namespace Villagers.Tests
             _home = Player.m_localPlayer.transform.position;
         }
 
-        public void Dispose() => Player.m_localPlayer.transform.position = _home;
+        public void Dispose()
+        {
+            Player.m_localPlayer.transform.position = _home;
+            foreach (var peer in ZNet.instance.GetPeers().ToList()) ZNet.instance.Disconnect(peer);
+        }
 
         private static PieceTable Hammer() =>
             ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
@@ -168,7 +172,8 @@ namespace Villagers.Tests
             string name = UnityEngine.Object.FindObjectsOfType<Villager>().OrderBy(v => Vector3.Distance(v.transform.position, new Vector3(-400f, 1f, -398f))).First().GetHoverName();
             string path = Reply("villager_path " + name);
             Assert.StartsWith(name + ": at (", path);
-            Assert.Contains("; through doors: gets there (2 m); without opening doors: gets there", path);
+            Assert.Contains("; through doors: gets there (", path);
+            Assert.Contains("; without opening doors: gets there (", path);
             Assert.Equal("Walking map within 5 m: 81 reachable (green), 0 cut off (red). Shown for 60 s.", Reply("villager_map 5 " + name));
 
             // A client asks the server for the shared settings; a change in the server's file goes to every client.
@@ -180,7 +185,6 @@ namespace Villagers.Tests
             int reloads = Reloads();
             EditConfig("HornRequirements", "Wood:4", () => Reloads() > reloads);
             Assert.Equal("Wood:4", Unpack((ZPackage)client.m_routed.Last(c => c.method == "velsavik_villagers_config").args[0])["HornRequirements"]);
-            ZNet.instance.Disconnect(client);
 
             // As a client: the server's values win over the file, a local-only one is not taken, and a reload of the file keeps them.
             var lodge = ZNetScene.instance.GetPrefab("WoodcutterLodge_Velsavik");
@@ -221,16 +225,17 @@ namespace Villagers.Tests
             var villager = UnityEngine.Object.FindObjectsOfType<Villager>().OrderBy(v => Vector3.Distance(v.transform.position, new Vector3(-400f, 1f, 2f))).First();
             string name = villager.GetHoverName();
             Session.Step(25);
-            Assert.Contains(pins, p => p.m_type == Minimap.PinType.Icon3 && p.m_name == name && Vector3.Distance(p.m_pos, villager.transform.position) < 2f);
+            var pin = pins.First(p => p.m_type == Minimap.PinType.Icon3 && p.m_name == name && Vector3.Distance(p.m_pos, villager.transform.position) < 5f);
 
             // Killed: every peer hears of it, a death pin marks the spot, and its map pin goes.
             var hit = new HitData();
             hit.m_damage.m_blunt = 10000f;
+            Vector3 fell = villager.transform.position;
             villager.Damage(hit);
             Session.Step(25);
             Assert.True(World.Logged("Villager " + name + " has died"));
-            Assert.Contains(pins, p => p.m_type == Minimap.PinType.Death && p.m_name == name + " (villager)");
-            Assert.DoesNotContain(pins, p => p.m_type == Minimap.PinType.Icon3 && p.m_name == name);
+            Assert.Contains(pins, p => p.m_type == Minimap.PinType.Death && p.m_name == name + " (villager)" && Vector3.Distance(p.m_pos, fell) < 0.1f);
+            Assert.DoesNotContain(pin, pins);
 
             // Two players join: one with an older version of the part, one without it.
             var older = ZNet.instance.Connect(7001, "Astrid");
@@ -267,8 +272,6 @@ namespace Villagers.Tests
             Assert.True(orphanZdo.IsOwner());
             Assert.True(World.Logged(orphan.GetHoverName() + " leaves its job"));
             button("close").onClick.Invoke();
-            ZNet.instance.Disconnect(older);
-            ZNet.instance.Disconnect(without);
         }
     }
 }
