@@ -38,6 +38,16 @@ namespace Villagers.Tests
             try { up.SendPackage(ZRoutedRpc.instance.GetServerPeerID(), pkg); }
             finally { ZRoutedRpc.instance.SetUID(0); }
             Session.Step(2);
+            Receive(peer);
+        }
+
+        // The peer's end gets what the server sent it: its copy of the plug-in handles the vn_say and vn_cmdreply calls.
+        private static void Receive(ZNetPeer peer)
+        {
+            var calls = peer.m_routed.Where(c => c.method.EndsWith("_vn_say") || c.method.EndsWith("_vn_cmdreply")).ToList();
+            peer.m_routed.Clear();
+            foreach (var c in calls) ZRoutedRpc.instance.HandleRoutedRPC(ZNet.GetUID(), c.method, c.args);
+            Session.Step(2);
         }
 
         private static HashSet<ZNetView> Objects() => new HashSet<ZNetView>(UnityEngine.Object.FindObjectsOfType<ZNetView>());
@@ -356,11 +366,13 @@ namespace Villagers.Tests
                 peers.Add(Join("Ulf", v.transform.position));
                 Up(peers[0], "hello", NetPlugin.Version);
 
-                // The host shows the line, and so does the client of the one peer that said hello.
+                // The host shows the line, and it goes to the one peer that said hello, whose client shows it too.
                 int shown = Count(tag);
                 Session.Type("vn_chatter " + name);
-                Assert.True(StepUntil(() => Count(tag) >= shown + 2));
-                Session.Step(5);
+                Assert.True(StepUntil(() => Count(tag) == shown + 1));
+                Assert.Contains(peers[0].m_routed, c => c.method.EndsWith("_vn_say"));
+                Assert.DoesNotContain(peers[1].m_routed, c => c.method.EndsWith("_vn_say"));
+                Receive(peers[0]);
                 Assert.Equal(shown + 2, Count(tag));
                 string line = Said(name);
                 Assert.Contains(Chat.instance.m_npcTexts, t => t.m_talker == v.gameObject && t.m_text == line && t.m_cullDistance == 30f);
@@ -371,7 +383,7 @@ namespace Villagers.Tests
                 shown = Count(tag);
                 Session.Type("vn_chatter " + name);
                 Assert.True(StepUntil(() => Count("[ValheimNet] " + name + ": ") > said));
-                Session.Step(5);
+                Receive(peers[0]);
                 Assert.Equal(shown, Count(tag));
             }
             finally
