@@ -44,9 +44,11 @@ namespace Villagers.Example
             Application.logMessageReceived += (m, st, t) => Emit(m);
             Terminal.Printed += Emit;
 
-            // The text-generation server the talk plug-in asks, on this machine, named in its config.
+            // The outside servers the plug-ins call, on this machine, named in their config files before they load:
+            // text generation for the talk plug-in, chat completions for Villagers.Net.
             Servers = global::Servers.Host.Start();
             new BepInEx.Configuration.ConfigFile(Path.Combine(Paths.ConfigPath, "milano.villagers.talk.cfg"), false).Bind("LLM", "KoboldUrl", Servers.GenerateUrl).Value = Servers.GenerateUrl;
+            new BepInEx.Configuration.ConfigFile(Path.Combine(Paths.ConfigPath, "valheimnet.villagers.net.cfg"), false).Bind("LLM", "Url", Servers.ChatUrl).Value = Servers.ChatUrl;
 
             Chainloader.Start(PluginFiles());
             StartWorld();
@@ -153,7 +155,10 @@ namespace Villagers.Example
             fire.m_enabledObject.transform.SetParent(brazier.transform, false);
             var portal = Piece("portal_wood", typeof(TeleportWorld));
             new GameObject("trigger", typeof(TeleportWorldTrigger)).transform.SetParent(portal.transform, false);
-            Piece("piece_chest_wood", typeof(Container), typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
+            // The chest's collision box is one of its parts (a child), as its model is.
+            var chest = Piece("piece_chest_wood", typeof(Container), typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
+            UnityEngine.Object.DestroyImmediate(chest.GetComponent<BoxCollider>());
+            new GameObject("chest_collider", typeof(BoxCollider)) { layer = chest.layer }.transform.SetParent(chest.transform, false);
             Piece("wood_door", typeof(Door), typeof(WearNTear));
             Piece("wood_gate", typeof(Door), typeof(WearNTear));
             Piece("wood_floor_1x1", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
@@ -162,6 +167,21 @@ namespace Villagers.Example
             Piece("wood_beam", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer))
                 .GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Piece")) { name = "woodwall" };
             scene.m_prefabs.Add(Make("CargoCrate", typeof(ZNetView), typeof(Container), typeof(BoxCollider)));
+            // Creatures and the item stand that Villagers.Net keys on by prefab name: a boss and two monster families.
+            GameObject Creature(string name, float health)
+            {
+                var go = Make(name);
+                go.AddComponent<ZNetView>();
+                var c = go.AddComponent<Character>();
+                c.m_name = name;
+                c.m_health = health;
+                scene.m_prefabs.Add(go);
+                return go;
+            }
+            Creature("Eikthyr", 500f).GetComponent<Character>().m_boss = true;
+            Creature("Greydwarf", 40f);
+            Creature("Troll", 600f);
+            Piece("itemstand", typeof(ItemStand));
             var club = Item("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).GetComponent<ItemDrop>().m_itemData.m_shared;
             club.m_skillType = Skills.SkillType.Clubs;
             club.m_damages.m_blunt = 12f;
