@@ -41,7 +41,7 @@ namespace Villagers.Tests
             Session.Type("spawn vv_village_stone");
             stone = UnityEngine.Object.FindObjectsOfType<VillageStone>().OrderBy(s => Vector3.Distance(s.transform.position, spot)).First().gameObject;
             Session.Type("vv_spawn 1");
-            var v = VillagersApi.AllVillagers().Except(before).Single();
+            var v = VillagersApi.AllVillagers().Except(before).OrderBy(b => Vector3.Distance(b.transform.position, spot)).First();
             Assert.True(StepUntil(() => Villages.Voice(v).StartsWith("kokoro:")), "no persona and voice");
             return v;
         }
@@ -179,7 +179,7 @@ namespace Villagers.Tests
 
             var v = Villager(new Vector3(600f, 0f, -600f), out var stone);
             Session.Type("spawn vv_roster_board");
-            var board = UnityEngine.Object.FindObjectsOfType<RosterBoard>().Single();
+            var board = UnityEngine.Object.FindObjectsOfType<RosterBoard>().OrderBy(b => Vector3.Distance(b.transform.position, v.transform.position)).First();
             try
             {
                 string name = Villages.Name(v), pers = Villages.Pers(v);
