@@ -12,6 +12,12 @@ namespace Villagers
         static void Postfix(Bed __instance) => VillageWorld.Register(__instance);
     }
 
+    [HarmonyPatch(typeof(Door), "Awake")]
+    internal static class Door_Awake_Patch
+    {
+        static void Postfix(Door __instance) => VillageWorld.Register(__instance);
+    }
+
     [HarmonyPatch(typeof(Bed), "GetHoverText")]
     internal static class Bed_GetHoverText_Patch
     {

@@ -57,4 +57,28 @@ namespace Villagers
                 nview.ClaimOwnership();
         }
     }
+
+    // The chest's hover text carries the piece's own lines, and Alt+Use opens the work panel they promise.
+    [HarmonyLib.HarmonyPatch(typeof(Container), "GetHoverText")]
+    internal static class Container_GetHoverText_Patch
+    {
+        static void Postfix(Container __instance, ref string __result)
+        {
+            VillageStorage storage = __instance.GetComponent<VillageStorage>();
+            if (storage != null) __result += "\n" + storage.GetHoverLines();
+        }
+    }
+
+    [HarmonyLib.HarmonyPatch(typeof(Container), "Interact")]
+    internal static class Container_Interact_Patch
+    {
+        static bool Prefix(Container __instance, Humanoid character, bool hold, bool alt, ref bool __result)
+        {
+            if (hold || !alt || character != Player.m_localPlayer) return true;
+            if (__instance.GetComponent<Workplace>() is Workplace workplace) UI.WorkPanel.Open(workplace);
+            else if (__instance.GetComponent<Pantry>() is Pantry pantry) UI.WorkPanel.Open(pantry);
+            else return true;
+            return __result = false;
+        }
+    }
 }

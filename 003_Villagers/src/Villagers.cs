@@ -190,3 +190,15 @@ static class Game_Start_Patch
         VillagePieces.RenderIcons();
     }
 }
+
+/// <summary>
+/// While one of the village panels is open (and the frame after it closed), the player's keys
+/// don't reach the world.
+/// </summary>
+[HarmonyPatch(typeof(Player), "TakeInput")]
+static class Player_TakeInput_Patch
+{
+    static void Postfix(ref bool __result) =>
+        __result = __result && !Villagers.UI.RecruitPanel.BlocksInput && !Villagers.UI.VillageHallPanel.BlocksInput
+            && !Villagers.UI.WorkPanel.BlocksInput && !Villagers.UI.VillagerPanel.BlocksInput;
+}

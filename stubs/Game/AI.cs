@@ -32,6 +32,7 @@ public class BaseAI : MonoBehaviour
         m_character = GetComponent<Character>();
         m_nview = GetComponent<ZNetView>();
         m_body = GetComponent<Rigidbody>();
+        if (m_character) m_character.m_onDamaged += OnDamaged;
     }
 
     private void Update()

@@ -6,6 +6,7 @@ using UnityEngine;
 public class Character : MonoBehaviour, Hoverable
 {
     public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned, TrainingDummy }
+    public System.Action<float, Character> m_onDamaged;
     public static readonly List<Character> s_characters = new List<Character>();
     public string m_name = "";
     public Faction m_faction = Faction.AnimalsVeg;
@@ -112,6 +113,7 @@ public class Character : MonoBehaviour, Hoverable
     {
         if (IsDead()) return;
         float hp = GetHealth() - hit.GetTotalDamage();
+        m_onDamaged?.Invoke(hit.GetTotalDamage(), hit.GetAttacker());
         if (hp <= 0f) { SetHealth(0f); return; }
         SetHealth(hp);
     }
@@ -242,6 +244,9 @@ public class Player : Humanoid
     public long GetPlayerID() => m_playerID;
     public GameObject GetHoverObject() => m_hovering;
     public bool InPlaceMode() => m_placeMode;
+    // Whether the player's keys reach the world: not while a menu or text field has them.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    internal bool TakeInput() => !Menu.IsVisible() && !TextInput.IsVisible() && !InventoryGui.IsVisible() && !StoreGui.IsVisible();
 
     public static Player GetClosestPlayer(Vector3 point, float maxRange)
     {

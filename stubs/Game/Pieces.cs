@@ -89,7 +89,7 @@ public class Sign : MonoBehaviour { }
 public class TeleportWorld : MonoBehaviour { }
 public class TeleportWorldTrigger : MonoBehaviour { }
 
-public class Container : MonoBehaviour
+public class Container : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "Container";
     public int m_width = 4;
@@ -113,6 +113,11 @@ public class Container : MonoBehaviour
 
     public Inventory GetInventory() => m_inventory ??= new Inventory(m_name, null, m_width, m_height);
     public bool IsInUse() => m_nview && m_nview.GetZDO() != null && m_nview.GetZDO().GetInt(ZDOVars.s_inUse) == 1;
+    public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] Open");
+    public string GetHoverName() => m_name;
+    // Use opens the chest for the user: a press, on a chest with a network object.
+    public bool Interact(Humanoid character, bool hold, bool alt) => !hold && m_nview && m_nview.GetZDO() != null;
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void AddDefaultItems()

@@ -125,6 +125,6 @@ public class Console : Terminal
             if (target != null && d < bestDist) { best = target; bestDist = d; }
         }
         if (best == null) { args.Context.AddString("Nothing to use: " + args[1]); return; }
-        best.Interact(player, false, false);
+        if (player.TakeInput()) best.Interact(player, false, false);
     }
 }
