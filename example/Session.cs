@@ -129,6 +129,9 @@ namespace Villagers.Example
 
             foreach (var n in new[] { "Wood", "Stone", "Resin", "Flint", "SurtlingCore", "FineWood", "DeerHide" }) Item(n, ItemDrop.ItemData.ItemType.Material, 50);
             Item("Coins", ItemDrop.ItemData.ItemType.Material, 999);
+            var berries = Item("Raspberry", ItemDrop.ItemData.ItemType.Consumable, 50).GetComponent<ItemDrop>().m_itemData.m_shared;
+            berries.m_food = 7f;
+            berries.m_foodStamina = 20f;
             Item("ArmorRagsChest", ItemDrop.ItemData.ItemType.Chest, 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_armor = 2f;
             Item("ArmorRagsLegs", ItemDrop.ItemData.ItemType.Legs, 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_armor = 2f;
             var hammer = Item("Hammer", ItemDrop.ItemData.ItemType.Tool, 1);
@@ -146,6 +149,12 @@ namespace Villagers.Example
             new GameObject("trigger", typeof(TeleportWorldTrigger)).transform.SetParent(portal.transform, false);
             Piece("piece_chest_wood", typeof(Container), typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
             Piece("wood_door", typeof(Door), typeof(WearNTear));
+            var bed = Piece("bed", typeof(Bed), typeof(WearNTear)).GetComponent<Bed>();
+            bed.m_spawnPoint = new GameObject("spawn").transform;
+            bed.m_spawnPoint.SetParent(bed.transform, false);
+            var chair = Piece("piece_chair", typeof(Chair), typeof(WearNTear)).GetComponent<Chair>();
+            chair.m_attachPoint = new GameObject("attachpoint").transform;
+            chair.m_attachPoint.SetParent(chair.transform, false);
             Piece("wood_gate", typeof(Door), typeof(WearNTear));
             Piece("wood_floor_1x1", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
             Piece("wood_beam_1", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));

@@ -1,0 +1,71 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Villagers.Example;
+using Xunit;
+
+namespace Villagers.Tests
+{
+    // The village's jobs from the start, each test in its own corner of the shared world.
+    public class VillagersJobsTests
+    {
+        private static Player Me => Player.m_localPlayer;
+
+        /// <summary>Stands the player two metres short of a spot and spawns the prefab there, as the console does.</summary>
+        private static GameObject Place(string prefab, Vector3 at)
+        {
+            Me.transform.rotation = Quaternion.identity;
+            Me.transform.position = at - Vector3.forward * 2f - Vector3.up;
+            Session.Type("spawn " + prefab);
+            return Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject)
+                .Where(g => g.transform.parent == null && Utils.GetPrefabName(g) == prefab)
+                .OrderBy(g => Vector3.Distance(g.transform.position, at)).First();
+        }
+
+        private static void Put(GameObject chest, string item, int amount) =>
+            chest.GetComponent<Container>().GetInventory().AddItem(ZNetScene.instance.GetPrefab(item), amount);
+
+        private static Button[] Buttons(object panel, string name) =>
+            ((GameObject)World.Get(panel, "_canvas")).GetComponentsInChildren<Button>(true).Where(b => b.name == name).ToArray();
+
+        [Fact]
+        public void HornRecruitsAHiredNewcomer()
+        {
+            World.Boot();
+            var at = new Vector3(3000f, 0f, 0f);
+            var horn = Place("VillageHorn_Velsavik", at);
+            Place("bed", at + new Vector3(6f, 0f, 0f));
+            var pantry = Place("VillagePantry_Velsavik", at + new Vector3(0f, 0f, 6f));
+            Me.transform.position = at + new Vector3(-3f, 0f, 0f);
+
+            // Without food in the pantry the horn's panel says what is missing.
+            Session.Type("use VillageHorn_Velsavik");
+            var panel = Object.FindObjectOfType<Villagers.UI.RecruitPanel>();
+            Assert.Contains("No food", ((TMPro.TextMeshProUGUI)World.Get(panel, "_status")).text);
+            Put(pantry, "Raspberry", 10);
+            Me.GetInventory().AddItem(ZNetScene.instance.GetPrefab("Coins"), 900);
+
+            // Three candidates answer; hiring the first takes its price in coins.
+            Session.Step(5);
+            var cards = (System.Collections.IList)World.Get(panel, "_cards");
+            Assert.Equal(3, cards.Count);
+            var first = (RecruitProfile)World.Get(cards[0], "Profile");
+            var second = (RecruitProfile)World.Get(cards[1], "Profile");
+            Buttons(panel, "hire")[0].onClick.Invoke();
+            Assert.Equal(900 - first.Cost, VillageHorn.CountCoins(Me));
+            Assert.True(World.Logged(first.Name + " hired for " + first.Cost + " coins"));
+
+            // The newcomer comes after the arrival time and joins the village at once.
+            Session.Step((int)(Villagers.ModConfig.WandererArrivalSeconds.Value / Session.FrameSeconds) + 60);
+            var newcomer = Villager.All.Single(v => v.GetHoverName() == first.Name);
+            Assert.False(newcomer.IsWanderer);
+            Assert.True(World.Logged("'" + first.Name + "' reaches the horn and joins the village."));
+
+            // An offer another peer saw before it was taken is stale: its coins come back.
+            horn.GetComponent<ZNetView>().InvokeRPC("velsavik_horn_hire", 1, second.Pack());
+            Assert.Equal(900 - first.Cost + second.Cost, VillageHorn.CountCoins(Me));
+            Session.Step(400);
+            lock (Session.Lines) System.IO.File.WriteAllLines("/tmp/p003b.log", Session.Lines);
+        }
+    }
+}
