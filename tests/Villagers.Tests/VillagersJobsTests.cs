@@ -64,8 +64,67 @@ namespace Villagers.Tests
             // An offer another peer saw before it was taken is stale: its coins come back.
             horn.GetComponent<ZNetView>().InvokeRPC("velsavik_horn_hire", 1, second.Pack());
             Assert.Equal(900 - first.Cost + second.Cost, VillageHorn.CountCoins(Me));
-            Session.Step(400);
-            lock (Session.Lines) System.IO.File.WriteAllLines("/tmp/p003b.log", Session.Lines);
+        }
+
+        /// <summary>Steps frames until the condition holds (at most the given seconds); whether it held.</summary>
+        private static bool Until(System.Func<bool> done, float seconds)
+        {
+            for (float t = 0f; t < seconds && !done(); t += Session.FrameSeconds) Session.Step();
+            return done();
+        }
+
+        private static void Dump() { lock (Session.Lines) System.IO.File.WriteAllLines("/tmp/p003b.log", Session.Lines); }
+
+        [Fact]
+        public void VillagerEatsSitsAndSleepsInItsBed()
+        {
+            World.Boot();
+            Villagers.ModConfig.VerboseLog.Value = true;
+            var env = EnvMan.instance;
+            env.m_debugTimeOfDay = true;
+            env.m_debugTime = 0.5f;
+            try
+            {
+                var at = new Vector3(3000f, 0f, 300f);
+                var pantry = Place("VillagePantry_Velsavik", at + new Vector3(6f, 0f, 0f));
+                Put(pantry, "Raspberry", 10);
+                var villager = Place("Villager_Velsavik", at).GetComponent<Villager>();
+                Me.transform.position = at + new Vector3(0f, 0f, -20f);
+
+                // Hungry, it walks to the pantry and eats the berries, humblest food first.
+                villager.SetFood(20f);
+                Assert.True(Until(() => villager.GetFood() >= 40f, 60f));
+                Assert.True(pantry.GetComponent<Container>().GetInventory().CountItems("$item_raspberry") < 10);
+                Assert.True(World.Logged("'" + villager.GetHoverName() + "' eats"));
+
+                // At leisure it takes the free chair near home.
+                var chair = Place("piece_chair", at + new Vector3(-4f, 0f, 0f)).GetComponent<Chair>();
+                Me.transform.position = at + new Vector3(0f, 0f, -20f);
+                Assert.True(Until(() => villager.IsSeated(), 60f));
+                Assert.True(chair.IsInUse());
+                float morale = villager.GetMorale(), warmth = villager.GetWarmth();
+
+                // At night it claims the free bed, lies down in it and rests; needs keep moving.
+                var bed = Place("bed", at + new Vector3(0f, 0f, 8f)).GetComponent<Bed>();
+                Me.transform.position = at + new Vector3(0f, 0f, -20f);
+                env.m_debugTime = 0.9f;
+                Assert.True(Until(() => villager.InBed(), 60f));
+                Assert.Equal(Villagers.VillageWorld.GetId(bed), villager.GetBedId());
+                Assert.StartsWith(villager.GetHoverName() + "'s bed", bed.GetHoverText());
+                Assert.False(chair.IsInUse());
+                Session.Step(40);
+                Assert.NotEqual(morale, villager.GetMorale());
+                Assert.True(villager.GetWarmth() < warmth);
+
+                // Morning gets it up again.
+                env.m_debugTime = 0.4f;
+                Assert.True(Until(() => !villager.InBed(), 5f));
+            }
+            finally
+            {
+                Dump();
+                env.m_debugTimeOfDay = false;
+            }
         }
     }
 }
