@@ -126,5 +126,39 @@ namespace Villagers.Tests
                 env.m_debugTimeOfDay = false;
             }
         }
+
+        [Fact]
+        public void HallAssignsJobsAndCallsToTheHorn()
+        {
+            World.Boot();
+            var at = new Vector3(3000f, 0f, 600f);
+            Place("VillageHall_Velsavik", at);
+            var horn = Place("VillageHorn_Velsavik", at + new Vector3(15f, 0f, 0f));
+            var lodge = Place("WoodcutterLodge_Velsavik", at + new Vector3(-8f, 0f, 0f)).GetComponent<Workplace>();
+            var villager = Place("Villager_Velsavik", at + new Vector3(0f, 0f, 6f)).GetComponent<Villager>();
+            Me.transform.position = at + new Vector3(0f, 0f, -3f);
+
+            // The hall lists the villager; Job then the lodge gives it the woodcutter's job.
+            Session.Type("use VillageHall_Velsavik");
+            var panel = Object.FindObjectOfType<Villagers.UI.VillageHallPanel>();
+            Assert.Equal(villager.GetHoverName(), ((TMPro.TextMeshProUGUI)World.Get(((System.Collections.IList)World.Get(panel, "_rows"))[0], "Name")).text);
+            Buttons(panel, "job_button")[0].onClick.Invoke();
+            Buttons(panel, "choice_0")[0].onClick.Invoke();
+            Session.Step(5);
+            Assert.Equal(Villagers.VillageWorld.GetId(lodge), villager.GetJobId());
+            Assert.Contains("Woodcutter: " + villager.GetHoverName(), lodge.GetComponent<Container>().GetHoverText());
+
+            // Leave its job: no job, and it stays idle.
+            Buttons(panel, "job_button")[0].onClick.Invoke();
+            Buttons(panel, "no_job")[0].onClick.Invoke();
+            Session.Step(5);
+            Assert.False(villager.HasJob());
+            Assert.True(villager.ManualIdle);
+
+            // Call: it walks to the horn and waits there.
+            Buttons(panel, "call_button")[0].onClick.Invoke();
+            Assert.True(Until(() => villager.GetState() == VillagerState.WaitingAtHorn, 60f));
+            Assert.True(Utils.DistanceXZ(villager.transform.position, horn.transform.position) < 6f);
+        }
     }
 }
