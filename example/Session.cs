@@ -134,6 +134,10 @@ namespace Villagers.Example
             berries.m_foodStamina = 20f;
             Item("ArmorRagsChest", ItemDrop.ItemData.ItemType.Chest, 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_armor = 2f;
             Item("ArmorRagsLegs", ItemDrop.ItemData.ItemType.Legs, 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_armor = 2f;
+            var axe = Item("AxeStone", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1).GetComponent<ItemDrop>().m_itemData.m_shared;
+            axe.m_skillType = Skills.SkillType.Axes;
+            axe.m_damages.m_slash = 8f;
+            axe.m_damages.m_chop = 15f;
             var hammer = Item("Hammer", ItemDrop.ItemData.ItemType.Tool, 1);
             hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hammer.AddComponent<PieceTable>();
 

@@ -160,5 +160,54 @@ namespace Villagers.Tests
             Assert.True(Until(() => villager.GetState() == VillagerState.WaitingAtHorn, 60f));
             Assert.True(Utils.DistanceXZ(villager.transform.position, horn.transform.position) < 6f);
         }
+
+        [Fact]
+        public void WoodcutterMakesTheChosenProductAndCatchesUp()
+        {
+            World.Boot();
+            Villagers.ModConfig.VerboseLog.Value = true;
+            EnvMan.instance.m_debugTimeOfDay = true;
+            EnvMan.instance.m_debugTime = 0.5f;
+            string products = Villagers.ModConfig.WoodProducts.Value;
+            Villagers.ModConfig.WoodProducts.Value = "Wood:4, FineWood:6@1";
+            try
+            {
+                var at = new Vector3(3000f, 0f, 900f);
+                var lodge = Place("WoodcutterLodge_Velsavik", at).GetComponent<Workplace>();
+                Put(lodge.gameObject, "AxeStone", 1);
+                var villager = Place("Villager_Velsavik", at + new Vector3(0f, 0f, 5f)).GetComponent<Villager>();
+                villager.OrderJob(Villagers.VillageWorld.GetId(lodge));
+                Me.transform.position = at + new Vector3(0f, 0f, -3f);
+
+                // Alt+Use opens the work panel; fine wood needs a better axe than the stone one.
+                lodge.GetComponent<Container>().Interact(Me, false, true);
+                var panel = Object.FindObjectOfType<Villagers.UI.WorkPanel>();
+                Buttons(panel, "choose")[1].onClick.Invoke();
+                Assert.Equal("FineWood", lodge.SelectedProduct.Name);
+                Assert.True(Until(() => villager.GetState() == VillagerState.NoTrees, 20f));
+                Assert.Contains("Needs a better axe (tier 1)", lodge.GetComponent<Container>().GetHoverText());
+
+                // Wood it can make: it swings at the work spot and the lodge fills.
+                Buttons(panel, "choose")[0].onClick.Invoke();
+                Assert.True(Until(() => lodge.CountItem("Wood") >= 2, 60f));
+                Assert.Equal(VillagerState.Chopping, villager.GetState());
+
+                // Back after three days away: one day (OfflineMaxDays) of work is made up.
+                var ai = villager.GetComponent<VillagerAI>();
+                float worked = 1f * EnvMan.instance.m_dayLengthSec * 0.5f * villager.Efficiency() * villager.JobSpeed * villager.TraitWorkPower;
+                int expected = 0;
+                while (worked >= 4f) { worked -= 4f; expected++; }
+                villager.SetLastActive(ZNet.instance.GetTime().AddDays(-3).Ticks);
+                typeof(VillagerAI).GetField("_catchUpDone", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(ai, false);
+                Session.Step(2);
+                Assert.True(World.Logged(villager.GetHoverName() + " worked while nobody was around: " + expected + " "));
+            }
+            finally
+            {
+                Villagers.ModConfig.WoodProducts.Value = products;
+                EnvMan.instance.m_debugTimeOfDay = false;
+                Dump();
+            }
+        }
     }
 }
