@@ -138,6 +138,9 @@ namespace Villagers.Example
             axe.m_skillType = Skills.SkillType.Axes;
             axe.m_damages.m_slash = 8f;
             axe.m_damages.m_chop = 15f;
+            var club = Item("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).GetComponent<ItemDrop>().m_itemData.m_shared;
+            club.m_skillType = Skills.SkillType.Clubs;
+            club.m_damages.m_blunt = 12f;
             var hammer = Item("Hammer", ItemDrop.ItemData.ItemType.Tool, 1);
             hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hammer.AddComponent<PieceTable>();
 
@@ -165,6 +168,10 @@ namespace Villagers.Example
             // The wooden beam's look carries the game's wood material.
             Piece("wood_beam", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer))
                 .GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Piece")) { name = "woodwall" };
+            var monster = Make("Greydwarf", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider), typeof(Humanoid), typeof(MonsterAI));
+            monster.GetComponent<Humanoid>().m_faction = Character.Faction.ForestMonsters;
+            monster.GetComponent<Humanoid>().m_health = 40f;
+            scene.m_prefabs.Add(monster);
             scene.m_prefabs.Add(Make("CargoCrate", typeof(ZNetView), typeof(Container), typeof(BoxCollider)));
             var body = Make("Player", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider), typeof(Player), typeof(Skills), typeof(VisEquipment), typeof(ZSyncAnimation));
             body.GetComponent<ZNetView>().m_persistent = true;

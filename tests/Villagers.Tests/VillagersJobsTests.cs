@@ -209,5 +209,57 @@ namespace Villagers.Tests
                 Dump();
             }
         }
+
+        [Fact]
+        public void VillagerArmsFightsFleesAndDies()
+        {
+            World.Boot();
+            Villagers.ModConfig.VerboseLog.Value = true;
+            EnvMan.instance.m_debugTimeOfDay = true;
+            EnvMan.instance.m_debugTime = 0.5f;
+            try
+            {
+                var at = new Vector3(3000f, 0f, 1200f);
+                var armory = Place("VillageArmory_Velsavik", at + new Vector3(5f, 0f, 0f));
+                Put(armory, "Club", 1);
+                var lodge = Place("WoodcutterLodge_Velsavik", at + new Vector3(-6f, 0f, 0f)).GetComponent<Workplace>();
+                var villager = Place("Villager_Velsavik", at).GetComponent<Villager>();
+                villager.OrderJob(Villagers.VillageWorld.GetId(lodge));
+                Me.transform.position = at + new Vector3(0f, 0f, -10f);
+
+                // It fetches the club from the armory, then meets a greydwarf with it.
+                Assert.True(Until(() => villager.GetBest(Villagers.Gear.IsMeleeWeapon) != null, 30f));
+                Assert.Equal(0, armory.GetComponent<Container>().GetInventory().NrOfItems());
+                var greydwarf = Place("Greydwarf", villager.transform.position + new Vector3(0f, 0f, 6f)).GetComponent<Character>();
+                Me.transform.position = at + new Vector3(0f, 0f, -10f);
+                Assert.True(Until(() => greydwarf.IsDead(), 30f));
+                Assert.True(World.Logged("'" + villager.GetHoverName() + "' hits"));
+
+                // One too strong for it is fled from.
+                var troll = Place("Greydwarf", villager.transform.position + new Vector3(0f, 0f, 6f)).GetComponent<Character>();
+                troll.SetMaxHealth(villager.GetMaxHealth() * 10f);
+                troll.SetHealth(troll.GetMaxHealth());
+                Me.transform.position = at + new Vector3(0f, 0f, -10f);
+                Assert.True(Until(() => villager.GetState() == VillagerState.Fleeing, 5f));
+                Assert.True(Until(() => Vector3.Distance(troll.transform.position, villager.transform.position) > 15f, 20f));
+
+                // Killed, it drops its gear, frees its workplace and every peer hears of it, with a death pin.
+                string name = villager.GetHoverName();
+                Vector3 where = villager.transform.position;
+                villager.Damage(new HitData { m_damage = new DamageTypes { m_blunt = 10000f } });
+                Session.Step(2);
+                Assert.Contains(Object.FindObjectsOfType<ItemDrop>(), d => d.m_itemData.m_shared.m_name == "$item_club" && Vector3.Distance(d.transform.position, where) < 3f);
+                Assert.Equal("", Villagers.VillageWorld.WorkClaim.GetHolderName(lodge));
+                Assert.True(World.Logged("Villager '" + name + "' died at"));
+                var pins = (System.Collections.IEnumerable)World.Get(Minimap.instance, "m_pins");
+                Assert.Contains(pins.Cast<Minimap.PinData>(), p => p.m_type == Minimap.PinType.Death && p.m_name == name + " (villager)");
+                Object.Destroy(troll.gameObject);
+            }
+            finally
+            {
+                EnvMan.instance.m_debugTimeOfDay = false;
+                Dump();
+            }
+        }
     }
 }
