@@ -106,9 +106,11 @@ namespace Villagers.Example
             }
             GameObject Piece(string name, params Type[] components)
             {
-                var go = Make(name, components);
+                // The network view comes first, as in the game its object is made before the piece's parts wake.
+                var go = Make(name, typeof(ZNetView));
                 go.layer = LayerMask.NameToLayer("piece");
-                go.AddComponent<ZNetView>().m_persistent = true;
+                go.GetComponent<ZNetView>().m_persistent = true;
+                foreach (var c in components) go.AddComponent(c);
                 go.AddComponent<Piece>().m_name = name;
                 go.AddComponent<BoxCollider>();
                 scene.m_prefabs.Add(go);
@@ -155,14 +157,18 @@ namespace Villagers.Example
             var portal = Piece("portal_wood", typeof(TeleportWorld));
             new GameObject("trigger", typeof(TeleportWorldTrigger)).transform.SetParent(portal.transform, false);
             Piece("piece_chest_wood", typeof(Container), typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
-            Piece("wood_door", typeof(Door), typeof(WearNTear));
             var bed = Piece("bed", typeof(Bed), typeof(WearNTear)).GetComponent<Bed>();
             bed.m_spawnPoint = new GameObject("spawn").transform;
             bed.m_spawnPoint.SetParent(bed.transform, false);
             var chair = Piece("piece_chair", typeof(Chair), typeof(WearNTear)).GetComponent<Chair>();
             chair.m_attachPoint = new GameObject("attachpoint").transform;
             chair.m_attachPoint.SetParent(chair.transform, false);
-            Piece("wood_gate", typeof(Door), typeof(WearNTear));
+            // Doors stand in a doorway: a leaf 2 m high.
+            foreach (var door in new[] { Piece("wood_door", typeof(Door), typeof(WearNTear)), Piece("wood_gate", typeof(Door), typeof(WearNTear)) })
+            {
+                door.GetComponent<BoxCollider>().size = new Vector3(1.2f, 2f, 0.2f);
+                door.GetComponent<BoxCollider>().center = new Vector3(0f, 1f, 0f);
+            }
             Piece("wood_floor_1x1", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
             Piece("wood_beam_1", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
             // The wooden beam's look carries the game's wood material.

@@ -27,6 +27,9 @@ public partial class VillagerAI : BaseAI
             return false;
         UpdateNeeds(dt);
         UpdateJob(dt);
+        // A door or bridge left behind by a walk that stopped elsewhere is let go first.
+        AbandonDoorIfIdle();
+        AbandonBridgeIfIdle();
         if (UpdateWanderer(dt) || UpdateSafety(dt) || UpdateRecall(dt) || UpdateEating(dt) || UpdateArmory(dt))
             return true;
         if (IsBedtime())
@@ -46,8 +49,6 @@ public partial class VillagerAI : BaseAI
             Work(dt, workplace);
         else
             Relax(dt);
-        AbandonDoorIfIdle();
-        AbandonBridgeIfIdle();
         return true;
     }
 

@@ -51,6 +51,14 @@ public class Character : MonoBehaviour, Hoverable
     // Walks along the move direction each frame at walk or run speed.
     protected virtual void Update()
     {
+        // A jump rises half a metre and lands again where it left the ground.
+        if (m_jumpLeft > 0f)
+        {
+            m_jumpLeft -= Time.deltaTime;
+            var p = transform.position;
+            p.y = m_jumpBase + (m_jumpLeft > 0f ? Mathf.Sin(m_jumpLeft / JumpTime * Mathf.PI) * 0.5f : 0f);
+            transform.position = p;
+        }
         if (IsDead() || IsAttached() || m_moveDir == Vector3.zero) return;
         transform.position += m_moveDir * (m_run ? m_runSpeed : m_walkSpeed) * Time.deltaTime;
     }
@@ -100,7 +108,9 @@ public class Character : MonoBehaviour, Hoverable
     public void SetMoveDir(Vector3 dir) { m_moveDir = dir; }
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) { if (dir != Vector3.zero) { m_lookDir = dir.normalized; transform.rotation = Quaternion.LookRotation(m_lookDir); } }
     public void SetRun(bool run) { m_run = run; }
-    public void Jump(bool force = false) { transform.position += Vector3.up * 0.5f; }
+    private const float JumpTime = 0.6f;
+    private float m_jumpLeft, m_jumpBase;
+    public void Jump(bool force = false) { if (m_jumpLeft > 0f) return; m_jumpLeft = JumpTime; m_jumpBase = transform.position.y; }
 
     public void Damage(HitData hit)
     {

@@ -261,5 +261,50 @@ namespace Villagers.Tests
                 Dump();
             }
         }
+
+        [Fact]
+        public void VillagerWalksThroughDoorsAndGetsUnstuck()
+        {
+            World.Boot();
+            Villagers.ModConfig.VerboseLog.Value = true;
+            EnvMan.instance.m_debugTimeOfDay = true;
+            EnvMan.instance.m_debugTime = 0.5f;
+            float delay = Villagers.ModConfig.UnstuckTeleportDelay.Value;
+            try
+            {
+                var at = new Vector3(3000f, 0f, 1500f);
+                var door = Place("wood_door", at + new Vector3(0f, 0f, 5f));
+                var villager = Place("Villager_Velsavik", at).GetComponent<Villager>();
+                Me.transform.position = at + new Vector3(10f, 0f, 0f);
+
+                // Called through a doorway: on its own agent's map, it opens the door, passes and closes it behind itself.
+                villager.Warp(at);
+                villager.OrderRecall(at + new Vector3(0f, 0f, 14f));
+                Session.Step(2);
+                Assert.Equal(Villagers.VillagerNavMesh.Agent, villager.GetComponent<VillagerAI>().m_pathAgentType);
+                string name = "'" + villager.GetHoverName() + "'";
+                Assert.True(Until(() => villager.GetState() == VillagerState.WaitingAtHorn, 30f));
+                Assert.True(World.Logged(name + " opens wood_door."));
+                Assert.True(Until(() => World.Logged(name + " closes wood_door behind itself."), 5f));
+                Assert.Equal(0, door.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_state));
+
+                // Hobbled, it is stuck: it steps aside, then jumps, then appears at its goal after UnstuckTeleportDelay.
+                Villagers.ModConfig.UnstuckTeleportDelay.Value = 8f;
+                villager.m_walkSpeed = villager.m_runSpeed = 0f;
+                var spot = at + new Vector3(20f, 0f, 14f);
+                villager.OrderRecall(spot);
+                Assert.True(Until(() => Utils.DistanceXZ(villager.transform.position, spot) < 5f, 30f));
+                Assert.True(World.Logged(name + " is stuck at"));
+                Assert.True(World.Logged("(try 1): steps aside."));
+                Assert.True(World.Logged("(try 2): steps aside and jumps."));
+                Assert.True(World.Logged(name + " makes no progress for 8 s: appears at"));
+            }
+            finally
+            {
+                Villagers.ModConfig.UnstuckTeleportDelay.Value = delay;
+                EnvMan.instance.m_debugTimeOfDay = false;
+                Dump();
+            }
+        }
     }
 }
