@@ -306,5 +306,52 @@ namespace Villagers.Tests
                 Dump();
             }
         }
+
+        [Fact]
+        public void WanderersWaitAtTheHornAndAreWelcomedOrSentAway()
+        {
+            World.Boot();
+            EnvMan.instance.m_debugTimeOfDay = true;
+            EnvMan.instance.m_debugTime = 0.5f;
+            try
+            {
+                var at = new Vector3(3000f, 0f, 1800f);
+                var horn = Place("VillageHorn_Velsavik", at);
+                var panel = Object.FindObjectOfType<Villagers.UI.VillagerPanel>();
+                foreach (bool welcome in new[] { true, false })
+                {
+                    // A hire whose profile cannot be read brings a wanderer from afar, who walks to the horn and waits.
+                    var zdo = horn.GetComponent<ZNetView>().GetZDO();
+                    zdo.Set("velsavik_horn_hired", "?");
+                    zdo.Set("velsavik_horn_pending", ZNet.instance.GetTime().Ticks);
+                    var known = Villager.All.ToList();
+                    Assert.True(Until(() => Villager.All.Any(v => !known.Contains(v)), 5f));
+                    var wanderer = Villager.All.Single(v => !known.Contains(v));
+                    Assert.True(wanderer.IsWanderer);
+                    Assert.True(Utils.DistanceXZ(wanderer.transform.position, at) > 40f);
+                    Assert.True(Until(() => wanderer.GetState() == VillagerState.WaitingAtHorn, 90f));
+                    Assert.True(Utils.DistanceXZ(wanderer.transform.position, at) < 8f);
+
+                    // Use on it opens its panel: welcome it, or send it away.
+                    Me.transform.position = wanderer.transform.position + new Vector3(0f, 0f, -2f);
+                    Session.Type("use Villager_Velsavik");
+                    ((Button)World.Get(panel, welcome ? "_welcome" : "_sendAway")).onClick.Invoke();
+                    Session.Step(2);
+                    if (welcome)
+                    {
+                        Assert.False(wanderer.IsWanderer);
+                        Assert.True(World.Logged("'" + wanderer.GetHoverName() + "' is welcomed into the village."));
+                    }
+                    else
+                        Assert.True(Until(() => wanderer == null, 90f));
+                    Me.transform.position = at + new Vector3(0f, 0f, -3f);
+                }
+            }
+            finally
+            {
+                EnvMan.instance.m_debugTimeOfDay = false;
+                Dump();
+            }
+        }
     }
 }
