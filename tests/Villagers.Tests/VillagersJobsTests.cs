@@ -175,6 +175,7 @@ namespace Villagers.Tests
                 var at = new Vector3(3000f, 0f, 900f);
                 var lodge = Place("WoodcutterLodge_Velsavik", at).GetComponent<Workplace>();
                 Put(lodge.gameObject, "AxeStone", 1);
+                var store = Place("VillageStorehouse_Velsavik", at + new Vector3(10f, 0f, 0f));
                 var villager = Place("Villager_Velsavik", at + new Vector3(0f, 0f, 5f)).GetComponent<Villager>();
                 villager.OrderJob(Villagers.VillageWorld.GetId(lodge));
                 Me.transform.position = at + new Vector3(0f, 0f, -3f);
@@ -201,6 +202,11 @@ namespace Villagers.Tests
                 typeof(VillagerAI).GetField("_catchUpDone", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(ai, false);
                 Session.Step(2);
                 Assert.True(World.Logged(villager.GetHoverName() + " worked while nobody was around: " + expected + " "));
+
+                // In the evening the lodge's wood is carried to the storehouse.
+                EnvMan.instance.m_debugTime = 0.85f;
+                Assert.True(Until(() => store.GetComponent<Container>().GetInventory().CountItems("$item_wood") >= expected, 60f));
+                Assert.Equal(0, lodge.CountItem("Wood"));
             }
             finally
             {
