@@ -119,6 +119,7 @@ namespace Villagers.Example
             GameObject Item(string name, ItemDrop.ItemData.ItemType type, int stack)
             {
                 var go = Make(name, typeof(ZNetView), typeof(BoxCollider));
+                go.layer = LayerMask.NameToLayer("item");
                 var drop = go.AddComponent<ItemDrop>();
                 drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
                 drop.m_itemData.m_shared.m_itemType = type;
@@ -131,6 +132,9 @@ namespace Villagers.Example
 
             foreach (var n in new[] { "Wood", "Stone", "Resin", "Flint", "SurtlingCore", "FineWood", "DeerHide" }) Item(n, ItemDrop.ItemData.ItemType.Material, 50);
             Item("Coins", ItemDrop.ItemData.ItemType.Material, 999);
+            var coal = Item("Coal", ItemDrop.ItemData.ItemType.Material, 50);
+            var ore = Item("CopperOre", ItemDrop.ItemData.ItemType.Material, 30);
+            var copper = Item("Copper", ItemDrop.ItemData.ItemType.Material, 30);
             var berries = Item("Raspberry", ItemDrop.ItemData.ItemType.Consumable, 50).GetComponent<ItemDrop>().m_itemData.m_shared;
             berries.m_food = 7f;
             berries.m_foodStamina = 20f;
@@ -154,6 +158,9 @@ namespace Villagers.Example
             var fire = brazier.GetComponent<Fireplace>();
             fire.m_enabledObject = new GameObject("_enabled");
             fire.m_enabledObject.transform.SetParent(brazier.transform, false);
+            var smelter = Piece("smelter", typeof(Smelter), typeof(WearNTear)).GetComponent<Smelter>();
+            smelter.m_fuelItem = coal.GetComponent<ItemDrop>();
+            smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = ore.GetComponent<ItemDrop>(), m_to = copper.GetComponent<ItemDrop>() });
             var portal = Piece("portal_wood", typeof(TeleportWorld));
             new GameObject("trigger", typeof(TeleportWorldTrigger)).transform.SetParent(portal.transform, false);
             Piece("piece_chest_wood", typeof(Container), typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));

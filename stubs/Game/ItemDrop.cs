@@ -31,7 +31,9 @@ public class ItemDrop : MonoBehaviour
     private void Awake()
     {
         s_instances.Add(this);
-        if (!m_itemData.m_dropPrefab) m_itemData.m_dropPrefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(Utils.GetPrefabName(gameObject)) : null;
+        // The item remembers the prefab it was made from (a copy's own reference would point at itself).
+        var prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(Utils.GetPrefabName(gameObject)) : null;
+        if (prefab || !m_itemData.m_dropPrefab) m_itemData.m_dropPrefab = prefab;
     }
     private void OnDestroy() { s_instances.Remove(this); }
 

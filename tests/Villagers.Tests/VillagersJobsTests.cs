@@ -359,5 +359,46 @@ namespace Villagers.Tests
                 Dump();
             }
         }
+
+        [Fact]
+        public void StokerFeedsTheSmelterAndBringsBackItsOutput()
+        {
+            World.Boot();
+            Villagers.ModConfig.VerboseLog.Value = true;
+            EnvMan.instance.m_debugTimeOfDay = true;
+            EnvMan.instance.m_debugTime = 0.5f;
+            try
+            {
+                var at = new Vector3(3000f, 0f, 2100f);
+                var shed = Place("StokerShed_Velsavik", at).GetComponent<Workplace>();
+                Put(shed.gameObject, "CopperOre", 2);
+                Put(shed.gameObject, "Coal", 4);
+                var smelter = Place("smelter", at + new Vector3(6f, 0f, 0f)).GetComponent<Smelter>();
+                var villager = Place("Villager_Velsavik", at + new Vector3(0f, 0f, 4f)).GetComponent<Villager>();
+                villager.OrderJob(Villagers.VillageWorld.GetId(shed));
+                Me.transform.position = at + new Vector3(0f, 0f, -3f);
+
+                // Alt+Use: the shed's panel lists the smelter; a machine can be ignored and tended again.
+                shed.GetComponent<Container>().Interact(Me, false, true);
+                var panel = Object.FindObjectOfType<Villagers.UI.WorkPanel>();
+                var row = ((GameObject)World.Get(panel, "_canvas")).GetComponentsInChildren<Button>(true).Single(b => b.name == "station_0");
+                row.onClick.Invoke();
+                Assert.False(shed.IsTended(smelter));
+                Session.Step(60);
+                Assert.Equal(0f, smelter.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_fuel));
+                row.onClick.Invoke();
+                Assert.True(shed.IsTended(smelter));
+
+                // Tended, it carries coal and ore to the smelter, and brings the copper back to the shed.
+                Assert.True(Until(() => shed.CountItem("Copper") >= 2, 120f));
+                Assert.Equal(0, shed.CountItem("CopperOre"));
+                Assert.True(shed.CountItem("Coal") < 4);
+            }
+            finally
+            {
+                EnvMan.instance.m_debugTimeOfDay = false;
+                Dump();
+            }
+        }
     }
 }
