@@ -1,4 +1,4 @@
-// Stand-in for the game's world services: ZoneSystem (zones, heights, global keys), Game, ZLog, Vector2i and ZDOVars.
+// Stand-in for the game's world services: ZoneSystem (zones, heights, global keys), Game, ZLog, Vector2i, Vector2s and ZDOVars.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -13,6 +13,14 @@ public struct Vector2i
     public override string ToString() => $"({x}, {y})";
 }
 
+/// <summary>A zone (sector) coordinate.</summary>
+public struct Vector2s
+{
+    public short x, y;
+    public Vector2s(int x, int y) { this.x = (short)x; this.y = (short)y; }
+    public override string ToString() => $"({x}, {y})";
+}
+
 /// <summary>Zones, global keys and ground heights: the ground is the terrain colliders, else flat at height 0, above the water line.</summary>
 public class ZoneSystem : MonoBehaviour
 {
@@ -24,7 +32,7 @@ public class ZoneSystem : MonoBehaviour
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
 
-    public static Vector2i GetZone(Vector3 p) => new Vector2i(Mathf.FloorToInt((p.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((p.z + c_ZoneSize / 2f) / c_ZoneSize));
+    public static Vector2s GetZone(Vector3 p) => new Vector2s(Mathf.FloorToInt((p.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((p.z + c_ZoneSize / 2f) / c_ZoneSize));
     public bool GetGlobalKey(string key) => m_globalKeys.Contains(key);
 
     private static int TerrainMask => LayerMask.GetMask("terrain");
@@ -45,7 +53,9 @@ public class Game : MonoBehaviour
     public static Game instance;
     public static int m_worldLevel;
     private bool m_shuttingDown;
+    private static bool m_paused;
     private void Awake() { instance = this; }
+    public static bool IsPaused() => m_paused;
     private void OnDestroy() { if (instance == this) instance = null; }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -75,6 +85,9 @@ public static class ZDOVars
     public static readonly int s_state = "state".GetStableHashCode();
     public static readonly int s_inUse = "InUse".GetStableHashCode();
     public static readonly int s_health = "health".GetStableHashCode();
+    public static readonly int s_maxHealth = "max_health".GetStableHashCode();
+    public static readonly int s_tamed = "tamed".GetStableHashCode();
+    public static readonly int s_alert = "alert".GetStableHashCode();
     public static readonly int s_spawnTime = "spawntime".GetStableHashCode();
     public static readonly int s_owner = "owner".GetStableHashCode();
     public static readonly int s_fuel = "fuel".GetStableHashCode();

@@ -18,6 +18,8 @@ public class ZNetPeer
     public Vector3 m_refPos;
     public ZDOID m_characterID;
     public Vector3 GetRefPos() => m_refPos;
+    // A peer is ready once its connection is up.
+    public bool IsReady() => m_socket != null;
 }
 
 public class ZNet : MonoBehaviour
@@ -27,6 +29,8 @@ public class ZNet : MonoBehaviour
     public bool m_dedicated;
     public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     private readonly List<string> m_adminList = new List<string>();
+    public string m_worldName = "world";
+    public int m_simulationDistance = 4;
     private static long s_uid;
     private double m_netTime;
 
@@ -47,7 +51,10 @@ public class ZNet : MonoBehaviour
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
     public ZNetPeer GetServerPeer() => m_isServer ? null : (m_peers.Count > 0 ? m_peers[0] : null);
-    public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
+    public bool IsAdmin(string hostName) => ListContainsId(m_adminList, hostName);
+    private bool ListContainsId(List<string> list, string id) => list.Contains(id);
+    public string GetWorldName() => m_worldName;
+    public int GetSyncedSimulationDistance() => m_simulationDistance;
 
     // The point around which the world keeps zones loaded: the local player's position.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -184,6 +191,15 @@ public class ZDOMan
         zdo.SetOwner(s_sessionID);
         m_objectsByID[zdo.m_uid] = zdo;
         return zdo;
+    }
+    // The ZDOs whose zone lies within `area` zones of the given one.
+    public void FindSectorObjects(Vector2s sector, int area, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects)
+    {
+        foreach (var z in m_objectsByID.Values)
+        {
+            var s = ZoneSystem.GetZone(z.GetPosition());
+            if (Math.Abs(s.x - sector.x) <= area && Math.Abs(s.y - sector.y) <= area) sectorObjects.Add(z);
+        }
     }
     public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : (m_objectsByID.TryGetValue(id, out var z) ? z : null);
     public void ForceSendZDO(long peerID, ZDOID id) { }

@@ -64,7 +64,9 @@ namespace UnityEngine
             if (!s_shaders.TryGetValue(name, out var s)) s_shaders[name] = s = new Shader { name = name };
             return s;
         }
-        public static int PropertyToID(string name) => name.GetHashCode();
+        private static readonly Dictionary<int, string> s_propertyNames = new Dictionary<int, string>();
+        public static int PropertyToID(string name) { int id = name.GetHashCode(); s_propertyNames[id] = name; return id; }
+        internal static string PropertyName(int id) => s_propertyNames.TryGetValue(id, out var n) ? n : id.ToString();
     }
 
     public class Material : Object
@@ -91,6 +93,10 @@ namespace UnityEngine
         public void SetTexture(string name, Texture t) => _props[name] = t;
         public Texture GetTexture(string name) => _props.TryGetValue(name, out var v) ? v as Texture : null;
         public void EnableKeyword(string k) => _keywords.Add(k);
+        // Properties by id (Shader.PropertyToID) are the same properties as by name.
+        public bool HasProperty(int id) => HasProperty(Shader.PropertyName(id));
+        public void SetColor(int id, Color c) => SetColor(Shader.PropertyName(id), c);
+        public void SetFloat(int id, float f) => SetFloat(Shader.PropertyName(id), f);
     }
 
     public class Renderer : Component
