@@ -150,9 +150,6 @@ namespace Villagers.Example
             axe.m_skillType = Skills.SkillType.Axes;
             axe.m_damages.m_slash = 8f;
             axe.m_damages.m_chop = 15f;
-            var club = Item("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).GetComponent<ItemDrop>().m_itemData.m_shared;
-            club.m_skillType = Skills.SkillType.Clubs;
-            club.m_damages.m_blunt = 12f;
             var hammer = Item("Hammer", ItemDrop.ItemData.ItemType.Tool, 1);
             hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hammer.AddComponent<PieceTable>();
 
@@ -170,7 +167,7 @@ namespace Villagers.Example
             var portal = Piece("portal_wood", typeof(TeleportWorld));
             new GameObject("trigger", typeof(TeleportWorldTrigger)).transform.SetParent(portal.transform, false);
             Piece("piece_chest_wood", typeof(Container), typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
-            var bed = Piece("bed", typeof(Bed), typeof(WearNTear)).GetComponent<Bed>();
+            var bed = Piece("bed", typeof(Bed)).GetComponent<Bed>();
             bed.m_spawnPoint = new GameObject("spawn").transform;
             bed.m_spawnPoint.SetParent(bed.transform, false);
             var chair = Piece("piece_chair", typeof(Chair), typeof(WearNTear)).GetComponent<Chair>();
@@ -187,16 +184,11 @@ namespace Villagers.Example
             // The wooden beam's look carries the game's wood material.
             Piece("wood_beam", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer))
                 .GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Piece")) { name = "woodwall" };
-            var monster = Make("Greydwarf", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider), typeof(Humanoid), typeof(MonsterAI));
-            monster.GetComponent<Humanoid>().m_faction = Character.Faction.ForestMonsters;
-            monster.GetComponent<Humanoid>().m_health = 40f;
-            scene.m_prefabs.Add(monster);
             scene.m_prefabs.Add(Make("CargoCrate", typeof(ZNetView), typeof(Container), typeof(BoxCollider)));
             var club = Item("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).GetComponent<ItemDrop>().m_itemData.m_shared;
             club.m_skillType = Skills.SkillType.Clubs;
             club.m_damages.m_blunt = 12f;
             club.m_useDurability = true;
-            Piece("bed", typeof(Bed));
             var greyling = Make("Greyling", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider));
             var g = greyling.AddComponent<Humanoid>();
             greyling.AddComponent<MonsterAI>();

@@ -7,9 +7,19 @@ using Xunit;
 namespace Villagers.Tests
 {
     // The village's jobs from the start, each test in its own corner of the shared world.
-    public class VillagersJobsTests
+    public class VillagersJobsTests : System.IDisposable
     {
         private static Player Me => Player.m_localPlayer;
+        private readonly Vector3 _home;
+
+        // Each test leaves the player where it found it, away from its village.
+        public VillagersJobsTests()
+        {
+            World.Boot();
+            _home = Me.transform.position;
+        }
+
+        public void Dispose() => Me.transform.position = _home;
 
         /// <summary>Stands the player two metres short of a spot and spawns the prefab there, as the console does.</summary>
         private static GameObject Place(string prefab, Vector3 at)
@@ -233,16 +243,16 @@ namespace Villagers.Tests
                 villager.OrderJob(Villagers.VillageWorld.GetId(lodge));
                 Me.transform.position = at + new Vector3(0f, 0f, -10f);
 
-                // It fetches the club from the armory, then meets a greydwarf with it.
+                // It fetches the club from the armory, then meets a greyling with it.
                 Assert.True(Until(() => villager.GetBest(Villagers.Gear.IsMeleeWeapon) != null, 30f));
                 Assert.Equal(0, armory.GetComponent<Container>().GetInventory().NrOfItems());
-                var greydwarf = Place("Greydwarf", villager.transform.position + new Vector3(0f, 0f, 6f)).GetComponent<Character>();
+                var greyling = Place("Greyling", villager.transform.position + new Vector3(0f, 0f, 6f)).GetComponent<Character>();
                 Me.transform.position = at + new Vector3(0f, 0f, -10f);
-                Assert.True(Until(() => greydwarf.IsDead(), 30f));
+                Assert.True(Until(() => greyling.IsDead(), 30f));
                 Assert.True(World.Logged("'" + villager.GetHoverName() + "' hits"));
 
                 // One too strong for it is fled from.
-                var troll = Place("Greydwarf", villager.transform.position + new Vector3(0f, 0f, 6f)).GetComponent<Character>();
+                var troll = Place("Greyling", villager.transform.position + new Vector3(0f, 0f, 6f)).GetComponent<Character>();
                 troll.SetMaxHealth(villager.GetMaxHealth() * 10f);
                 troll.SetHealth(troll.GetMaxHealth());
                 Me.transform.position = at + new Vector3(0f, 0f, -10f);
