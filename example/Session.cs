@@ -159,6 +159,7 @@ namespace Villagers.Example
             Piece("sign", typeof(Sign), typeof(WearNTear));
             var brazier = Piece("piece_brazierfloor01", typeof(Fireplace), typeof(CinderSpawner), typeof(Aoe), typeof(EffectArea), typeof(SmokeSpawner));
             var fire = brazier.GetComponent<Fireplace>();
+            fire.m_fuelItem = coal.GetComponent<ItemDrop>();
             fire.m_enabledObject = new GameObject("_enabled");
             fire.m_enabledObject.transform.SetParent(brazier.transform, false);
             var smelter = Piece("smelter", typeof(Smelter), typeof(WearNTear)).GetComponent<Smelter>();

@@ -410,5 +410,40 @@ namespace Villagers.Tests
                 Dump();
             }
         }
+
+        [Fact]
+        public void CaretakerFuelsFiresAndRepairsPieces()
+        {
+            Villagers.ModConfig.VerboseLog.Value = true;
+            EnvMan.instance.m_debugTimeOfDay = true;
+            EnvMan.instance.m_debugTime = 0.5f;
+            try
+            {
+                var at = new Vector3(3000f, 0f, 2400f);
+                var workshop = Place("CaretakerWorkshop_Velsavik", at).GetComponent<Workplace>();
+                Put(workshop.gameObject, "Coal", 10);
+                // A brazier low on coal and a worn floor, both built by the player.
+                var brazier = Place("piece_brazierfloor01", at + new Vector3(6f, 0f, 0f));
+                var floor = Place("wood_floor_1x1", at + new Vector3(-6f, 0f, 0f));
+                brazier.GetComponent<Piece>().SetCreator(Me.GetPlayerID());
+                floor.GetComponent<Piece>().SetCreator(Me.GetPlayerID());
+                floor.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_health, 20f);
+                var villager = Place("Villager_Velsavik", at + new Vector3(0f, 0f, 4f)).GetComponent<Villager>();
+                villager.OrderJob(Villagers.VillageWorld.GetId(workshop));
+                Me.transform.position = at + new Vector3(0f, 0f, -3f);
+
+                // It fetches coal from the workshop for the brazier, then mends the floor.
+                float fuel = brazier.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_fuel);
+                Assert.True(Until(() => brazier.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_fuel) > fuel + 1f, 60f));
+                Assert.True(workshop.CountItem("Coal") < 10);
+                Assert.True(Until(() => floor.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_health) >= 100f, 60f));
+                Assert.True(World.Logged("'" + villager.GetHoverName() + "' repairs wood_floor_1x1."));
+            }
+            finally
+            {
+                EnvMan.instance.m_debugTimeOfDay = false;
+                Dump();
+            }
+        }
     }
 }
