@@ -150,6 +150,23 @@ namespace Villagers.Example
             axe.m_skillType = Skills.SkillType.Axes;
             axe.m_damages.m_slash = 8f;
             axe.m_damages.m_chop = 15f;
+            // A crop: its seeds, what it yields, the ripe plant to pick and the sapling the cultivator sows.
+            Item("CarrotSeeds", ItemDrop.ItemData.ItemType.Material, 100);
+            var carrot = Item("Carrot", ItemDrop.ItemData.ItemType.Consumable, 50);
+            carrot.GetComponent<ItemDrop>().m_itemData.m_shared.m_food = 8f;
+            var ripe = Make("Pickable_Carrot", typeof(ZNetView), typeof(BoxCollider));
+            ripe.layer = LayerMask.NameToLayer("piece_nonsolid");
+            ripe.AddComponent<Pickable>().m_itemPrefab = carrot;
+            scene.m_prefabs.Add(ripe);
+            var sapling = Make("sapling_carrot", typeof(ZNetView), typeof(BoxCollider));
+            var plant = sapling.AddComponent<Plant>();
+            plant.m_needCultivatedGround = true;
+            plant.m_grownPrefabs = new[] { ripe };
+            sapling.AddComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = db.m_items.Find(i => i.name == "CarrotSeeds").GetComponent<ItemDrop>(), m_amount = 1 } };
+            scene.m_prefabs.Add(sapling);
+            var cultivator = Item("Cultivator", ItemDrop.ItemData.ItemType.Tool, 1);
+            cultivator.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = cultivator.AddComponent<PieceTable>();
+            cultivator.GetComponent<PieceTable>().m_pieces.Add(sapling);
             var hammer = Item("Hammer", ItemDrop.ItemData.ItemType.Tool, 1);
             hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hammer.AddComponent<PieceTable>();
 

@@ -305,7 +305,7 @@ namespace Villagers.Tests
                 Assert.Equal(0, door.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_state));
 
                 // Hobbled, it is stuck: it steps aside, then jumps, then appears at its goal after UnstuckTeleportDelay.
-                Villagers.ModConfig.UnstuckTeleportDelay.Value = 8f;
+                Villagers.ModConfig.UnstuckTeleportDelay.Value = 15f;
                 villager.m_walkSpeed = villager.m_runSpeed = 0f;
                 var spot = at + new Vector3(20f, 0f, 14f);
                 villager.OrderRecall(spot);
@@ -313,7 +313,7 @@ namespace Villagers.Tests
                 Assert.True(World.Logged(name + " is stuck at"));
                 Assert.True(World.Logged("(try 1): steps aside."));
                 Assert.True(World.Logged("(try 2): steps aside and jumps."));
-                Assert.True(World.Logged(name + " makes no progress for 8 s: appears at"));
+                Assert.True(World.Logged(name + " makes no progress for 15 s: appears at"));
             }
             finally
             {
@@ -438,6 +438,45 @@ namespace Villagers.Tests
                 Assert.True(workshop.CountItem("Coal") < 10);
                 Assert.True(Until(() => floor.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_health) >= 100f, 60f));
                 Assert.True(World.Logged("'" + villager.GetHoverName() + "' repairs wood_floor_1x1."));
+            }
+            finally
+            {
+                EnvMan.instance.m_debugTimeOfDay = false;
+                Dump();
+            }
+        }
+
+        [Fact]
+        public void FarmerHarvestsAndSowsByCropPriority()
+        {
+            Villagers.ModConfig.VerboseLog.Value = true;
+            EnvMan.instance.m_debugTimeOfDay = true;
+            EnvMan.instance.m_debugTime = 0.5f;
+            try
+            {
+                var at = new Vector3(3000f, 0f, 2700f);
+                var farm = Place("VillageFarm_Velsavik", at).GetComponent<Workplace>();
+                Put(farm.gameObject, "Cultivator", 1);
+                Put(farm.gameObject, "CarrotSeeds", 5);
+                // Tilled ground beside the farm, with one ripe carrot on it.
+                Heightmap.FindHeightmap(at).Cultivate(at + new Vector3(6f, 0f, 0f), 2f);
+                var ripe = Place("Pickable_Carrot", at + new Vector3(6f, 0f, 0f));
+                var villager = Place("Villager_Velsavik", at + new Vector3(0f, 0f, 4f)).GetComponent<Villager>();
+                villager.OrderJob(Villagers.VillageWorld.GetId(farm));
+                Me.transform.position = at + new Vector3(0f, 0f, -3f);
+
+                // Alt+Use: the farm's crop priorities, one step up for carrots.
+                farm.GetComponent<Container>().Interact(Me, false, true);
+                var panel = Object.FindObjectOfType<Villagers.UI.WorkPanel>();
+                var carrots = Villagers.FarmCrops.All.Single(c => c.SeedName == "CarrotSeeds");
+                int priority = farm.CropPriority(carrots);
+                Buttons(panel, "more")[0].onClick.Invoke();
+                Assert.Equal(priority + 1, farm.CropPriority(carrots));
+
+                // The farmer picks the ripe carrot and sows the tilled ground from the farm's seeds.
+                Assert.True(Until(() => ripe == null || !ripe.GetComponent<Pickable>().CanBePicked(), 60f));
+                Assert.True(Until(() => Object.FindObjectsOfType<Plant>().Any(p => Utils.DistanceXZ(p.transform.position, at + new Vector3(6f, 0f, 0f)) < 2.5f), 60f));
+                Assert.True(farm.CountItem("CarrotSeeds") < 5);
             }
             finally
             {
