@@ -12,14 +12,21 @@ namespace Villagers.Tests
         private static Player Me => Player.m_localPlayer;
         private readonly Vector3 _home;
 
-        // Each test leaves the player where it found it, away from its village.
+        // Each test runs in daylight with the villagers' activity logged, and leaves the player where it found it.
         public VillagersJobsTests()
         {
             World.Boot();
             _home = Me.transform.position;
+            Villagers.ModConfig.VerboseLog.Value = true;
+            EnvMan.instance.m_debugTimeOfDay = true;
+            EnvMan.instance.m_debugTime = 0.5f;
         }
 
-        public void Dispose() => Me.transform.position = _home;
+        public void Dispose()
+        {
+            Me.transform.position = _home;
+            EnvMan.instance.m_debugTimeOfDay = false;
+        }
 
         /// <summary>Stands the player two metres short of a spot and spawns the prefab there, as the console does.</summary>
         private static GameObject Place(string prefab, Vector3 at)
@@ -41,7 +48,6 @@ namespace Villagers.Tests
         [Fact]
         public void HornRecruitsAHiredNewcomer()
         {
-            World.Boot();
             var at = new Vector3(3000f, 0f, 0f);
             var horn = Place("VillageHorn_Velsavik", at);
             Place("bed", at + new Vector3(6f, 0f, 0f));
@@ -83,64 +89,49 @@ namespace Villagers.Tests
             return done();
         }
 
-        private static void Dump() { lock (Session.Lines) System.IO.File.WriteAllLines("/tmp/p003b.log", Session.Lines); }
-
         [Fact]
         public void VillagerEatsSitsAndSleepsInItsBed()
         {
-            World.Boot();
-            Villagers.ModConfig.VerboseLog.Value = true;
             var env = EnvMan.instance;
-            env.m_debugTimeOfDay = true;
-            env.m_debugTime = 0.5f;
-            try
-            {
-                var at = new Vector3(3000f, 0f, 300f);
-                var pantry = Place("VillagePantry_Velsavik", at + new Vector3(6f, 0f, 0f));
-                Put(pantry, "Raspberry", 10);
-                var villager = Place("Villager_Velsavik", at).GetComponent<Villager>();
-                Me.transform.position = at + new Vector3(0f, 0f, -20f);
+            var at = new Vector3(3000f, 0f, 300f);
+            var pantry = Place("VillagePantry_Velsavik", at + new Vector3(6f, 0f, 0f));
+            Put(pantry, "Raspberry", 10);
+            var villager = Place("Villager_Velsavik", at).GetComponent<Villager>();
+            Me.transform.position = at + new Vector3(0f, 0f, -20f);
 
-                // Hungry, it walks to the pantry and eats the berries, humblest food first.
-                villager.SetFood(20f);
-                Assert.True(Until(() => villager.GetFood() >= 40f, 60f));
-                Assert.True(pantry.GetComponent<Container>().GetInventory().CountItems("$item_raspberry") < 10);
-                Assert.True(World.Logged("'" + villager.GetHoverName() + "' eats"));
+            // Hungry, it walks to the pantry and eats the berries, humblest food first.
+            villager.SetFood(20f);
+            Assert.True(Until(() => villager.GetFood() >= 40f, 60f));
+            Assert.True(pantry.GetComponent<Container>().GetInventory().CountItems("$item_raspberry") < 10);
+            Assert.True(World.Logged("'" + villager.GetHoverName() + "' eats"));
 
-                // At leisure it takes the free chair near home.
-                var chair = Place("piece_chair", at + new Vector3(-4f, 0f, 0f)).GetComponent<Chair>();
-                Me.transform.position = at + new Vector3(0f, 0f, -20f);
-                Assert.True(Until(() => villager.IsSeated(), 60f));
-                Assert.True(chair.IsInUse());
-                float morale = villager.GetMorale(), warmth = villager.GetWarmth();
+            // At leisure it takes the free chair near home.
+            var chair = Place("piece_chair", at + new Vector3(-4f, 0f, 0f)).GetComponent<Chair>();
+            Me.transform.position = at + new Vector3(0f, 0f, -20f);
+            Assert.True(Until(() => villager.IsSeated(), 60f));
+            Assert.True(chair.IsInUse());
+            float morale = villager.GetMorale(), warmth = villager.GetWarmth();
 
-                // At night it claims the free bed, lies down in it and rests; needs keep moving.
-                var bed = Place("bed", at + new Vector3(0f, 0f, 8f)).GetComponent<Bed>();
-                Me.transform.position = at + new Vector3(0f, 0f, -20f);
-                env.m_debugTime = 0.9f;
-                Assert.True(Until(() => villager.InBed(), 60f));
-                Assert.Equal(Villagers.VillageWorld.GetId(bed), villager.GetBedId());
-                Assert.StartsWith(villager.GetHoverName() + "'s bed", bed.GetHoverText());
-                Assert.False(chair.IsInUse());
-                Session.Step(40);
-                Assert.NotEqual(morale, villager.GetMorale());
-                Assert.True(villager.GetWarmth() < warmth);
+            // At night it claims the free bed, lies down in it and rests; needs keep moving.
+            var bed = Place("bed", at + new Vector3(0f, 0f, 8f)).GetComponent<Bed>();
+            Me.transform.position = at + new Vector3(0f, 0f, -20f);
+            env.m_debugTime = 0.9f;
+            Assert.True(Until(() => villager.InBed(), 60f));
+            Assert.Equal(Villagers.VillageWorld.GetId(bed), villager.GetBedId());
+            Assert.StartsWith(villager.GetHoverName() + "'s bed", bed.GetHoverText());
+            Assert.False(chair.IsInUse());
+            Session.Step(40);
+            Assert.NotEqual(morale, villager.GetMorale());
+            Assert.True(villager.GetWarmth() < warmth);
 
-                // Morning gets it up again.
-                env.m_debugTime = 0.4f;
-                Assert.True(Until(() => !villager.InBed(), 5f));
-            }
-            finally
-            {
-                Dump();
-                env.m_debugTimeOfDay = false;
-            }
+            // Morning gets it up again.
+            env.m_debugTime = 0.4f;
+            Assert.True(Until(() => !villager.InBed(), 5f));
         }
 
         [Fact]
         public void HallAssignsJobsAndCallsToTheHorn()
         {
-            World.Boot();
             var at = new Vector3(3000f, 0f, 600f);
             Place("VillageHall_Velsavik", at);
             var horn = Place("VillageHorn_Velsavik", at + new Vector3(15f, 0f, 0f));
@@ -174,10 +165,6 @@ namespace Villagers.Tests
         [Fact]
         public void WoodcutterMakesTheChosenProductAndCatchesUp()
         {
-            World.Boot();
-            Villagers.ModConfig.VerboseLog.Value = true;
-            EnvMan.instance.m_debugTimeOfDay = true;
-            EnvMan.instance.m_debugTime = 0.5f;
             string products = Villagers.ModConfig.WoodProducts.Value;
             Villagers.ModConfig.WoodProducts.Value = "Wood:4, FineWood:6@1";
             try
@@ -221,70 +208,52 @@ namespace Villagers.Tests
             finally
             {
                 Villagers.ModConfig.WoodProducts.Value = products;
-                EnvMan.instance.m_debugTimeOfDay = false;
-                Dump();
             }
         }
 
         [Fact]
         public void VillagerArmsFightsFleesAndDies()
         {
-            World.Boot();
-            Villagers.ModConfig.VerboseLog.Value = true;
-            EnvMan.instance.m_debugTimeOfDay = true;
-            EnvMan.instance.m_debugTime = 0.5f;
-            try
-            {
-                var at = new Vector3(3000f, 0f, 1200f);
-                var armory = Place("VillageArmory_Velsavik", at + new Vector3(5f, 0f, 0f));
-                Put(armory, "Club", 1);
-                var lodge = Place("WoodcutterLodge_Velsavik", at + new Vector3(-6f, 0f, 0f)).GetComponent<Workplace>();
-                var villager = Place("Villager_Velsavik", at).GetComponent<Villager>();
-                villager.OrderJob(Villagers.VillageWorld.GetId(lodge));
-                Me.transform.position = at + new Vector3(0f, 0f, -10f);
+            var at = new Vector3(3000f, 0f, 1200f);
+            var armory = Place("VillageArmory_Velsavik", at + new Vector3(5f, 0f, 0f));
+            Put(armory, "Club", 1);
+            var lodge = Place("WoodcutterLodge_Velsavik", at + new Vector3(-6f, 0f, 0f)).GetComponent<Workplace>();
+            var villager = Place("Villager_Velsavik", at).GetComponent<Villager>();
+            villager.OrderJob(Villagers.VillageWorld.GetId(lodge));
+            Me.transform.position = at + new Vector3(0f, 0f, -10f);
 
-                // It fetches the club from the armory, then meets a greyling with it.
-                Assert.True(Until(() => villager.GetBest(Villagers.Gear.IsMeleeWeapon) != null, 30f));
-                Assert.Equal(0, armory.GetComponent<Container>().GetInventory().NrOfItems());
-                var greyling = Place("Greyling", villager.transform.position + new Vector3(0f, 0f, 6f)).GetComponent<Character>();
-                Me.transform.position = at + new Vector3(0f, 0f, -10f);
-                Assert.True(Until(() => greyling.IsDead(), 30f));
-                Assert.True(World.Logged("'" + villager.GetHoverName() + "' hits"));
+            // It fetches the club from the armory, then meets a greyling with it.
+            Assert.True(Until(() => villager.GetBest(Villagers.Gear.IsMeleeWeapon) != null, 30f));
+            Assert.Equal(0, armory.GetComponent<Container>().GetInventory().NrOfItems());
+            var greyling = Place("Greyling", villager.transform.position + new Vector3(0f, 0f, 6f)).GetComponent<Character>();
+            Me.transform.position = at + new Vector3(0f, 0f, -10f);
+            Assert.True(Until(() => greyling.IsDead(), 30f));
+            Assert.True(World.Logged("'" + villager.GetHoverName() + "' hits"));
 
-                // One too strong for it is fled from.
-                var troll = Place("Greyling", villager.transform.position + new Vector3(0f, 0f, 6f)).GetComponent<Character>();
-                troll.SetMaxHealth(villager.GetMaxHealth() * 10f);
-                troll.SetHealth(troll.GetMaxHealth());
-                Me.transform.position = at + new Vector3(0f, 0f, -10f);
-                Assert.True(Until(() => villager.GetState() == VillagerState.Fleeing, 5f));
-                Assert.True(Until(() => Vector3.Distance(troll.transform.position, villager.transform.position) > 15f, 20f));
+            // One too strong for it is fled from.
+            var troll = Place("Greyling", villager.transform.position + new Vector3(0f, 0f, 6f)).GetComponent<Character>();
+            troll.SetMaxHealth(villager.GetMaxHealth() * 10f);
+            troll.SetHealth(troll.GetMaxHealth());
+            Me.transform.position = at + new Vector3(0f, 0f, -10f);
+            Assert.True(Until(() => villager.GetState() == VillagerState.Fleeing, 5f));
+            Assert.True(Until(() => Vector3.Distance(troll.transform.position, villager.transform.position) > 15f, 20f));
 
-                // Killed, it drops its gear, frees its workplace and every peer hears of it, with a death pin.
-                string name = villager.GetHoverName();
-                Vector3 where = villager.transform.position;
-                villager.Damage(new HitData { m_damage = new DamageTypes { m_blunt = 10000f } });
-                Session.Step(2);
-                Assert.Contains(Object.FindObjectsOfType<ItemDrop>(), d => d.m_itemData.m_shared.m_name == "$item_club" && Vector3.Distance(d.transform.position, where) < 3f);
-                Assert.Equal("", Villagers.VillageWorld.WorkClaim.GetHolderName(lodge));
-                Assert.True(World.Logged("Villager '" + name + "' died at"));
-                var pins = (System.Collections.IEnumerable)World.Get(Minimap.instance, "m_pins");
-                Assert.Contains(pins.Cast<Minimap.PinData>(), p => p.m_type == Minimap.PinType.Death && p.m_name == name + " (villager)");
-                Object.Destroy(troll.gameObject);
-            }
-            finally
-            {
-                EnvMan.instance.m_debugTimeOfDay = false;
-                Dump();
-            }
+            // Killed, it drops its gear, frees its workplace and every peer hears of it, with a death pin.
+            string name = villager.GetHoverName();
+            Vector3 where = villager.transform.position;
+            villager.Damage(new HitData { m_damage = new DamageTypes { m_blunt = 10000f } });
+            Session.Step(2);
+            Assert.Contains(Object.FindObjectsOfType<ItemDrop>(), d => d.m_itemData.m_shared.m_name == "$item_club" && Vector3.Distance(d.transform.position, where) < 3f);
+            Assert.Equal("", Villagers.VillageWorld.WorkClaim.GetHolderName(lodge));
+            Assert.True(World.Logged("Villager '" + name + "' died at"));
+            var pins = (System.Collections.IEnumerable)World.Get(Minimap.instance, "m_pins");
+            Assert.Contains(pins.Cast<Minimap.PinData>(), p => p.m_type == Minimap.PinType.Death && p.m_name == name + " (villager)");
+            Object.Destroy(troll.gameObject);
         }
 
         [Fact]
         public void VillagerWalksThroughDoorsAndGetsUnstuck()
         {
-            World.Boot();
-            Villagers.ModConfig.VerboseLog.Value = true;
-            EnvMan.instance.m_debugTimeOfDay = true;
-            EnvMan.instance.m_debugTime = 0.5f;
             float delay = Villagers.ModConfig.UnstuckTeleportDelay.Value;
             try
             {
@@ -318,171 +287,124 @@ namespace Villagers.Tests
             finally
             {
                 Villagers.ModConfig.UnstuckTeleportDelay.Value = delay;
-                EnvMan.instance.m_debugTimeOfDay = false;
-                Dump();
             }
         }
 
         [Fact]
         public void WanderersWaitAtTheHornAndAreWelcomedOrSentAway()
         {
-            World.Boot();
-            EnvMan.instance.m_debugTimeOfDay = true;
-            EnvMan.instance.m_debugTime = 0.5f;
-            try
+            var at = new Vector3(3000f, 0f, 1800f);
+            var horn = Place("VillageHorn_Velsavik", at);
+            var panel = Object.FindObjectOfType<Villagers.UI.VillagerPanel>();
+            foreach (bool welcome in new[] { true, false })
             {
-                var at = new Vector3(3000f, 0f, 1800f);
-                var horn = Place("VillageHorn_Velsavik", at);
-                var panel = Object.FindObjectOfType<Villagers.UI.VillagerPanel>();
-                foreach (bool welcome in new[] { true, false })
-                {
-                    // A hire whose profile cannot be read brings a wanderer from afar, who walks to the horn and waits.
-                    var zdo = horn.GetComponent<ZNetView>().GetZDO();
-                    zdo.Set("velsavik_horn_hired", "?");
-                    zdo.Set("velsavik_horn_pending", ZNet.instance.GetTime().Ticks);
-                    var known = Villager.All.ToList();
-                    Assert.True(Until(() => Villager.All.Any(v => !known.Contains(v)), 5f));
-                    var wanderer = Villager.All.Single(v => !known.Contains(v));
-                    Assert.True(wanderer.IsWanderer);
-                    Assert.True(Utils.DistanceXZ(wanderer.transform.position, at) > 40f);
-                    Assert.True(Until(() => wanderer.GetState() == VillagerState.WaitingAtHorn, 90f));
-                    Assert.True(Utils.DistanceXZ(wanderer.transform.position, at) < 8f);
+                // A hire whose profile cannot be read brings a wanderer from afar, who walks to the horn and waits.
+                var zdo = horn.GetComponent<ZNetView>().GetZDO();
+                zdo.Set("velsavik_horn_hired", "?");
+                zdo.Set("velsavik_horn_pending", ZNet.instance.GetTime().Ticks);
+                var known = Villager.All.ToList();
+                Assert.True(Until(() => Villager.All.Any(v => !known.Contains(v)), 5f));
+                var wanderer = Villager.All.Single(v => !known.Contains(v));
+                Assert.True(wanderer.IsWanderer);
+                Assert.True(Utils.DistanceXZ(wanderer.transform.position, at) > 40f);
+                Assert.True(Until(() => wanderer.GetState() == VillagerState.WaitingAtHorn, 90f));
+                Assert.True(Utils.DistanceXZ(wanderer.transform.position, at) < 8f);
 
-                    // Use on it opens its panel: welcome it, or send it away.
-                    Me.transform.position = wanderer.transform.position + new Vector3(0f, 0f, -2f);
-                    Session.Type("use Villager_Velsavik");
-                    ((Button)World.Get(panel, welcome ? "_welcome" : "_sendAway")).onClick.Invoke();
-                    Session.Step(2);
-                    if (welcome)
-                    {
-                        Assert.False(wanderer.IsWanderer);
-                        Assert.True(World.Logged("'" + wanderer.GetHoverName() + "' is welcomed into the village."));
-                    }
-                    else
-                        Assert.True(Until(() => wanderer == null, 90f));
-                    Me.transform.position = at + new Vector3(0f, 0f, -3f);
+                // Use on it opens its panel: welcome it, or send it away.
+                Me.transform.position = wanderer.transform.position + new Vector3(0f, 0f, -2f);
+                Session.Type("use Villager_Velsavik");
+                ((Button)World.Get(panel, welcome ? "_welcome" : "_sendAway")).onClick.Invoke();
+                Session.Step(2);
+                if (welcome)
+                {
+                    Assert.False(wanderer.IsWanderer);
+                    Assert.True(World.Logged("'" + wanderer.GetHoverName() + "' is welcomed into the village."));
                 }
-            }
-            finally
-            {
-                EnvMan.instance.m_debugTimeOfDay = false;
-                Dump();
+                else
+                    Assert.True(Until(() => wanderer == null, 90f));
+                Me.transform.position = at + new Vector3(0f, 0f, -3f);
             }
         }
 
         [Fact]
         public void StokerFeedsTheSmelterAndBringsBackItsOutput()
         {
-            World.Boot();
-            Villagers.ModConfig.VerboseLog.Value = true;
-            EnvMan.instance.m_debugTimeOfDay = true;
-            EnvMan.instance.m_debugTime = 0.5f;
-            try
-            {
-                var at = new Vector3(3000f, 0f, 2100f);
-                var shed = Place("StokerShed_Velsavik", at).GetComponent<Workplace>();
-                Put(shed.gameObject, "CopperOre", 2);
-                Put(shed.gameObject, "Coal", 4);
-                var smelter = Place("smelter", at + new Vector3(6f, 0f, 0f)).GetComponent<Smelter>();
-                var villager = Place("Villager_Velsavik", at + new Vector3(0f, 0f, 4f)).GetComponent<Villager>();
-                villager.OrderJob(Villagers.VillageWorld.GetId(shed));
-                Me.transform.position = at + new Vector3(0f, 0f, -3f);
+            var at = new Vector3(3000f, 0f, 2100f);
+            var shed = Place("StokerShed_Velsavik", at).GetComponent<Workplace>();
+            Put(shed.gameObject, "CopperOre", 2);
+            Put(shed.gameObject, "Coal", 4);
+            var smelter = Place("smelter", at + new Vector3(6f, 0f, 0f)).GetComponent<Smelter>();
+            var villager = Place("Villager_Velsavik", at + new Vector3(0f, 0f, 4f)).GetComponent<Villager>();
+            villager.OrderJob(Villagers.VillageWorld.GetId(shed));
+            Me.transform.position = at + new Vector3(0f, 0f, -3f);
 
-                // Alt+Use: the shed's panel lists the smelter; a machine can be ignored and tended again.
-                shed.GetComponent<Container>().Interact(Me, false, true);
-                var panel = Object.FindObjectOfType<Villagers.UI.WorkPanel>();
-                var row = ((GameObject)World.Get(panel, "_canvas")).GetComponentsInChildren<Button>(true).Single(b => b.name == "station_0");
-                row.onClick.Invoke();
-                Assert.False(shed.IsTended(smelter));
-                Session.Step(60);
-                Assert.Equal(0f, smelter.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_fuel));
-                row.onClick.Invoke();
-                Assert.True(shed.IsTended(smelter));
+            // Alt+Use: the shed's panel lists the smelter; a machine can be ignored and tended again.
+            shed.GetComponent<Container>().Interact(Me, false, true);
+            var panel = Object.FindObjectOfType<Villagers.UI.WorkPanel>();
+            var row = ((GameObject)World.Get(panel, "_canvas")).GetComponentsInChildren<Button>(true).Single(b => b.name == "station_0");
+            row.onClick.Invoke();
+            Assert.False(shed.IsTended(smelter));
+            Session.Step(60);
+            Assert.Equal(0f, smelter.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_fuel));
+            row.onClick.Invoke();
+            Assert.True(shed.IsTended(smelter));
 
-                // Tended, it carries coal and ore to the smelter, and brings the copper back to the shed.
-                Assert.True(Until(() => shed.CountItem("Copper") >= 2, 120f));
-                Assert.Equal(0, shed.CountItem("CopperOre"));
-                Assert.True(shed.CountItem("Coal") < 4);
-            }
-            finally
-            {
-                EnvMan.instance.m_debugTimeOfDay = false;
-                Dump();
-            }
+            // Tended, it carries coal and ore to the smelter, and brings the copper back to the shed.
+            Assert.True(Until(() => shed.CountItem("Copper") >= 2, 120f));
+            Assert.Equal(0, shed.CountItem("CopperOre"));
+            Assert.True(shed.CountItem("Coal") < 4);
         }
 
         [Fact]
         public void CaretakerFuelsFiresAndRepairsPieces()
         {
-            Villagers.ModConfig.VerboseLog.Value = true;
-            EnvMan.instance.m_debugTimeOfDay = true;
-            EnvMan.instance.m_debugTime = 0.5f;
-            try
-            {
-                var at = new Vector3(3000f, 0f, 2400f);
-                var workshop = Place("CaretakerWorkshop_Velsavik", at).GetComponent<Workplace>();
-                Put(workshop.gameObject, "Coal", 10);
-                // A brazier low on coal and a worn floor, both built by the player.
-                var brazier = Place("piece_brazierfloor01", at + new Vector3(6f, 0f, 0f));
-                var floor = Place("wood_floor_1x1", at + new Vector3(-6f, 0f, 0f));
-                brazier.GetComponent<Piece>().SetCreator(Me.GetPlayerID());
-                floor.GetComponent<Piece>().SetCreator(Me.GetPlayerID());
-                floor.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_health, 20f);
-                var villager = Place("Villager_Velsavik", at + new Vector3(0f, 0f, 4f)).GetComponent<Villager>();
-                villager.OrderJob(Villagers.VillageWorld.GetId(workshop));
-                Me.transform.position = at + new Vector3(0f, 0f, -3f);
+            var at = new Vector3(3000f, 0f, 2400f);
+            var workshop = Place("CaretakerWorkshop_Velsavik", at).GetComponent<Workplace>();
+            Put(workshop.gameObject, "Coal", 10);
+            // A brazier low on coal and a worn floor, both built by the player.
+            var brazier = Place("piece_brazierfloor01", at + new Vector3(6f, 0f, 0f));
+            var floor = Place("wood_floor_1x1", at + new Vector3(-6f, 0f, 0f));
+            brazier.GetComponent<Piece>().SetCreator(Me.GetPlayerID());
+            floor.GetComponent<Piece>().SetCreator(Me.GetPlayerID());
+            floor.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_health, 20f);
+            var villager = Place("Villager_Velsavik", at + new Vector3(0f, 0f, 4f)).GetComponent<Villager>();
+            villager.OrderJob(Villagers.VillageWorld.GetId(workshop));
+            Me.transform.position = at + new Vector3(0f, 0f, -3f);
 
-                // It fetches coal from the workshop for the brazier, then mends the floor.
-                float fuel = brazier.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_fuel);
-                Assert.True(Until(() => brazier.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_fuel) > fuel + 1f, 60f));
-                Assert.True(workshop.CountItem("Coal") < 10);
-                Assert.True(Until(() => floor.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_health) >= 100f, 60f));
-                Assert.True(World.Logged("'" + villager.GetHoverName() + "' repairs wood_floor_1x1."));
-            }
-            finally
-            {
-                EnvMan.instance.m_debugTimeOfDay = false;
-                Dump();
-            }
+            // It fetches coal from the workshop for the brazier, then mends the floor.
+            float fuel = brazier.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_fuel);
+            Assert.True(Until(() => brazier.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_fuel) > fuel + 1f, 60f));
+            Assert.True(workshop.CountItem("Coal") < 10);
+            Assert.True(Until(() => floor.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_health) >= 100f, 60f));
+            Assert.True(World.Logged("'" + villager.GetHoverName() + "' repairs wood_floor_1x1."));
         }
 
         [Fact]
         public void FarmerHarvestsAndSowsByCropPriority()
         {
-            Villagers.ModConfig.VerboseLog.Value = true;
-            EnvMan.instance.m_debugTimeOfDay = true;
-            EnvMan.instance.m_debugTime = 0.5f;
-            try
-            {
-                var at = new Vector3(3000f, 0f, 2700f);
-                var farm = Place("VillageFarm_Velsavik", at).GetComponent<Workplace>();
-                Put(farm.gameObject, "Cultivator", 1);
-                Put(farm.gameObject, "CarrotSeeds", 5);
-                // Tilled ground beside the farm, with one ripe carrot on it.
-                Heightmap.FindHeightmap(at).Cultivate(at + new Vector3(6f, 0f, 0f), 2f);
-                var ripe = Place("Pickable_Carrot", at + new Vector3(6f, 0f, 0f));
-                var villager = Place("Villager_Velsavik", at + new Vector3(0f, 0f, 4f)).GetComponent<Villager>();
-                villager.OrderJob(Villagers.VillageWorld.GetId(farm));
-                Me.transform.position = at + new Vector3(0f, 0f, -3f);
+            var at = new Vector3(3000f, 0f, 2700f);
+            var farm = Place("VillageFarm_Velsavik", at).GetComponent<Workplace>();
+            Put(farm.gameObject, "Cultivator", 1);
+            Put(farm.gameObject, "CarrotSeeds", 5);
+            // Tilled ground beside the farm, with one ripe carrot on it.
+            Heightmap.FindHeightmap(at).Cultivate(at + new Vector3(6f, 0f, 0f), 2f);
+            var ripe = Place("Pickable_Carrot", at + new Vector3(6f, 0f, 0f));
+            var villager = Place("Villager_Velsavik", at + new Vector3(0f, 0f, 4f)).GetComponent<Villager>();
+            villager.OrderJob(Villagers.VillageWorld.GetId(farm));
+            Me.transform.position = at + new Vector3(0f, 0f, -3f);
 
-                // Alt+Use: the farm's crop priorities, one step up for carrots.
-                farm.GetComponent<Container>().Interact(Me, false, true);
-                var panel = Object.FindObjectOfType<Villagers.UI.WorkPanel>();
-                var carrots = Villagers.FarmCrops.All.Single(c => c.SeedName == "CarrotSeeds");
-                int priority = farm.CropPriority(carrots);
-                Buttons(panel, "more")[0].onClick.Invoke();
-                Assert.Equal(priority + 1, farm.CropPriority(carrots));
+            // Alt+Use: the farm's crop priorities, one step up for carrots.
+            farm.GetComponent<Container>().Interact(Me, false, true);
+            var panel = Object.FindObjectOfType<Villagers.UI.WorkPanel>();
+            var carrots = Villagers.FarmCrops.All.Single(c => c.SeedName == "CarrotSeeds");
+            int priority = farm.CropPriority(carrots);
+            Buttons(panel, "more")[0].onClick.Invoke();
+            Assert.Equal(priority + 1, farm.CropPriority(carrots));
 
-                // The farmer picks the ripe carrot and sows the tilled ground from the farm's seeds.
-                Assert.True(Until(() => ripe == null || !ripe.GetComponent<Pickable>().CanBePicked(), 60f));
-                Assert.True(Until(() => Object.FindObjectsOfType<Plant>().Any(p => Utils.DistanceXZ(p.transform.position, at + new Vector3(6f, 0f, 0f)) < 2.5f), 60f));
-                Assert.True(farm.CountItem("CarrotSeeds") < 5);
-            }
-            finally
-            {
-                EnvMan.instance.m_debugTimeOfDay = false;
-                Dump();
-            }
+            // The farmer picks the ripe carrot and sows the tilled ground from the farm's seeds.
+            Assert.True(Until(() => ripe == null || !ripe.GetComponent<Pickable>().CanBePicked(), 60f));
+            Assert.True(Until(() => Object.FindObjectsOfType<Plant>().Any(p => Utils.DistanceXZ(p.transform.position, at + new Vector3(6f, 0f, 0f)) < 2.5f), 60f));
+            Assert.True(farm.CountItem("CarrotSeeds") < 5);
         }
     }
 }
