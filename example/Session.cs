@@ -184,7 +184,10 @@ namespace Villagers.Example
             smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = ore.GetComponent<ItemDrop>(), m_to = copper.GetComponent<ItemDrop>() });
             var portal = Piece("portal_wood", typeof(TeleportWorld));
             new GameObject("trigger", typeof(TeleportWorldTrigger)).transform.SetParent(portal.transform, false);
-            Piece("piece_chest_wood", typeof(Container), typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
+            // The chest's collision box is one of its parts (a child), as its model is.
+            var chest = Piece("piece_chest_wood", typeof(Container), typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
+            UnityEngine.Object.DestroyImmediate(chest.GetComponent<BoxCollider>());
+            new GameObject("chest_collider", typeof(BoxCollider)) { layer = chest.layer }.transform.SetParent(chest.transform, false);
             var bed = Piece("bed", typeof(Bed)).GetComponent<Bed>();
             bed.m_spawnPoint = new GameObject("spawn").transform;
             bed.m_spawnPoint.SetParent(bed.transform, false);

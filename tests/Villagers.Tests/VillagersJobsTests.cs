@@ -283,6 +283,16 @@ namespace Villagers.Tests
                 Assert.True(World.Logged("(try 1): steps aside."));
                 Assert.True(World.Logged("(try 2): steps aside and jumps."));
                 Assert.True(World.Logged(name + " makes no progress for 15 s: appears at"));
+
+                // A chain of path markers, each placed by the player and linked to the one before, is followed.
+                villager.m_walkSpeed = 1.6f;
+                villager.m_runSpeed = 7f;
+                for (int i = 0; i < 3; i++)
+                    Place("VillagePathMarker_Velsavik", at + new Vector3(12f - 6f * i, 0f, 20f)).GetComponent<Piece>().SetCreator(Me.GetPlayerID());
+                Me.transform.position = at + new Vector3(10f, 0f, 0f);
+                villager.OrderRecall(at + new Vector3(-15f, 0f, 22f));
+                Assert.True(Until(() => World.Logged(name + " follows the path markers to"), 5f));
+                Assert.True(Until(() => villager.GetState() == VillagerState.WaitingAtHorn, 30f));
             }
             finally
             {
