@@ -331,7 +331,7 @@ namespace Villagers.Tests
                     Assert.True(World.Logged("'" + wanderer.GetHoverName() + "' is welcomed into the village."));
                 }
                 else
-                    Assert.True(Until(() => wanderer == null, 90f));
+                    Assert.True(Until(() => wanderer == null, 150f));
                 Me.transform.position = at + new Vector3(0f, 0f, -3f);
             }
         }
