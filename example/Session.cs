@@ -44,9 +44,11 @@ namespace Villagers.Example
             Application.logMessageReceived += (m, st, t) => Emit(m);
             Terminal.Printed += Emit;
 
-            // The text-generation server the talk plug-in asks, on this machine, named in its config.
+            // The outside servers the plug-ins call, on this machine, named in their config files before they load:
+            // text generation for the talk plug-in, chat completions for Villagers.Net.
             Servers = global::Servers.Host.Start();
             new BepInEx.Configuration.ConfigFile(Path.Combine(Paths.ConfigPath, "milano.villagers.talk.cfg"), false).Bind("LLM", "KoboldUrl", Servers.GenerateUrl).Value = Servers.GenerateUrl;
+            new BepInEx.Configuration.ConfigFile(Path.Combine(Paths.ConfigPath, "valheimnet.villagers.net.cfg"), false).Bind("LLM", "Url", Servers.ChatUrl).Value = Servers.ChatUrl;
 
             Chainloader.Start(PluginFiles());
             StartWorld();
@@ -112,11 +114,11 @@ namespace Villagers.Example
             }
             GameObject Piece(string name, params Type[] components)
             {
-                // The network view comes first, as in the game its object is made before the piece's parts wake.
-                var go = Make(name, typeof(ZNetView));
+                // The view comes first, as on the game's prefabs, so the components find their ZDO when they wake.
+                var go = Make(name);
                 go.layer = LayerMask.NameToLayer("piece");
-                go.GetComponent<ZNetView>().m_persistent = true;
-                foreach (var c in components) go.AddComponent(c);
+                go.AddComponent<ZNetView>().m_persistent = true;
+                foreach (var t in components) go.AddComponent(t);
                 go.AddComponent<Piece>().m_name = name;
                 go.AddComponent<BoxCollider>();
                 scene.m_prefabs.Add(go);
@@ -138,50 +140,39 @@ namespace Villagers.Example
 
             foreach (var n in new[] { "Wood", "Stone", "Resin", "Flint", "SurtlingCore", "FineWood", "DeerHide" }) Item(n, ItemDrop.ItemData.ItemType.Material, 50);
             Item("Coins", ItemDrop.ItemData.ItemType.Material, 999);
-            var coal = Item("Coal", ItemDrop.ItemData.ItemType.Material, 50);
-            var ore = Item("CopperOre", ItemDrop.ItemData.ItemType.Material, 30);
-            var copper = Item("Copper", ItemDrop.ItemData.ItemType.Material, 30);
             var berries = Item("Raspberry", ItemDrop.ItemData.ItemType.Consumable, 50).GetComponent<ItemDrop>().m_itemData.m_shared;
             berries.m_food = 7f;
             berries.m_foodStamina = 20f;
             Item("ArmorRagsChest", ItemDrop.ItemData.ItemType.Chest, 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_armor = 2f;
             Item("ArmorRagsLegs", ItemDrop.ItemData.ItemType.Legs, 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_armor = 2f;
-            var axe = Item("AxeStone", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1).GetComponent<ItemDrop>().m_itemData.m_shared;
-            axe.m_skillType = Skills.SkillType.Axes;
-            axe.m_damages.m_slash = 8f;
-            axe.m_damages.m_chop = 15f;
-            // A crop: its seeds, what it yields, the ripe plant to pick and the sapling the cultivator sows.
-            Item("CarrotSeeds", ItemDrop.ItemData.ItemType.Material, 100);
-            var carrot = Item("Carrot", ItemDrop.ItemData.ItemType.Consumable, 50);
-            carrot.GetComponent<ItemDrop>().m_itemData.m_shared.m_food = 8f;
-            var ripe = Make("Pickable_Carrot", typeof(ZNetView), typeof(BoxCollider));
+            // A field crop: its seeds, what it yields, the ripe plant to pick and the sapling the cultivator sows on tilled ground.
+            Item("TurnipSeeds", ItemDrop.ItemData.ItemType.Material, 100);
+            var turnip = Item("Turnip", ItemDrop.ItemData.ItemType.Material, 50);
+            var ripe = Make("Pickable_Turnip", typeof(ZNetView), typeof(BoxCollider));
             ripe.layer = LayerMask.NameToLayer("piece_nonsolid");
-            ripe.AddComponent<Pickable>().m_itemPrefab = carrot;
+            ripe.AddComponent<Pickable>().m_itemPrefab = turnip;
             scene.m_prefabs.Add(ripe);
-            var sapling = Make("sapling_carrot", typeof(ZNetView), typeof(BoxCollider));
-            var plant = sapling.AddComponent<Plant>();
+            var seedling = Make("sapling_turnip", typeof(ZNetView), typeof(BoxCollider));
+            var plant = seedling.AddComponent<Plant>();
             plant.m_needCultivatedGround = true;
             plant.m_grownPrefabs = new[] { ripe };
-            sapling.AddComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = db.m_items.Find(i => i.name == "CarrotSeeds").GetComponent<ItemDrop>(), m_amount = 1 } };
-            scene.m_prefabs.Add(sapling);
+            seedling.AddComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = db.m_items.Find(i => i.name == "TurnipSeeds").GetComponent<ItemDrop>(), m_amount = 1 } };
+            scene.m_prefabs.Add(seedling);
             var cultivator = Item("Cultivator", ItemDrop.ItemData.ItemType.Tool, 1);
             cultivator.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = cultivator.AddComponent<PieceTable>();
-            cultivator.GetComponent<PieceTable>().m_pieces.Add(sapling);
+            cultivator.GetComponent<PieceTable>().m_pieces.Add(seedling);
             var hammer = Item("Hammer", ItemDrop.ItemData.ItemType.Tool, 1);
             hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hammer.AddComponent<PieceTable>();
 
-            Piece("piece_workbench", typeof(CraftingStation)).GetComponent<CraftingStation>().m_name = "$piece_workbench";
+            var workbench = Piece("piece_workbench", typeof(CraftingStation)).GetComponent<CraftingStation>();
+            workbench.m_name = "$piece_workbench";
             var ward = Piece("guard_stone", typeof(PrivateArea), typeof(WearNTear));
             new GameObject("AreaMarker", typeof(CircleProjector)).transform.SetParent(ward.transform, false);
             Piece("sign", typeof(Sign), typeof(WearNTear));
             var brazier = Piece("piece_brazierfloor01", typeof(Fireplace), typeof(CinderSpawner), typeof(Aoe), typeof(EffectArea), typeof(SmokeSpawner));
             var fire = brazier.GetComponent<Fireplace>();
-            fire.m_fuelItem = coal.GetComponent<ItemDrop>();
             fire.m_enabledObject = new GameObject("_enabled");
             fire.m_enabledObject.transform.SetParent(brazier.transform, false);
-            var smelter = Piece("smelter", typeof(Smelter), typeof(WearNTear)).GetComponent<Smelter>();
-            smelter.m_fuelItem = coal.GetComponent<ItemDrop>();
-            smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = ore.GetComponent<ItemDrop>(), m_to = copper.GetComponent<ItemDrop>() });
             var portal = Piece("portal_wood", typeof(TeleportWorld));
             new GameObject("trigger", typeof(TeleportWorldTrigger)).transform.SetParent(portal.transform, false);
             // The chest's collision box is one of its parts (a child), as its model is.
@@ -206,6 +197,21 @@ namespace Villagers.Example
             Piece("wood_beam", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer))
                 .GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Piece")) { name = "woodwall" };
             scene.m_prefabs.Add(Make("CargoCrate", typeof(ZNetView), typeof(Container), typeof(BoxCollider)));
+            // Creatures and the item stand that Villagers.Net keys on by prefab name: a boss and two monster families.
+            GameObject Creature(string name, float health)
+            {
+                var go = Make(name);
+                go.AddComponent<ZNetView>();
+                var c = go.AddComponent<Character>();
+                c.m_name = name;
+                c.m_health = health;
+                scene.m_prefabs.Add(go);
+                return go;
+            }
+            Creature("Eikthyr", 500f).GetComponent<Character>().m_boss = true;
+            Creature("Greydwarf", 40f);
+            Creature("Troll", 600f);
+            Piece("itemstand", typeof(ItemStand));
             var club = Item("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).GetComponent<ItemDrop>().m_itemData.m_shared;
             club.m_skillType = Skills.SkillType.Clubs;
             club.m_damages.m_blunt = 12f;
@@ -217,6 +223,50 @@ namespace Villagers.Example
             g.m_faction = Character.Faction.ForestMonsters;
             g.m_health = 20f;
             scene.m_prefabs.Add(greyling);
+
+            // Tools the villagers start with or fetch, and the world's wood and stone sources.
+            GameObject ItemOf(string name) => db.m_items.Find(i => i.name == name);
+            GameObject Tool(string name, Skills.SkillType skill, int tier, float chop, float pickaxe)
+            {
+                var go = Item(name, ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1);
+                var shared = go.GetComponent<ItemDrop>().m_itemData.m_shared;
+                shared.m_skillType = skill;
+                shared.m_toolTier = tier;
+                shared.m_useDurability = true;
+                shared.m_damages.m_chop = chop;
+                shared.m_damages.m_pickaxe = pickaxe;
+                return go;
+            }
+            Tool("AxeStone", Skills.SkillType.Axes, 0, 15f, 0f);
+            Tool("PickaxeAntler", Skills.SkillType.Pickaxes, 0, 0f, 15f);
+            var tree = Make("Beech1", typeof(ZNetView), typeof(BoxCollider), typeof(TreeBase));
+            tree.GetComponent<TreeBase>().m_health = 30f;
+            tree.GetComponent<TreeBase>().m_dropWhenDestroyed.m_drops.Add(new DropTable.DropData { m_item = ItemOf("Wood"), m_stackMin = 3 });
+            scene.m_prefabs.Add(tree);
+            var rock = Make("rock1", typeof(ZNetView), typeof(BoxCollider), typeof(MineRock));
+            rock.GetComponent<MineRock>().m_health = 30f;
+            rock.GetComponent<MineRock>().m_dropItems.m_drops.Add(new DropTable.DropData { m_item = ItemOf("Stone"), m_stackMin = 3 });
+            scene.m_prefabs.Add(rock);
+
+            // A fire pit, a smelter and a crop with its seedling, for the villagers' upkeep jobs.
+            foreach (var n in new[] { "Coal", "CopperOre", "Copper", "Carrot", "CarrotSeeds" }) Item(n, ItemDrop.ItemData.ItemType.Material, 50);
+            var pit = Piece("fire_pit", typeof(Fireplace), typeof(WearNTear)).GetComponent<Fireplace>();
+            pit.m_fuelItem = ItemOf("Wood").GetComponent<ItemDrop>();
+            var smelter = Piece("smelter", typeof(Smelter), typeof(WearNTear)).GetComponent<Smelter>();
+            smelter.m_fuelItem = ItemOf("Coal").GetComponent<ItemDrop>();
+            fire.m_fuelItem = smelter.m_fuelItem;
+            smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = ItemOf("CopperOre").GetComponent<ItemDrop>(), m_to = ItemOf("Copper").GetComponent<ItemDrop>() });
+            // A flint axe crafted at the workbench, the one recipe the villagers' crafting can draw on.
+            Tool("AxeFlint", Skills.SkillType.Axes, 1, 25f, 0f);
+            var axeRecipe = new Recipe { name = "Recipe_AxeFlint", m_item = ItemOf("AxeFlint").GetComponent<ItemDrop>(), m_craftingStation = workbench };
+            axeRecipe.m_resources = new[] { new Piece.Requirement { m_resItem = ItemOf("Wood").GetComponent<ItemDrop>(), m_amount = 4 }, new Piece.Requirement { m_resItem = ItemOf("Flint").GetComponent<ItemDrop>(), m_amount = 2 } };
+            db.m_recipes.Add(axeRecipe);
+            var crop = Make("Pickable_Carrot", typeof(ZNetView), typeof(BoxCollider), typeof(Pickable));
+            crop.GetComponent<Pickable>().m_itemPrefab = ItemOf("Carrot");
+            scene.m_prefabs.Add(crop);
+            var sapling = Piece("sapling_carrot", typeof(Plant));
+            sapling.GetComponent<Plant>().m_grownPrefabs = new[] { crop };
+            sapling.GetComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = ItemOf("CarrotSeeds").GetComponent<ItemDrop>(), m_amount = 1 } };
             var body = Make("Player", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider), typeof(Player), typeof(Skills), typeof(VisEquipment), typeof(ZSyncAnimation));
             body.GetComponent<ZNetView>().m_persistent = true;
             new GameObject("Visual", typeof(Animator)).transform.SetParent(body.transform, false);

@@ -34,6 +34,9 @@ public class ItemDrop : MonoBehaviour
         // The item remembers the prefab it was made from (a copy's own reference would point at itself).
         var prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(Utils.GetPrefabName(gameObject)) : null;
         if (prefab || !m_itemData.m_dropPrefab) m_itemData.m_dropPrefab = prefab;
+        // A new drop records when it was spawned (world time in ticks).
+        var nv = GetComponent<ZNetView>();
+        if (nv && nv.GetZDO() != null && nv.GetZDO().GetLong(ZDOVars.s_spawnTime) == 0 && ZNet.instance) nv.GetZDO().Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().Ticks);
     }
     private void OnDestroy() { s_instances.Remove(this); }
 

@@ -284,8 +284,12 @@ public class ZRoutedRpc
     private readonly bool m_server;
     private readonly Dictionary<int, Action<long, object[]>> m_functions = new Dictionary<int, Action<long, object[]>>();
 
+    // The id calls leave from: this process's own, or a remote peer's while the host plays that peer's end.
+    private long m_id;
+
     public ZRoutedRpc(bool server) { m_server = server; instance = this; }
 
+    public void SetUID(long uid) => m_id = uid;
     public long GetServerPeerID() => ZNet.GetUID();
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = (s, a) => f(s);
@@ -298,7 +302,7 @@ public class ZRoutedRpc
         if (ZNet.instance != null)
             foreach (var peer in ZNet.instance.GetPeers())
                 if (target == Everybody || target == peer.m_uid) peer.m_routed.Add((method, Copy(args)));
-        if (target == Everybody || target == ZNet.GetUID()) HandleRoutedRPC(ZNet.GetUID(), method, args);
+        if (target == Everybody || target == ZNet.GetUID()) HandleRoutedRPC(m_id != 0 ? m_id : ZNet.GetUID(), method, args);
     }
 
     /// <summary>A routed call arriving here from a peer (the local one, or a remote peer as the host hands it in).</summary>

@@ -20,7 +20,7 @@ namespace Villagers.Tests
             Assert.True(World.Logged("Villagers.Defense loaded (everyone defends)"));
             // One housed villager at a Village Stone (a homeless one never reaches the hook).
             Session.Type("vv_clear");
-            bool ownStone = VillageStone.All.Count(s => s) == 0;
+            bool ownStone = !VillageStone.Nearest(Player.m_localPlayer.transform.position);
             if (ownStone) Session.Type("spawn vv_village_stone");
             Session.Type("spawn bed");
             var bed = Object.FindObjectsOfType<Bed>().Last();
@@ -59,7 +59,7 @@ namespace Villagers.Tests
 
             Session.Type("vv_clear");
             bed.GetComponent<ZNetView>().Destroy();
-            if (ownStone) VillageStone.All.Single(s => s).GetComponent<ZNetView>().Destroy();
+            if (ownStone) VillageStone.Nearest(Player.m_localPlayer.transform.position).GetComponent<ZNetView>().Destroy();
             Session.Step();
         }
     }

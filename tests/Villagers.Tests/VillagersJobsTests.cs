@@ -194,7 +194,9 @@ namespace Villagers.Tests
                 var ai = villager.GetComponent<VillagerAI>();
                 float worked = 1f * EnvMan.instance.m_dayLengthSec * 0.5f * villager.Efficiency() * villager.JobSpeed * villager.TraitWorkPower;
                 int expected = 0;
-                while (worked >= 4f) { worked -= 4f; expected++; }
+                var axe = lodge.GetBestTool();
+                int strokes = Mathf.FloorToInt(axe.m_durability / (axe.m_shared.m_useDurabilityDrain * Villagers.ModConfig.ToolWearPerItem.Value));
+                while (worked >= 4f && expected < strokes) { worked -= 4f; expected++; }
                 villager.SetLastActive(ZNet.instance.GetTime().AddDays(-3).Ticks);
                 typeof(VillagerAI).GetField("_catchUpDone", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(ai, false);
                 Session.Step(2);
@@ -395,26 +397,26 @@ namespace Villagers.Tests
             var at = new Vector3(3000f, 0f, 2700f);
             var farm = Place("VillageFarm_Velsavik", at).GetComponent<Workplace>();
             Put(farm.gameObject, "Cultivator", 1);
-            Put(farm.gameObject, "CarrotSeeds", 5);
-            // Tilled ground beside the farm, with one ripe carrot on it.
+            Put(farm.gameObject, "TurnipSeeds", 5);
+            // Tilled ground beside the farm, with one ripe turnip on it.
             Heightmap.FindHeightmap(at).Cultivate(at + new Vector3(6f, 0f, 0f), 2f);
-            var ripe = Place("Pickable_Carrot", at + new Vector3(6f, 0f, 0f));
+            var ripe = Place("Pickable_Turnip", at + new Vector3(6f, 0f, 0f));
             var villager = Place("Villager_Velsavik", at + new Vector3(0f, 0f, 4f)).GetComponent<Villager>();
             villager.OrderJob(Villagers.VillageWorld.GetId(farm));
             Me.transform.position = at + new Vector3(0f, 0f, -3f);
 
-            // Alt+Use: the farm's crop priorities, one step up for carrots.
+            // Alt+Use: the farm's crop priorities, one step up for turnips.
             farm.GetComponent<Container>().Interact(Me, false, true);
             var panel = Object.FindObjectOfType<Villagers.UI.WorkPanel>();
-            var carrots = Villagers.FarmCrops.All.Single(c => c.SeedName == "CarrotSeeds");
-            int priority = farm.CropPriority(carrots);
+            var turnips = Villagers.FarmCrops.All.Single(c => c.SeedName == "TurnipSeeds");
+            int priority = farm.CropPriority(turnips);
             Buttons(panel, "more")[0].onClick.Invoke();
-            Assert.Equal(priority + 1, farm.CropPriority(carrots));
+            Assert.Equal(priority + 1, farm.CropPriority(turnips));
 
-            // The farmer picks the ripe carrot and sows the tilled ground from the farm's seeds.
+            // The farmer picks the ripe turnip and sows the tilled ground from the farm's seeds.
             Assert.True(Until(() => ripe == null || !ripe.GetComponent<Pickable>().CanBePicked(), 60f));
             Assert.True(Until(() => Object.FindObjectsOfType<Plant>().Any(p => Utils.DistanceXZ(p.transform.position, at + new Vector3(6f, 0f, 0f)) < 2.5f), 60f));
-            Assert.True(farm.CountItem("CarrotSeeds") < 5);
+            Assert.True(farm.CountItem("TurnipSeeds") < 5);
         }
     }
 }
