@@ -130,6 +130,7 @@ namespace Villagers.Example
             GameObject Item(string name, ItemDrop.ItemData.ItemType type, int stack)
             {
                 var go = Make(name, typeof(ZNetView), typeof(BoxCollider));
+                go.layer = LayerMask.NameToLayer("item");
                 var drop = go.AddComponent<ItemDrop>();
                 drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
                 drop.m_itemData.m_shared.m_itemType = type;
@@ -142,8 +143,27 @@ namespace Villagers.Example
 
             foreach (var n in new[] { "Wood", "Stone", "Resin", "Flint", "SurtlingCore", "FineWood", "DeerHide" }) Item(n, ItemDrop.ItemData.ItemType.Material, 50);
             Item("Coins", ItemDrop.ItemData.ItemType.Material, 999);
+            var berries = Item("Raspberry", ItemDrop.ItemData.ItemType.Consumable, 50).GetComponent<ItemDrop>().m_itemData.m_shared;
+            berries.m_food = 7f;
+            berries.m_foodStamina = 20f;
             Item("ArmorRagsChest", ItemDrop.ItemData.ItemType.Chest, 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_armor = 2f;
             Item("ArmorRagsLegs", ItemDrop.ItemData.ItemType.Legs, 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_armor = 2f;
+            // A field crop: its seeds, what it yields, the ripe plant to pick and the sapling the cultivator sows on tilled ground.
+            Item("TurnipSeeds", ItemDrop.ItemData.ItemType.Material, 100);
+            var turnip = Item("Turnip", ItemDrop.ItemData.ItemType.Material, 50);
+            var ripe = Make("Pickable_Turnip", typeof(ZNetView), typeof(BoxCollider));
+            ripe.layer = LayerMask.NameToLayer("piece_nonsolid");
+            ripe.AddComponent<Pickable>().m_itemPrefab = turnip;
+            scene.m_prefabs.Add(ripe);
+            var seedling = Make("sapling_turnip", typeof(ZNetView), typeof(BoxCollider));
+            var plant = seedling.AddComponent<Plant>();
+            plant.m_needCultivatedGround = true;
+            plant.m_grownPrefabs = new[] { ripe };
+            seedling.AddComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = db.m_items.Find(i => i.name == "TurnipSeeds").GetComponent<ItemDrop>(), m_amount = 1 } };
+            scene.m_prefabs.Add(seedling);
+            var cultivator = Item("Cultivator", ItemDrop.ItemData.ItemType.Tool, 1);
+            cultivator.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = cultivator.AddComponent<PieceTable>();
+            cultivator.GetComponent<PieceTable>().m_pieces.Add(seedling);
             var hammer = Item("Hammer", ItemDrop.ItemData.ItemType.Tool, 1);
             hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hammer.AddComponent<PieceTable>();
 
@@ -162,8 +182,18 @@ namespace Villagers.Example
             var chest = Piece("piece_chest_wood", typeof(Container), typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
             UnityEngine.Object.DestroyImmediate(chest.GetComponent<BoxCollider>());
             new GameObject("chest_collider", typeof(BoxCollider)) { layer = chest.layer }.transform.SetParent(chest.transform, false);
-            Piece("wood_door", typeof(Door), typeof(WearNTear));
-            Piece("wood_gate", typeof(Door), typeof(WearNTear));
+            var bed = Piece("bed", typeof(Bed)).GetComponent<Bed>();
+            bed.m_spawnPoint = new GameObject("spawn").transform;
+            bed.m_spawnPoint.SetParent(bed.transform, false);
+            var chair = Piece("piece_chair", typeof(Chair), typeof(WearNTear)).GetComponent<Chair>();
+            chair.m_attachPoint = new GameObject("attachpoint").transform;
+            chair.m_attachPoint.SetParent(chair.transform, false);
+            // Doors stand in a doorway: a leaf 2 m high.
+            foreach (var door in new[] { Piece("wood_door", typeof(Door), typeof(WearNTear)), Piece("wood_gate", typeof(Door), typeof(WearNTear)) })
+            {
+                door.GetComponent<BoxCollider>().size = new Vector3(1.2f, 2f, 0.2f);
+                door.GetComponent<BoxCollider>().center = new Vector3(0f, 1f, 0f);
+            }
             Piece("wood_floor_1x1", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
             Piece("wood_beam_1", typeof(WearNTear), typeof(MeshFilter), typeof(MeshRenderer));
             // The wooden beam's look carries the game's wood material.
@@ -189,7 +219,6 @@ namespace Villagers.Example
             club.m_skillType = Skills.SkillType.Clubs;
             club.m_damages.m_blunt = 12f;
             club.m_useDurability = true;
-            Piece("bed", typeof(Bed));
             var greyling = Make("Greyling", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider));
             var g = greyling.AddComponent<Humanoid>();
             greyling.AddComponent<MonsterAI>();
@@ -228,6 +257,7 @@ namespace Villagers.Example
             pit.m_fuelItem = ItemOf("Wood").GetComponent<ItemDrop>();
             var smelter = Piece("smelter", typeof(Smelter), typeof(WearNTear)).GetComponent<Smelter>();
             smelter.m_fuelItem = ItemOf("Coal").GetComponent<ItemDrop>();
+            fire.m_fuelItem = smelter.m_fuelItem;
             smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = ItemOf("CopperOre").GetComponent<ItemDrop>(), m_to = ItemOf("Copper").GetComponent<ItemDrop>() });
             // A flint axe crafted at the workbench, the one recipe the villagers' crafting can draw on.
             Tool("AxeFlint", Skills.SkillType.Axes, 1, 25f, 0f);

@@ -8,6 +8,11 @@ public struct DamageTypes
 {
     public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
     public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+    public void Modify(float multiplier)
+    {
+        m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier; m_chop *= multiplier; m_pickaxe *= multiplier;
+        m_fire *= multiplier; m_frost *= multiplier; m_lightning *= multiplier; m_poison *= multiplier; m_spirit *= multiplier;
+    }
 }
 
 [Serializable]
@@ -26,7 +31,9 @@ public class ItemDrop : MonoBehaviour
     private void Awake()
     {
         s_instances.Add(this);
-        if (!m_itemData.m_dropPrefab) m_itemData.m_dropPrefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(Utils.GetPrefabName(gameObject)) : null;
+        // The item remembers the prefab it was made from (a copy's own reference would point at itself).
+        var prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(Utils.GetPrefabName(gameObject)) : null;
+        if (prefab || !m_itemData.m_dropPrefab) m_itemData.m_dropPrefab = prefab;
         // A new drop records when it was spawned (world time in ticks).
         var nv = GetComponent<ZNetView>();
         if (nv && nv.GetZDO() != null && nv.GetZDO().GetLong(ZDOVars.s_spawnTime) == 0 && ZNet.instance) nv.GetZDO().Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().Ticks);
