@@ -28,10 +28,10 @@ namespace Villagers.Example
             Output?.Invoke(line);
         }
 
-        /// <summary>The plug-in DLLs built beside this program (the six parts and the modding library).</summary>
+        /// <summary>The plug-in DLLs built beside this program (the six parts, the modding library and the drawers add-on).</summary>
         public static IEnumerable<string> PluginFiles() =>
             Directory.GetFiles(AppContext.BaseDirectory, "*.dll")
-                .Where(f => { string n = Path.GetFileName(f); return n.StartsWith("Villagers.") && n != "Villagers.Example.dll" && n != "Villagers.Tests.dll" || n == "Villagers.dll" || n == "Jotunn.dll"; })
+                .Where(f => { string n = Path.GetFileName(f); return n.StartsWith("Villagers.") && n != "Villagers.Example.dll" && n != "Villagers.Tests.dll" || n == "Villagers.dll" || n == "Jotunn.dll" || n == "ItemDrawers.dll"; })
                 .OrderBy(f => f, StringComparer.Ordinal);
 
         /// <summary>Loads the plug-ins and starts the world; the root folder holds BepInEx's config and cache.</summary>

@@ -368,7 +368,7 @@ namespace Villagers.Tests
         }
 
         [Fact]
-        public void CaretakerFuelsFiresAndRepairsPieces()
+        public void CaretakerFuelsFiresRepairsPiecesAndToolsAndSortsTheDrawers()
         {
             var at = new Vector3(3000f, 0f, 2400f);
             var workshop = Place("CaretakerWorkshop_Velsavik", at).GetComponent<Workplace>();
@@ -389,6 +389,25 @@ namespace Villagers.Tests
             Assert.True(workshop.CountItem("Coal") < 10);
             Assert.True(Until(() => floor.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_health) >= 100f, 60f));
             Assert.True(World.Logged("'" + villager.GetHoverName() + "' repairs wood_floor_1x1."));
+
+            // A worn axe in a lodge nearby is taken to the workshop, mended and put back.
+            var lodge = Place("WoodcutterLodge_Velsavik", at + new Vector3(0f, 0f, 12f)).GetComponent<Workplace>();
+            Put(lodge.gameObject, "AxeStone", 1);
+            var axe = lodge.GetBestTool();
+            axe.m_durability = 5f;
+            Me.transform.position = at + new Vector3(0f, 0f, -3f);
+            Assert.True(Until(() => lodge.GetBestTool() is { } back && back.m_durability >= back.GetMaxDurability(), 90f));
+
+            // In the evening what the storehouse holds goes into the drawer slot stocked with it.
+            var store = Place("VillageStorehouse_Velsavik", at + new Vector3(-10f, 0f, 8f));
+            Put(store, "Wood", 30);
+            var drawer = Place("piece_chest_wood", at + new Vector3(-10f, 0f, 14f)).AddComponent<ItemDrawers.Drawer>();
+            drawer.m_items[0] = "Wood";
+            Me.transform.position = at + new Vector3(0f, 0f, -3f);
+            EnvMan.instance.m_debugTime = 0.85f;
+            Assert.True(Until(() => drawer.m_counts[0] == 30, 200f));
+            Assert.Equal(0, store.GetComponent<Container>().GetInventory().CountItems("$item_wood"));
+            Assert.True(Until(() => World.Logged("'" + villager.GetHoverName() + "' sorted 30 item(s) into the drawers tonight."), 30f));
         }
 
         [Fact]
