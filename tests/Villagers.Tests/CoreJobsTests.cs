@@ -504,7 +504,8 @@ namespace Villagers.Tests
             var pins = (System.Collections.Generic.List<Minimap.PinData>)World.Get(Minimap.instance, "m_pins");
             var pin = pins.Single(p => p.m_name == v.Npc);
             Assert.Equal(Minimap.PinType.Icon3, pin.m_type);
-            Assert.True(Vector3.Distance(pin.m_pos, v.transform.position) < 3f);
+            // The server sends the pins every 2 s: right after a send the pin stands where the villager is.
+            Assert.True(RunUntil(() => Vector3.Distance(pin.m_pos, v.transform.position) < 3f, 5f, Session.FrameSeconds));
             var grave = pins.Single(p => p.m_name.StartsWith("Hrafn (dead, back in "));
             Assert.Equal(Minimap.PinType.Death, grave.m_type);
             Assert.Equal(stone.transform.position, grave.m_pos);
