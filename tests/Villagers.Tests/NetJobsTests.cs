@@ -267,6 +267,53 @@ namespace Villagers.Tests
             }
         }
 
+        [Fact]
+        public void VillagersWokenByDangerAtNightAreCrankyAndAGoodHarvestCheers()
+        {
+            World.Boot();
+            var home = Player.m_localPlayer.transform.position;
+            var had = Objects();
+            float wakeUntil = VillagerBrain.ForceWakeUntil, sleepUntil = VillagerBrain.ForceSleepUntil;
+            try
+            {
+                // One housed villager: the homeless ones never go to bed.
+                var at = new Vector3(-400f, 0f, 400f);
+                Player.m_localPlayer.transform.rotation = Quaternion.identity;
+                var v = Village(at, 1).Single();
+                string name = Villages.Name(v);
+                Player.m_localPlayer.transform.position = at + new Vector3(5f, 0f, 0f);
+                Session.Type("spawn bed");
+
+                // Asleep at night, then a greyling comes near: Defense takes the villager over and wakes it.
+                Session.Type("vn_mood " + name + " content");
+                Session.Type("vv_sleep 600");
+                Assert.True(StepUntil(() => v.St == State.Sleep));
+                Session.Step(30);
+                Session.Type("vv_spawncreature Greyling");
+                Assert.True(StepUntil(() => Villages.Mood(v) == "cranky"), v.Status());
+                Assert.Equal("woken by danger in the night", Villages.Why(v));
+                Assert.True(World.Logged(v.Npc + " woken by danger"));
+                foreach (var g in Character.GetAllCharacters().Where(c => c.m_name == "$enemy_greyling").ToList()) g.GetNView().Destroy();
+
+                // By day, the sixth harvesting stint of the day (a crop picked and replanted) cheers it up.
+                Session.Type("vv_wake 3600");
+                Session.Type("vn_mood " + name + " content");
+                v.NView.GetZDO().Set("vn_harvest", 5);
+                Player.m_localPlayer.transform.position = at + new Vector3(0f, 0f, 12f);
+                Session.Type("spawn Pickable_Carrot");
+                Assert.True(StepUntil(() => Villages.Mood(v) == "happy", 2000), v.Status());
+                Assert.Equal("a good harvest today", Villages.Why(v));
+                Assert.True(World.Logged(v.Npc + " harvested "));
+                Assert.Equal(6, v.NView.GetZDO().GetInt("vn_harvest", 0));
+            }
+            finally
+            {
+                VillagerBrain.ForceWakeUntil = wakeUntil; VillagerBrain.ForceSleepUntil = sleepUntil;
+                Player.m_localPlayer.transform.position = home;
+                Sweep(had);
+            }
+        }
+
         // The last line a trophy head said that is one of the bank's lines for the event.
         private static string Trophy(string ev)
         {
