@@ -159,13 +159,13 @@ namespace Villagers.Net
         }
 
         /// <summary>
-        /// `vv_spawn <name> [count]`: a friendly alias over the `vv_mob` command. Resolves
+        /// `vn_spawn <name> [count]`: a friendly alias over the `vv_mob` command. Resolves
         /// friendly names, boss keys and prefabs, then dispatches to vv_mob, which spawns
         /// in front of the camera.
         /// </summary>
         private class SpawnCmd : ConsoleCommand
         {
-            public override string Name { get { return "vv_spawn"; } }
+            public override string Name { get { return "vn_spawn"; } }
             public override string Help
             {
                 get { return "<name|Prefab> [count=1, max 10] spawn creatures in front of you (server admin). Names: " + string.Join(", ", SpawnNames.Names); }
@@ -174,18 +174,18 @@ namespace Villagers.Net
             {
                 if (args.Length < 1)
                 {
-                    Cmds.Print("usage: vv_spawn <name|Prefab> [count]   names: " + string.Join(", ", SpawnNames.Names));
+                    Cmds.Print("usage: vn_spawn <name|Prefab> [count]   names: " + string.Join(", ", SpawnNames.Names));
                     return;
                 }
                 int count = 1;
                 int last = args.Length;
                 // A trailing number counts only when there are at least two arguments, so a name
-                // alone is never mistaken for a count. For example "vv_spawn troll 3" gives count
+                // alone is never mistaken for a count. For example "vn_spawn troll 3" gives count
                 // 3 and name "troll".
                 if (last > 1 && int.TryParse(args[last - 1], out int maybeCount)) { count = maybeCount; last--; } else count = 1;
                 string resolved = SpawnNames.Resolve(string.Join(" ", args, 0, last));
                 // The count is clamped to 1..10, so 0 or -5 spawns one creature and 50 spawns ten.
-                Cmds.Print("vv_spawn: " + resolved + " x" + Mathf.Clamp(count, 1, 10));
+                Cmds.Print("vn_spawn: " + resolved + " x" + Mathf.Clamp(count, 1, 10));
                 Console.instance.TryRunCommand("vv_mob " + resolved + " " + Mathf.Clamp(count, 1, 10));
             }
         }

@@ -30,10 +30,15 @@ public partial class VillagerAI : BaseAI
         // A door or bridge left behind by a walk that stopped elsewhere is let go first.
         AbandonDoorIfIdle();
         AbandonBridgeIfIdle();
+        // Whatever it turns to other than leisure ends the leisure, so a seat lets it go.
         if (UpdateWanderer(dt) || UpdateSafety(dt) || UpdateRecall(dt) || UpdateEating(dt) || UpdateArmory(dt))
+        {
+            EndLeisure();
             return true;
+        }
         if (IsBedtime())
         {
+            EndLeisure();
             // The evening haul (the caretaker's sorting) comes first, then bed.
             if (!UpdateHaul(dt))
                 UpdateNight(dt);
@@ -46,7 +51,13 @@ public partial class VillagerAI : BaseAI
         if (_villager.InDespair())
             IdleWithoutWork(dt, VillagerState.Despair);
         else if (workplace != null)
+        {
+            // Only a villager idle at its work (IdleWithoutWork) stays at leisure.
+            _idleAtWork = false;
             Work(dt, workplace);
+            if (!_idleAtWork)
+                EndLeisure();
+        }
         else
             Relax(dt);
         return true;

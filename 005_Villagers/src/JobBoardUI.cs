@@ -57,7 +57,7 @@ namespace Villagers
             Load(b.Targets());
             // Build reads _b.RefuelFires, so it must run after _b is assigned.
             if (_panel == null) Build();
-            if (_fireBtn != null) _fireBtn.GetComponentInChildren<Text>().text = FireLbl(b.RefuelFires);
+            if (_fireBtn != null) _fireBtn.GetComponentInChildren<Text>(true).text = FireLbl(b.RefuelFires);
             _panel.SetActive(true);
             _panel.transform.SetAsLastSibling();
             // _blocked keeps BlockInput calls paired: reopening while already open must not block

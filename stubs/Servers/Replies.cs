@@ -36,7 +36,8 @@ namespace Servers
         }
 
         /// <summary>
-        /// The reply to a prompt: the last line that is not a bare "Name:" cue is what was said;
+        /// The reply to a prompt: the last line that is not a bare "Name:" cue, nor a closing
+        /// "Reply ..." instruction after the text, is what was said;
         /// its last quoted passage, else the text after a "Speaker:" label, else the whole line, is
         /// echoed back as a question with its last word repeated. Capped at maxWords words.
         /// </summary>
@@ -44,6 +45,8 @@ namespace Servers
         {
             var lines = prompt.Replace("\r", "").Split('\n').Select(l => l.Trim())
                 .Where(l => l.Length > 0 && !l.EndsWith(":")).ToList();
+            // A closing instruction to the model ("Reply in one short line.") is not what was said.
+            if (lines.Count > 1 && lines[lines.Count - 1].StartsWith("Reply", StringComparison.Ordinal)) lines.RemoveAt(lines.Count - 1);
             string said = lines.Count > 0 ? lines[lines.Count - 1] : "";
             int q1 = said.LastIndexOf('"'), q0 = q1 > 0 ? said.LastIndexOf('"', q1 - 1) : -1;
             if (q0 >= 0) said = said.Substring(q0 + 1, q1 - q0 - 1);

@@ -382,6 +382,15 @@ namespace Villagers.Tests
             Assert.Equal(5, board.Targets()["Wood"].min);
             Assert.Equal(1, JobBoard.Need(stone, "Wood"));
 
+            // Opened again, the board shows the saved targets.
+            Session.Type("use vv_job_board");
+            Assert.True(JobBoardUI.IsOpen);
+            row = Object.FindObjectsOfType<UnityEngine.UI.Text>().Single(t => t.text.EndsWith(">Wood</size></color>") && t.gameObject.activeInHierarchy).transform.parent;
+            Assert.Equal(new[] { "20", "5" }, row.GetComponentsInChildren<UnityEngine.UI.InputField>().Select(f => f.text));
+            Object.FindObjectsOfType<UnityEngine.UI.Button>().Single(b => b.gameObject.activeInHierarchy && b.GetComponentInChildren<UnityEngine.UI.Text>().text == "Close").onClick.Invoke();
+            Session.Step(2);
+            Assert.False(JobBoardUI.IsOpen);
+
             // The server recounts the village's stock.
             chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 10);
             Session.Step(80);

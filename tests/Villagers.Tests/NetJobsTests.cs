@@ -156,7 +156,9 @@ namespace Villagers.Tests
                 Assert.True(Logged("asked " + name + " to speak"));
                 Assert.True(StepUntil(() => Said(name) == "You said: Say something about your day? Aye, day indeed."));
                 Session.Type("vn_llm Greet the jarl");
-                Assert.True(StepUntil(() => Logged(" ms: You said: Reply in one short line? Aye, line indeed.")));
+                Assert.True(StepUntil(() => Logged(" ms: You said: Greet the jarl? Aye, jarl indeed.")));
+                Session.Type("vn_llm How deep is the fjord");
+                Assert.True(StepUntil(() => Logged(" ms: You said: How deep is the fjord? Aye, fjord indeed.")));
 
                 // A remote player sends the same lines up over vn_up; the answers come back over vn_cmdreply.
                 peer = Join("Astrid", v.transform.position);
@@ -171,6 +173,12 @@ namespace Villagers.Tests
                 finally { admins.Remove(peer.m_socket.GetHostName()); }
                 Assert.Equal("happy", Villages.Mood(v));
                 Assert.True(Logged(name + " is now happy (set by Astrid)"));
+
+                // The creature alias resolves a friendly name and spawns through vv_mob.
+                var trolls = Objects().Count(o => Utils.GetPrefabName(o.gameObject) == "Troll");
+                Session.Type("vn_spawn troll 2");
+                Assert.True(Logged("vn_spawn: Troll x2"));
+                Assert.True(StepUntil(() => Objects().Count(o => Utils.GetPrefabName(o.gameObject) == "Troll") == trolls + 2));
             }
             finally
             {

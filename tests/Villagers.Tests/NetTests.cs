@@ -36,9 +36,8 @@ namespace Villagers.Tests
 
             var rpcs = ((IEnumerable<CustomRPC>)World.Get(NetworkManager.Instance, "_rpcs")).Select(r => r.Name);
             Assert.Equal(7, rpcs.Count(n => n.StartsWith("vn_")));
-            Assert.Equal(8, Terminal.commands.Keys.Count(k => k.StartsWith("vn_")));
-            // Its ninth, vv_spawn, is already Villagers.Core's: the first owner keeps the name.
-            Assert.True(World.Logged("console command vv_spawn was already added by another mod"));
+            Assert.Equal(9, Terminal.commands.Keys.Count(k => k.StartsWith("vn_")));
+            Assert.False(World.Logged("console command vn_spawn was already added by another mod"));
 
             // The embedded lines are installed as lines.txt; the player's own file is merged over them on reload.
             string path = Path.Combine(NetPlugin.ConfigDir, "lines.txt");

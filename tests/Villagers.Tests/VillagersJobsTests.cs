@@ -110,6 +110,15 @@ namespace Villagers.Tests
             Me.transform.position = at + new Vector3(0f, 0f, -20f);
             Assert.True(Until(() => villager.IsSeated(), 60f));
             Assert.True(chair.IsInUse());
+
+            // Given a job, it gets up and walks to its workplace.
+            var lodge = Place("WoodcutterLodge_Velsavik", at + new Vector3(-6f, 0f, -8f)).GetComponent<Workplace>();
+            Put(lodge.gameObject, "AxeStone", 1);
+            villager.OrderJob(Villagers.VillageWorld.GetId(lodge));
+            Me.transform.position = at + new Vector3(0f, 0f, -20f);
+            Assert.True(Until(() => villager.GetState() == VillagerState.Chopping, 60f));
+            Assert.False(villager.IsSeated());
+            Assert.False(chair.IsInUse());
             float morale = villager.GetMorale(), warmth = villager.GetWarmth();
 
             // At night it claims the free bed, lies down in it and rests; needs keep moving.
