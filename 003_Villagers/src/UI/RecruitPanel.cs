@@ -412,7 +412,33 @@ internal class RecruitPanel : MonoBehaviour
 
     private void Build()
     {
-        RectTransform panel = UiKit.Window("RecruitPanelCanvas", 121, Width, Height, out _canvas);
+        _canvas = new GameObject("RecruitPanelCanvas", typeof(RectTransform));
+        // The canvas is its own root object and is kept across scene loads, which is why OnDestroy
+        // has to destroy it explicitly.
+        UnityEngine.Object.DontDestroyOnLoad(_canvas);
+
+        var canvas = _canvas.AddComponent<Canvas>();
+        canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+        // A high sorting order draws this overlay above canvases with a lower order.
+        canvas.sortingOrder = 121;
+
+        var scaler = _canvas.AddComponent<CanvasScaler>();
+        scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+        scaler.referenceResolution = new Vector2(1920f, 1080f);
+        scaler.matchWidthOrHeight = 0.5f;
+
+        _canvas.AddComponent<GraphicRaycaster>();
+
+        Image dim = UiKit.Image(UiKit.Fill(_canvas.transform, "dim", 0f), null, new Color(0f, 0f, 0f, 0.6f), false);
+        // The dimming layer takes raycasts, so clicks outside the panel land on it and not on UI
+        // behind it.
+        dim.raycastTarget = true;
+
+        RectTransform panel = UiKit.Rect(_canvas.transform, "panel", new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, Vector2.zero);
+        panel.sizeDelta = new Vector2(Width, Height);
+        Sprite wood = UiKit.Sprite("woodpanel_trophys", "woodpanel_settings", "woodpanel_512x512", "woodpanel_large", "woodpanel_highres");
+        UiKit.Image(panel, wood, wood != null ? Color.white : new Color(0.16f, 0.11f, 0.08f, 0.98f), false);
+        UiKit.Image(UiKit.Fill(panel, "board", 22f), UiKit.Sprite("panel_interior_bkg_128", "panel_bkg_128_transparent"), new Color(0f, 0f, 0f, 0.35f), false);
 
         // Buildings announce themselves with a title.
         UiKit.Text(UiKit.Place(panel, "title", 0f, CardGap, Width, 62f), "The Horn Is Answered", 54f, UiKit.Gold, true, TextAlignmentOptions.Center)

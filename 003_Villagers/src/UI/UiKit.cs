@@ -132,38 +132,6 @@ namespace Villagers.UI
             return image;
         }
 
-        /// <summary>
-        /// A panel window: its own overlay canvas at the given sorting order (a root object kept
-        /// across scene loads, so its owner destroys it by hand), scaled from 1920×1080, and a
-        /// centred wood-framed panel of the given size with its dark board. Returns the panel.
-        /// </summary>
-        internal static RectTransform Window(string name, int sortingOrder, float width, float height, out GameObject root)
-        {
-            root = new GameObject(name, typeof(RectTransform));
-            Object.DontDestroyOnLoad(root);
-            var canvas = root.AddComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            canvas.sortingOrder = sortingOrder;
-            var scaler = root.AddComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920f, 1080f);
-            scaler.matchWidthOrHeight = 0.5f;
-            root.AddComponent<GraphicRaycaster>();
-
-            // The full-screen dim layer takes raycasts, so clicks behind the panel do not reach the
-            // game UI.
-            Image(Fill(root.transform, "dim"), null, new Color(0f, 0f, 0f, 0.6f)).raycastTarget = true;
-
-            var panel = Rect(root.transform, "panel", new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, Vector2.zero);
-            panel.sizeDelta = new Vector2(width, height);
-            // Uses the first of these sprite names that can be found. If none is found, a plain dark
-            // brown fill is used instead.
-            var frame = Sprite("woodpanel_trophys", "woodpanel_settings", "woodpanel_512x512", "woodpanel_large", "woodpanel_highres");
-            Image(panel, frame, frame != null ? Color.white : new Color(0.16f, 0.11f, 0.08f, 0.98f));
-            Image(Fill(panel, "board", 22f), Sprite("panel_interior_bkg_128", "panel_bkg_128_transparent"), new Color(0f, 0f, 0f, 0.35f));
-            return panel;
-        }
-
         internal static TextMeshProUGUI Text(RectTransform rect, string text, float size, Color color, bool title = false, TextAlignmentOptions alignment = TextAlignmentOptions.Left)
         {
             var field = rect.gameObject.AddComponent<TextMeshProUGUI>();

@@ -407,7 +407,32 @@ internal class VillageHallPanel : MonoBehaviour
 
     private void Build()
     {
-        var panel = UiKit.Window("VillageHallCanvas", 121, Width, Height, out _canvas);
+        _canvas = new GameObject("VillageHallCanvas", typeof(RectTransform));
+        // The canvas lives outside this component's hierarchy, so OnDestroy destroys it by hand.
+        Object.DontDestroyOnLoad(_canvas);
+        var canvas = _canvas.AddComponent<Canvas>();
+        canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+        // Gives the canvas a sorting order that places it above overlays with a lower order.
+        canvas.sortingOrder = 121;
+        var scaler = _canvas.AddComponent<CanvasScaler>();
+        scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+        scaler.referenceResolution = new Vector2(1920f, 1080f);
+        scaler.matchWidthOrHeight = 0.5f;
+        _canvas.AddComponent<GraphicRaycaster>();
+
+        var dim = UiKit.Fill(_canvas.transform, "dim", 0);
+        // The full-screen dim layer takes raycasts, so clicks behind the panel do not reach the
+        // game UI.
+        UiKit.Image(dim, null, new Color(0f, 0f, 0f, 0.6f)).raycastTarget = true;
+
+        var panel = UiKit.Rect(_canvas.transform, "panel", new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, Vector2.zero);
+        panel.sizeDelta = new Vector2(Width, Height);
+        // Uses the first of these sprite names that can be found. If none is found, a plain dark
+        // brown fill is used instead.
+        var frame = UiKit.Sprite("woodpanel_trophys", "woodpanel_settings", "woodpanel_512x512", "woodpanel_large", "woodpanel_highres");
+        UiKit.Image(panel, frame, frame != null ? Color.white : new Color(0.16f, 0.11f, 0.08f, 0.98f));
+        var board = UiKit.Fill(panel, "board", 22);
+        UiKit.Image(board, UiKit.Sprite("panel_interior_bkg_128", "panel_bkg_128_transparent"), new Color(0f, 0f, 0f, 0.35f));
 
         var title = UiKit.Text(UiKit.Place(panel, "title", 46f, 26f, 900f, 60f), "Village Hall", 52f, UiKit.Gold, true);
         title.alignment = TextAlignmentOptions.Left;

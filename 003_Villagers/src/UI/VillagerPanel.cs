@@ -150,7 +150,27 @@ internal class VillagerPanel : MonoBehaviour
 
     private void Build()
     {
-        var panel = UiKit.Window("VillagerCanvas", 121, Width, Height, out _canvas);
+        _canvas = new GameObject("VillagerCanvas", typeof(RectTransform));
+        // The canvas lives outside this component's hierarchy, so OnDestroy destroys it by hand.
+        Object.DontDestroyOnLoad(_canvas);
+        var canvas = _canvas.AddComponent<Canvas>();
+        canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+        canvas.sortingOrder = 121;
+        var scaler = _canvas.AddComponent<CanvasScaler>();
+        scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+        scaler.referenceResolution = new Vector2(1920f, 1080f);
+        scaler.matchWidthOrHeight = 0.5f;
+        _canvas.AddComponent<GraphicRaycaster>();
+
+        var dim = UiKit.Fill(_canvas.transform, "dim", 0);
+        UiKit.Image(dim, null, new Color(0f, 0f, 0f, 0.6f)).raycastTarget = true;
+
+        var panel = UiKit.Rect(_canvas.transform, "panel", new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, Vector2.zero);
+        panel.sizeDelta = new Vector2(Width, Height);
+        var frame = UiKit.Sprite("woodpanel_trophys", "woodpanel_settings", "woodpanel_512x512", "woodpanel_large", "woodpanel_highres");
+        UiKit.Image(panel, frame, frame != null ? Color.white : new Color(0.16f, 0.11f, 0.08f, 0.98f));
+        var board = UiKit.Fill(panel, "board", 22);
+        UiKit.Image(board, UiKit.Sprite("panel_interior_bkg_128", "panel_bkg_128_transparent"), new Color(0f, 0f, 0f, 0.35f));
 
         _name = UiKit.Text(UiKit.Place(panel, "name", 46f, 26f, 760f, 60f), "", 48f, UiKit.Gold, true);
         _name.enableWordWrapping = false;

@@ -335,7 +335,35 @@ internal class WorkPanel : MonoBehaviour
 
 	private void Build()
 	{
-		_panel = UiKit.Window("WorkPanelCanvas", 122, Width, 600f, out _canvas);
+		_canvas = new GameObject("WorkPanelCanvas", typeof(RectTransform));
+		// The canvas lives at the root so it survives scene loads; OnDestroy removes it together
+		// with this component.
+		DontDestroyOnLoad(_canvas);
+
+		var canvas = _canvas.AddComponent<Canvas>();
+		canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+		// Over every game window.
+		canvas.sortingOrder = 122;
+
+		var scaler = _canvas.AddComponent<CanvasScaler>();
+		scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+		scaler.referenceResolution = new Vector2(1920, 1080);
+		scaler.matchWidthOrHeight = 0.5f;
+		_canvas.AddComponent<GraphicRaycaster>();
+
+		var dim = UiKit.Image(UiKit.Fill(_canvas.transform, "dim"), null, new Color(0f, 0f, 0f, 0.6f));
+		// The full-screen dim layer catches clicks, so pointer input does not reach the world
+		// behind the panel.
+		dim.raycastTarget = true;
+
+		_panel = UiKit.Rect(_canvas.transform, "panel", new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f),
+			Vector2.zero, Vector2.zero);
+		_panel.sizeDelta = new Vector2(Width, 600f);
+		var back = UiKit.Sprite("woodpanel_trophys", "woodpanel_settings", "woodpanel_512x512",
+			"woodpanel_large", "woodpanel_highres");
+		UiKit.Image(_panel, back, back != null ? Color.white : new Color(0.16f, 0.11f, 0.08f, 0.98f));
+		UiKit.Image(UiKit.Fill(_panel, "board", 22f), UiKit.Sprite("panel_interior_bkg_128", "panel_bkg_128_transparent"),
+			new Color(0f, 0f, 0f, 0.35f));
 
 		_title = UiKit.Text(UiKit.Place(_panel, "title", 46f, 26f, 860f, 58f), "", 50f, UiKit.Gold, true);
 		_title.enableWordWrapping = false;
