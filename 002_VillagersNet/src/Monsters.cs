@@ -411,6 +411,9 @@ namespace Villagers.Net
             if (CfgOn == null || !CfgOn.Value) return;
             ZDOID id; Mob m = Find(zdoid, pos, out id);
             if (m == null) return;
+            // a well-formed id that is no longer tracked was already handled: no nearby stand-in
+            string[] p = (zdoid ?? "").Split(':'); long u; uint it;
+            if (p.Length == 2 && long.TryParse(p[0], out u) && uint.TryParse(p[1], out it) && !new ZDOID(u, it).Equals(id)) return;
             _players = Players();
             string near; Nearest(m.Pos, out near);
             Died(id, m, near);
