@@ -18,6 +18,11 @@ namespace Villagers.Net
         /// reloaded.
         /// </summary>
         static string _world;
+        /// <summary>
+        /// True when the current world's file exists but could not be read, so the cache must not
+        /// be written back over it.
+        /// </summary>
+        static bool _readFailed;
 
         static string FilePath() => Path.Combine(NetPlugin.ConfigDir, Clean(_world), "personas.txt");
         /// <summary>
@@ -33,7 +38,7 @@ namespace Villagers.Net
         {
             string w = ZNet.instance ? ZNet.instance.GetWorldName() : "default";
             if (w == _world) return;
-            _world = w; _d.Clear();
+            _world = w; _d.Clear(); _readFailed = false;
             try
             {
                 string p = FilePath();
@@ -46,7 +51,7 @@ namespace Villagers.Net
                         if (f.Length == 3 && f[0].Length > 0) _d[f[0]] = f[1] + "|" + f[2];
                     }
             }
-            catch (Exception e) { Debug.LogWarning("[ValheimNet] personas.txt: " + e.Message); }
+            catch (Exception e) { _readFailed = true; Debug.LogWarning("[ValheimNet] personas.txt: " + e.Message); }
         }
 
         public static bool TryGet(string name, out string pers, out string voice)
@@ -78,6 +83,7 @@ namespace Villagers.Net
             // lookup.
             if (_d.TryGetValue(name, out var old) && old == v) return;
             _d[name] = v;
+            if (_readFailed) return;   // the file could not be read, so keep the entry in memory only
             try
             {
                 string p = FilePath();

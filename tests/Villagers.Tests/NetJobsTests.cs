@@ -214,6 +214,14 @@ namespace Villagers.Tests
                 Assert.Equal(pers, Villages.Pers(a));
                 Assert.Equal(voice, Villages.Voice(a));
                 Assert.True(Logged(an + ": restored personality " + pers));
+                // personas.txt locked while it is read: a later entry is kept in memory and the stored ones stay.
+                var world = typeof(Registry).GetField("_world", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+                string file = Path.Combine(NetPlugin.ConfigDir, ZNet.instance.GetWorldName(), "personas.txt");
+                world.SetValue(null, null);
+                using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) Registry.TryGet(an, out _, out _);
+                Registry.Put("Newcomer", pers, voice);
+                Assert.Contains(an + "|" + pers + "|" + voice, File.ReadAllLines(file));
+                world.SetValue(null, null);
                 // The day's mood.
                 Assert.True(Logged(an + " wakes up "));
                 Assert.Equal(Villages.Today, za.GetInt("vn_mood_day", -1));
