@@ -374,6 +374,11 @@ namespace Villagers.Tests
             Assert.True(Until(() => shed.CountItem("Copper") >= 2, 120f));
             Assert.Equal(0, shed.CountItem("CopperOre"));
             Assert.True(shed.CountItem("Coal") < 4);
+
+            // The shed is torn down while its panel is open: the panel closes.
+            ZNetScene.instance.Destroy(shed.gameObject);
+            Session.Step(1);
+            Assert.False(((GameObject)World.Get(panel, "_canvas")).activeSelf);
         }
 
         [Fact]

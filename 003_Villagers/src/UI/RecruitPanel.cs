@@ -107,7 +107,7 @@ internal class RecruitPanel : MonoBehaviour
     {
         // Returns at once when already closed, so OnDestroy can call Close without touching the
         // frame stamp or the cleared portraits a second time.
-        if (_horn == null) return;
+        if (_horn == null && (_canvas == null || !_canvas.activeSelf)) return;
 
         _horn = null;
         // Stamped so BlocksInput stays true through the next frame too, and the click or key that
@@ -122,7 +122,11 @@ internal class RecruitPanel : MonoBehaviour
 
     private void Update()
     {
-        if (_horn == null) return;
+        if (_horn == null)
+        {
+            if (_canvas != null && _canvas.activeSelf) Close();
+            return;
+        }
 
         Player player = Player.m_localPlayer;
         // Closes when the local player is gone, the horn is no longer valid, or the player is more

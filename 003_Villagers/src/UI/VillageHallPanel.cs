@@ -74,7 +74,7 @@ internal class VillageHallPanel : MonoBehaviour
 
     private void Close()
     {
-        if (_hall == null) return;
+        if (_hall == null && (_canvas == null || !_canvas.activeSelf)) return;
         _hall = null;
         _choosingFor = null;
         s_closedFrame = Time.frameCount;
@@ -83,7 +83,11 @@ internal class VillageHallPanel : MonoBehaviour
 
     private void Update()
     {
-        if (_hall == null) return;
+        if (_hall == null)
+        {
+            if (_canvas != null && _canvas.activeSelf) Close();
+            return;
+        }
         Player player = Player.m_localPlayer;
         // Closes the panel when the player is gone, the hall's ZDO is gone, or the player has
         // moved more than MaxDistance (12) units away.

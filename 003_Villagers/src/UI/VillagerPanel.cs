@@ -59,7 +59,7 @@ internal class VillagerPanel : MonoBehaviour
 
     private void Close()
     {
-        if (_villager == null) return;
+        if (_villager == null && (_canvas == null || !_canvas.activeSelf)) return;
         _villager = null;
         s_closedFrame = Time.frameCount;
         if (_canvas != null) _canvas.SetActive(false);
@@ -67,7 +67,11 @@ internal class VillagerPanel : MonoBehaviour
 
     private void Update()
     {
-        if (_villager == null) return;
+        if (_villager == null)
+        {
+            if (_canvas != null && _canvas.activeSelf) Close();
+            return;
+        }
         Player player = Player.m_localPlayer;
         // Closes when the player or the villager is gone, the villager died, or the player moved
         // more than MaxDistance away.

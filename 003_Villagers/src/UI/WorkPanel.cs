@@ -153,7 +153,7 @@ internal class WorkPanel : MonoBehaviour
 	{
 		// Closing twice would move the closed frame forward again, so an already closed panel is
 		// left alone.
-		if (Target == null) return;
+		if (Target == null && (_canvas == null || !_canvas.activeSelf)) return;
 
 		_workplace = null;
 		_field = null;
@@ -167,7 +167,11 @@ internal class WorkPanel : MonoBehaviour
 	private void Update()
 	{
 		var target = Target;
-		if (target == null) return;
+		if (target == null)
+		{
+			if (_canvas != null && _canvas.activeSelf) Close();
+			return;
+		}
 
 		var player = Player.m_localPlayer;
 		// The panel closes when the piece is gone from the world or the player is more than 12 m
