@@ -163,7 +163,7 @@ public partial class VillagerAI : BaseAI
         foreach (ItemDrop item in LooseOutputs(_station).ToList())
         {
             if (Utils.DistanceXZ(item.transform.position, transform.position)
-                > BridgeSettleTime)
+                > 0.8f)
             {
                 // Only one item is chased per tick. Picking up resumes once the villager is close.
                 GoTo(dt, item.transform.position, 0.8f, false);
