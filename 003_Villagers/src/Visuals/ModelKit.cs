@@ -146,7 +146,7 @@ namespace Villagers.Visuals
 
             // Renderers keep only the structural materials of the prefab: snow/wet overlays are
             // dropped, and a renderer left with none is removed.
-            foreach (var renderer in visual.GetComponentsInChildren<Renderer>(true))
+            foreach (var renderer in visual.GetComponentsInChildren<Renderer>(true).Where(r => r != null))
             {
                 // Removing overlay materials shifts the remaining ones to lower slots, which can
                 // change which submesh each material draws.
