@@ -186,7 +186,7 @@ namespace Villagers {
             // most the new length. Example: saved 300, setting now 120, so it counts down from
             // 120.
             float cd = Mathf.Min(v.ExpCd ?? z.GetFloat(KCd, 0f), CooldownSeconds);   // never trust a stale overshoot (e.g. after CooldownSeconds shrank)
-            if (cd <= 0f) { v.ExpCd = 0f; return; }
+            if (cd <= 0f) { v.ExpCd = 0f; if (z.GetFloat(KCd, 0f) > 0f) z.Set(KCd, 0f); return; }
             cd -= dt; v.ExpCd = cd;
             // throttled save - saved the moment it hits 0 too, so a reload right at the end of a cooldown never sees a stale nonzero value.
             if (Time.time > v.ExpCdSaveT || cd <= 0f) { v.ExpCdSaveT = Time.time + 5f; z.Set(KCd, Mathf.Max(0f, cd)); }
