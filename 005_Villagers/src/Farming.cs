@@ -229,7 +229,7 @@ namespace Villagers
             {
                 var aSeed = Seed(a);
                 var aVeg = Drop(a);
-                if (aSeed == null || !aVeg) continue;
+                if (aSeed == null || !aVeg || aVeg.m_itemData.m_shared.m_food <= 0f) continue;
                 // a crop that drops its own seed is no pair
                 if (aSeed.m_resItem.gameObject.name == aVeg.gameObject.name) continue;
                 foreach (var b in cands)
@@ -245,8 +245,8 @@ namespace Villagers
                     if (bVeg.gameObject.name != aSeed.m_resItem.gameObject.name) continue;
                     // keyed by both prefabs, so either direction finds its pair
                     var pp = new Pair { food = a, seed = b, seedItem = aSeed.m_resItem, vegItem = aVeg };
-                    // The break stops at the first match. A pair found later from the other side
-                    // overwrites the same keys with food and seed swapped.
+                    // The break stops at the first match. Only a plant whose crop is food opens a
+                    // pair, so the seed plant never keys it the other way round.
                     m[a.name] = pp; m[b.name] = pp; break;
                 }
             }
