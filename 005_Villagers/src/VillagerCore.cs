@@ -81,7 +81,7 @@ namespace Villagers
                     // Steps out to the side the point already leans toward (side 0 goes one fixed
                     // way), 5 m sideways and 1.5 m back toward the stump, which clears the 2.5 m
                     // half-width.
-                    Vector3 step = Vector3.Cross(Vector3.up, z.dir).normalized * (side >= 0f ? -1f : 1f);
+                    Vector3 step = Vector3.Cross(Vector3.up, z.dir).normalized * (side >= 0f ? 1f : -1f);
                     safe = p + step * 5f - z.dir * 1.5f;
                     return true;
                 }

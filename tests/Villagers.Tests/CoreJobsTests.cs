@@ -159,6 +159,12 @@ namespace Villagers.Tests
             Assert.Equal(0, chest.GetInventory().CountItems("$item_wood"));
             Assert.Equal(4, box.Amount);
             Assert.Equal(3, chest.GetInventory().CountItems("$item_stone"));
+
+            // A villager a metre off a felling strip's centre line steps out on its own side.
+            var at = new Vector3(1700f, 0f, 0f);
+            TreeSafety.Felling(at, Vector3.forward);
+            Assert.True(TreeSafety.Danger(at + new Vector3(1f, 0f, 5f), out Vector3 safe));
+            Assert.True(safe.x > at.x + 2.5f, safe.ToString());
         }
 
         [Fact]
