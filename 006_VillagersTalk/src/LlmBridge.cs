@@ -70,7 +70,8 @@ namespace Villagers.Talk
             return true;
         }
 
-        static string Fallback() => Canned[UnityEngine.Random.Range(0, Canned.Length)];
+        private static readonly System.Random _rng = new System.Random();
+        static string Fallback() { lock (_rng) return Canned[_rng.Next(Canned.Length)]; }
         static string Trim(string s, int n) => s == null ? "" : s.Length <= n ? s : s.Substring(0, n);
         static string Get(string url) { try { using var c = new WebClient(); return c.DownloadString(url); } catch { return ""; } }
 
