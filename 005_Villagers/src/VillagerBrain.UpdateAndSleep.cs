@@ -10,7 +10,7 @@ namespace Villagers
 {
     public partial class VillagerBrain : MonoBehaviour, Hoverable
     {
-        // Brain#009: universal stall detector - no state is allowed to spin forever. Once the grace
+        // Universal stall detector - no state is allowed to spin forever. Once the grace
         // time passes without progress, the target is banned for 5 min, the plan is dropped and a
         // fresh decision is made against the home stone.
         private void Watchdog()
@@ -489,7 +489,7 @@ namespace Villagers
                             }
                             else if (bdist < 3f)
                             {
-                                // Brain#006: within 3 m of the bed but not attaching - don't dance in
+                                // Within 3 m of the bed but not attaching - don't dance in
                                 // front of the bed forever, snap him in after 6 s.
                                 if (_bedNearT == 0f) { _bedNearT = Time.time; }
                                 else if (Time.time - _bedNearT > 6f)
