@@ -134,10 +134,10 @@ namespace Villagers.Net
                 if (!proto) continue;
                 // Only bosses are added to seen, so the cleanup below only considers boss fights.
                 seen.Add(id);
-                float max = (float)z.GetFloat(ZDOVars.s_maxHealth, 0f);
+                float max = z.GetFloat(ZDOVars.s_maxHealth, 0f);
                 // A missing health value defaults to max, and a missing max yields 100%. For
                 // example hp 300 of max 1200 gives 0.25.
-                float hp = (float)z.GetFloat(ZDOVars.s_health, max);
+                float hp = z.GetFloat(ZDOVars.s_health, max);
                 float pct = max > 0f ? Mathf.Clamp01(hp / max) : 1f;
                 if (!_f.TryGetValue(id, out var f))
                 {

@@ -28,7 +28,7 @@ namespace Villagers.Net
 
         public static bool HasHead(Character ch)
         {
-            try { return (UnityEngine.Object)_head(ch); }
+            try { return _head(ch); }
             catch { return false; }
         }
 
@@ -187,7 +187,7 @@ namespace Villagers.Net
             {
                 // Chat colour by kind: 3 monster, 1 boss, 2 trophy, anything else villager.
                 string c = kind == 3 ? "<color=#c0a060>" : kind == 1 ? "<color=#ff6040>" : kind == 2 ? "<color=#c080ff>" : "<color=#ffd966>";
-                ((global::Terminal)Chat.instance).AddString(c + name + (kind == 2 ? " (trophy)" : "") + "</color>: " + text);
+                Chat.instance.AddString(c + name + (kind == 2 ? " (trophy)" : "") + "</color>: " + text);
             }
         }
 

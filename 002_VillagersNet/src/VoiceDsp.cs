@@ -98,7 +98,7 @@ namespace Villagers.Net
                 // Samples are clamped to [-1, 1] before scaling by 32767, so full scale maps to
                 // ±32767 and never wraps; -32768 is never written.
                 float c = v > 1f ? 1f : (v < -1f ? -1f : v);
-                w.Write((short)Math.Round((double)(c * 32767f)));
+                w.Write((short)Math.Round(c * 32767f));
             }
             w.Flush();
             return ms.ToArray();

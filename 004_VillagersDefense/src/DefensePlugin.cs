@@ -53,7 +53,7 @@ namespace Villagers.Defense
             _lastThreat[key] = Time.time;
             b.Run = true;
             b.Goal = null;
-            if (((Character)b.Body).GetHealthPercentage() < FleeHealth)
+            if (b.Body.GetHealthPercentage() < FleeHealth)
             {
                 b.Job = Job.Retreat;
                 // Falls back to the stone itself when there is no shelter.
@@ -72,7 +72,7 @@ namespace Villagers.Defense
                 {
                     _swing[key] = Time.time + 1.2f;
                     // Wear is charged only when an attack actually starts.
-                    if (((Character)b.Body).StartAttack(threat, false)) b.Wear(b.Held, -1f);
+                    if (b.Body.StartAttack(threat, false)) b.Wear(b.Held, -1f);
                 }
             }
             return true;
@@ -88,7 +88,7 @@ namespace Villagers.Defense
             {
                 if (!c || c.IsDead() || c.IsPlayer() || c.IsTamed() || c.GetFaction() == Character.Faction.Players ||
                     c.GetComponent<VillagerBrain>()) continue;
-                if (!BaseAI.IsEnemy((Character)b.Body, c)) continue;
+                if (!BaseAI.IsEnemy(b.Body, c)) continue;
                 // Threats must be within 1.25 times the village radius of the stone, e.g. radius
                 // 40 gives 50.
                 if (Vector3.Distance(c.transform.position, s.transform.position) > s.Radius * 1.25f) continue;

@@ -55,8 +55,7 @@ namespace Villagers.Talk
         {
             string npc = pkg.ReadString();
             string reply = pkg.ReadString();
-            var chat = Chat.instance as Terminal;
-            chat?.AddString($"<color=yellow>{npc}</color>: {reply}");
+            Chat.instance?.AddString($"<color=yellow>{npc}</color>: {reply}");
             yield break;
         }
 
