@@ -46,9 +46,8 @@ namespace Villagers.Net
         static TMP_FontAsset NorseFont()
         {
             var all = Resources.FindObjectsOfTypeAll<TMP_FontAsset>();
-            var font = all.FirstOrDefault(f => f && f.name.IndexOf("norsebold", StringComparison.OrdinalIgnoreCase) >= 0)
+            return all.FirstOrDefault(f => f && f.name.IndexOf("norsebold", StringComparison.OrdinalIgnoreCase) >= 0)
                  ?? all.FirstOrDefault(f => f && f.name.IndexOf("norse", StringComparison.OrdinalIgnoreCase) >= 0);
-            return font;
         }
 
         /// <summary>The logo graphic: among active logo-like images in the upper half of the screen,

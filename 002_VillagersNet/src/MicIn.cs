@@ -142,8 +142,7 @@ namespace Villagers.Net
             }
             bool want = CfgOn.Value && _live && p && !p.IsDead()
                         && ZNet.instance && !Game.IsPaused();
-            string cfg = Voice.CfgHelper.Value ?? "";
-            _helperUrl = cfg.TrimEnd('/');
+            _helperUrl = (Voice.CfgHelper.Value ?? "").TrimEnd('/');
             // Send on/off to the helper again every 10 s even when nothing changed, so a helper
             // that restarted picks up the current state again.
             if (want != _want || Time.realtimeSinceStartup > _assertAt)

@@ -545,8 +545,7 @@ namespace Villagers.Net
                         string health = Encoding.UTF8.GetString(Http(url.TrimEnd('/') + "/health", null, null, 1500));
                         // The /health body is matched as text, accepting either JSON spacing.
                         // Missing keys read as false.
-                        bool rb = health.Contains("\"rubberband\": true") || health.Contains("\"rubberband\":true");
-                        _srvHelperRb = rb;
+                        _srvHelperRb = health.Contains("\"rubberband\": true") || health.Contains("\"rubberband\":true");
                         _srvHelperScripted = health.Contains("\"scripted\"");
                         _srvHelperUp = health.Contains("\"ok\"");
                     }
@@ -566,7 +565,7 @@ namespace Villagers.Net
                 string url = CfgHelper.Value;
                 if (!string.IsNullOrEmpty(url)) System.Threading.ThreadPool.QueueUserWorkItem(_ =>
                 {
-                    try { string health = Encoding.UTF8.GetString(Http(url.TrimEnd('/') + "/health", null, null, 1500)); bool rb = health.Contains("\"rubberband\": true") || health.Contains("\"rubberband\":true"); _helperRb = rb; _helperUp = health.Contains("\"ok\""); _helperScripted = health.Contains("\"scripted\""); }
+                    try { string health = Encoding.UTF8.GetString(Http(url.TrimEnd('/') + "/health", null, null, 1500)); _helperRb = health.Contains("\"rubberband\": true") || health.Contains("\"rubberband\":true"); _helperUp = health.Contains("\"ok\""); _helperScripted = health.Contains("\"scripted\""); }
                     catch { _helperUp = false; }
                 });
                 else _helperUp = false;

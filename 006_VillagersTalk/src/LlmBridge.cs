@@ -56,8 +56,7 @@ namespace Villagers.Talk
                                     $"Memories: {Trim(mem, 1200)}\n{speaker}: {text}\n{npcName}:";
                     // 2. generate (whole reply)
                     string body = $"{{\"prompt\":{Json(recall)},\"max_length\":80,\"temperature\":0.8,\"stop_sequence\":[\"\\n\"]}}";
-                    string res = Post(KoboldUrl, body, 20000);
-                    reply = Extract(res) ?? Fallback();
+                    reply = Extract(Post(KoboldUrl, body, 20000)) ?? Fallback();
                     // 3. remember
                     NpcMemory.Remember(npcId, speaker + " said: " + text + " | I replied: " + reply);
                 }
