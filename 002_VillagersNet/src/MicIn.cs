@@ -213,9 +213,9 @@ namespace Villagers.Net
                 // Ask for 16 kHz when the device allows it; 0/0 caps mean any rate is accepted.
                 // Otherwise take the device rate nearest to 16 kHz: its minimum if that is above
                 // 16 kHz, else its maximum. Example: caps 44100..48000 give 44100.
-                int rate = (mx == 0 && mn == 0) ? 16000
-                    : (mn <= 16000 && mx >= 16000) ? 16000
-                    : (mx >= 16000 ? mn : mx);
+                int rate = (mx == 0 && mn == 0) ? MicVad.Rate
+                    : (mn <= MicVad.Rate && mx >= MicVad.Rate) ? MicVad.Rate
+                    : (mx >= MicVad.Rate ? mn : mx);
                 _clip = M.Start(_dev, rate);
                 if (_clip == null)
                 {
@@ -303,7 +303,7 @@ namespace Villagers.Net
                 // Estimate when the clip started from its length, assuming a 44-byte WAV header
                 // and 16-bit mono at 16 kHz. Example: 32044 bytes gives (32044 - 44) / 2 / 16000 =
                 // 1.0 s, so t0 = t1 - 1.
-                double t1 = Now(), t0 = t1 - (seg.Length - 44) / 2.0 / 16000.0;
+                double t1 = Now(), t0 = t1 - (seg.Length - 44) / 2.0 / MicVad.Rate;
                 // At most two clips wait for transcription at once. The third is counted as
                 // dropped, not queued, so a slow or dead server cannot pile up threads.
                 if (Interlocked.Increment(ref _clipsInFlight) > 2)
