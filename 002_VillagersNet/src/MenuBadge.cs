@@ -54,9 +54,7 @@ namespace Villagers.Net
         /// the one with the lowest bottom edge.</summary>
         static RectTransform FindLogo(Transform root)
         {
-            // Despite its name, bestCenterY holds the lowest bottom edge found so far, and that
-            // edge is what gets compared.
-            RectTransform best = null; float bestCenterY = float.MaxValue;
+            RectTransform best = null; float lowestBottom = float.MaxValue;
             foreach (var g in root.GetComponentsInChildren<Graphic>(true))
             {
                 if (!(g is Image || g is RawImage)) continue;
@@ -75,7 +73,7 @@ namespace Villagers.Net
                 // Uses the vertical centre. With a 1080-pixel screen, an image centred below 486
                 // pixels is skipped.
                 if ((btm + top) * 0.5f < Screen.height * 0.45f) continue;   // bottom-half chrome, not a title graphic
-                if (btm < bestCenterY) { bestCenterY = btm; best = g.rectTransform; }
+                if (btm < lowestBottom) { lowestBottom = btm; best = g.rectTransform; }
             }
             return best;
         }

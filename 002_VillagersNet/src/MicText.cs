@@ -18,13 +18,13 @@ namespace Villagers.Net
             var list = new List<string>();
             if (string.IsNullOrEmpty(json)) return list;
             var stack = new Stack<char>();
-            bool str = false;
+            bool inString = false;
             int start = -1, depth = 0;
             for (int i = 0; i < json.Length; i++)
             {
                 char c = json[i];
-                if (str) { if (c == '\\') i++; else if (c == '"') str = false; continue; }
-                if (c == '"') str = true;
+                if (inString) { if (c == '\\') i++; else if (c == '"') inString = false; continue; }
+                if (c == '"') inString = true;
                 else if (c == '[') stack.Push('[');
                 else if (c == '{')
                 {

@@ -161,11 +161,11 @@ namespace Villagers.Net
         /// Owner-only per villager.
         public static void Tick()
         {
-            var villages = VillagersApi.AllVillagers();
+            var villagers = VillagersApi.AllVillagers();
             var ps = PlayerPositions();
             float now = Time.time;
 
-            foreach (var b in villages)
+            foreach (var b in villagers)
             {
                 if (!Owned(b)) continue;
                 ZDO z = Z(b);
@@ -255,7 +255,7 @@ namespace Villagers.Net
                 // interval of 60 gives 42 to 78 seconds.
                 _nextAmbient = now + NetPlugin.CfgInterval.Value * (0.7f + (float)NetPlugin.Rng.NextDouble() * 0.6f);
                 var eligible = new List<VillagerBrain>();
-                foreach (var b in villages)
+                foreach (var b in villagers)
                 {
                     if (!Owned(b) || b.St == State.Sleep || b.St == State.Rest || b.St == State.Addon) continue;
                     if (Away(b)) continue;   // off on an expedition
@@ -415,12 +415,12 @@ namespace Villagers.Net
 
         public static void OnBossKilled(string bossName)
         {
-            var villages = VillagersApi.AllVillagers().Where(Owned).ToList();
-            foreach (var v in villages) SetMood(v, "happy", "the " + bossName + " was slain", false);
+            var villagers = VillagersApi.AllVillagers().Where(Owned).ToList();
+            foreach (var v in villagers) SetMood(v, "happy", "the " + bossName + " was slain", false);
             // Only the ones close enough to have heard it.
             var ps = PlayerPositions();
             // Twice the normal range, since a boss kill is news worth hearing from further off.
-            var hearer = villages.Where(v => v.St != State.Sleep && NearestPlayer(v.transform.position, ps) < NetPlugin.CfgPlayerRange.Value * 2f)
+            var hearer = villagers.Where(v => v.St != State.Sleep && NearestPlayer(v.transform.position, ps) < NetPlugin.CfgPlayerRange.Value * 2f)
                 .OrderBy(_ => NetPlugin.Rng.Next()).FirstOrDefault();
             if (hearer)
                 Speak(hearer, "The players just killed the boss " + bossName + ". Celebrate.",

@@ -449,7 +449,7 @@ namespace Villagers.Net
                 // speech with the client's own voice and speed.
                 if (vr == null) fx = false;
                 byte[] body = Encoding.UTF8.GetBytes(fx ? KokoroJson(text, vr.kokoro, vr.kspeed) : KokoroJson(text, voice, Clamp(speed)));
-                string hurl = CfgServerHelper.Value;
+                string helperUrl = CfgServerHelper.Value;
                 System.Threading.ThreadPool.QueueUserWorkItem(_ =>
                 {
                     byte[] d = null;
@@ -461,12 +461,12 @@ namespace Villagers.Net
                         var sw = System.Diagnostics.Stopwatch.StartNew();
                         try
                         {
-                            byte[] out2 = Http(hurl.TrimEnd('/') + "/fx?fx=" + Uri.EscapeDataString(cfx.Length > 0 ? cfx : "none")
+                            byte[] withFx = Http(helperUrl.TrimEnd('/') + "/fx?fx=" + Uri.EscapeDataString(cfx.Length > 0 ? cfx : "none")
                                              + "&voice=" + Uri.EscapeDataString(cv), d, "audio/wav", 8000);
-                            if (out2 != null && out2.Length >= 44)
+                            if (withFx != null && withFx.Length >= 44)
                             {
-                                Debug.Log("[ValheimNet] relay fx " + (cfx.Length > 0 ? cfx : cv) + ": raw " + d.Length + "B -> fx " + out2.Length + "B in " + sw.ElapsedMilliseconds + " ms");
-                                d = out2;
+                                Debug.Log("[ValheimNet] relay fx " + (cfx.Length > 0 ? cfx : cv) + ": raw " + d.Length + "B -> fx " + withFx.Length + "B in " + sw.ElapsedMilliseconds + " ms");
+                                d = withFx;
                                 done = true;
                             }
                         }

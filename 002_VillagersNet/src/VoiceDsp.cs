@@ -24,29 +24,29 @@ namespace Villagers.Net
             {
                 string id = "" + (char)b[p] + (char)b[p + 1] + (char)b[p + 2] + (char)b[p + 3];
                 int sz = BitConverter.ToInt32(b, p + 4);
-                int o2 = p + 8;
+                int chunkBody = p + 8;
                 if (sz < 0) break;
                 if (id == "fmt ")
                 {
-                    fmt = BitConverter.ToInt16(b, o2);
-                    ch = BitConverter.ToInt16(b, o2 + 2);
-                    rate = BitConverter.ToInt32(b, o2 + 4);
-                    bits = BitConverter.ToInt16(b, o2 + 14);
+                    fmt = BitConverter.ToInt16(b, chunkBody);
+                    ch = BitConverter.ToInt16(b, chunkBody + 2);
+                    rate = BitConverter.ToInt32(b, chunkBody + 4);
+                    bits = BitConverter.ToInt16(b, chunkBody + 14);
                     // Extensible format keeps the real format code at the start of its sub-format
                     // field, 24 bytes into the fmt body; it is read only when that field is
                     // present.
-                    if (fmt == -2 && sz >= 26) fmt = BitConverter.ToInt16(b, o2 + 24);
+                    if (fmt == -2 && sz >= 26) fmt = BitConverter.ToInt16(b, chunkBody + 24);
                 }
                 else if (id == "data")
                 {
                     // The data length is capped at what is actually in the buffer, so a truncated
                     // or streaming-style header cannot read past the end.
-                    off = o2; n = Math.Min(sz == int.MaxValue || sz < 0 ? b.Length - o2 : sz, b.Length - o2);
+                    off = chunkBody; n = Math.Min(sz == int.MaxValue || sz < 0 ? b.Length - chunkBody : sz, b.Length - chunkBody);
                     break;
                 }
                 // Chunks are word aligned, so an odd size is followed by one pad byte that must be
                 // skipped.
-                p = o2 + sz + (sz & 1);
+                p = chunkBody + sz + (sz & 1);
             }
             // Offset 0 cannot be a data chunk, since chunks start at 12 or later, so zero means no
             // data chunk was found.
@@ -196,14 +196,14 @@ namespace Villagers.Net
                 loud.Add(all / Math.Max(1, k.Length));
             }
             // Absolute gate at -70 LUFS expressed as mean square, including the -0.691 offset.
-            double abs01 = Math.Pow(10, (-70.0 + 0.691) / 10.0);
+            double absGate = Math.Pow(10, (-70.0 + 0.691) / 10.0);
             double mean = 0; int cnt = 0;
-            foreach (double v in loud) if (v > abs01) { mean += v; cnt++; }
+            foreach (double v in loud) if (v > absGate) { mean += v; cnt++; }
             if (cnt == 0) return -70;
             // Relative gate sits 10 dB below the mean of blocks passing the absolute gate.
             double rel = mean / cnt * Math.Pow(10, -10.0 / 10.0);
             mean = 0; cnt = 0;
-            foreach (double v in loud) if (v > abs01 && v > rel) { mean += v; cnt++; }
+            foreach (double v in loud) if (v > absGate && v > rel) { mean += v; cnt++; }
             if (cnt == 0) return -70;
             return -0.691 + 10 * Math.Log10(mean / cnt);
         }

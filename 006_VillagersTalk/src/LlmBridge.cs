@@ -52,10 +52,10 @@ namespace Villagers.Talk
                 {
                     // 1. recall relevant memories
                     var mem = NpcMemory.Recall(npcId, speaker, 12);
-                    string recall = $"You are {npcName}, a Viking villager. {persona}\n" +
+                    string prompt = $"You are {npcName}, a Viking villager. {persona}\n" +
                                     $"Memories: {Trim(mem, 1200)}\n{speaker}: {text}\n{npcName}:";
                     // 2. generate (whole reply)
-                    string body = $"{{\"prompt\":{Json(recall)},\"max_length\":80,\"temperature\":0.8,\"stop_sequence\":[\"\\n\"]}}";
+                    string body = $"{{\"prompt\":{Json(prompt)},\"max_length\":80,\"temperature\":0.8,\"stop_sequence\":[\"\\n\"]}}";
                     reply = Extract(Post(KoboldUrl, body, 20000)) ?? Fallback();
                     // 3. remember
                     NpcMemory.Remember(npcId, speaker + " said: " + text + " | I replied: " + reply);
