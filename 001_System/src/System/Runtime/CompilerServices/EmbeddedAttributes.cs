@@ -9,7 +9,7 @@ namespace System.Runtime.CompilerServices
     {
         public readonly int Version;
 
-        public RefSafetyRulesAttribute(int a) { Version = a; }
+        public RefSafetyRulesAttribute(int version) { Version = version; }
     }
 }
 
