@@ -42,7 +42,7 @@ public class VillageHall : MonoBehaviour, Hoverable, Interactable
     {
         // Only a plain press by the local player opens the panel; holds and other players are
         // refused.
-        if (hold || !IsValid || user != (Humanoid)Player.m_localPlayer) return false;
+        if (hold || !IsValid || user != Player.m_localPlayer) return false;
         VillageHallPanel.Open(this);
         return true;
     }

@@ -200,7 +200,7 @@ public class Villager : Humanoid, Interactable
             {
                 // The character id holds the player's peer id as its user id, which is what the
                 // ZDO owner is compared against.
-                var id = (ZDOID)info.m_characterID;
+                var id = info.m_characterID;
                 if (id.UserID == owner)
                     return $"'{info.m_name}'";
             }

@@ -31,12 +31,10 @@ namespace Villagers
       {
         return false;
       }
-      string enterWhy;
       // Entry markers must be within EntryRadius of the villager, while exit markers may lie up to
       // 40 m from the destination; the two checks run in opposite directions.
-      List<PathMarker> enters = Accessible(network, here, EntryRadius, toMarker: true, out enterWhy);
-      string leaveWhy;
-      List<PathMarker> leaves = Accessible(network, target, 40f, toMarker: false, out leaveWhy);
+      List<PathMarker> enters = Accessible(network, here, EntryRadius, toMarker: true, out string enterWhy);
+      List<PathMarker> leaves = Accessible(network, target, 40f, toMarker: false, out string leaveWhy);
       if (enters.Count == 0 || leaves.Count == 0)
       {
         Report(target, enters.Count == 0
@@ -371,15 +369,15 @@ namespace Villagers
       }
       // If someone else now holds the claim, give up this job; if nobody
       // holds it, take it back for our villager.
-      if (!VillageWorld.WorkClaim.IsFreeFor((Component)workplace, id))
+      if (!VillageWorld.WorkClaim.IsFreeFor(workplace, id))
       {
         StopWork();
         _villager.LoseJob("taken by another villager");
         return;
       }
-      if (!VillageWorld.WorkClaim.IsHeldBy((Component)workplace, id))
+      if (!VillageWorld.WorkClaim.IsHeldBy(workplace, id))
       {
-        VillageWorld.WorkClaim.Take((Component)workplace, id, _villager.GetHoverName());
+        VillageWorld.WorkClaim.Take(workplace, id, _villager.GetHoverName());
       }
     }
 
@@ -417,7 +415,7 @@ namespace Villagers
         return CatchUpStone(workplace, elapsedSeconds, axe);
       }
       long dayLength = EnvMan.instance != null ? EnvMan.instance.m_dayLengthSec : 1800L;
-      float seconds = Mathf.Min(elapsedSeconds, ModConfig.OfflineMaxDays.Value * (float)dayLength);
+      float seconds = Mathf.Min(elapsedSeconds, ModConfig.OfflineMaxDays.Value * dayLength);
       // Example: 3600 s away with a work share of 0.5, 60 s per tree and an efficiency of 1 gives
       // 3600 × 0.5 / 60 = 30 trees, before the axe limit below.
       int trees = Mathf.FloorToInt(seconds * WorkDayShare / ModConfig.OfflineSecondsPerTree.Value * _villager.Efficiency());
@@ -425,8 +423,7 @@ namespace Villagers
       {
         return true;
       }
-      bool fallback;
-      List<(Vector3, float)> areas = WorkAreas(workplace, out fallback);
+      List<(Vector3, float)> areas = WorkAreas(workplace, out bool fallback);
       List<TreeBase> selection;
       if (fallback)
       {
@@ -451,13 +448,12 @@ namespace Villagers
       {
         foreach (KeyValuePair<UnityEngine.GameObject, float> part in TreeYield.Expected(tree))
         {
-          float has;
-          shares.TryGetValue(part.Key, out has);
+          shares.TryGetValue(part.Key, out float has);
           // Shares are each item's average count per tree across the selection, so mixed tree
           // kinds give a blended yield.
-          shares[part.Key] = has + (part.Value / (float)selection.Count);
+          shares[part.Key] = has + (part.Value / selection.Count);
         }
-        health += TreeYield.TotalHealth(tree) / (float)selection.Count;
+        health += TreeYield.TotalHealth(tree) / selection.Count;
       }
       // Strokes needed to fell an average tree with this axe.
       float damagePerStroke = UnityEngine.Mathf.Max(1f, axe.GetDamage().m_chop * ModConfig.ChopPower.Value);
@@ -499,7 +495,7 @@ namespace Villagers
       VillagersPlugin.LogActivity($"{message} (away {hoursAway:0.0} h of world time)");
       // The message is shown only to a local player within 64 m of the villager; it is always
       // written to the log.
-      if (Player.m_localPlayer != null && Vector3.Distance(((Component)Player.m_localPlayer).transform.position, transform.position) < 64f)
+      if (Player.m_localPlayer != null && Vector3.Distance(Player.m_localPlayer.transform.position, transform.position) < 64f)
       {
         MessageHud hud = MessageHud.instance;
         if (hud != null)
@@ -630,8 +626,7 @@ namespace Villagers
         return;
       }
       _workTimer = 5f;
-      bool fallback;
-      List<(Vector3, float)> areas = WorkAreas(workplace, out fallback);
+      List<(Vector3, float)> areas = WorkAreas(workplace, out bool fallback);
       if (fallback)
       {
         _villager.SetState(VillagerState.ZoneTooFar);
@@ -712,7 +707,7 @@ namespace Villagers
 
     static bool IsLodgeArea(List<(Vector3, float)> areas, Workplace workplace)
     {
-      return areas.Count == 1 && areas[0].Item1 == ((Component)workplace).transform.position;
+      return areas.Count == 1 && areas[0].Item1 == workplace.transform.position;
     }
 
     void GoToTreePhase(float dt)
@@ -725,13 +720,13 @@ namespace Villagers
       }
       _villager.SetState(VillagerState.GoingToTree);
       float trunk = TrunkRadius(_tree);
-      if (Utils.DistanceXZ(((Component)_tree).transform.position, transform.position) < trunk + 1.8f)
+      if (Utils.DistanceXZ(_tree.transform.position, transform.position) < trunk + 1.8f)
       {
         StopMoving();
         SetPhase(VillagerAI.WorkPhase.ChopTree);
         return;
       }
-      Vector3 spot = StandingSpot(((Component)_tree).transform.position, trunk + 0.9f);
+      Vector3 spot = StandingSpot(_tree.transform.position, trunk + 0.9f);
       bool passed = GoTo(dt, spot, 0.3f, false);
       _stuckTime = (passed ? (_stuckTime + dt) : 0f);
       if (_stuckTime > 4f)
@@ -754,10 +749,10 @@ namespace Villagers
         return;
       }
       _villager.SetState(VillagerState.Chopping);
-      Vector3 point = ((Component)_tree).transform.position + Vector3.up * 1f;
+      Vector3 point = _tree.transform.position + Vector3.up * 1f;
       // The chopping range allows StandAtWork beyond the 1.8 m arrival distance, so small drifts
       // do not send the villager back to walking.
-      if (Utils.DistanceXZ(((Component)_tree).transform.position, transform.position) > TrunkRadius(_tree) + 1.8f + StandAtWork)
+      if (Utils.DistanceXZ(_tree.transform.position, transform.position) > TrunkRadius(_tree) + 1.8f + StandAtWork)
       {
         SetPhase(VillagerAI.WorkPhase.GoToTree);
         return;
@@ -780,7 +775,7 @@ namespace Villagers
         _workTimer = 1f;
         // The nearest log within 20 m of the felled tree is looked up again every second, so a
         // split or destroyed log is replaced promptly.
-        _log = VillageWorld.FindComponents<TreeLog>(_site, 20f, -1).Where(IsAlive).OrderBy(l => Vector3.Distance(((Component)l).transform.position, transform.position)).FirstOrDefault();
+        _log = VillageWorld.FindComponents<TreeLog>(_site, 20f, -1).Where(IsAlive).OrderBy(l => Vector3.Distance(l.transform.position, transform.position)).FirstOrDefault();
       }
       if (_log == null || _phaseTime > 180f)
       {
@@ -806,16 +801,16 @@ namespace Villagers
       {
         _workTimer = 1f;
         // Items already at the haul spot are left alone so delivered wood is not picked up again.
-        _item = VillageWorld.FindComponents<ItemDrop>(_site, GatherRadius, ItemMask).Where(i => IsAlive(i) && _wanted.Contains(Utils.GetPrefabName(((Component)i).gameObject)) && !IsAtHaulSpot(((Component)i).transform.position)).OrderBy(i => Vector3.Distance(((Component)i).transform.position, transform.position)).FirstOrDefault();
+        _item = VillageWorld.FindComponents<ItemDrop>(_site, GatherRadius, ItemMask).Where(i => IsAlive(i) && _wanted.Contains(Utils.GetPrefabName(i.gameObject)) && !IsAtHaulSpot(i.transform.position)).OrderBy(i => Vector3.Distance(i.transform.position, transform.position)).FirstOrDefault();
       }
       if (_item == null || _phaseTime > 90f)
       {
         SetPhase(VillagerAI.WorkPhase.Deliver);
         return;
       }
-      if (Utils.DistanceXZ(((Component)_item).transform.position, transform.position) > 1.2f)
+      if (Utils.DistanceXZ(_item.transform.position, transform.position) > 1.2f)
       {
-        GoTo(dt, ((Component)_item).transform.position, 0.8f, false);
+        GoTo(dt, _item.transform.position, 0.8f, false);
         return;
       }
       StopMoving();
@@ -823,7 +818,7 @@ namespace Villagers
       // list is copied first because picking up changes what the search returns.
       foreach (ItemDrop nearby in VillageWorld.FindComponents<ItemDrop>(transform.position, 2.5f, ItemMask).ToList())
       {
-        if (IsAlive(nearby) && _wanted.Contains(Utils.GetPrefabName(((Component)nearby).gameObject)) && !IsAtHaulSpot(((Component)nearby).transform.position))
+        if (IsAlive(nearby) && _wanted.Contains(Utils.GetPrefabName(nearby.gameObject)) && !IsAtHaulSpot(nearby.transform.position))
         {
           PickUp(nearby);
         }
