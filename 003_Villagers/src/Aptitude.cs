@@ -85,9 +85,8 @@ namespace Villagers
         internal static Aptitude Parse(string text)
         {
             string[] p = (text ?? "").Split(':');
-            int kind, level;
-            if (p.Length != 2 || !int.TryParse(p[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out kind)
-                || !int.TryParse(p[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out level)
+            if (p.Length != 2 || !int.TryParse(p[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out int kind)
+                || !int.TryParse(p[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int level)
                 || Array.IndexOf(Kinds, (JobKind)kind) < 0)
             {
                 return null; // a bad save yields no talent

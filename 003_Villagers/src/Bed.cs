@@ -187,13 +187,10 @@ namespace Villagers
 
         internal static ZDOID SourceOf(ItemDrop.ItemData item)
         {
-            string value;
             // Untagged items, or tags not in "userId:id" form, yield ZDOID.None.
-            if (item == null || !item.m_customData.TryGetValue(RepairTag, out value)) return ZDOID.None;
+            if (item == null || !item.m_customData.TryGetValue(RepairTag, out string value)) return ZDOID.None;
             string[] parts = value.Split(':');
-            long user;
-            uint id;
-            if (parts.Length != 2 || !long.TryParse(parts[0], out user) || !uint.TryParse(parts[1], out id))
+            if (parts.Length != 2 || !long.TryParse(parts[0], out long user) || !uint.TryParse(parts[1], out uint id))
             {
                 return ZDOID.None;
             }

@@ -100,14 +100,14 @@ namespace Villagers
     string DescribeFarm(Workplace farm)
     {
       var tool = farm.GetBestTool();
-      var areas = WorkAreas(farm, out bool inLoadedArea);
+      var areas = WorkAreas(farm, out bool zonesAway);
       int carried = _villager.GetCarriedItems().Sum(i => i.m_stack);
       return $", farmer, work phase {_phase} ({_phaseTime:0} s), " +
              $"cultivator {(tool != null ? tool.m_shared.m_name : "none")}, " +
              $"fields {WoodcuttingZone.KnownZoneCount(VillageWorld.GetId(farm))}" +
-             (inLoadedArea ? " (none loaded)" : "") + ", " +
-             (inLoadedArea ? "" : DescribeFields(areas, farm)) +
-             $"{(inLoadedArea ? "" : ", ")}carrying {carried}, " +
+             (zonesAway ? " (none loaded)" : "") + ", " +
+             (zonesAway ? "" : DescribeFields(areas, farm)) +
+             $"{(zonesAway ? "" : ", ")}carrying {carried}, " +
              $"to replant {_replant.Count}, sown {_sownCount}";
     }
 
@@ -643,9 +643,7 @@ namespace Villagers
 
       var position = transform.position;
       bool inside = EffectArea.IsPointInsideArea(position, EffectArea.Type.Heat, 1f) != null;
-      float cover = 0f;
-      bool under = false;
-      Cover.GetCoverForPoint(m_character.GetCenterPoint(), out cover, out under);
+      Cover.GetCoverForPoint(m_character.GetCenterPoint(), out float cover, out bool under);
       bool sheltered = cover >= 0.8f && under;
 
       // Only losing warmth is scaled by the villager's cold trait.

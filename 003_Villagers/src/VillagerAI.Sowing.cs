@@ -246,8 +246,7 @@ public partial class VillagerAI : BaseAI
     private bool MayReplant(Workplace farm, FarmCrops.Crop crop, Vector3 position)
     {
         var ground = new FarmGround(farm);
-        bool open;
-        return MaySow(farm, ground, PlantedCrops(WorkAreas(farm, out open), ground), SeedStock(farm, replant: true), crop, position);
+        return MaySow(farm, ground, PlantedCrops(WorkAreas(farm, out _), ground), SeedStock(farm, replant: true), crop, position);
     }
 
     private static bool MaySow(Workplace farm, FarmGround ground, Dictionary<FarmCrops.Crop, int> planted,

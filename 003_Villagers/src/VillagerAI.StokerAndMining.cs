@@ -253,8 +253,7 @@ public partial class VillagerAI : BaseAI
         // The next rescan happens in 5 s.
         _workTimer = 5f;
 
-        bool far;
-        var areas = WorkAreas(workplace, out far);
+        var areas = WorkAreas(workplace, out bool far);
         if (far)
         {
             _villager.SetState(VillagerState.ZoneTooFar);
@@ -525,10 +524,10 @@ public partial class VillagerAI : BaseAI
             _villager.Efficiency());
         if (rocks <= 0) return true;
 
-        bool lodge;
-        var areas = WorkAreas(workplace, out lodge);
-        // The lodge uses remembered prefabs, because the live rocks around it may not be loaded.
-        List<Component> targets = lodge
+        var areas = WorkAreas(workplace, out bool zonesAway);
+        // With its zones away, the lodge uses remembered prefabs, because the live rocks around it
+        // may not be loaded.
+        List<Component> targets = zonesAway
             ? workplace.RememberedPrefabs()
                 .Select(p => (Component?)p.GetComponent<MineRock5>() ?? (Component?)p.GetComponent<MineRock>() ?? p.GetComponent<Destructible>())
                 .Where(r => r != null && RockYield.IsRock(r) &&
@@ -536,7 +535,7 @@ public partial class VillagerAI : BaseAI
                 .ToList()!
             : FindMinableRocks(areas, pickaxe.m_shared.m_toolTier).ToList();
         // Refreshes the remembered list while the real rocks are at hand.
-        if (!lodge) workplace.RememberTargets(targets);
+        if (!zonesAway) workplace.RememberTargets(targets);
         if (targets.Count == 0) return true;
 
         var stone = new Dictionary<GameObject, float>();

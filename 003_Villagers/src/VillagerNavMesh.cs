@@ -87,8 +87,7 @@ namespace Villagers
             // onMap holds the input point even on failure, so callers can use it unchanged.
             onMap = point;
             if (!DoorsPassable) return false;
-            NavMeshHit hit = default(NavMeshHit);
-            if (NavMesh.SamplePosition(point, out hit, range, Filter))
+            if (NavMesh.SamplePosition(point, out NavMeshHit hit, range, Filter))
             {
                 onMap = hit.position;
                 return true;

@@ -57,10 +57,9 @@ namespace Villagers
         internal static bool RunsCurrentAI(long peer)
         {
             if (peer == ZDOMan.GetSessionID()) return true;
-            string version;
             // A version that does not parse on either side is given the benefit of the doubt and
             // counts as current.
-            return s_versions.TryGetValue(peer, out version)
+            return s_versions.TryGetValue(peer, out string version)
                 && (!System.Version.TryParse(version, out Version held)
                     || !System.Version.TryParse(VillagersPlugin.PluginVersion, out Version current)
                     || held >= current);
