@@ -43,14 +43,14 @@ public partial class VillagerAI : BaseAI
                 var a = route[i];
                 var b = route[i + 1];
                 float legLength = Vector3.Distance(a, b);
-                // Each leg is sampled every WakeUpStart metres; the 3 m budget includes what
+                // Each leg is sampled every 0.5 m; the 3 m budget includes what
                 // earlier legs used, so a 2 m first leg leaves 1 m for the next.
-                for (float step = 0f; step <= legLength && along + step < 3f; step += WakeUpStart)
+                for (float step = 0f; step <= legLength && along + step < 3f; step += 0.5f)
                 {
                     // A leg shorter than 1 cm is sampled only at its start, which avoids dividing
                     // by a length near zero.
                     var p = Vector3.Lerp(a, b, legLength > 0.01f ? step / legLength : 0f);
-                    if (foot.Contains(p, StuckMoveDistance))
+                    if (foot.Contains(p, 0.5f))
                     {
                         return door;
                     }
@@ -202,7 +202,7 @@ public partial class VillagerAI : BaseAI
         }
         _bridgeTimer += dt;
         float distance = Utils.DistanceXZ(_bridgeSpot, transform.position);
-        bool stopped = MoveTo(dt, _bridgeSpot, StuckMoveDistance, false);
+        bool stopped = MoveTo(dt, _bridgeSpot, 0.5f, false);
         // Waiting starts once it is within 1.2 m, or stopped within 3 m, or when a point 0.8 m
         // ahead already lies on the deck.
         if (distance < 1.2f || (stopped && distance < 3f) ||
@@ -314,7 +314,7 @@ public partial class VillagerAI : BaseAI
         bool inMoat = VillageWorld.FindPieces<Door>(transform.position, BridgeScanRadius)
                 .Where(d => VillagerNavMesh.IsDrawbridge(d) && IsAlive(d))
                 .Select(FootprintOf)
-                .Any(f => f.Contains(transform.position, 1.5f) && transform.position.y < f.DeckY - NextToPiece);
+                .Any(f => f.Contains(transform.position, 1.5f) && transform.position.y < f.DeckY - 1.5f);
         // Time is counted only while it stays in the moat; leaving it resets the count, so a short
         // dip is not enough.
         _moatTime = inMoat ? _moatTime + dt : 0f;

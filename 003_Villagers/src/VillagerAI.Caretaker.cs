@@ -267,7 +267,7 @@ public partial class VillagerAI : BaseAI
                     foreach (ItemDrop.ItemData item in pack.GetAllItems().Where(CaretakerTasks.IsTaggedForRepair).ToList())
                     {
                         CaretakerTasks.Untag(item);
-                        ItemDrop.DropItem(item, item.m_stack, transform.position + Vector3.up * StuckMoveDistance, Quaternion.identity);
+                        ItemDrop.DropItem(item, item.m_stack, transform.position + Vector3.up * 0.5f, Quaternion.identity);
                         pack.RemoveItem(item);
                     }
                 }

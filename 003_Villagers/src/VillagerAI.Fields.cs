@@ -17,15 +17,15 @@ public partial class VillagerAI : BaseAI
     private const float BridgeWalkTimeout = 30f;    // walking to a bridge's waiting spot gives up after this
     private const float EntryRadius = 25f;          // marker chains are entered within this of the villager
     private const float GatherRadius = 12f;         // loose yield is picked up within this of the work site
-    private const float HarvestDelay = 1f;          // seconds to harvest one crop (and metres to stand off a plot)
+    private const float HarvestDelay = 1f;          // seconds to harvest one crop
     private const float LeaveDistance = 40f;        // a departing wanderer is gone this far from the horn
     private const int MaxMappedTiles = 36;          // the largest region the villagers' map builds at once
     private const float MineHeight = 2.5f;          // rock surfaces up to this above the feet can be mined
     private const float MineReach = 2.2f;           // a rock surface within this is in pickaxe reach
     private const float NextToPiece = 1.5f;         // standing this close to a piece counts as at it
-    private const float PieceSkipTime = 300f;       // warmth gained per day share inside a heated area
+    private const float HeatedWarmthRate = 300f;    // warmth gained per day share inside a heated area
     private const float ReplantWindow = 600f;       // a harvested plot is remembered for replanting this long
-    private const int SeedsPerTrip = 10;            // seeds taken per fetch (and markers tried per plan)
+    private const int SeedsPerTrip = 10;            // seeds taken per fetch
     private const float SortTimeout = 300f;         // a night's drawer sorting stops after this
     private const float SowReach = 1.5f;            // a plot within this is in reach for sowing
     private const float StandAtWork = 1f;           // how far off the work spot still counts as standing at it
@@ -33,7 +33,7 @@ public partial class VillagerAI : BaseAI
     private const float StuckMoveDistance = 0.5f;   // moving less than this over the samples means stuck
     private const float TakeOverDistance = 20f;     // beyond this the villagers' own map is (re)built
     private const float TileSize = 64f;             // the side of one navigation tile
-    private const float WakeUpStart = 0.5f;         // share of max fuel an urgent top-up stops at
+    private const float UrgentFuelShare = 0.5f;     // share of max fuel an urgent top-up stops at
     private const float WorkDayShare = 0.5f;        // share of elapsed time counted as working while away
 
     private const float BedtimeStart = 0.8f;        // day fraction the evening ends
@@ -286,7 +286,7 @@ public partial class VillagerAI : BaseAI
         int dropped = 0;
         foreach (ItemDrop.ItemData item in _villager.GetCarriedItems().Where(which).ToList())
         {
-            Vector3 at = transform.position + Vector3.up * StuckMoveDistance + UnityEngine.Random.insideUnitSphere * 0.35f;
+            Vector3 at = transform.position + Vector3.up * 0.5f + UnityEngine.Random.insideUnitSphere * 0.35f;
             ItemDrop.DropItem(item, item.m_stack, at, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
             _villager.GetInventory().RemoveItem(item);
             dropped += item.m_stack;

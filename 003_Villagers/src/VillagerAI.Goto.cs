@@ -140,9 +140,9 @@ namespace Villagers
         {
           why = $"the closest, {Vector3.Distance(marker.Point, place):0} m away, is {leg.Reason} at {leg.Point:F1}";
         }
-        // At most SeedsPerTrip markers are tried, reachable or not, which bounds the cost of the
+        // At most 10 markers are tried, reachable or not, which bounds the cost of the
         // reachability checks.
-        if (++tried >= SeedsPerTrip)
+        if (++tried >= 10)
         {
           break;
         }
@@ -221,9 +221,9 @@ namespace Villagers
     bool FollowWaypoints(float dt, bool run)
     {
       Waypoint next = _waypoints[0];
-      // A marker counts as reached within 0.9 m across the ground and within SowReach in height,
+      // A marker counts as reached within 0.9 m across the ground and within 1.5 m in height,
       // so a marker on a floor above or below is not taken as reached.
-      if (Utils.DistanceXZ(next.Point, transform.position) < 0.9f && Mathf.Abs(next.Point.y - transform.position.y) < SowReach)
+      if (Utils.DistanceXZ(next.Point, transform.position) < 0.9f && Mathf.Abs(next.Point.y - transform.position.y) < 1.5f)
       {
         _waypoints.RemoveAt(0);
         _trappedTime = 0f;
@@ -251,7 +251,7 @@ namespace Villagers
       {
         // If MoveTo reports arrival while still 0.9 m or more from the marker, the map route has
         // given out short of it and the straight steering takes over.
-        if (MoveTo(dt, next.Point, StuckMoveDistance, run) && Utils.DistanceXZ(next.Point, transform.position) >= 0.9f)
+        if (MoveTo(dt, next.Point, 0.5f, run) && Utils.DistanceXZ(next.Point, transform.position) >= 0.9f)
         {
           _legByMap = false;
         }

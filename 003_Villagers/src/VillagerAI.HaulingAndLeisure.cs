@@ -250,7 +250,7 @@ namespace Villagers
       {
         // Each item drops slightly above the spot with a small random offset and spin, so the
         // stacks do not overlap.
-        Vector3 at = spot + Vector3.up * StuckMoveDistance + UnityEngine.Random.insideUnitSphere * 0.35f;
+        Vector3 at = spot + Vector3.up * 0.5f + UnityEngine.Random.insideUnitSphere * 0.35f;
         ItemDrop.DropItem(item, item.m_stack, at, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
         _villager.GetInventory().RemoveItem(item);
         dropped += item.m_stack;
@@ -292,7 +292,7 @@ namespace Villagers
       // Whatever did not fit is left beside the chest.
       foreach (var item in _villager.GetCarriedItems().Where(IsCargo).ToList())
       {
-        Vector3 at = transform.position + Vector3.up * StuckMoveDistance +
+        Vector3 at = transform.position + Vector3.up * 0.5f +
           UnityEngine.Random.insideUnitSphere * 0.35f;
         ItemDrop.DropItem(item, item.m_stack, at, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
         inv.RemoveItem(item);
@@ -326,7 +326,7 @@ namespace Villagers
         if (ZoneSystem.instance.GetSolidHeight(candidate, out float groundHeight, 1000))
           candidate.y = groundHeight;
         // A spot is rejected if a standing-height sphere would hit pieces or solid ground.
-        if (Physics.CheckSphere(candidate + Vector3.up * StandAtWork, 0.45f, mask, QueryTriggerInteraction.Ignore))
+        if (Physics.CheckSphere(candidate + Vector3.up * 1f, 0.45f, mask, QueryTriggerInteraction.Ignore))
           continue;
         // The spot must be reachable from either the villager or home.
         if (!Reachable(transform.position, candidate, 3f) && !Reachable(home, candidate, 3f)) continue;
@@ -647,7 +647,7 @@ namespace Villagers
       bool sheltered = cover >= 0.8f && under;
 
       // Only losing warmth is scaled by the villager's cold trait.
-      float coldRate = inside ? PieceSkipTime :
+      float coldRate = inside ? HeatedWarmthRate :
         IsBedtime() ? (sheltered ? -80f : -200f) :
         !sheltered && EnvMan.IsFreezing() ? -150f :
         sheltered || !EnvMan.IsCold() ? 100f : -60f;

@@ -206,9 +206,9 @@ public partial class VillagerAI : BaseAI
 
         StopMoving();
         _villager.SetState(stone ? VillagerState.Mining : VillagerState.Chopping);
-        // The aim is lifted to at least StandAtWork above the feet so the swing points at a target
+        // The aim is lifted to at least 1 m above the feet so the swing points at a target
         // placed low, such as a stump.
-        Vector3 aim = new(target.x, Mathf.Max(target.y, transform.position.y + StandAtWork), target.z);
+        Vector3 aim = new(target.x, Mathf.Max(target.y, transform.position.y + 1f), target.z);
         LookAt(aim);
         if (!IsLookingAt(aim, 35f)) return;
 
@@ -287,7 +287,7 @@ public partial class VillagerAI : BaseAI
                 // below the ring point is found.
                 if (!Physics.Raycast(around + Vector3.up * 1.5f, Vector3.down, out RaycastHit hit, 4f, mask, QueryTriggerInteraction.Ignore)) continue;
                 Vector3 spot = hit.point;
-                if (Physics.CheckCapsule(spot + Vector3.up * 0.5f, spot + Vector3.up * SowReach, 0.3f, mask, QueryTriggerInteraction.Ignore)) continue; // inside a wall or a stump
+                if (Physics.CheckCapsule(spot + Vector3.up * 0.5f, spot + Vector3.up * 1.5f, 0.3f, mask, QueryTriggerInteraction.Ignore)) continue; // inside a wall or a stump
                 candidates.Add(spot);
             }
 

@@ -178,7 +178,7 @@ public partial class VillagerAI : BaseAI
             }
             // An unreachable plot is skipped for 300 seconds by every villager, since the skip
             // table is shared.
-            if (!CanReach(StandingSpot(position, HarvestDelay)))
+            if (!CanReach(StandingSpot(position, 1f)))
             {
                 // This mark is what keeps the next search from offering the same unreachable plot
                 // at once.
@@ -458,7 +458,7 @@ public partial class VillagerAI : BaseAI
             return;
         }
 
-        bool pushed = GoTo(dt, StandingSpot(_plot, HarvestDelay), 0.3f, false);
+        bool pushed = GoTo(dt, StandingSpot(_plot, 1f), 0.3f, false);
         // The stuck time grows only while movement is being pushed and resets otherwise.
         _stuckTime = pushed ? _stuckTime + dt : 0f;
         // Stopping short of the exact point is fine here.

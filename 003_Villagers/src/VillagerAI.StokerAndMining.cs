@@ -28,8 +28,8 @@ public partial class VillagerAI : BaseAI
                 // 10 with 3.2 fuel left: ceil gives 4, so 6 are needed.
                 int need = station.m_maxFuel - Mathf.CeilToInt(fuel);
                 // The && binds tighter than ||. With urgentFuelOnly, only a station at or below
-                // the WakeUpStart share of its max fuel is topped up.
-                if (need <= 0 || urgentFuelOnly && fuel > station.m_maxFuel * WakeUpStart)
+                // the UrgentFuelShare of its max fuel is topped up.
+                if (need <= 0 || urgentFuelOnly && fuel > station.m_maxFuel * UrgentFuelShare)
                     return false;
                 item = station.m_fuelItem.gameObject.name;
                 want = Mathf.Min(need, shed.CountItem(item));

@@ -573,12 +573,12 @@ public partial class VillagerAI : BaseAI
     {
         if (PokeTileMethod == null || Pathfinding.instance == null)
             return;
-        // The box around both ends is 40 m wider on each side; BridgeScanRadius is added to both
+        // The box around both ends is 40 m wider on each side; 12 m is added to both
         // min and max, which shifts the box rather than widening it.
-        int ax = Mathf.FloorToInt((Mathf.Min(from.x, to.x) - 40f + BridgeScanRadius) / TileSize);
-        int bx = Mathf.FloorToInt((Mathf.Max(from.x, to.x) + 40f + BridgeScanRadius) / TileSize);
-        int az = Mathf.FloorToInt((Mathf.Min(from.z, to.z) - 40f + BridgeScanRadius) / TileSize);
-        int bz = Mathf.FloorToInt((Mathf.Max(from.z, to.z) + 40f + BridgeScanRadius) / TileSize);
+        int ax = Mathf.FloorToInt((Mathf.Min(from.x, to.x) - 40f + 12f) / TileSize);
+        int bx = Mathf.FloorToInt((Mathf.Max(from.x, to.x) + 40f + 12f) / TileSize);
+        int az = Mathf.FloorToInt((Mathf.Min(from.z, to.z) - 40f + 12f) / TileSize);
+        int bz = Mathf.FloorToInt((Mathf.Max(from.z, to.z) + 40f + 12f) / TileSize);
         // A large region maps nothing at all rather than part of it.
         if ((bx - ax + 1) * (bz - az + 1) > MaxMappedTiles)
             return;
