@@ -243,10 +243,9 @@ internal class RecruitPanel : MonoBehaviour
         // Only used when there is no talent; the bad count is the rest of the list.
         int good = traits.Count(t => t.Good);
         Aptitude aptitude = profile.TalentInfo;
-        var kind = aptitude != null
+        card.Kind.text = aptitude != null
             ? $"{(profile.Female ? "Woman" : "Man")}   ·   {aptitude.Rich(false)}"
             : $"{(profile.Female ? "Woman" : "Man")}   ·   <color=#8FE08F>{good} good</color>   ·   <color=#FF8070>{traits.Count - good} bad</color>";
-        card.Kind.text = kind;
 
         string talent = aptitude != null
             ? $"<color=#FFC85C>Talent:</color><size=85%><color=#B8AE9A> {aptitude.Description}</color></size>\n"
@@ -311,7 +310,7 @@ internal class RecruitPanel : MonoBehaviour
         card.Camera.targetTexture = card.Texture;
         card.Camera.fieldOfView = 28f;
         card.Camera.nearClipPlane = 0.1f;
-        card.Camera.farClipPlane = MaxDistance;
+        card.Camera.farClipPlane = 12f;
         // A low depth makes these cameras render before the main camera.
         card.Camera.depth = -50f;
         card.Camera.clearFlags = CameraClearFlags.SolidColor;
@@ -445,7 +444,7 @@ internal class RecruitPanel : MonoBehaviour
         UiKit.Image(UiKit.Fill(panel, "board", 22f), UiKit.Sprite("panel_interior_bkg_128", "panel_bkg_128_transparent"), new Color(0f, 0f, 0f, 0.35f), false);
 
         // Buildings announce themselves with a title.
-        UiKit.Text(UiKit.Place(panel, "title", 0f, CardGap, Width, 62f), "The Horn Is Answered", 54f, UiKit.Gold, true, TextAlignmentOptions.Center)
+        UiKit.Text(UiKit.Place(panel, "title", 0f, 28f, Width, 62f), "The Horn Is Answered", 54f, UiKit.Gold, true, TextAlignmentOptions.Center)
             .enableWordWrapping = false;
         UiKit.Text(UiKit.Place(panel, "subtitle", 0f, 92f, Width, 30f), "Three newcomers have come to the call. Each has a nature of their own, and a price.", 21f, UiKit.Parchment, false, TextAlignmentOptions.Center);
 

@@ -446,8 +446,8 @@ internal class VillageHallPanel : MonoBehaviour
         UiKit.Image(UiKit.Place(panel, "braid", 30f, 122f, 1540f, 22f), UiKit.Sprite("BraidLineHorisontalMedium", "panel_separator"), Color.white, true);
 
         var close = UiKit.Button(panel, "close", 1530f, 24f, 44f, 44f, "", Close, out _);
-        var closeFrame = UiKit.Sprite("x_no");
-        if (closeFrame != null) UiKit.Image(UiKit.Fill(close.transform, "x", 9), closeFrame, UiKit.Parchment);
+        var closeIcon = UiKit.Sprite("x_no");
+        if (closeIcon != null) UiKit.Image(UiKit.Fill(close.transform, "x", 9), closeIcon, UiKit.Parchment);
         else close.GetComponentInChildren<TextMeshProUGUI>().text = "X";
 
         UiKit.SectionTitle(panel, "Villagers", ListX, 140f, ListWidth);

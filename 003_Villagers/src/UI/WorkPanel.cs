@@ -274,7 +274,7 @@ internal class WorkPanel : MonoBehaviour
 			row.Detail.text = $"One every {product.Seconds:0} s of work   ·   {workplace.CountItem(product.Name)} inside";
 			row.Requirement.text = $"<color={(canMake ? "#8FE08F" : "#FF8070")}>{char.ToUpperInvariant(workplace.ToolName[0])}{workplace.ToolName.Substring(1)} tier {product.Tier}</color>";
 			row.ToggleLabel.text = chosen ? "<color=#8FE08F>MAKING</color>" : "<color=#C8C0B0>Choose</color>";
-			row.Background.color = chosen ? new Color(0.2f, 0.32f, 0.16f, 0.55f) : new Color(0f, 0f, 0f, RefreshInterval);
+			row.Background.color = chosen ? new Color(0.2f, 0.32f, 0.16f, 0.55f) : new Color(0f, 0f, 0f, 0.3f);
 		}
 	}
 
@@ -315,7 +315,7 @@ internal class WorkPanel : MonoBehaviour
 			row.Priority.text = $"<color=#FFC85C>{priority}</color>";
 			row.Background.color = inside >= row.Crop.SeedAmount
 				? new Color(0.2f, 0.32f, 0.16f, 0.15f + 0.1f * priority)
-				: new Color(0f, 0f, 0f, RefreshInterval);
+				: new Color(0f, 0f, 0f, 0.3f);
 		}
 	}
 
@@ -504,7 +504,7 @@ internal class WorkPanel : MonoBehaviour
 		};
 
 		row.Background = UiKit.Image(row.Root, UiKit.Sprite("panel_interior_bkg_128", "sunken"),
-			new Color(0f, 0f, 0f, RefreshInterval));
+			new Color(0f, 0f, 0f, 0.3f));
 
 		row.Toggle = row.Root.gameObject.AddComponent<Button>();
 		// The whole row is the button, and its background takes the hover and press tint.
@@ -564,7 +564,7 @@ internal class WorkPanel : MonoBehaviour
 
 			row.Detail.text = string.Join("  ·  ", parts);
 			row.ToggleLabel.text = t ? "<color=#8FE08F>TENDED</color>" : "<color=#B8AE9A>IGNORED</color>";
-			row.Background.color = t ? new Color(0.2f, 0.32f, 0.16f, 0.55f) : new Color(0f, 0f, 0f, RefreshInterval);
+			row.Background.color = t ? new Color(0.2f, 0.32f, 0.16f, 0.55f) : new Color(0f, 0f, 0f, 0.3f);
 		}
 	}
 
@@ -606,7 +606,7 @@ internal class WorkPanel : MonoBehaviour
 		};
 
 		row.Background = UiKit.Image(row.Root, UiKit.Sprite("panel_interior_bkg_128", "sunken"),
-			new Color(0f, 0f, 0f, RefreshInterval));
+			new Color(0f, 0f, 0f, 0.3f));
 
 		row.Toggle = row.Root.gameObject.AddComponent<Button>();
 		row.Toggle.targetGraphic = row.Background;
@@ -713,7 +713,7 @@ internal class WorkPanel : MonoBehaviour
 		};
 
 		row.Background = UiKit.Image(row.Root, UiKit.Sprite("panel_interior_bkg_128", "sunken"),
-			new Color(0f, 0f, 0f, RefreshInterval));
+			new Color(0f, 0f, 0f, 0.3f));
 
 		row.Toggle = row.Root.gameObject.AddComponent<Button>();
 		row.Toggle.targetGraphic = row.Background;
@@ -721,11 +721,11 @@ internal class WorkPanel : MonoBehaviour
 
 		// The crop's own piece stands for it; "Any crop" has none and takes the
 		// field's own picture so the row keeps a picture of the same size.
-		var seedIcon = _field.GetComponent<Piece>();
+		var fieldPiece = _field.GetComponent<Piece>();
 		var icon = UiKit.Slot(row.Root, "icon", 12f, 8f, 52f);
 		// The "Any crop" row takes the field's own icon, so every row has a picture of the same
 		// size.
-		icon.sprite = crop != null ? crop.Piece.m_icon : seedIcon != null ? seedIcon.m_icon : null;
+		icon.sprite = crop != null ? crop.Piece.m_icon : fieldPiece != null ? fieldPiece.m_icon : null;
 
 		row.Label = UiKit.Text(UiKit.Place(row.Root, "label", 76f, 6f, 250f, 30f),
 			crop != null ? crop.DisplayName : "Any crop", 22f, UiKit.Parchment, false);
@@ -784,7 +784,7 @@ internal class WorkPanel : MonoBehaviour
 			}
 
 			row.ToggleLabel.text = isChosen ? "<color=#8FE08F>SOWN HERE</color>" : "";
-			row.Background.color = isChosen ? new Color(0.2f, 0.32f, 0.16f, 0.65f) : new Color(0f, 0f, 0f, RefreshInterval);
+			row.Background.color = isChosen ? new Color(0.2f, 0.32f, 0.16f, 0.65f) : new Color(0f, 0f, 0f, 0.3f);
 		}
 	}
 
@@ -805,7 +805,7 @@ internal class WorkPanel : MonoBehaviour
 			Root = UiKit.Place(_panel, $"crop_{index}", x, y, CropColumnWidth, CropRowHeight - 8f)
 		};
 
-		row.Background = UiKit.Image(row.Root, UiKit.Sprite("panel_interior_bkg_128", "sunken"), new Color(0f, 0f, 0f, RefreshInterval));
+		row.Background = UiKit.Image(row.Root, UiKit.Sprite("panel_interior_bkg_128", "sunken"), new Color(0f, 0f, 0f, 0.3f));
 		// The farm row itself is not clickable, so only the - and + buttons inside it take clicks.
 		row.Background.raycastTarget = false;
 
@@ -818,11 +818,11 @@ internal class WorkPanel : MonoBehaviour
 		row.Detail = UiKit.Text(UiKit.Place(row.Root, "detail", 76f, 36f, 230f, 26f), "", 16f, UiKit.Muted, false);
 		row.Detail.enableWordWrapping = false;
 
-		var less = UiKit.Button(row.Root, "less", 306f, 12f, 44f, 44f, "-", () => OnPriority(row, -1), out var lessText);
+		UiKit.Button(row.Root, "less", 306f, 12f, 44f, 44f, "-", () => OnPriority(row, -1), out var lessText);
 		StylePriorityButton(lessText);
 		row.Priority = UiKit.Text(UiKit.Place(row.Root, "priority", 354f, 14f, 44f, 40f), "", 28f, UiKit.Gold, true,
 			TextAlignmentOptions.Center);
-		var more = UiKit.Button(row.Root, "more", 402f, 12f, 44f, 44f, "+", () => OnPriority(row, 1), out var moreText);
+		UiKit.Button(row.Root, "more", 402f, 12f, 44f, 44f, "+", () => OnPriority(row, 1), out var moreText);
 		StylePriorityButton(moreText);
 
 		return row;
@@ -850,7 +850,7 @@ internal class WorkPanel : MonoBehaviour
 			Root = UiKit.Place(_panel, $"row_{index}", 40f, y, Width - 80f, RowHeight - 8f)
 		};
 
-		row.Background = UiKit.Image(row.Root, UiKit.Sprite("panel_interior_bkg_128", "sunken"), new Color(0f, 0f, 0f, RefreshInterval));
+		row.Background = UiKit.Image(row.Root, UiKit.Sprite("panel_interior_bkg_128", "sunken"), new Color(0f, 0f, 0f, 0.3f));
 		// Choosing goes only through the button at the right edge, not the whole row.
 		row.Background.raycastTarget = false;
 
