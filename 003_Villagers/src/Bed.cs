@@ -130,12 +130,12 @@ namespace Villagers
         internal static List<WearNTear> Damaged(Vector3 center)
         {
             // Squared radius so the distance test needs no square root.
-            float squard = Radius * Radius;
+            float radiusSq = Radius * Radius;
             var found = new List<WearNTear>();
             foreach (WearNTear piece in WearNTear.GetAllInstances())
             {
                 if (piece == null) continue;
-                if ((piece.transform.position - center).sqrMagnitude > squard) continue;
+                if ((piece.transform.position - center).sqrMagnitude > radiusSq) continue;
                 if (IsDamaged(piece)) found.Add(piece);
             }
             return found;
@@ -228,7 +228,7 @@ namespace Villagers
 
             System.DateTime now = ZNet.instance.GetTime();
             List<Storehouse> storages = VillageWorld.FindPieces<Storehouse>(center, Radius + 6f).ToList();
-            List<Vector3> smokeports = StokerOutputs(center);
+            List<Vector3> stokerOutputs = StokerOutputs(center);
             // Tamed creatures nearby that eat items off the ground.
             List<(Vector3 pos, MonsterAI ai)> feeders = Character.GetAllCharacters()
                 .Where(c => c != null && c.IsTamed() && Vector3.Distance(c.transform.position, center) < Radius + 15f)
@@ -262,7 +262,7 @@ namespace Villagers
                 // Within 6 m horizontally of a storehouse a drop counts as already stored.
                 if (storages.Any(s => Utils.DistanceXZ(s.transform.position, pos) < 6f)) continue; // stored already
                 // Output next to a stoker's smelters is left for the stoker.
-                if (smokeports.Any(o => Vector3.Distance(o, pos) < 3.5f)) continue;
+                if (stokerOutputs.Any(o => Vector3.Distance(o, pos) < 3.5f)) continue;
                 // Food lying near a tamed creature that eats it is left for the creature.
                 if (feeders.Any(t => Vector3.Distance(t.pos, pos) < 15f
                     && t.ai.m_consumeItems.Any(c => c != null && c.gameObject.name == name))) continue;

@@ -135,7 +135,7 @@ namespace Villagers
 		}
 
 		// ------------------------------------------------------------------
-		// Step 2: requirements and hammer, in ObjectDB (available after init)
+		// Requirements and hammer, in ObjectDB (available after init)
 		// ------------------------------------------------------------------
 		internal void TryFinalize()
 		{
@@ -220,9 +220,9 @@ namespace Villagers
 			scene.m_prefabs.RemoveAll(p => p == null || (p != prefab && p.name == prefab.name));
 			if (!scene.m_prefabs.Contains(prefab)) scene.m_prefabs.Add(prefab);
 
-			var field = NamedPrefabsField?.GetValue(scene) as Dictionary<int, GameObject>;
+			var namedPrefabs = NamedPrefabsField?.GetValue(scene) as Dictionary<int, GameObject>;
 			// Keyed by the stable hash of the name; without this entry the piece is not buildable.
-			if (field != null) field[prefab.name.GetStableHashCode()] = prefab;
+			if (namedPrefabs != null) namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
 			else VillagersPlugin.Log.LogError("Cannot access ZNetScene.m_namedPrefabs: '" + prefab.name + "' will not be buildable.");
 		}
 

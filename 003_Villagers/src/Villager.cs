@@ -925,9 +925,9 @@ public class Villager : Humanoid, Interactable
         {
             var worn = GetWorn(slot);
             // Armor is compared with what is worn in that slot, not with the best item carried.
-            var better1 = usable.Where(i => i.m_shared.m_itemType == slot).OrderByDescending(Gear.Score).FirstOrDefault();
-            if (better1 != null && (worn == null || Gear.Score(better1) > Gear.Score(worn) + 0.01f))
-                plan.Add((better1, worn));
+            var betterArmor = usable.Where(i => i.m_shared.m_itemType == slot).OrderByDescending(Gear.Score).FirstOrDefault();
+            if (betterArmor != null && (worn == null || Gear.Score(betterArmor) > Gear.Score(worn) + 0.01f))
+                plan.Add((betterArmor, worn));
         }
         return plan;
     }

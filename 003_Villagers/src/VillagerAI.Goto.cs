@@ -172,9 +172,9 @@ namespace Villagers
       {
         return cached.ok;
       }
-      bool ok2 = PathMarker.Walkable(a, b);
-      s_linkCache[key] = (ok2, Time.time);
-      return ok2;
+      bool walkable = PathMarker.Walkable(a, b);
+      s_linkCache[key] = (walkable, Time.time);
+      return walkable;
     }
 
     /// <summary>Whether the player has marked the way (a marker either end of
@@ -476,15 +476,15 @@ namespace Villagers
       // writes are the ones kept.
       workplace.GetComponent<ZNetView>().ClaimOwnership();
       List<string> done = new List<string>();
-      foreach (KeyValuePair<UnityEngine.GameObject, float> part2 in shares)
+      foreach (KeyValuePair<UnityEngine.GameObject, float> share in shares)
       {
         // Rounding each share separately means the totals can differ slightly from the exact yield
         // times the number of trees.
-        int count = Mathf.RoundToInt(part2.Value * trees);
-        int put = AddToWorkplace(workplace, part2.Key, count);
+        int count = Mathf.RoundToInt(share.Value * trees);
+        int put = AddToWorkplace(workplace, share.Key, count);
         if (put > 0)
         {
-          done.Add(string.Format("{0} {1}", put, Localization.instance.Localize(part2.Key.GetComponent<ItemDrop>().m_itemData.m_shared.m_name)));
+          done.Add(string.Format("{0} {1}", put, Localization.instance.Localize(share.Key.GetComponent<ItemDrop>().m_itemData.m_shared.m_name)));
         }
       }
       // Wear the axe by the strokes those trees took.

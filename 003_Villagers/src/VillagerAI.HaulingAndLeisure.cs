@@ -632,12 +632,12 @@ namespace Villagers
       if (!ModConfig.NeedsEnabled.Value) return;
       if (EnvMan.instance == null || _villager.IsWanderer) return;
 
-      float dt2 = _needsTimer;
+      float elapsed = _needsTimer;
       _needsTimer = 0f;
       // The day length is at least 60 s, which keeps the per-day rates bounded.
       float dayLength = Mathf.Max(60f, EnvMan.instance.m_dayLengthSec);
       // The step is measured as a fraction of a day. With a 1200 s day, 2.4 s is 0.002 of a day.
-      float span = dt2 / dayLength;
+      float span = elapsed / dayLength;
 
       _villager.SetFood(_villager.GetFood() - ModConfig.HungerPerDay.Value * _villager.TraitHunger * span);
 

@@ -24,10 +24,10 @@ public partial class VillagerAI : BaseAI
             // GetLastRest is compared in ticks; dividing the tick difference by 10,000,000 gives
             // seconds, so a rest 600 s ago reads 600 and earns the bonus when day is larger than
             // that.
-            double daysSinceRest_ = (ZNet.instance.GetTime().Ticks - _villager.GetLastRest()) / 10000000.0;
+            double secondsSinceRest = (ZNet.instance.GetTime().Ticks - _villager.GetLastRest()) / 10000000.0;
             // A stored rest of zero means the villager has never rested, so the bonus is skipped
             // no matter how large the difference is.
-            if (_villager.GetLastRest() > 0 && daysSinceRest_ < day) target += 5;
+            if (_villager.GetLastRest() > 0 && secondsSinceRest < day) target += 5;
         }
         Vector3 home = _villager.GetHome();
         foreach ((Vector3 point, float time) in VillagersNetwork.RecentDeaths)

@@ -201,22 +201,22 @@ public partial class VillagerAI : BaseAI
         // on this client's copy.
         workplace.GetComponent<ZNetView>().ClaimOwnership();
         Inventory inventory = _villager.GetInventory();
-        foreach (ItemDrop.ItemData loot_ in loot)
+        foreach (ItemDrop.ItemData item in loot)
         {
             // Only what fits is stowed; e.g. a stack of 50 with room for 30 moves 30 and keeps 20
             // in the villager's hands.
-            int stow = Mathf.Min(workplace.FreeSpaceFor(loot_), loot_.m_stack);
+            int stow = Mathf.Min(workplace.FreeSpaceFor(item), item.m_stack);
             if (stow <= 0)
             {
                 continue;
             }
             // A clone is added so the carried item keeps its own stack; it is reduced only after
             // the add succeeds.
-            ItemDrop.ItemData added = loot_.Clone();
+            ItemDrop.ItemData added = item.Clone();
             added.m_stack = stow;
             if (workplace.Inventory.AddItem(added))
             {
-                inventory.RemoveItem(loot_, stow);
+                inventory.RemoveItem(item, stow);
             }
         }
         DrainAxe(workplace, _swingsSinceDelivery);

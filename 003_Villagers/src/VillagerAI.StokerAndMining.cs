@@ -283,10 +283,10 @@ public partial class VillagerAI : BaseAI
         }
 
         // Stone already lying around is gathered before any new rock is mined.
-        ItemDrop? wood = FindLeftoverWood(areas, true, RockYield.AllItemNames);
-        if (wood != null)
+        ItemDrop? looseStone = FindLeftoverWood(areas, true, RockYield.AllItemNames);
+        if (looseStone != null)
         {
-            _site = wood.transform.position;
+            _site = looseStone.transform.position;
             _wanted = RockYield.AllItemNames;
             SetPhase(WorkPhase.Gather);
             return;
@@ -559,9 +559,9 @@ public partial class VillagerAI : BaseAI
         {
             // The result is a rock count, durability over the drain per rock. For example, 100
             // durability with 10 blows at drain 1 allows 10 rocks.
-            int swings = Mathf.FloorToInt(pickaxe.m_durability /
+            int rocksByWear = Mathf.FloorToInt(pickaxe.m_durability /
                                           (blows * pickaxe.m_shared.m_useDurabilityDrain));
-            rocks = Mathf.Min(rocks, Mathf.Max(0, swings));
+            rocks = Mathf.Min(rocks, Mathf.Max(0, rocksByWear));
         }
         if (rocks <= 0) return true;
         // Ownership is claimed so this peer's writes to the workplace stick.

@@ -597,14 +597,14 @@ public partial class VillagerAI : BaseAI
     {
         string Walk(Pathfinding.AgentType agent)
         {
-            float long_ = Remaining(transform.position, target, agent);
-            if (long_ == float.MaxValue)
+            float remaining = Remaining(transform.position, target, agent);
+            if (remaining == float.MaxValue)
                 return "no map there yet (try again in a few seconds)";
             // Remaining has just filled s_probePath for this agent, so its last point is the end
             // of this way.
             Vector3 end = s_probePath[s_probePath.Count - 1];
-            return long_ < 3f ? $"gets there ({PathLength(s_probePath):0} m)"
-                : $"stops {long_:0.0} m short at {end:F1}";
+            return remaining < 3f ? $"gets there ({PathLength(s_probePath):0} m)"
+                : $"stops {remaining:0.0} m short at {end:F1}";
         }
         m_pathAgentType = VillagerNavMesh.Agent;
         MapRegion(transform.position, target);
