@@ -30,7 +30,7 @@ internal static class ArmoryModel
         // All the rack positions are measured from the chest's bounds in its own local space, so
         // the rack fits any chest size.
         var chest = ModelKit.LocalBounds(armory.transform, armory.transform);
-        // A named anchor, found again by HousePieceFit on updated camps: the class token
+        // A named anchor: the class token
         // "villagers_armory" is shared with the camps and cannot single the armory out.
         var root = new GameObject(RootName) { layer = armory.layer };
         root.transform.SetParent(armory.transform, false);
@@ -38,7 +38,6 @@ internal static class ArmoryModel
         var ironMesh = new MeshBuilder();
         var colliders = new System.Collections.Generic.List<(Vector3 position, Vector3 size, Quaternion rotation)>();
 
-        const float PostSize = ArmoryModel.PostSize;
         // The posts stand 0.45 m outside each side of the chest. On a 1 m wide chest the rack is
         // 1.9 m wide.
         float left = chest.min.x - 0.45f;
@@ -75,9 +74,9 @@ internal static class ArmoryModel
             woodMesh.Beam(foot, point, 0.04f, 0.04f, Vector3.forward);
             // The head's frame is built from the spear's own axis, so each head follows its lean.
             var perp = Vector3.Cross(axis, Vector3.forward).normalized;
-            var right2 = Vector3.Cross(perp, axis);
-            ironMesh.Box(point + axis * 0.16f, perp, axis, right2, new Vector3(0.045f, 0.16f, 0.012f));
-            ironMesh.Box(point + axis * 0.02f, perp, axis, right2, new Vector3(0.028f, 0.05f, 0.028f));
+            var forward = Vector3.Cross(perp, axis);
+            ironMesh.Box(point + axis * 0.16f, perp, axis, forward, new Vector3(0.045f, 0.16f, 0.012f));
+            ironMesh.Box(point + axis * 0.02f, perp, axis, forward, new Vector3(0.028f, 0.05f, 0.028f));
         }
         // Shields hung on the posts: red on the left, blue on the right.
         AddShield(root.transform, redPaint, iron, new Vector3(left + 0.28f, highBar - ShieldRadius + 0.05f, zBack + 0.12f), -6f);

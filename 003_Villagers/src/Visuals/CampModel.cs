@@ -29,8 +29,7 @@ internal static class CampModel
         var steel = ModelKit.Metal(wood, "villagers_axe_metal");
 
         var chest = ModelKit.LocalBounds(lodge.transform, lodge.transform);
-        // A named anchor, found again by HousePieceFit on updated camps: the class token
-        // "villagers_lodge" is shared with the lodges.
+        // A named anchor.
         var root = new GameObject(RootName) { layer = lodge.layer };
         root.transform.SetParent(lodge.transform, false);
         var woodMesh = new MeshBuilder();
@@ -41,7 +40,7 @@ internal static class CampModel
 
         // A log pile beside the chest: the vanilla wood stack, turned a quarter and set on the
         // ground to the chest's right.
-        var chestAfter = chest;
+        var pileBounds = chest;
         var log = ModelKit.CopyVisual(scene, "wood_stack", root.transform, true);
         if (log != null)
         {
@@ -50,14 +49,14 @@ internal static class CampModel
             // Puts the pile's left edge 12 cm right of the chest, its bottom on the ground, and
             // centres it on the chest in depth.
             log.transform.localPosition += new Vector3(chest.max.x + 0.12f - logBounds.min.x, -logBounds.min.y, chest.center.z - logBounds.center.z);
-            chestAfter = ModelKit.LocalBounds(log.transform, root.transform);
+            pileBounds = ModelKit.LocalBounds(log.transform, root.transform);
         }
 
         // The posts sit square around the whole group, chest and log, so nothing stands outside.
         float left = chest.min.x - 0.45f;
-        float right = Mathf.Max(chest.max.x, chestAfter.max.x) + 0.45f;
-        float zBack = Mathf.Min(chest.min.z, chestAfter.min.z) - 0.35f;
-        float zFront = Mathf.Max(chest.max.z, chestAfter.max.z) + 0.75f;
+        float right = Mathf.Max(chest.max.x, pileBounds.max.x) + 0.45f;
+        float zBack = Mathf.Min(chest.min.z, pileBounds.min.z) - 0.35f;
+        float zFront = Mathf.Max(chest.max.z, pileBounds.max.z) + 0.75f;
         var xs = new List<float> { left, right };
         // Only camps more than 3.2 m wide get a middle post, which also carries a rafter.
         if (right - left > 3.2f) xs.Insert(1, (left + right) * 0.5f);    // A post between them on the longer camp.
@@ -75,8 +74,8 @@ internal static class CampModel
 
         // The roof: rafters from the front eave to the back eave, shingle boards along them.
         Vector3 front = new Vector3(0f, BackHeight - FrontHeight, zBack - zFront);    // Down the slope from the front eave.
-        Vector3 uphill = front.normalized;
-        Vector3 normal = Vector3.Cross(uphill, Vector3.right);
+        Vector3 downhill = front.normalized;
+        Vector3 normal = Vector3.Cross(downhill, Vector3.right);
         // Height comes from the front and back post heights at this z. LerpUnclamped keeps the
         // same slope past the posts, out to the overhanging eaves.
         Vector3 OnRoof(float x, float z, float lift)
@@ -99,14 +98,14 @@ internal static class CampModel
             float taperFront = (float)rng.NextDouble() * 0.08f;
             float taperBack = (float)rng.NextDouble() * 0.08f;
             float thickness = 0.045f + (float)rng.NextDouble() * 0.015f;
-            woodMesh.Beam(OnRoof(x + 0.11f, zEave + taperFront, PostSize), OnRoof(x + 0.11f, zRidge - taperBack, PostSize), 0.22f, thickness, normal);
+            woodMesh.Beam(OnRoof(x + 0.11f, zEave + taperFront, 0.15f), OnRoof(x + 0.11f, zRidge - taperBack, 0.15f), 0.22f, thickness, normal);
         }
         // One flat solid over the whole roof surface, so nothing can stand inside the shingles.
-        var roofCenter = (OnRoof((left + right) * 0.5f, zEave, PostSize) + OnRoof((left + right) * 0.5f, zRidge, PostSize)) * 0.5f;
+        var roofCenter = (OnRoof((left + right) * 0.5f, zEave, 0.15f) + OnRoof((left + right) * 0.5f, zRidge, 0.15f)) * 0.5f;
         float slope = Vector3.Distance(OnRoof(0f, zEave, 0f), OnRoof(0f, zRidge, 0f));
-        // The roof box lies along the slope, with LookRotation taking z up the slope and y along
+        // The roof box lies along the slope, with LookRotation taking z down the slope and y along
         // the normal.
-        colliders.Add((roofCenter, new Vector3(right - left + 0.7f, 0.08f, slope), Quaternion.LookRotation(uphill, normal)));
+        colliders.Add((roofCenter, new Vector3(right - left + 0.7f, 0.08f, slope), Quaternion.LookRotation(downhill, normal)));
 
         // Work out in the open: the chopping block with its axe, a short walk from the chest,
         // beside the camp's left front post.
@@ -151,15 +150,15 @@ internal static class CampModel
         var stump = System.Linq.Enumerable.Select(TreesWithStumps, scene.GetPrefab)
             .Select(p => p != null ? p.GetComponent<TreeBase>() : null)
             .FirstOrDefault(t => t != null && t.m_stubPrefab != null)?.m_stubPrefab;
-        var pieceClone = stump != null ? ModelKit.CopyVisual(stump, camp) : null;
-        if (pieceClone != null)
+        var stumpCopy = stump != null ? ModelKit.CopyVisual(stump, camp) : null;
+        if (stumpCopy != null)
         {
             // The stub fitted to about the height of our own block.
-            var bounds = ModelKit.FitHeight(pieceClone, camp, BlockHeight, 0.85f);
-            pieceClone.transform.localPosition += new Vector3(foot.x - bounds.center.x, foot.y - bounds.min.y, foot.z - bounds.center.z);
+            var bounds = ModelKit.FitHeight(stumpCopy, camp, BlockHeight, 0.85f);
+            stumpCopy.transform.localPosition += new Vector3(foot.x - bounds.center.x, foot.y - bounds.min.y, foot.z - bounds.center.z);
             // The height is measured after fitting, so a scaled stump gives its real top rather
             // than BlockHeight.
-            return ModelKit.LocalBounds(pieceClone.transform, camp).max.y - foot.y;
+            return ModelKit.LocalBounds(stumpCopy.transform, camp).max.y - foot.y;
         }
         wood.Frustum(foot, 0.36f, 0.32f, 0f, BlockHeight, 14);
         wood.Disc(foot + Vector3.up * BlockHeight, 0.32f, 14, 1f);

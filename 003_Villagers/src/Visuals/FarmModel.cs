@@ -109,7 +109,7 @@ namespace Villagers.Visuals
       {
         // Each course spans a third of the slope, widened by 0.02 below and 0.08 above so
         // neighbours overlap; for j = 1 that is 0.313 to 0.747 of the way from back to front eave.
-        float lo = (float)j / 3f - 0.02f;
+        float lo = j / 3f - 0.02f;
         float hi = (j + 1f) / 3f + 0.08f;
         // The Max and Min clamps keep the first and last course from running past the eaves, and
         // each later course sits 0.025 lower so it tucks under the one above.
@@ -117,9 +117,8 @@ namespace Villagers.Visuals
           + up * (0.12f - j * 0.025f);
         Vector3 slopeHigh = origin + Vector3.Lerp(eaveBack, eaveFront, Mathf.Min(1f, hi))
           + up * (0.06f - j * 0.025f);
-        var bm = B(sheaf);
         Vector3 center = (slopeLow + slopeHigh) * 0.5f;
-        bm.Box(center, across, (slopeHigh - slopeLow).normalized,
+        B(sheaf).Box(center, across, (slopeHigh - slopeLow).normalized,
           Vector3.Cross(across,  (slopeHigh - slopeLow).normalized),
           new Vector3(HalfWidth + 0.4f - j * 0.03f, Vector3.Distance(slopeLow, slopeHigh) * 0.5f, 0.09f));
       }
@@ -145,18 +144,18 @@ namespace Villagers.Visuals
           new[] { 0.118f, 0.118f }, 10);
       }
       // --- Woven wicker panel along the back wall ---------------------------------
-      for (float y = -1.2f; y < HalfWidth; y += 0.30f) // Vertical staves.
-        wood.Beam(P(y, 0f, BackZ), P(y, 1.3f, BackZ), 0.05f, 0.05f, Vector3.forward);
+      for (float x = -1.2f; x < HalfWidth; x += 0.30f) // Vertical staves.
+        wood.Beam(P(x, 0f, BackZ), P(x, 1.3f, BackZ), 0.05f, 0.05f, Vector3.forward);
       for (int r = 0; r < 13; r++)
       {
         // Rows rise from 0.10 in steps of 0.09, so thirteen rows reach 1.18, below the 1.3 tops of
         // the staves.
-        float z = 0.10f + r * 0.09f;
+        float y = 0.10f + r * 0.09f;
         // The weave alternates in and out of the wall plane on each row, with the middle point set
         // opposite to the ends.
         float dz = (r % 2 == 0) ? 0.025f : -0.025f;
-        B(wicker).Tube(new[] { P(-HalfWidth, z, BackZ + dz),
-          P(0f, z, BackZ - dz), P(HalfWidth, z, BackZ + dz) }, new[] { 0.025f, 0.025f, 0.025f }, 6);
+        B(wicker).Tube(new[] { P(-HalfWidth, y, BackZ + dz),
+          P(0f, y, BackZ - dz), P(HalfWidth, y, BackZ + dz) }, new[] { 0.025f, 0.025f, 0.025f }, 6);
       }
 
       // --- Bench and tidied sacks, under the back slope --------------------------
@@ -275,12 +274,12 @@ namespace Villagers.Visuals
             Rand(-0.15f, 0.15f));
           if (kind == 0) // Carrots lying in the basket, with their green tops.
           {
-            Quaternion tilt2 = Quaternion.Euler(Rand(55f, 85f), Rand(0f, 360f), 0f);
-            Vector3 tip = spot + tilt2 * Vector3.up * 0.17f;
+            Quaternion tilt = Quaternion.Euler(Rand(55f, 85f), Rand(0f, 360f), 0f);
+            Vector3 tip = spot + tilt * Vector3.up * 0.17f;
             B(carrot).Tube(new[] { spot, Vector3.Lerp(spot, tip, 0.4f), tip },
               new[] { 0.028f, 0.022f, 0.004f }, 8);
             for (int l = 0; l < 3; l++)
-              B(leaf).Beam(spot, spot - tilt2 * Vector3.up * 0.02f
+              B(leaf).Beam(spot, spot - tilt * Vector3.up * 0.02f
                 + new Vector3(Rand(-0.06f, 0.06f), Rand(0.06f, 0.10f), Rand(-0.06f, 0.06f)),
                 0.025f, 0.006f, Vector3.forward);
           }
@@ -304,10 +303,10 @@ namespace Villagers.Visuals
       }
 
       // --- A hoe leaned by the vegetable bed, and a sickle by the front-right post ---
-      Vector3 mopFoot = planter + new Vector3(0.67f, 0.02f, 0.65f);
-      Vector3 mopTop = planter + new Vector3(0.47f, 1.4f, 0.4f);
-      timber.Beam(mopFoot, mopTop, 0.045f, 0.045f, Vector3.forward);
-      B(metal).Box(mopFoot + new Vector3(0.04f, 0.07f, 0.05f), new Vector3(0.18f, 0.13f, 0.02f));
+      Vector3 hoeFoot = planter + new Vector3(0.67f, 0.02f, 0.65f);
+      Vector3 hoeTop = planter + new Vector3(0.47f, 1.4f, 0.4f);
+      timber.Beam(hoeFoot, hoeTop, 0.045f, 0.045f, Vector3.forward);
+      B(metal).Box(hoeFoot + new Vector3(0.04f, 0.07f, 0.05f), new Vector3(0.18f, 0.13f, 0.02f));
       Vector3 hookHand = P(1.60f, 0.02f, 1.10f);
       Vector3 head = P(1.43f, 1.50f, 0.81f);
       timber.Beam(hookHand + Vector3.up * 0.08f, head, 0.045f, 0.045f, Vector3.forward);

@@ -33,10 +33,10 @@ namespace Villagers.Visuals
             Material tip = ModelKit.Painted(wood, "villagers_horn_tip", new Color(0.42f, 0.32f, 0.22f));
             Material inside = ModelKit.Painted(wood, "villagers_horn_inside", new Color(0.08f, 0.06f, 0.05f));
             Material leather = ModelKit.Painted(wood, "villagers_horn_leather", new Color(0.32f, 0.2f, 0.12f));
-            Material brass = ModelKit.Metal(wood, "villagers_horn_bronze");
+            Material bronze = ModelKit.Metal(wood, "villagers_horn_bronze");
             // Sets the colour after Metal is applied; it overrides whatever colour Metal gave the
             // bronze.
-            brass.color = new Color(0.62f, 0.42f, 0.2f);
+            bronze.color = new Color(0.62f, 0.42f, 0.2f);
             Material stone = ToolShapes.Stone(scene, wood);
 
             GameObject root = new GameObject("VillageHorn") { layer = prefab.layer };
@@ -58,8 +58,8 @@ namespace Villagers.Visuals
             {
                 carved.Beam(new Vector3(x, 0.2f, 0f), new Vector3(x, PostHeight, 0f), 0.16f, 0.16f, Vector3.forward);
                 carved.Frustum(new Vector3(x, PostHeight, 0f), 0.13f, 0.02f, 0f, 0.28f, 4);
-                foreach (float y in new[] { -0.28f, 0.28f })
-                    carved.Beam(new Vector3(x, 0.2f, y), new Vector3(x, 0.9f, 0f), 0.08f, 0.08f, Vector3.right);
+                foreach (float z in new[] { -0.28f, 0.28f })
+                    carved.Beam(new Vector3(x, 0.2f, z), new Vector3(x, 0.9f, 0f), 0.08f, 0.08f, Vector3.right);
                 // The post box is centred at 1.1 and is 2.2 tall, so it reaches from the ground to
                 // 2.2 and overlaps the plinth.
                 obstacles.Add((new Vector3(x, 1.1f, 0f), new Vector3(0.2f, PostHeight, 0.2f)));
@@ -73,20 +73,17 @@ namespace Villagers.Visuals
             // in the middle and bending slightly sideways.
             List<Vector3> spine = new List<Vector3>();
             List<float> radius = new List<float>();
-            // Seventeen spine points from t=0 to 1. The spine vector takes z as its x component
-            // and x as its z component, so the horn's length lies along world X, between the
-            // posts.
+            // Seventeen spine points from t=0 to 1; the horn's length lies along world X, between the posts.
             for (int i = 0; i <= 16; i++)
             {
                 float t = i / 16f;
-                float z = Mathf.Lerp(-0.75f, 0.72f, t);
+                float x = Mathf.Lerp(-0.75f, 0.72f, t);
                 float y = 1.35f - Mathf.Sin(t * Mathf.PI) * 0.32f + t * 0.18f;
-                float x = Mathf.Sin(t * Mathf.PI * 0.5f) * 0.12f;
-                spine.Add(new Vector3(z, y, x));
+                float z = Mathf.Sin(t * Mathf.PI * 0.5f) * 0.12f;
+                spine.Add(new Vector3(x, y, z));
                 // Radius grows with t squared, so the horn flares near the mouth. At t=1 the blend
-                // factor is 0.85+0.15=1, giving exactly 0.2. HalfSpan is used here only as a
-                // number.
-                radius.Add(Mathf.Lerp(0.025f, 0.2f, t * t * HalfSpan + t * 0.15f));
+                // factor is 0.85+0.15=1, giving exactly 0.2.
+                radius.Add(Mathf.Lerp(0.025f, 0.2f, t * t * 0.85f + t * 0.15f));
             }
             // The tip covers points 0 to 2 and the arc starts at point 2, so the two tubes share
             // one ring and leave no gap.
@@ -126,7 +123,7 @@ namespace Villagers.Visuals
             ModelKit.Emit(root.transform, "horn_tip", tipTube, tip);
             ModelKit.Emit(root.transform, "horn_inside", cavity, inside);
             ModelKit.Emit(root.transform, "horn_straps", straps, leather);
-            ModelKit.Emit(root.transform, "horn_bands", bands, brass);
+            ModelKit.Emit(root.transform, "horn_bands", bands, bronze);
             ModelKit.Emit(root.transform, "horn_stone", plinth, stone);
             foreach ((Vector3 center, Vector3 size) in obstacles)
                 ModelKit.AddBoxCollider(root.transform, center, size, Quaternion.identity);

@@ -67,17 +67,17 @@ namespace Villagers.Visuals
             // name.
             visual.name = prefab.name;
 
-            var nvw = visual.GetComponent<WearNTear>();
-            if (nvw != null)
+            var wear = visual.GetComponent<WearNTear>();
+            if (wear != null)
             {
                 // The WearNTear component is read before the script-stripping pass below destroys
                 // it, so its state references must be taken first.
-                GameObject[] states = { nvw.m_worn, nvw.m_broken };
+                GameObject[] states = { wear.m_worn, wear.m_broken };
                 foreach (var state in states)
                 {
                     // If m_worn or m_broken is the same object as m_new, destroying it would
                     // remove the visible model, so it is kept.
-                    if (state != null && state != nvw.m_new)
+                    if (state != null && state != wear.m_new)
                     {
                         // DestroyImmediate is used so the later GetComponentsInChildren passes no
                         // longer see the removed state objects.
@@ -331,7 +331,7 @@ namespace Villagers.Visuals
         {
             // In the first pass only Custom/Piece materials count; the second pass accepts any
             // non-overlay material. Null means nothing matched either pass.
-            foreach (var preferNvw in new[] { true, false })
+            foreach (var pieceShaderOnly in new[] { true, false })
             {
                 foreach (var name in prefabs)
                 {
@@ -350,7 +350,7 @@ namespace Villagers.Visuals
                             {
                                 continue;
                             }
-                            if (preferNvw && material.shader?.name != "Custom/Piece")
+                            if (pieceShaderOnly && material.shader?.name != "Custom/Piece")
                             {
                                 continue;
                             }

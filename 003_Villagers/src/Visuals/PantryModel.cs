@@ -93,9 +93,9 @@ namespace Villagers.Visuals
             }
             // The loop steps x in tenths of 0.2, from -0.9 to 0.9, giving ten boards 0.19 wide;
             // they sit at z -0.285, the rear edge.
-            for (float z = -0.9f; z < 1.0f; z += 0.2f)
+            for (float x = -0.9f; x < 1.0f; x += 0.2f)
             {
-                main.Box(interiorCenter + new Vector3(z, 1f, -0.285f), new Vector3(0.19f, Height, 0.03f));
+                main.Box(interiorCenter + new Vector3(x, 1f, -0.285f), new Vector3(0.19f, Height, 0.03f));
             }
 
             // Canopy over the cabinet: planks sloping from the rear down towards the front rail,
@@ -120,11 +120,11 @@ namespace Villagers.Visuals
             // the middle one.
             for (int i = 0; i < 3; i++)
             {
-                var bc = interiorCenter + new Vector3(-0.65f + i * 0.65f, shelfYs[0] + 0.15f, 0.05f);
-                main.Box(bc, new Vector3(0.5f, 0.25f, 0.4f));
+                var tray = interiorCenter + new Vector3(-0.65f + i * 0.65f, shelfYs[0] + 0.15f, 0.05f);
+                main.Box(tray, new Vector3(0.5f, 0.25f, 0.4f));
                 for (int j = 0; j < 5; j++)
                 {
-                    var pos = bc + new Vector3(Rand(-0.18f, 0.18f), 0.15f, Rand(-0.12f, 0.12f));
+                    var pos = tray + new Vector3(Rand(-0.18f, 0.18f), 0.15f, Rand(-0.12f, 0.12f));
                     // The middle tray (i 1) holds larger cloth balls and no leaves.
                     B(i == 1 ? p.Cloth : p.Turnip).Sphere(pos, i == 1 ? 0.09f : 0.065f, 5, 8);
                     if (i != 1)
@@ -215,23 +215,23 @@ namespace Villagers.Visuals
 
             // Two barrels at the left of the cabinet (a plain cylinder when the barrel prefab is
             // missing).
-            foreach (var sack in new[] { origin + new Vector3(-1.45f, 0f, -0.1f), origin + new Vector3(-1.4f, 0f, Depth) })
+            foreach (var barrelSpot in new[] { origin + new Vector3(-1.45f, 0f, -0.1f), origin + new Vector3(-1.4f, 0f, 0.6f) })
             {
                 var barrel = ModelKit.CopyVisual(scene, "piece_chest_barrel", parent.transform, false);
                 if (barrel != null)
                 {
-                    var sb = ModelKit.FitHeight(barrel, parent.transform, 0.95f, 0.7f);
+                    var barrelBounds = ModelKit.FitHeight(barrel, parent.transform, 0.95f, 0.7f);
                     // After fitting, the copy is shifted so its bottom rests at y 0 and its centre
                     // sits on the spot's x and z.
-                    barrel.transform.localPosition += new Vector3(sack.x - sb.center.x, -sb.min.y, sack.z - sb.center.z);
+                    barrel.transform.localPosition += new Vector3(barrelSpot.x - barrelBounds.center.x, -barrelBounds.min.y, barrelSpot.z - barrelBounds.center.z);
                 }
                 else
                 {
-                    main.Frustum(sack, 0.3f, 0.3f, 0f, 0.95f, 12);
+                    main.Frustum(barrelSpot, 0.3f, 0.3f, 0f, 0.95f, 12);
                 }
                 // The collider is added in both branches, so it does not depend on the barrel
                 // prefab being found.
-                colliders.Add((sack + Vector3.up * 0.47f, new Vector3(0.65f, 0.95f, 0.65f)));
+                colliders.Add((barrelSpot + Vector3.up * 0.47f, new Vector3(0.65f, 0.95f, 0.65f)));
             }
 
             // Burlap sacks (squashed ball, tied mouth) at the right of the cabinet.
@@ -250,15 +250,15 @@ namespace Villagers.Visuals
             colliders.Add((origin + new Vector3(1.45f, 0.3f, 0.2f), new Vector3(0.7f, 0.6f, 1.1f)));
 
             // A low box of turnips in front of the cabinet's right half.
-            var shelfRear = origin + new Vector3(Depth, 0f, 0.95f);
-            main.Box(shelfRear + Vector3.up * 0.17f, new Vector3(Depth, 0.34f, 0.42f));
+            var turnipBox = origin + new Vector3(0.6f, 0f, 0.95f);
+            main.Box(turnipBox + Vector3.up * 0.17f, new Vector3(0.6f, 0.34f, 0.42f));
             for (int j = 0; j < 6; j++)
             {
-                var pos = shelfRear + new Vector3(Rand(-0.22f, 0.22f), 0.37f, Rand(-0.15f, 0.15f));
+                var pos = turnipBox + new Vector3(Rand(-0.22f, 0.22f), 0.37f, Rand(-0.15f, 0.15f));
                 B(p.Turnip).Sphere(pos, 0.07f, 5, 8);
                 B(p.Leaf).Frustum(pos + Vector3.up * 0.05f, 0.02f, 0.04f, 0f, 0.1f, 5);
             }
-            colliders.Add((shelfRear + Vector3.up * 0.2f, new Vector3(Depth, 0.4f, 0.42f)));
+            colliders.Add((turnipBox + Vector3.up * 0.2f, new Vector3(0.6f, 0.4f, 0.42f)));
 
             int index = 0;
             // Emit returns null for empty builders, so a material with no geometry creates no

@@ -28,7 +28,7 @@ namespace Villagers.Visuals
             }
             var metal = ModelKit.Metal(wood, "villagers_quarry_metal");
             var stoneMat = ToolShapes.Stone(scene, wood);
-            var rope = ModelKit.Painted(wood, "villagers_quarry_rope", new Color(BlockSize, 0.36f, 0.24f));
+            var rope = ModelKit.Painted(wood, "villagers_quarry_rope", new Color(0.45f, 0.36f, 0.24f));
 
             // The yard stands at ground level under the centre of the workshop's bounds.
             var bounds = ModelKit.LocalBounds(quarry.transform, quarry.transform);
@@ -111,9 +111,9 @@ namespace Villagers.Visuals
             var hammer = at + new Vector3(0.25f, BenchHeight + 0.02f, -0.28f);
             steel.Beam(hammer, hammer + new Vector3(0.24f, 0f, 0.04f), 0.025f, 0.025f, Vector3.up);
             // A mallet: handle and head.
-            var chisel = at + new Vector3(0.20f, BenchHeight + 0.06f, 0.30f);
-            wood.Beam(chisel, chisel + new Vector3(0.32f, 0f, -0.06f), 0.035f, 0.035f, Vector3.up);
-            wood.Box(chisel + new Vector3(-0.04f, 0.02f, 0f), new Vector3(0.12f, 0.12f, 0.20f));
+            var mallet = at + new Vector3(0.20f, BenchHeight + 0.06f, 0.30f);
+            wood.Beam(mallet, mallet + new Vector3(0.32f, 0f, -0.06f), 0.035f, 0.035f, Vector3.up);
+            wood.Box(mallet + new Vector3(-0.04f, 0.02f, 0f), new Vector3(0.12f, 0.12f, 0.20f));
 
             // One box covers the bench from the ground to 0.2 above the top, so the blocks lying
             // on it fall inside the collider too.
@@ -169,7 +169,7 @@ namespace Villagers.Visuals
             // The squared block in the sling.
             stone.Box(sling, new Vector3(BlockSize, BlockSize, BlockSize));
             // A coil of spare rope on the ground.
-            rope.Annulus(at + new Vector3(BlockSize, 0f, -0.35f), 0.12f, 0.2f, 0f, 0.07f, 10);
+            rope.Annulus(at + new Vector3(0.45f, 0f, -0.35f), 0.12f, 0.2f, 0f, 0.07f, 10);
         }
 
         /// <summary>
@@ -214,7 +214,7 @@ namespace Villagers.Visuals
             float top = 0f;
             foreach (var (center, size) in new[]
             {
-                (new Vector3(0f, BlockSize, 0f), new Vector3(1.2f, 0.9f, 1.0f)),
+                (new Vector3(0f, 0.45f, 0f), new Vector3(1.2f, 0.9f, 1.0f)),
                 (new Vector3(0.25f, 0.95f, -0.1f), new Vector3(0.8f, 0.6f, 0.75f)),
                 (new Vector3(-0.35f, 0.3f, 0.3f), new Vector3(0.7f, 0.6f, 0.6f)),
                 (new Vector3(0.1f, 1.3f, 0.05f), new Vector3(0.5f, 0.35f, 0.5f)),
@@ -271,7 +271,7 @@ namespace Villagers.Visuals
     }
 
     /// <summary>
-    /// Visual for the stonecutter's dig zone (StonecutterQuarryZone, the FlagArea disc): a small
+    /// Visual for the stonecutter's dig zone (QuarryZone_Velsavik, the CircleProjector disc): a small
     /// cairn of dry-stacked stones with a marker pole in its crown flying a pennant, and a leaning
     /// pole with an iron crossbar beside it. The disc's own outline is unchanged; this only dresses
     /// the spot.
@@ -296,7 +296,7 @@ namespace Villagers.Visuals
 
             var cairn = new GameObject("QuarryCairn") { layer = prefab.layer };
             cairn.transform.SetParent(prefab.transform, false);
-            var wood_ = new MeshBuilder();
+            var woodB = new MeshBuilder();
             var metalB = new MeshBuilder();
             var stones = new MeshBuilder();
             var cloth = new MeshBuilder();
@@ -332,45 +332,45 @@ namespace Villagers.Visuals
             // The marker: a pole with a pointed tip and a tapering, gently waving pennant off its top.
             var topOfCairn = topY + 0.2f;
             // The pole starts inside the cairn at 0.2, so its foot stays hidden in the stones.
-            wood_.Beam(Vector3.up * 0.2f, Vector3.up * PoleTop, 0.07f, 0.07f, Vector3.forward);
-            wood_.Frustum(Vector3.up * PoleTop, 0.05f, 0.01f, 0f, 0.12f, 4);
-            const float forkY = PoleTop - 0.08f;
-            const float forkReach = 0.42f;
-            const int forkSegments = 6;
-            const float forkHeight = 0.75f;
-            const float forkSag = 0.04f;
-            const float forkRadius = 0.015f;
-            for (int i = 0; i < forkSegments; i++)
+            woodB.Beam(Vector3.up * 0.2f, Vector3.up * PoleTop, 0.07f, 0.07f, Vector3.forward);
+            woodB.Frustum(Vector3.up * PoleTop, 0.05f, 0.01f, 0f, 0.12f, 4);
+            const float pennantY = PoleTop - 0.08f;
+            const float pennantDepth = 0.42f;
+            const int pennantSegments = 6;
+            const float pennantLength = 0.75f;
+            const float pennantSag = 0.04f;
+            const float pennantThickness = 0.015f;
+            for (int i = 0; i < pennantSegments; i++)
             {
-                var t1 = (float)i / forkSegments;
-                var t2 = (float)(i + 1) / forkSegments;
+                var t1 = (float)i / pennantSegments;
+                var t2 = (float)(i + 1) / pennantSegments;
                 // The pennant narrows to nothing at its tip. Its depth falls linearly from 0.42 at
                 // the pole.
-                var r1 = forkReach * (1f - t1);
-                var r2 = forkReach * (1f - t2);
-                var x1 = 0.04f + forkHeight * t1;
-                var x2 = 0.04f + forkHeight * t2;
+                var r1 = pennantDepth * (1f - t1);
+                var r2 = pennantDepth * (1f - t2);
+                var x1 = 0.04f + pennantLength * t1;
+                var x2 = 0.04f + pennantLength * t2;
                 // The sideways sag runs through three quarters of a sine wave along the length,
                 // which gives the cloth a gentle wave.
-                var z1 = forkSag * Mathf.Sin(t1 * Mathf.PI * 1.5f);
-                var z2 = forkSag * Mathf.Sin(t2 * Mathf.PI * 1.5f);
-                var a = new Vector3(x1, forkY - r1 * 0.5f, z1);
-                var b = new Vector3(x2, forkY - r2 * 0.5f, z2);
+                var z1 = pennantSag * Mathf.Sin(t1 * Mathf.PI * 1.5f);
+                var z2 = pennantSag * Mathf.Sin(t2 * Mathf.PI * 1.5f);
+                var a = new Vector3(x1, pennantY - r1 * 0.5f, z1);
+                var b = new Vector3(x2, pennantY - r2 * 0.5f, z2);
                 // Each segment is at least 0.03 deep, so the last ones near the tip do not vanish.
-                cloth.Beam(a, b, Mathf.Max(0.03f, (r1 + r2) * 0.5f), forkRadius, Vector3.forward);
+                cloth.Beam(a, b, Mathf.Max(0.03f, (r1 + r2) * 0.5f), pennantThickness, Vector3.forward);
             }
             // A pole leaning beside the cairn with an iron crossbar at its upper end.
-            var pennantBase = new Vector3(0.75f, 0.02f, 0.25f);
-            var pennantFly = new Vector3(0.35f, 0.75f, 0.12f);
-            wood_.Beam(pennantBase, pennantFly, 0.045f, 0.04f, Vector3.forward);
+            var poleFoot = new Vector3(0.75f, 0.02f, 0.25f);
+            var poleHead = new Vector3(0.35f, 0.75f, 0.12f);
+            woodB.Beam(poleFoot, poleHead, 0.045f, 0.04f, Vector3.forward);
             // The crossbar runs across the leaning pole, perpendicular to both the pole and the z
             // axis, so it stays square to the pole whatever its lean.
-            var pennantStrut = Vector3.Cross(pennantFly - pennantBase, Vector3.forward).normalized;
-            metalB.Beam(pennantFly - pennantStrut * (0.25f - 0.01f) + Vector3.up * 0.02f,
-                pennantFly + pennantStrut * (0.25f - 0.01f) - Vector3.up * 0.04f,
+            var crossbar = Vector3.Cross(poleHead - poleFoot, Vector3.forward).normalized;
+            metalB.Beam(poleHead - crossbar * (0.25f - 0.01f) + Vector3.up * 0.02f,
+                poleHead + crossbar * (0.25f - 0.01f) - Vector3.up * 0.04f,
                 0.045f, 0.04f, Vector3.forward);
             ModelKit.Emit(cairn.transform, "cairn_stone", stones, stoneMat);
-            ModelKit.Emit(cairn.transform, "cairn_wood", wood_, wood);
+            ModelKit.Emit(cairn.transform, "cairn_wood", woodB, wood);
             ModelKit.Emit(cairn.transform, "cairn_metal", metalB, metal);
             ModelKit.Emit(cairn.transform, "cairn_pennant", cloth, clothMat);
 

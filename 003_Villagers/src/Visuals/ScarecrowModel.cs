@@ -73,7 +73,7 @@ namespace Villagers.Visuals
 
       var postMesh = new MeshBuilder();
       var strawMesh = new MeshBuilder();
-      var shawlMesh = new MeshBuilder();
+      var tunicMesh = new MeshBuilder();
       var headMesh = new MeshBuilder();
       var scarfMesh = new MeshBuilder();
       var stitchMesh = new MeshBuilder();
@@ -113,7 +113,7 @@ namespace Villagers.Visuals
                            Vector3.up * 1.60f, Vector3.up * NeckY };
       // There are eight radii for the eight rings in tiedAt. The last ring narrows to 0.07 at
       // NeckY so the tunic closes under the head.
-      shawlMesh.Tube(tiedAt, new[] { 0.31f, 0.28f, 0.22f, 0.21f, 0.24f, 0.22f, 0.15f, 0.07f }, 16);
+      tunicMesh.Tube(tiedAt, new[] { 0.31f, 0.28f, 0.22f, 0.21f, 0.24f, 0.22f, 0.15f, 0.07f }, 16);
       // A rope belt at the waist.
       cordMesh.Tube(new[] { Vector3.up * 1.12f, Vector3.up * 1.16f }, new[] { 0.225f, 0.218f }, 16);
       // The loose ends of the belt's knot.
@@ -130,7 +130,7 @@ namespace Villagers.Visuals
         Vector3 outward = Quaternion.Euler(0f, bearing, 0f) * Vector3.forward;
         Vector3 from = Vector3.up * 0.84f + outward * 0.3f;
         float sag = Rand(0.08f, 0.24f);
-        shawlMesh.Beam(from, from + outward * Rand(0.01f, 0.05f) - Vector3.up * sag,
+        tunicMesh.Beam(from, from + outward * Rand(0.01f, 0.05f) - Vector3.up * sag,
                        Rand(0.07f, 0.12f), 0.012f, outward);
       }
       for (int i = 0; i < 26; i++)             // loose straw poking out below the hem
@@ -165,7 +165,7 @@ namespace Villagers.Visuals
         var elbow = new Vector3(side * 0.42f, 1.49f, 0f);
         var wrist = new Vector3(side * 0.62f, 1.48f, 0f);
         // The fourth point flares the sleeve back out past the wrist to form the cuff.
-        shawlMesh.Tube(new[] { shoulder, elbow, wrist, wrist + new Vector3(side * 0.04f, -0.005f, 0f) },
+        tunicMesh.Tube(new[] { shoulder, elbow, wrist, wrist + new Vector3(side * 0.04f, -0.005f, 0f) },
                        new[] { 0.13f, 0.11f, 0.095f, 0.11f }, 12);
         // The band is 0.03 wide, centred on the wrist, in the direction of this side.
         cordMesh.Tube(new[] { wrist - new Vector3(side * 0.015f, 0f, 0f), wrist + new Vector3(side * 0.015f, 0f, 0f) },
@@ -174,7 +174,7 @@ namespace Villagers.Visuals
         {
           // The sagging cloth hangs at 30%, 55% and 80% of the way from shoulder to wrist.
           Vector3 top = Vector3.Lerp(shoulder, wrist, 0.3f + j * 0.25f) - Vector3.up * 0.1f;
-          shawlMesh.Beam(top, top - Vector3.up * Rand(0.07f, 0.14f) + Vector3.right * side * 0.02f,
+          tunicMesh.Beam(top, top - Vector3.up * Rand(0.07f, 0.14f) + Vector3.right * side * 0.02f,
                          0.06f, 0.01f, Vector3.forward);
         }
         for (int j = 0; j < 12; j++)
@@ -262,29 +262,29 @@ namespace Villagers.Visuals
       }
 
       // A crow perched on the left arm: body, head, tail, two legs and a beak.
-      var beard = new Vector3(-0.5f, 1.60f, 0.02f);
-      // beard is the centre of the crow's body. At x = -0.5 it sits over the left sleeve, between
+      var crowBody = new Vector3(-0.5f, 1.60f, 0.02f);
+      // crowBody is the centre of the crow's body. At x = -0.5 it sits over the left sleeve, between
       // the elbow at -0.42 and the wrist at -0.62.
-      crowMesh.Tube(new[] { beard + new Vector3(0.1f, -0.03f, 0f), beard,
-                            beard + new Vector3(-0.08f, 0.04f, 0f) },
+      crowMesh.Tube(new[] { crowBody + new Vector3(0.1f, -0.03f, 0f), crowBody,
+                            crowBody + new Vector3(-0.08f, 0.04f, 0f) },
                     new[] { 0.02f, 0.06f, 0.05f }, 10);
-      crowMesh.Sphere(beard + new Vector3(-0.1f, 0.08f, 0f), 0.045f, 6, 10);
-      crowMesh.Beam(beard + new Vector3(0.06f, -0.01f, 0f), beard + new Vector3(0.2f, -0.06f, 0f),
+      crowMesh.Sphere(crowBody + new Vector3(-0.1f, 0.08f, 0f), 0.045f, 6, 10);
+      crowMesh.Beam(crowBody + new Vector3(0.06f, -0.01f, 0f), crowBody + new Vector3(0.2f, -0.06f, 0f),
                     0.07f, 0.012f, Vector3.up);
-      foreach (float from in new[] { -0.03f, 0.03f })             // the legs, down to the sleeve
+      foreach (float legZ in new[] { -0.03f, 0.03f })             // the legs, down to the sleeve
       {
         // Both legs end at y 1.54, on either side of the body's centre line.
-        crowMesh.Beam(beard + new Vector3(0f, -0.04f, from), new Vector3(beard.x, 1.54f, beard.z + from),
+        crowMesh.Beam(crowBody + new Vector3(0f, -0.04f, legZ), new Vector3(crowBody.x, 1.54f, crowBody.z + legZ),
                       0.01f, 0.01f, Vector3.forward);
       }
-      beakMesh.Tube(new[] { beard + new Vector3(-0.14f, 0.08f, 0f), beard + new Vector3(-0.2f, 0.07f, 0f) },
+      beakMesh.Tube(new[] { crowBody + new Vector3(-0.14f, 0.08f, 0f), crowBody + new Vector3(-0.2f, 0.07f, 0f) },
                     new[] { 0.015f, 0.002f }, 6);
 
       // Each part is emitted as one child mesh with a single material, so all the pieces sharing a
       // material are drawn together.
       ModelKit.Emit(root.transform, "scarecrow_post", postMesh, post);
       ModelKit.Emit(root.transform, "scarecrow_straw", strawMesh, straw);
-      ModelKit.Emit(root.transform, "scarecrow_tunic", shawlMesh, tunic);
+      ModelKit.Emit(root.transform, "scarecrow_tunic", tunicMesh, tunic);
       ModelKit.Emit(root.transform, "scarecrow_head", headMesh, sack);
       ModelKit.Emit(root.transform, "scarecrow_scarf", scarfMesh, scarf);
       ModelKit.Emit(root.transform, "scarecrow_stitches", stitchMesh, stitches);

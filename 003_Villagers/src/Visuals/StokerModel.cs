@@ -81,7 +81,7 @@ namespace Villagers.Visuals
 
             // A back post, a front post and a rafter on each side, then the
             // front board and the ridge beam.
-            foreach (float side in new[] { -1.4f, HalfWidth })
+            foreach (float side in new[] { -HalfWidth, HalfWidth })
             {
                 frame.Beam(P(side, 0f, -0.65f), P(side, BackHeight, -0.65f), 0.15f, 0.15f, Vector3.forward);
                 frame.Beam(P(side, 0f, FrontZ), P(side, FrontHeight, FrontZ), 0.15f, 0.15f, Vector3.forward);
@@ -95,10 +95,10 @@ namespace Villagers.Visuals
 
             // The slope from above the back edge (z -0.95, y 2.3) to beyond the front (z 1.05, y
             // 1.95): 0.35 m down over 2 m forward.
-            Vector3 inner = P(0f, FrontHeight, FrontZ + 0.35f) - P(0f, BackHeight, BackZ - 0.25f);
+            Vector3 roofSlope = P(0f, FrontHeight, FrontZ + 0.35f) - P(0f, BackHeight, BackZ - 0.25f);
             // Straw on the roof: strips laid from the back down to the eave,
             // their ends jittered a little in height.
-            Vector3 slopeUp = Vector3.Cross(inner.normalized, Vector3.right).normalized;
+            Vector3 slopeUp = Vector3.Cross(roofSlope.normalized, Vector3.right).normalized;
             // Which way the cross product points depends on the operand order; flipping it keeps
             // the strips' up vector pointing skyward whatever the sign.
             if (slopeUp.y < 0f) slopeUp = -slopeUp;
@@ -156,33 +156,33 @@ namespace Villagers.Visuals
             boxes.Add((P(-0.3f, 0.3f, 1.35f), new Vector3(0.6f, 0.6f, 1.3f)));
             {
                 // A stump with copper and bronze bars stacked on it.
-                Vector3 bars = P(0.75f, 0f, 1.25f);
-                frame.Tube(new[] { bars, bars + Vector3.up * 0.45f }, new[] { 0.24f, 0.22f }, 12);
-                frame.Frustum(bars + Vector3.up * 0.45f, 0.22f, 0.22f, 0f, 0.005f, 12);
+                Vector3 stump = P(0.75f, 0f, 1.25f);
+                frame.Tube(new[] { stump, stump + Vector3.up * 0.45f }, new[] { 0.24f, 0.22f }, 12);
+                frame.Frustum(stump + Vector3.up * 0.45f, 0.22f, 0.22f, 0f, 0.005f, 12);
                 for (int bar = 0; bar < 4; bar++)
                 {
                     // Bars 0 and 1 lie side by side on the bottom layer and 2 and 3 above them,
                     // turned 90 degrees as a crossed stack.
-                    var offset = bars + new Vector3(-0.08f + bar % 2 * 0.12f, 0.49f + bar / 2 * 0.05f, -0.06f + bar / 2 * 0.06f);
+                    var offset = stump + new Vector3(-0.08f + bar % 2 * 0.12f, 0.49f + bar / 2 * 0.05f, -0.06f + bar / 2 * 0.06f);
                     var rotation = Quaternion.Euler(0f, 90f * (bar / 2) + Rand(-8f, 8f), 0f);
                     // Only bars 0 and 3 use the copper material; 1 and 2 are bronze.
                     B(bar % 3 == 0 ? coppered : bronze).Box(offset, rotation * Vector3.right, Vector3.up, rotation * Vector3.forward,
                         new Vector3(0.05f, 0.022f, 0.13f));
                 }
-                boxes.Add((bars + Vector3.up * 0.25f, new Vector3(0.5f, 0.5f, 0.5f)));
+                boxes.Add((stump + Vector3.up * 0.25f, new Vector3(0.5f, 0.5f, 0.5f)));
 
                 // Tools leaning nearby: a shovel, tongs and a poker.
-                float cornerX = -0.48f;
-                Vector3 hearth = P(1.05f, 0.02f, cornerX + 0.35f);
-                Vector3 chimney = P(1.1f, 1.35f, cornerX + 0.03f);
-                frame.Beam(hearth + Vector3.up * 0.25f, chimney, 0.04f, 0.04f, Vector3.forward);
-                B(iron).Beam(hearth, hearth + Vector3.up * 0.28f + Vector3.back * 0.06f, 0.2f, 0.02f, Vector3.forward);
+                float cornerZ = -0.48f;
+                Vector3 shovelFoot = P(1.05f, 0.02f, cornerZ + 0.35f);
+                Vector3 shovelTop = P(1.1f, 1.35f, cornerZ + 0.03f);
+                frame.Beam(shovelFoot + Vector3.up * 0.25f, shovelTop, 0.04f, 0.04f, Vector3.forward);
+                B(iron).Beam(shovelFoot, shovelFoot + Vector3.up * 0.28f + Vector3.back * 0.06f, 0.2f, 0.02f, Vector3.forward);
                 foreach (float side in new[] { -0.02f, 0.02f })
                 {
-                    Vector3 foot = P(0.75f + side, 0.02f, cornerX + 0.3f);
-                    B(iron).Beam(foot, P(0.78f + side * 2f, 1.05f, cornerX + 0.03f), 0.022f, 0.022f, Vector3.forward);
+                    Vector3 foot = P(0.75f + side, 0.02f, cornerZ + 0.3f);
+                    B(iron).Beam(foot, P(0.78f + side * 2f, 1.05f, cornerZ + 0.03f), 0.022f, 0.022f, Vector3.forward);
                 }
-                B(iron).Beam(P(0.5f, 0.02f, cornerX + 0.28f), P(0.52f, 1.15f, cornerX + 0.03f), 0.025f, 0.025f, Vector3.forward);
+                B(iron).Beam(P(0.5f, 0.02f, cornerZ + 0.28f), P(0.52f, 1.15f, cornerZ + 0.03f), 0.025f, 0.025f, Vector3.forward);
             }
 
             int number = 0;
@@ -253,8 +253,8 @@ namespace Villagers.Visuals
             {
                 // Four spokes at 45 degree steps each cross the hub, giving eight arms; 0.19 stops
                 // them just inside the 0.2 rim.
-                Vector3 out_ = Quaternion.AngleAxis(spoke * 45f, Vector3.right) * Vector3.up * 0.19f;
-                wood.Beam(wheel - out_, wheel + out_, 0.03f, 0.03f, Vector3.right);
+                Vector3 arm = Quaternion.AngleAxis(spoke * 45f, Vector3.right) * Vector3.up * 0.19f;
+                wood.Beam(wheel - arm, wheel + arm, 0.03f, 0.03f, Vector3.right);
             }
             wood.Tube(new[] { wheel - Vector3.right * 0.06f, wheel + Vector3.right * 0.06f }, new[] { 0.04f, 0.04f }, 8);
             wood.Beam(wheel - Vector3.right * 0.1f, wheel + Vector3.right * 0.1f, 0.03f, 0.03f, Vector3.up);   // axle

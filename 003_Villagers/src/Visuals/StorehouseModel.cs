@@ -35,16 +35,16 @@ internal static class StorehouseModel
 
         // The existing children are lifted onto the floor, then the hall is laid out in the
         // storehouse's local space around their bounds.
-        foreach (Transform pillar in storehouse.transform)
+        foreach (Transform child in storehouse.transform)
         {
-            pillar.localPosition += Vector3.up * FloorHeight;
+            child.localPosition += Vector3.up * FloorHeight;
         }
         Bounds chest = ModelKit.LocalBounds(storehouse.transform, storehouse.transform); // the chest's bounds (incl. the floor lift)
         // Built on the storehouse's own layer, so its colliders and meshes act like the rest of
         // the piece.
         var root = new GameObject(RootName) { layer = storehouse.layer };
         root.transform.SetParent(storehouse.transform, false);   // inherit the storehouse's yaw
-        var wood1 = new MeshBuilder();
+        var woodMesh = new MeshBuilder();
         var colliders = new List<(Vector3 center, Vector3 size, Quaternion rot)>();
         var random = new System.Random(911);
 
@@ -56,8 +56,8 @@ internal static class StorehouseModel
 
         // Floor: sleepers along the long axis, planking across them with slightly ragged ends,
         // and one flat collider for the whole floor.
-        for (float z = xMin + 0.2f; z < xMax; z += (xMax - xMin - 0.4f) / 4f)
-            wood1.Beam(new Vector3(z, 0.04f, zNorth), new Vector3(z, 0.04f, zSouth), FloorHeight, 0.08f, Vector3.up);
+        for (float x = xMin + 0.2f; x < xMax; x += (xMax - xMin - 0.4f) / 4f)
+            woodMesh.Beam(new Vector3(x, 0.04f, zNorth), new Vector3(x, 0.04f, zSouth), FloorHeight, 0.08f, Vector3.up);
         // Planks are 0.24 m wide on a 0.26 m pitch, leaving a 0.02 m gap; the 0.01 tolerance keeps
         // float drift from adding a plank past the east end.
         for (float x = xMin; x < xMax - 0.01f; x += 0.26f)
@@ -65,7 +65,7 @@ internal static class StorehouseModel
             // The jitter draws from the seeded generator, so every build gives the same ragged
             // ends as long as the draw order stays the same.
             float jitter = (float)random.NextDouble() * 0.06f;
-            wood1.Beam(new Vector3(x + 0.12f, 0.115f, zNorth - jitter), new Vector3(x + 0.12f, 0.115f, zSouth + jitter), 0.24f, 0.05f, Vector3.up);
+            woodMesh.Beam(new Vector3(x + 0.12f, 0.115f, zNorth - jitter), new Vector3(x + 0.12f, 0.115f, zSouth + jitter), 0.24f, 0.05f, Vector3.up);
         }
         // The floor collider is centred at half the floor height and spans the full hall, so the
         // lifted children stand on its top face at FloorHeight.
@@ -81,24 +81,24 @@ internal static class StorehouseModel
             {
                 // Posts rise 0.05 m past the eave so they run into the plates and tie beams
                 // without a gap.
-                wood1.Beam(new Vector3(x, 0f, z), new Vector3(x, EaveHeight + 0.05f, z), PostSize, PostSize, Vector3.forward);
+                woodMesh.Beam(new Vector3(x, 0f, z), new Vector3(x, EaveHeight + 0.05f, z), PostSize, PostSize, Vector3.forward);
                 colliders.Add((new Vector3(x, EaveHeight * 0.5f, z),
                     new Vector3(PostSize, EaveHeight, PostSize), Quaternion.identity));
             }
-            wood1.Beam(new Vector3(x, EaveHeight, zNorth - 0.1f), new Vector3(x, EaveHeight, zSouth + 0.1f), 0.12f, 0.14f, Vector3.up);
-            wood1.Beam(new Vector3(x, EaveHeight, zRidge), new Vector3(x, RidgeHeight, zRidge), 0.12f, 0.12f, Vector3.forward);
+            woodMesh.Beam(new Vector3(x, EaveHeight, zNorth - 0.1f), new Vector3(x, EaveHeight, zSouth + 0.1f), 0.12f, 0.14f, Vector3.up);
+            woodMesh.Beam(new Vector3(x, EaveHeight, zRidge), new Vector3(x, RidgeHeight, zRidge), 0.12f, 0.12f, Vector3.forward);
         }
         // The plates overhang the end posts by 0.3 m and the ridge beam by 0.4 m, and the shingles
         // then reach 0.45 m past each end.
-        wood1.Beam(new Vector3(xMin - 0.3f, EaveHeight, zNorth), new Vector3(xMax + 0.3f, EaveHeight, zNorth), 0.17f, 0.15f, Vector3.up);
-        wood1.Beam(new Vector3(xMin - 0.3f, EaveHeight, zSouth), new Vector3(xMax + 0.3f, EaveHeight, zSouth), 0.17f, 0.15f, Vector3.up);
-        wood1.Beam(new Vector3(xMin - 0.4f, RidgeHeight, zRidge), new Vector3(xMax + 0.4f, RidgeHeight, zRidge), PostSize, PostSize, Vector3.up);
+        woodMesh.Beam(new Vector3(xMin - 0.3f, EaveHeight, zNorth), new Vector3(xMax + 0.3f, EaveHeight, zNorth), 0.17f, 0.15f, Vector3.up);
+        woodMesh.Beam(new Vector3(xMin - 0.3f, EaveHeight, zSouth), new Vector3(xMax + 0.3f, EaveHeight, zSouth), 0.17f, 0.15f, Vector3.up);
+        woodMesh.Beam(new Vector3(xMin - 0.4f, RidgeHeight, zRidge), new Vector3(xMax + 0.4f, RidgeHeight, zRidge), PostSize, PostSize, Vector3.up);
         // Each slope ends 0.45 m past its long wall, which gives the eave overhang.
-        AddRoofSlope(wood1, colliders, random, xMin, xMax, zRidge, zSouth, zSouth + 0.45f);  // south slope
-        AddRoofSlope(wood1, colliders, random, xMin, xMax, zRidge, zNorth, zNorth - 0.45f);  // north slope
+        AddRoofSlope(woodMesh, colliders, random, xMin, xMax, zRidge, zSouth, zSouth + 0.45f);  // south slope
+        AddRoofSlope(woodMesh, colliders, random, xMin, xMax, zRidge, zNorth, zNorth - 0.45f);  // north slope
         // All beams and boards are put into one mesh with one material, so every part must be
         // added before this Emit.
-        ModelKit.Emit(root.transform, "storehouse_wood", wood1, wood);
+        ModelKit.Emit(root.transform, "storehouse_wood", woodMesh, wood);
         foreach (var (center, size, rot) in colliders)
         {
             ModelKit.AddBoxCollider(root.transform, center, size, rot);

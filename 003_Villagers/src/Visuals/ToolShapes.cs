@@ -19,8 +19,8 @@ internal static class ToolShapes
     {
         // The 0.5 m height here must match BlockHeight, since callers use the returned value to
         // stack on top of the block.
-        stone.Frustum(foot, 0.42f, 0.33f, 0f, 0.5f, 7);
-        stone.Disc(foot + Vector3.up * 0.5f, 0.33f, 7, 1f);
+        stone.Frustum(foot, 0.42f, 0.33f, 0f, BlockHeight, 7);
+        stone.Disc(foot + Vector3.up * BlockHeight, 0.33f, 7, 1f);
         return BlockHeight;
     }
 
@@ -40,12 +40,11 @@ internal static class ToolShapes
         steel.Beam(butt, neck, 0.045f, 0.04f, Vector3.forward);       // the head's first half
         steel.Beam(neck, tip, 0.045f, 0.04f, Vector3.forward);        // the second half, bending up
         // The haft at right angles to the head, pointing upward.
-        var cross = Vector3.Cross(Vector3.forward, axis);
-        var cross1 = cross.normalized;
+        var haft = Vector3.Cross(Vector3.forward, axis).normalized;
         // Between the two perpendicular choices, this keeps the one that points up, so the haft
         // rises away from the block.
-        if (cross1.y < 0f) cross1 = -cross1;
-        wood.Beam(neck - cross1 * 0.06f, neck + cross1 * 0.85f, 0.045f, 0.04f, Vector3.forward);
+        if (haft.y < 0f) haft = -haft;
+        wood.Beam(neck - haft * 0.06f, neck + haft * 0.85f, 0.045f, 0.04f, Vector3.forward);
     }
 
     /// <summary>Small loose stones around <paramref name="center"/>: tilted boxes sunk into the floor,

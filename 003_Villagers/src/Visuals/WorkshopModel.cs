@@ -121,15 +121,15 @@ internal static class WorkshopModel
             // the slope's sign, so the plank faces point to the sky.
             Vector3 normal = Vector3.Cross(slope.normalized, Vector3.right).normalized; // out of the slope.
             if (normal.y < 0f) normal = -normal;
-            // Planks step across x, despite the bz name, from -1.8 to 1.8: 15 planks of 0.23 m on
+            // Planks step across x from -1.8 to 1.8: 15 planks of 0.23 m on
             // a 0.24 m pitch. This is wider than the 3 m walls, giving side eaves.
-            for (float bz = -1.8f; bz < 1.8f; bz += 0.24f)
+            for (float plankX = -1.8f; plankX < 1.8f; plankX += 0.24f)
             {
                 // Ends are lifted 10 cm to rest on the beams. Jitter nudges the upper end up and
                 // the lower end down by a few centimetres, so the planks don't lie perfectly
                 // flush.
-                Vector3 upper = P(bz + 0.12f, BackHeight + 0.1f, BackZ - 0.25f) + Vector3.up * Rand(0f, 0.02f);
-                Vector3 lower = P(bz + 0.12f, FrontHeight + 0.1f, FrontZ + 0.35f) - Vector3.up * Rand(0f, 0.03f);
+                Vector3 upper = P(plankX + 0.12f, BackHeight + 0.1f, BackZ - 0.25f) + Vector3.up * Rand(0f, 0.02f);
+                Vector3 lower = P(plankX + 0.12f, FrontHeight + 0.1f, FrontZ + 0.35f) - Vector3.up * Rand(0f, 0.03f);
                 Mesh(plankMat).Beam(upper, lower, 0.23f, 0.045f, normal);
             }
         }
@@ -188,7 +188,7 @@ internal static class WorkshopModel
         AddSaw(struc, Mesh(metalMat), rack + new Vector3(0.45f, 0.05f, 0.08f));
 
         // Anvil on a wooden stump at the bench's right.
-        Vector3 anvilBase = P(FrontZ, 0f, 0.6f);
+        Vector3 anvilBase = P(0.75f, 0f, 0.6f);
         {
             // A round wooden stump under it.
             struc.Tube(new[] { anvilBase, anvilBase + Vector3.up * 0.5f }, new[] { 0.26f, 0.24f }, 12);

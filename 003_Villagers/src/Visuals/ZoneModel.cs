@@ -73,7 +73,7 @@ internal static class ZoneModel
 
         wood.Beam(Vector3.zero, Vector3.up * PostHeight, PostSize, PostSize, Vector3.forward); // the banner post.
         // Four sides make a pyramid-like cap, sitting from the post top upward.
-        wood.Frustum(Vector3.up * PostHeight, PostSize * 0.72f, ClothThickness, 0f, 0.2f, 4); // a four-sided cap on the post's top.
+        wood.Frustum(Vector3.up * PostHeight, PostSize * 0.72f, 0.02f, 0f, 0.2f, 4); // a four-sided cap on the post's top.
         wood.Beam(new Vector3(-0.08f, ArmHeight, 0f), new Vector3(ArmLength, ArmHeight, 0f), 0.1f, 0.1f, Vector3.forward); // the crossbar arm.
         // The brace runs from 0.6 m under the arm, near the post, to just under the arm at 0.55 m
         // out.
@@ -99,23 +99,23 @@ internal static class ZoneModel
         // the emblem on the cloth follows the same choice.
         {
             // In front of the post, on the side away from the banner.
-            Vector3 tree = new(-0.8f, 0f, 0.55f);
+            Vector3 blockFoot = new(-0.8f, 0f, 0.55f);
             float height;
             if (quarry)
             {
                 AddPickaxeEmblem(paint, BarHeight - 0.62f);
-                height = ToolShapes.AddStoneBlock(stone, tree);
-                ToolShapes.AddStuckPickaxe(wood, metal, tree + Vector3.up * height);
+                height = ToolShapes.AddStoneBlock(stone, blockFoot);
+                ToolShapes.AddStuckPickaxe(wood, metal, blockFoot + Vector3.up * height);
                 // 3 stones with seed 911, so the stones lie the same way on every build.
-                ToolShapes.AddLooseStones(stone, tree, 3, 911);
-                colliders.Add((tree + Vector3.up * (height * 0.5f), new Vector3(0.75f, height, 0.75f)));
+                ToolShapes.AddLooseStones(stone, blockFoot, 3, 911);
+                colliders.Add((blockFoot + Vector3.up * (height * 0.5f), new Vector3(0.75f, height, 0.75f)));
             }
             else
             {
                 AddEmblem(paint, BarHeight - 0.62f);
-                height = CampModel.AddChoppingBlock(scene, holder.transform, wood, tree);
-                CampModel.AddStuckAxe(wood, metal, tree + Vector3.up * height);
-                colliders.Add((tree + Vector3.up * (height * 0.5f), new Vector3(0.7f, height, 0.7f)));
+                height = CampModel.AddChoppingBlock(scene, holder.transform, wood, blockFoot);
+                CampModel.AddStuckAxe(wood, metal, blockFoot + Vector3.up * height);
+                colliders.Add((blockFoot + Vector3.up * (height * 0.5f), new Vector3(0.7f, height, 0.7f)));
 
                 // Two felled logs lying around the block.
                 System.Random rng = new(733);
@@ -123,7 +123,7 @@ internal static class ZoneModel
                 {
                     float direction = 110f + i * 95f + (float)rng.NextDouble() * 25f;
                     Vector3 outward = Quaternion.Euler(0f, direction, 0f) * Vector3.forward;
-                    Vector3 middle = tree + outward * (0.62f + (float)rng.NextDouble() * 0.2f) + Vector3.up * 0.07f;
+                    Vector3 middle = blockFoot + outward * (0.62f + (float)rng.NextDouble() * 0.2f) + Vector3.up * 0.07f;
                     // Each log lies 70–110° off its outward direction, roughly across the radius,
                     // and is 0.5 m long.
                     Vector3 run = Quaternion.Euler(0f, direction + 70f + (float)rng.NextDouble() * 40f, 0f) * Vector3.forward * 0.25f;
@@ -190,10 +190,9 @@ internal static class ZoneModel
     /// </summary>
     private static void AddEmblem(MeshBuilder paint, float y)
     {
-        Vector3 apex = new(0.51f, y - 0.24f, 0f);
-        Vector3 bottom = new(0.74f, y + 0.22f, 0f);
-        Vector3 along = bottom - apex;
-        Vector3 forward = along.normalized;
+        Vector3 haftLow = new(0.51f, y - 0.24f, 0f);
+        Vector3 haftHigh = new(0.74f, y + 0.22f, 0f);
+        Vector3 forward = (haftHigh - haftLow).normalized;
         Vector3 width = Vector3.Cross(Vector3.forward, forward).normalized;
         // Flipping width to point -x puts the blade on the left of the haft on both faces.
         if (width.x > 0f) width = -width;
@@ -208,9 +207,9 @@ internal static class ZoneModel
                 return p;
             }
 
-            paint.Beam(OnCloth(apex), OnCloth(bottom), 0.045f, 0.006f, Vector3.forward);
+            paint.Beam(OnCloth(haftLow), OnCloth(haftHigh), 0.045f, 0.006f, Vector3.forward);
             // The blade sits 10 cm down the haft from its upper end.
-            Vector3 backTip = OnCloth(bottom - forward * 0.1f + width * 0.09f);
+            Vector3 backTip = OnCloth(haftHigh - forward * 0.1f + width * 0.09f);
             paint.Box(backTip, width, forward, Vector3.Cross(width, forward), new Vector3(0.09f, 0.075f, 0.003f));
         }
     }
@@ -223,8 +222,7 @@ internal static class ZoneModel
     {
         Vector3 collar = new(0.52f, y - 0.25f, 0f);
         Vector3 joint = new(0.72f, y + 0.18f, 0f);
-        Vector3 along = joint - collar;
-        Vector3 forward = along.normalized;
+        Vector3 forward = (joint - collar).normalized;
         Vector3 width = Vector3.Cross(Vector3.forward, forward).normalized;
         foreach (float side in new[] { 1f, -1f })
         {
