@@ -112,7 +112,7 @@ namespace Villagers
                 // Trophy goes to Monster/Boss (4), Material to Misc (6), and food consumables to
                 // Farming/Food (3); these numbers are indexes into Tabs.
                 var t = k == ItemDrop.ItemData.ItemType.Trophy ? 4
-                    : k == ItemDrop.ItemData.ItemType.Material ? 6
+                    : k == ItemDrop.ItemData.ItemType.Material ? MiscTab
                     : food ? 3
                     : -1;
                 if (t < 0) continue; // armour, weapons, tools: not village-stock targets

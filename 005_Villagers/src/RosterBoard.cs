@@ -136,7 +136,7 @@ public class RosterBoard : MonoBehaviour, Hoverable, Interactable
         int tier = Mathf.Clamp(v.Tier, 1, Recruitment.StoneNames.Length - 1);
         string perk = v.Trait <= 0 ? "None" : (v.TraitName + " (" + PerkInfo(v.Trait) + ")");
         // Only perk 1 changes movement; 1.2 shows as +20%.
-        string moveLine = v.Trait == 1 ? $"+{Pct(1.2f)}%" : "none";
+        string moveLine = v.Trait == 1 ? $"+{Pct(VillagerBrain.SwiftMult)}%" : "none";
         // current state of the taking-a-hit rule
         double weakLeft = z.GetFloat("vv_weak_until", 0f) - (ZNet.instance ? ZNet.instance.GetTimeSeconds() : 0);
         // The remaining time is floored to whole minutes, so the last 59 seconds show as 0m.
@@ -154,12 +154,12 @@ public class RosterBoard : MonoBehaviour, Hoverable, Interactable
 
     private static string PerkInfo(int t) => t switch
     {
-        1 => $"+{Pct(1.2f)}% move speed",
-        2 => $"carry {40} instead of {20}",
-        3 => $"chops {1.5f:0.0#}x faster",
-        4 => $"+{Pct(1.3f)}% max HP",
+        1 => $"+{Pct(VillagerBrain.SwiftMult)}% move speed",
+        2 => $"carry {VillagerBrain.StrongCarry} instead of {VillagerBrain.BaseCarry}",
+        3 => $"chops {VillagerBrain.KeenChop:0.0#}x faster",
+        4 => $"+{Pct(VillagerBrain.StalwartHp)}% max HP",
         5 => VillageStone.BuildingEnabled ? "builder" : "inactive: building off",
-        6 => $"+{Pct(1.5f)}% max HP",
+        6 => $"+{Pct(VillagerBrain.HardyHp)}% max HP",
         _ => "no effect",
     };
 

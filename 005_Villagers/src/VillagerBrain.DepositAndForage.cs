@@ -196,7 +196,7 @@ namespace Villagers {
             var pn = Utils.GetPrefabName(d.gameObject);
             float r2 = StorageBox.PickupRadius * StorageBox.PickupRadius;
             // Boxes with Amount at or above one billion count as full and do not claim the drop.
-            if (StorageBox.All.Any(b => b && b.Prefab == pn && b.Amount < 1000000000
+            if (StorageBox.All.Any(b => b && b.Prefab == pn && b.Amount < StorageBox.MaxAmount
                 && (b.transform.position - d.transform.position).sqrMagnitude <= r2))
                 return false;
         }

@@ -11,7 +11,7 @@ public partial class VillagerBrain : MonoBehaviour, Hoverable
     public Job Job = Job.Idle;
     public string Npc = "Villager";
     public int Tier = 1;
-    public int CarryMax = 20;
+    public int CarryMax = BaseCarry;
     private readonly TimedBan _blacklist = new TimedBan();
     public float WorkMult = 1f;                                // 1 + village work_bonus, set at spawn
     private float _bestD = float.MaxValue;

@@ -15,7 +15,7 @@ namespace Villagers
     public partial class VillagerBrain : MonoBehaviour, Hoverable
     {
         public State St = State.Idle;
-        public int Trait;              // 0 none, 1 swift, 2 strong, 3 keen, 4 stalwart, 5 hardy, 6 clingy
+        public int Trait;              // 0 none, 1 swift, 2 strong, 3 keen, 4 stalwart, 5 master builder, 6 hardy
         private float _noHomeLogT; // throttle for the spot-unhealthy explanation
         public const string HaulKey = "vv_haul";
         public bool Homeless;      // sleeps in the open: evicted, burned or otherwise homeless
@@ -109,7 +109,7 @@ namespace Villagers
             // Trait multipliers apply before the weakness factor, so a weakened stalwart still
             // keeps the 1.3x relative to others.
             if (Trait == 4) hp *= StalwartHp;
-            if (Trait == 6) hp *= 1.5f;
+            if (Trait == 6) hp *= HardyHp;
             if (Weakened) hp *= Death.WeakHealth;       // post death-matter weakness
             Body.SetMaxHealth(hp);
             // Work speed gains 20% per tier above 1, e.g. tier 3 gives 1.4, then scaled down while
