@@ -173,7 +173,7 @@ namespace Villagers
                 if (Permadeath) { Census.Forget(vb.Npc); return; }
                 // Due is an absolute network time; for example RespawnDays 1 with 1800 s days
                 // comes to now + 1800 s.
-                var due = (double)ZNet.instance.GetTimeSeconds() + RespawnDays * DayLen();
+                var due = ZNet.instance.GetTimeSeconds() + RespawnDays * DayLen();
                 var g = Grave.FromZdo(z, due);
                 // The grave is queued at the home stone, or the census keeper's stone.
                 var vs = VillageStone.Home(pos) ?? Census.Keeper();

@@ -58,9 +58,8 @@ public static class Smelting
         bool ready = (oreN > 0 || fuelN > 0) &&
                      (nothingQueued || oreN >= MinBatch || fuelN >= MinBatch) &&
                      (m.m_maxOre == 0 || oreN > 0 || Queued(m) > 0);
-        bool stacked = Stacked(m) > 0;
         // Finished output is a reason to visit even when nothing can be added.
-        if (stacked) return "output waiting";
+        if (Stacked(m) > 0) return "output waiting";
         if (!ready) return null;
         return $"fuel +{fuelN}, ore +{oreN}" + (ore ? " " + ore.name : "");
     }

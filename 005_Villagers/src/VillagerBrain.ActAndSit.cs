@@ -373,7 +373,7 @@ namespace Villagers
                         if (Time.time > _sitUntil || !_seat || (Body && Body.GetHealth() < _sitHp - 0.5f))
                             StopSit(!_seat ? "seat gone" : Time.time > _sitUntil ? "rested" : "hurt");
                     }
-                    else if (_seat && Goal != null && Vector3.Distance(transform.position, Goal.Value) < SwiftMult)
+                    else if (_seat && Goal != null && Vector3.Distance(transform.position, Goal.Value) < 1.2f)
                         StartSit();
                     else if (Goal == null || Vector3.Distance(transform.position, Goal.Value) < 1.5f)
                     {

@@ -37,7 +37,6 @@ public partial class VillagerBrain
     private bool WantMine(VillageStone s)
     {
         string? reason = null;
-        var def = JobBoard.For(s);
 
         int stock = JobBoard.StockOf(s, "Stone");
         int urgency = MineUrgency(s);
@@ -167,8 +166,7 @@ public partial class VillagerBrain
         if (_detour.HasValue || Working || (!Target && !Goal.HasValue)) { if (!Target && !Goal.HasValue) NavI.Clear(); return; }
         // At the surface: let the normal swing/direct approach take it from here.
         if (Target && Reach(Target) < 1.8f) return;
-        var ok = NavI.Update(Target, Goal ?? transform.position, transform.position);
-        if (!ok)
+        if (!NavI.Update(Target, Goal ?? transform.position, transform.position))
         {
             var g = Target;
             if (g)
@@ -363,7 +361,7 @@ public partial class VillagerBrain
         float dmg = tool?.GetDamage().m_chop ?? 0f;
         if (dmg <= 0) dmg = 15f;
         // Trait 3 chops with 1.5 times the damage.
-        dmg *= WorkMult * (Trait == 3 ? 1.5f : 1f);
+        dmg *= WorkMult * (Trait == 3 ? KeenChop : 1f);
         var hit = new HitData { m_point = t.transform.position + Vector3.up, m_dir = (t.transform.position - transform.position).normalized,
             m_toolTier = (short)(tool?.m_shared.m_toolTier ?? 0) };
         hit.m_damage.m_chop = dmg;

@@ -17,7 +17,7 @@ namespace Villagers
             if (_attached || Time.time < _feetT) return;
             _feetT = Time.time + 0.5f;
             // just-got-up fix: only within the first 3 s after getting up
-            if (!_attached && Time.time < _getUpCheckUntil && _getUpFixes < 2 && OnPieceTop(out var upBed, out var upUnder) && !PieceUnder(_getUpPos)) { _getUpFixes++; PlaceAt(_getUpPos); ZLog.Log($"[Villagers] {Npc}: back on a bed/furniture right after getting up - re-placed at {_getUpPos:F1} (fix {_getUpFixes}/2)"); return; }
+            if (!_attached && Time.time < _getUpCheckUntil && _getUpFixes < 2 && OnPieceTop(out _, out _) && !PieceUnder(_getUpPos)) { _getUpFixes++; PlaceAt(_getUpPos); ZLog.Log($"[Villagers] {Npc}: back on a bed/furniture right after getting up - re-placed at {_getUpPos:F1} (fix {_getUpFixes}/2)"); return; }
             // Not on a piece. A pending get-off is dropped only after 1.5 s continuously off, so a
             // short drop onto the ground mid-hop doesn't reset it. The first frame off starts that
             // timer.
@@ -41,8 +41,8 @@ namespace Villagers
                     ZLog.Log($"[Villagers] {Npc}: on {Utils.GetPrefabName(under)} - placed back on my saved pre-bed spot {pre.Value:F1}, no hop");
                     return;
                 }
-                var beds = under.transform.position; string why = null;
-                var off = GetOffChain(bed, beds, out why);
+                string why = null;
+                var off = GetOffChain(bed, under.transform.position, out why);
                 if (off == null)
                 {
                     // Logged at most once per 10 s, since this path repeats every check while
@@ -85,16 +85,16 @@ namespace Villagers
             why = "no open-side navmesh spot within 3 m of the bed";
             var pf = Pathfinding.instance; var target = SleepPoint(bed); var center = bed.transform.position;
             Vector3? best = null; float bestD = float.MaxValue;
-            // Rings from SwiftMult out to 3 m in 0.3 m steps, with 16 bearings 22.5° apart. That
+            // Rings from 1.2 m out to 3 m in 0.3 m steps, with 16 bearings 22.5° apart. That
             // is 16 samples per ring, and the closest valid one to the villager wins.
-            for (float r = SwiftMult; r <= 3.01f; r += 0.3f)
+            for (float r = 1.2f; r <= 3.01f; r += 0.3f)
                 for (int deg = 0; deg < 16; deg++)
                 {
                     var p = center + Quaternion.Euler(0f, deg * 22.5f, 0f) * Vector3.forward * r;
                     if (!pf || !Nav.FindValid(pf, out var nav, p, 0.6f, Nav.Agent)) continue;
                     // Drops from above the navmesh point to find the real surface, either terrain
                     // or a piece.
-                    if (!Physics.Raycast(nav + Vector3.up * SwiftMult, Vector3.down, out var rh, 2.5f, _groundMask | _pieceMask)) continue;
+                    if (!Physics.Raycast(nav + Vector3.up * 1.2f, Vector3.down, out var rh, 2.5f, _groundMask | _pieceMask)) continue;
                     // Steep surfaces (normal y under 0.7) and any part of a bed are rejected.
                     if (rh.normal.y < 0.7f || rh.collider.GetComponentInParent<Bed>()) continue; // the piece we are trying to get off
                     var st = rh.point;
@@ -106,7 +106,7 @@ namespace Villagers
                     // Checked at two heights, 0.35 m and 1 m, so both a low rail and a head-height
                     // obstacle between the sleep point and the spot reject it.
                     if (!RayClear(target + Vector3.up * 0.35f, st + Vector3.up * 0.35f, bed.transform) || !RayClear(target + Vector3.up, st + Vector3.up, bed.transform)) continue;
-                    if (Hazard(st, SwiftMult)) continue;
+                    if (Hazard(st, 1.2f)) continue;
                     var d = Vector3.Distance(st, transform.position);
                     if (d < bestD) { bestD = d; best = st; }
                 }
@@ -246,32 +246,32 @@ namespace Villagers
             // wood is needed directly or to afford the next build step
             var needWood = NeedOf(s, "Wood"); var mu = MineUrgency(s);
             if (mu == 2 && needWood < 2 && CapOk(s, State.GoRock) && WantMine(s)) { SetTask(Job.Miner, State.GoRock); return; } // stone urgently short and wood not: mine first
-            bool mine = needWood > 0 || (step != null && !s.CanAffordStep());
-            bool preferStone = false;
+            bool wantWood = needWood > 0 || (step != null && !s.CanAffordStep());
+            bool preferWood = false;
             // Tie case only. Tool tiers limit which trees and rocks count as reachable targets.
-            if (mu > 0 && mine && needWood == mu && _noTreeUntil <= Time.time)
+            if (mu > 0 && wantWood && needWood == mu && _noTreeUntil <= Time.time)
             {
                 // wood and stone equally needed: woodcutting only when a tree is clearly (5 m) nearer than a rock
                 var wAxe = Body.GetInventory().GetAllItems().Where(i => HumanBody.IsTool(i, Job.Woodcutter) && i.m_durability > 0).OrderByDescending(HumanBody.Score).FirstOrDefault();
                 var wTree = FindChoppable(s.transform.position, 60, wAxe?.m_shared.m_toolTier ?? 0, false, false);
                 var mPick = Body.GetInventory().GetAllItems().Where(i => HumanBody.IsTool(i, Job.Miner) && i.m_durability > 0).OrderByDescending(HumanBody.Score).FirstOrDefault();
                 var wRock = FindRock(s, mPick?.m_shared.m_toolTier ?? 0, true);
-                float wd = wTree ? Vector3.Distance(transform.position, wTree.transform.position) : float.MaxValue;
-                float mdd = wRock ? Vector3.Distance(transform.position, wRock.transform.position) : float.MaxValue;
+                float treeDist = wTree ? Vector3.Distance(transform.position, wTree.transform.position) : float.MaxValue;
+                float rockDist = wRock ? Vector3.Distance(transform.position, wRock.transform.position) : float.MaxValue;
                 // True only when a tree exists and is more than 5 m nearer than the rock. For
                 // example, a tree at 10 m and a rock at 16 m gives 15 < 16, so true.
-                preferStone = wTree && wd + 5f < mdd;
-                if (Time.time > _jobPickLogT) { _jobPickLogT = Time.time + 60f; ZLog.Log($"[Villagers] {Npc}: wood and stone equally needed - nearest tree {(wTree ? wd.ToString("0") + " m" : "none")}, nearest rock {(wRock ? mdd.ToString("0") + " m" : "none")} -> {(preferStone ? "woodcutting" : "mining")}"); }
+                preferWood = wTree && treeDist + 5f < rockDist;
+                if (Time.time > _jobPickLogT) { _jobPickLogT = Time.time + 60f; ZLog.Log($"[Villagers] {Npc}: wood and stone equally needed - nearest tree {(wTree ? treeDist.ToString("0") + " m" : "none")}, nearest rock {(wRock ? rockDist.ToString("0") + " m" : "none")} -> {(preferWood ? "woodcutting" : "mining")}"); }
             }
             // && binds tighter than ||. So the last clause reads as: (needWood == mu and the mine
             // store is no fuller than wood) or tree search is backing off.
-            if (mu > 0 && !preferStone && (!mine || needWood < mu || (needWood == mu && MineFill(s) <= Fill(s, "Wood") || _noTreeUntil > Time.time))) { if (CapOk(s, State.GoRock) && WantMine(s)) { SetTask(Job.Miner, State.GoRock); return; } }
+            if (mu > 0 && !preferWood && (!wantWood || needWood < mu || (needWood == mu && MineFill(s) <= Fill(s, "Wood") || _noTreeUntil > Time.time))) { if (CapOk(s, State.GoRock) && WantMine(s)) { SetTask(Job.Miner, State.GoRock); return; } }
             // foraging: below min always, below max when wood isn't needed or forage is the emptier store
             int fu = ForageUrgency(s);
             if (St == State.Forage && Target) return;
             // Below min (fu == 2) forages regardless of wood. Below max, it forages only if wood
             // isn't wanted or the forage store is emptier.
-            if (fu > 0 && _noForageUntil <= Time.time && (fu == 2 || !mine || ForageFill(s) < Fill(s, "Wood")) && CapOk(s, State.Forage))
+            if (fu > 0 && _noForageUntil <= Time.time && (fu == 2 || !wantWood || ForageFill(s) < Fill(s, "Wood")) && CapOk(s, State.Forage))
             {
                 if (FindForage(s)) { SetTask(Job.Hauler, State.Forage); ZLog.Log($"[Villagers] {Npc}: foraging ({(fu == 2 ? "below min" : "below max")})"); return; }
                 _noForageUntil = Time.time + 60f;
@@ -286,7 +286,7 @@ namespace Villagers
                 if (CapOk(s, State.Stump) && FindStump(s, axe?.m_shared.m_toolTier ?? 0, false)) { SetTask(Job.Woodcutter, State.Stump); return; }
             }
             // Doesn't re-task while already chopping, so the current tree target survives.
-            if (mine && _noTreeUntil <= Time.time && CapOk(s, State.GoTree)) { if (!chopping) SetTask(Job.Woodcutter, State.GoTree); return; }
+            if (wantWood && _noTreeUntil <= Time.time && CapOk(s, State.GoTree)) { if (!chopping) SetTask(Job.Woodcutter, State.GoTree); return; }
             bool chopRock = (St == State.Mine || St == State.GoRock) && Target;
             if (MineNeeds(s).Count > 0 && _noRockUntil <= Time.time && CapOk(s, State.GoRock)) { if (!chopRock) SetTask(Job.Miner, State.GoRock); return; }
             // wood still in hand gets hauled home

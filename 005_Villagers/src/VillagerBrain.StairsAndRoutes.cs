@@ -275,7 +275,7 @@ public partial class VillagerBrain : MonoBehaviour, Hoverable
         // a point at the world origin is junk from the pathfinder - never walk toward it
         if (Nav.Junk(p, transform.position, transform.position))
         {
-            ((Character)Body).SetMoveDir(Vector3.zero); NavI.Blocked(); _detour = null;
+            Body.SetMoveDir(Vector3.zero); NavI.Blocked(); _detour = null;
             if (Time.time > _steerLogT) { _steerLogT = Time.time + 30f; ZLog.Log($"[Villagers] {Npc}: refusing to walk toward {p:F0} (world origin junk point)"); }
             return;
         }
@@ -293,8 +293,8 @@ public partial class VillagerBrain : MonoBehaviour, Hoverable
         if (aiOk && lp != null && GameRouteBad(p, lp, out var why)) { aiOk = false; if (Time.time > _grLogT) { _grLogT = Time.time + 10f; ZLog.Log($"[Villagers][route] {Npc}: ignoring game AI path to {p:F0} ({why}) - steering straight"); } }
         if (aiOk) return;
         // no usable game path: steer straight toward the point
-        ((Character)Body).SetMoveDir(d.normalized);
-        ((Character)Body).SetRun(Run);
+        Body.SetMoveDir(d.normalized);
+        Body.SetRun(Run);
         if (Time.time > _steerLogT) { _steerLogT = Time.time + 30f; ZLog.Log($"[Villagers] {Npc}: game pathfinder found no path from {transform.position:F0} - steering straight toward {p:F0}"); }
     }
     static float PathLen(Vector3 from, List<Vector3> l) { float s = 0; var prev = from; foreach (var q in l) { s += Vector3.Distance(prev, q); prev = q; } return s; }
@@ -347,7 +347,7 @@ public partial class VillagerBrain : MonoBehaviour, Hoverable
         if (Vector3.Distance(lp[lp.Count - 1], p) > 6f) { why = $"ends {Vector3.Distance(lp[lp.Count - 1], p):0} m from the point it was asked for"; return true; }
         return false;
     }
-    public bool Near(GameObject g, float d) => (bool)g && Vector3.Distance(transform.position, g.transform.position) < d;
+    public bool Near(GameObject g, float d) => g && Vector3.Distance(transform.position, g.transform.position) < d;
     public static T FindNearest<T>(Vector3 at, float r) where T : Component
     {
         // Starting from r keeps only hits strictly nearer than r. It returns null when nothing of
