@@ -233,7 +233,7 @@ namespace Villagers
 
         void AddContentInner()
         {
-            // 1) Village Stone: vanilla guard stone clone (model), private zone off, hammer-buildable
+            // Village Stone: vanilla guard stone clone (model), private zone off, hammer-buildable
             var stone = PrefabManager.Instance.CreateClonedPrefab("vv_village_stone", "guard_stone");
             // The guard stone's PrivateArea is removed so the Village Stone does not create a
             // private zone. The cloned Piece cost is cleared because the PieceConfig below sets
@@ -253,7 +253,7 @@ namespace Villagers
                 Requirements = new[] { new RequirementConfig("Stone", 20, 0, true), new RequirementConfig("Wood", 10, 0, true) }
             }));
 
-            // 1.9) Job Board: a reskinned sign
+            // Job Board: a reskinned sign
             var board = PrefabManager.Instance.CreateClonedPrefab("vv_job_board", "sign");
             // The Sign component is removed so the cloned sign acts only as a Job Board and is not
             // editable text.
@@ -285,17 +285,17 @@ namespace Villagers
                 Requirements = new[] { new RequirementConfig("Wood", 6, 0, true), new RequirementConfig("Stone", 2, 0, true), new RequirementConfig("Resin", 1, 0, true) }
             }));
 
-            // 1.10) Summoning Altar
+            // Summoning Altar
             try { Recruitment.AddContent(); Registered("vv_summon_altar"); }
             catch (Exception e) { Logger.LogError($"FATAL: altar: {e}"); }
 
-            // 2) Villager
+            // Villager
             var body = HumanBody.Build(PrefabManager.Instance.CreateClonedPrefab("vv_villager", "Player"));
             body.AddComponent<VillagerBrain>();
             CreatureManager.Instance.AddCreature(new CustomCreature(body, true, new CreatureConfig { Name = "Villager", Faction = Character.Faction.Players }));
             Registered("vv_villager");
 
-            // 1.5) Storage box
+            // Storage box
             try { StorageBox.AddContent(); Registered("vv_storage_box"); }
             catch (Exception e) { Logger.LogError($"Storage box failed to load (villagers unaffected): {e}"); }
             // Compat with the CraftyBoxes mod is set up under its own Harmony id, and its failure
@@ -449,17 +449,17 @@ namespace Villagers
                 // Drops are split into stacks no larger than the item's max stack. For example,
                 // 250 Wood with a max of 50 makes 5 drops. The max is at least 1, so the loop
                 // always ends.
-                int n2 = Mathf.Clamp(a, 1, 999), left = n2, cap = Mathf.Max(1, itd.m_itemData.m_shared.m_maxStackSize);
+                int count = Mathf.Clamp(a, 1, 999), left = count, cap = Mathf.Max(1, itd.m_itemData.m_shared.m_maxStackSize);
                 while (left > 0)
                 {
                     int k = Mathf.Min(left, cap);
                     // Each stack is spawned 0.5 m up with a 0.3 m random offset so the stacks do
                     // not sit exactly on top of each other.
-                    var o = UnityEngine.Object.Instantiate(p, ppos + Vector3.up * 0.5f + UnityEngine.Random.insideUnitSphere * 0.3f, Quaternion.identity);
-                    o.GetComponent<ItemDrop>().SetStack(k);
+                    UnityEngine.Object.Instantiate(p, ppos + Vector3.up * 0.5f + UnityEngine.Random.insideUnitSphere * 0.3f, Quaternion.identity)
+                        .GetComponent<ItemDrop>().SetStack(k);
                     left -= k;
                 }
-                return $"Spawned {n2}x {p.name} at your feet";
+                return $"Spawned {count}x {p.name} at your feet";
             }
             if (cmd.StartsWith("mob:"))
             {

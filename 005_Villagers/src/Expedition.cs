@@ -254,12 +254,10 @@ namespace Villagers {
                 return true;
             }
             v.ExpHold(portal);   // away: held at the portal spot
-            float left;
-            var lv = v.ExpLeft;
             // The live ExpLeft wins over the ZDO. The ZDO copy is only written once a second, so
             // reading it every frame would undo up to a second of countdown. After a reload
             // ExpLeft is null and the saved value takes over.
-            left = (lv ?? z.GetFloat(KLeft, 0f)) - Time.deltaTime;
+            float left = (v.ExpLeft ?? z.GetFloat(KLeft, 0f)) - Time.deltaTime;
             v.ExpLeft = left;
             if (Time.time > v.ExpSaveT) { v.ExpSaveT = Time.time + 1f; z.Set(KLeft, Mathf.Max(0f, left)); }   // throttled
             if (Time.time > v.ExpLogT) { v.ExpLogT = Time.time + 30f; ZLog.Log($"[Villagers][expedition] {v.Npc}: away, back in {Mathf.Max(0f, left):0} s"); }
@@ -279,8 +277,8 @@ namespace Villagers {
         static void Return(VillagerBrain v, ZDO z, UnityEngine.Vector3 portal) {
             string item = z.GetString(KTarget, "Wood");
             if (item == "General") { // General trip: a random pool item this village can use
-                var sS = VillageStone.Home(portal);
-                var genp = Pool().Where(i => !sS || VillagerBrain.HasHome(sS, i)).ToArray();
+                var home = VillageStone.Home(portal);
+                var genp = Pool().Where(i => !home || VillagerBrain.HasHome(home, i)).ToArray();
                 item = genp.Length > 0 ? genp[UnityEngine.Random.Range(0, genp.Length)] : "Wood";
             }
             float score = GearScore(v);   // better gear: a bigger main haul and lower risk below
@@ -306,20 +304,20 @@ namespace Villagers {
             foreach (var kv in haul) {
                 var prefab = ObjectDB.instance.GetItemPrefab(kv.Key);
                 if (!prefab) continue;
-                var shared = prefab.GetComponent<ItemDrop>().m_itemData;
-                int left2 = kv.Value;
-                while (left2 > 0) {
+                var data = prefab.GetComponent<ItemDrop>().m_itemData;
+                int left = kv.Value;
+                while (left > 0) {
                     // Adds at most one stack per AddItem. Example: 130 with a stack size of 50
                     // goes in as 50, 50 and 30.
-                    int amt = Mathf.Min(left2, shared.m_shared.m_maxStackSize);
-                    var copy = shared.Clone(); copy.m_stack = amt; copy.m_dropPrefab = prefab;
+                    int amt = Mathf.Min(left, data.m_shared.m_maxStackSize);
+                    var copy = data.Clone(); copy.m_stack = amt; copy.m_dropPrefab = prefab;
                     // Stops at the first stack that fails. The rest of that item is counted as
                     // left behind, and the next item is still tried.
                     if (!pocket.AddItem(copy)) break;   // pack full: what did not fit is left behind
-                    left2 -= amt;
+                    left -= amt;
                 }
-                if (kv.Value - left2 > 0) lines.Add($"{kv.Value - left2} {kv.Key}");
-                if (left2 > 0) lines.Add($"({left2} {kv.Key} left behind, pack full)");
+                if (kv.Value - left > 0) lines.Add($"{kv.Value - left} {kv.Key}");
+                if (left > 0) lines.Add($"({left} {kv.Key} left behind, pack full)");
             }
             string extras = "";
             // Each gear point cuts both chances by 5 %. A score of 20 or more removes the risk.

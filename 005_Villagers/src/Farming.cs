@@ -79,12 +79,12 @@ namespace Villagers
             {
                 // Looked up by name again so the log shows what the scene prefab really drops.
                 var pk = ZNetScene.instance.GetPrefab(kv.Key)?.GetComponent<Pickable>();
-                var n = Seed(kv.Value);
+                var seed = Seed(kv.Value);
                 if (!pk) continue;
                 ZLog.Log(string.Format("[Villagers][farm] drops {0}: {1}x {2} (+extra table {3}), planted from {4}",
                     kv.Key, pk.m_amount, pk.m_itemPrefab.name,
                     pk.m_extraDrops != null && pk.m_extraDrops.m_drops != null ? pk.m_extraDrops.m_drops.Count : 0,
-                    n != null ? n.m_amount + "x " + n.m_resItem.name : "?"));
+                    seed != null ? seed.m_amount + "x " + seed.m_resItem.name : "?"));
             }
             return m;
         }
@@ -169,8 +169,8 @@ namespace Villagers
         /// <summary>Why a spot can't be used again, or null when it's free.</summary>
         public static string SpotBlocked(Spot sp)
         {
-            var ptemp = sp.plant.GetComponent<Plant>();
-            if (ptemp.m_needCultivatedGround)
+            var plant = sp.plant.GetComponent<Plant>();
+            if (plant.m_needCultivatedGround)
             {
                 var hm = Heightmap.FindHeightmap(sp.pos);
                 if (!hm || !hm.IsCultivated(sp.pos)) return "ground no longer cultivated";
@@ -179,7 +179,7 @@ namespace Villagers
             if (_mask == 0) _mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid");
             // Anything in the plant's grow radius can block the spot, including the crop just
             // picked unless its ZDO already shows it as picked.
-            foreach (Collider c in Physics.OverlapSphere(sp.pos, ptemp.m_growRadius, _mask))
+            foreach (Collider c in Physics.OverlapSphere(sp.pos, plant.m_growRadius, _mask))
             {
                 if (!c) continue;
                 var pg = c.GetComponentInParent<Plant>();
@@ -355,9 +355,9 @@ namespace Villagers
             }
             // Pack seeds are removed only after enough seed is certain to exist.
             if (have > 0) inv.RemoveItem(item, have);
-            var go2 = UnityEngine.Object.Instantiate(sp.plant, sp.pos, sp.rot);
-            var p2 = go2.GetComponent<Piece>();
-            if (p2) p2.m_placeEffect.Create(sp.pos, sp.rot, go2.transform, 1f);
+            var plantGo = UnityEngine.Object.Instantiate(sp.plant, sp.pos, sp.rot);
+            var plantPiece = plantGo.GetComponent<Piece>();
+            if (plantPiece) plantPiece.m_placeEffect.Create(sp.pos, sp.rot, plantGo.transform, 1f);
             return string.Format("replanted {0} ({1} {2} from {3})", sp.plant.name, need,
                 cost.m_resItem.gameObject.name, fromStorage > 0 ? "storage" : "pack");
         }

@@ -115,8 +115,8 @@ public class JobBoard : MonoBehaviour, Hoverable, Interactable {
     foreach (var kv in (_nv?.GetZDO()?.GetString("vv_targets", "") ?? "").Split(new[] { ';' })) {
        var p = kv.Split(new[] { '=' });
        if (p.Length != 2) continue;
-       var nm = p[1].Split(new[] { ':' });
-       if (int.TryParse(nm[0], out int mx) && int.TryParse(nm.Length > 1 ? nm[1] : "0", out int mn)) d[p[0]] = new Target(mx, mn);
+       var maxMin = p[1].Split(new[] { ':' });
+       if (int.TryParse(maxMin[0], out int mx) && int.TryParse(maxMin.Length > 1 ? maxMin[1] : "0", out int mn)) d[p[0]] = new Target(mx, mn);
     }
     // Defaults fill in any item the stored string leaves out, including new defaults added to an
     // older board.

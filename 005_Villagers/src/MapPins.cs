@@ -64,12 +64,12 @@ namespace Villagers
             var now = ZNet.instance.GetTimeSeconds();
 
             // Every grave of every live village stone.
-            var stones = VillageStone.All.Where(s => s).SelectMany(s => s.Graves().Select(g => new { s, g })).ToList();
+            var graves = VillageStone.All.Where(s => s).SelectMany(s => s.Graves().Select(g => new { s, g })).ToList();
 
             var pkg = new ZPackage();
             // Count first, then four fields per entry: name, position, status, and a number. Apply
             // reads them back in this exact order.
-            pkg.Write(ent.Count + stones.Count);
+            pkg.Write(ent.Count + graves.Count);
             // status: 0 idle, 1 weakened, 2 dead/returning
             foreach (var z in ent)
             {
@@ -79,10 +79,10 @@ namespace Villagers
                 pkg.Write(0);
             }
             // For graves the last field carries the minutes until the villager is back.
-            foreach (var x in stones)
+            foreach (var x in graves)
             {
                 pkg.Write(x.g.name);
-                pkg.Write(((Component)x.s).transform.position);
+                pkg.Write(x.s.transform.position);
                 pkg.Write(2);
                 // Rounded down to whole minutes and never negative; 150 s left gives 2, and an
                 // overdue return gives 0.

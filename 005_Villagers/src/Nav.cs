@@ -149,7 +149,7 @@ namespace Villagers
                 from = fromNav;
             }
             var rej = new Dictionary<string, int>();
-            void R(string k) { rej[k] = rej.TryGetValue(k, out int v) ? v + 1 : 1; }
+            void Reject(string k) { rej[k] = rej.TryGetValue(k, out int v) ? v + 1 : 1; }
             // The ring sits 1 m outside the larger horizontal half-size, clamped to 1.2–9 m: a 0.5
             // m box gives 1.5 m, a 20 m wall gives 9 m.
             float ring = Mathf.Clamp(Mathf.Max(bd.extents.x, bd.extents.z) + 1f, 1.2f, 9f);
@@ -170,26 +170,26 @@ namespace Villagers
                     // preferred spot has no ground (pier over water, hill edge):
                     // search around where the villager is actually going
                     want.y = from.y;
-                    if (!FindValid(pf, out p, want, 1.5f, Agent)) { R("snap"); continue; }
+                    if (!FindValid(pf, out p, want, 1.5f, Agent)) { Reject("snap"); continue; }
                 }
                 // a snap to (near) the world origin is a failed query, not ground
                 if (Junk(p, from, bd.center))
                 {
-                    R("origin"); continue;
+                    Reject("origin"); continue;
                 }
-                if (Reach(p, g) > 2.6f) { R("reach"); continue; }
-                if (VillagerBrain.InFlames(p, _b.transform, out _)) { R("hazard"); continue; }
+                if (Reach(p, g) > 2.6f) { Reject("reach"); continue; }
+                if (VillagerBrain.InFlames(p, _b.transform, out _)) { Reject("hazard"); continue; }
                 var bed = g.GetComponent<Bed>();
                 if (bed && !VillagerBrain.BedLos(bed, p, _b.transform, out _))
                 {
-                    R("bedside"); continue;
+                    Reject("bedside"); continue;
                 }
                 float d = Vector3.Distance(from, p);
                 // Only a candidate nearer than the best so far pays for the HavePath query, so at
                 // most a few of the twelve cost a path test.
-                if (d >= bestD) { R("farther"); continue; }
+                if (d >= bestD) { Reject("farther"); continue; }
                 // check each candidate's OWN route from the villager
-                if (!pf.HavePath(from, p, Agent)) { R("nopath"); continue; }
+                if (!pf.HavePath(from, p, Agent)) { Reject("nopath"); continue; }
                 bestD = d; best = p;
                 _bestCand = want;
             }
@@ -373,11 +373,10 @@ namespace Villagers
         /// rather than a real destination.</summary>
         public static bool Junk(Vector3 q, Vector3 a, Vector3 b)
         {
-            var p = new Vector2(q.x, q.z);
             // All three points must agree. A point near origin counts as junk only when both
             // reference points are more than 20 m out, so a village built near origin still paths
             // normally.
-            if (p.magnitude < 10f
+            if (new Vector2(q.x, q.z).magnitude < 10f
                 && new Vector2(a.x, a.z).magnitude > 20f
                 && new Vector2(b.x, b.z).magnitude > 20f)
             {

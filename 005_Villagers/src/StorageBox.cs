@@ -350,7 +350,7 @@ namespace Villagers
             ZLog.Log($"[Villagers][box] #{Id}: sent deposit {total}x {prefab} (req {req})");
         }
 
-        void RPC_DepositResult(long a, int req, int refund)
+        void RPC_DepositResult(long sender, int req, int refund)
         {
             Pend pend;
             if (!_pending.TryGetValue(req, out pend)) return;
@@ -382,7 +382,7 @@ namespace Villagers
             ZLog.Log($"[Villagers][box] #{Id}: refunded {refund}x {pend.prefab} (req {req})");
         }
 
-        void RPC_WithdrawResult(long a, ZDOID id)
+        void RPC_WithdrawResult(long sender, ZDOID id)
         {
             var pl = Player.m_localPlayer;
             if (!pl) return;
@@ -629,7 +629,7 @@ namespace Villagers
             var iron = new Color32(84, 56, 30, 255);
             var lid = new Color32(40, 26, 14, 255);
             var pull = new Color32(110, 74, 40, 255);
-            int pad = 10, rim = 14, iron2 = 9;
+            int pad = 10, rim = 14, bandW = 9;
             for (int y = 0; y < 128; y++)
                 for (int x = 0; x < 128; x++)
                 {
@@ -638,7 +638,7 @@ namespace Villagers
                     {
                         int ix = x - pad, iy = y - pad, inner = 128 - 2 * pad;
                         c = (iy % 16) < 2 ? woodD : wood; // 2 px grain lines every 16
-                        if (ix < iron2 || ix >= inner - iron2 || iy < iron2 || iy >= inner - iron2) c = iron;
+                        if (ix < bandW || ix >= inner - bandW || iy < bandW || iy >= inner - bandW) c = iron;
                         if (ix < rim || ix >= inner - rim)
                             if (iy < rim || iy >= inner - rim) c = lid;      // corners
                         if (iy >= inner - 5) c = pull;
@@ -733,17 +733,17 @@ namespace Villagers
                     (n & 2) == 0 ? 0f : sx,
                     (n & 4) == 0 ? -sx * 0.5f : sx * 0.5f);
             }
-            var perch = v.AddComponent<Piece>();
-            perch.m_name = "Storage Box";
-            perch.m_description = "Village drawer — one item type, stacks and snaps into a wall of boxes.";
-            perch.m_groundPiece = false;
+            var piece = v.AddComponent<Piece>();
+            piece.m_name = "Storage Box";
+            piece.m_description = "Village drawer — one item type, stacks and snaps into a wall of boxes.";
+            piece.m_groundPiece = false;
             var chest = pm.GetPrefab("piece_chest_wood");
             if (chest)
             {
                 var cp = chest.GetComponent<Piece>();
-                if (cp) perch.m_placeEffect = cp.m_placeEffect;
+                if (cp) piece.m_placeEffect = cp.m_placeEffect;
             }
-            perch.m_icon = MakeIcon();
+            piece.m_icon = MakeIcon();
             var wnt = v.AddComponent<WearNTear>();
             wnt.m_health = 400f;
             wnt.m_materialType = WearNTear.MaterialType.Wood;

@@ -34,8 +34,8 @@ namespace Villagers
         public string GetHoverText()
         {
             VillageStone s = VillageStone.Nearest(transform.position);
-            string ok = s ? string.Format("Beds free: {0}", Recruitment.FreeBeds(s)) : "<color=red>No Village Stone nearby</color>";
-            return Localization.instance.Localize(string.Format("Summoning Altar\nOffering: 1 Seidr Stone + {0} Wood + {1} Resin\n{2}\n[<color=yellow><b>$KEY_Use</b></color>] Offer best Seidr Stone", WoodCost, ResinCost, ok));
+            string bedsLine = s ? string.Format("Beds free: {0}", Recruitment.FreeBeds(s)) : "<color=red>No Village Stone nearby</color>";
+            return Localization.instance.Localize(string.Format("Summoning Altar\nOffering: 1 Seidr Stone + {0} Wood + {1} Resin\n{2}\n[<color=yellow><b>$KEY_Use</b></color>] Offer best Seidr Stone", WoodCost, ResinCost, bedsLine));
         }
 
         public string GetHoverName()

@@ -179,14 +179,14 @@ namespace Villagers
                 .Select(v => v.NView.GetZDO().GetLong("vv_bed", 0)).Where(x => x != 0).ToList();
             // The full villager list is kept so the conflict check can compare ZDO ids, not only
             // bed ids.
-            var others2 = VillagersApi.AllVillagers().Where(v => v != b && v.NView && v.NView.GetZDO() != null).ToList();
+            var otherVillagers = VillagersApi.AllVillagers().Where(v => v != b && v.NView && v.NView.GetZDO() != null).ToList();
             var cur = mine != 0 ? beds.FirstOrDefault(x => BedId(x) == mine) : null;
             string why = mine == 0 ? "had no bed" : null;
             if (cur)
             {
                 // On a shared bed the villager with the lower ZDO id keeps it, so both sides
                 // settle the same way without talking to each other.
-                var winner = others2.FirstOrDefault(v => v.NView.GetZDO().GetLong("vv_bed", 0) == mine
+                var winner = otherVillagers.FirstOrDefault(v => v.NView.GetZDO().GetLong("vv_bed", 0) == mine
                     && v.NView.GetZDO().m_uid.ID < bz.m_uid.ID);
                 if (PlayerOwned(cur)) { why = "my bed is now player-owned"; }
                 else if (winner) { why = winner.Npc + " also had it (keeps it)"; }    // lowest id keeps it; loser re-picks
@@ -194,11 +194,10 @@ namespace Villagers
                 else return cur.gameObject;
             }
             else if (mine != 0) why = string.Format("my bed #{0} is gone (destroyed or out of the village)", mine);
-            var taken = others;
             // The current bed is excluded only when it still exists, so a bed given up is not
             // picked again straight away.
             var best = beds
-                .Where(x => !PlayerOwned(x) && !taken.Contains(BedId(x)) && (!cur || BedId(x) != mine) && (banned == null || !banned(x.gameObject.GetInstanceID())))
+                .Where(x => !PlayerOwned(x) && !others.Contains(BedId(x)) && (!cur || BedId(x) != mine) && (banned == null || !banned(x.gameObject.GetInstanceID())))
                 .OrderBy(x => Vector3.Distance(x.transform.position, b.transform.position)).FirstOrDefault();
             long pick = best ? BedId(best) : 0;
             // The fail counter is reset only when the bed changes or a bed is found; a villager

@@ -40,7 +40,7 @@ namespace Villagers
         {
             // A claim lasts 8 seconds and overwrites any existing claim on the same tree, whoever
             // held it.
-            _claims[tree.GetInstanceID()] = new C { who = b, until = Time.time + 8f };
+            _claims[tree.GetInstanceID()] = new TreeClaim { who = b, until = Time.time + 8f };
         }
 
         /// <summary>
@@ -89,9 +89,9 @@ namespace Villagers
             return false;
         }
 
-        private static readonly Dictionary<int, C> _claims = new Dictionary<int, C>();
+        private static readonly Dictionary<int, TreeClaim> _claims = new Dictionary<int, TreeClaim>();
         private static readonly List<Zone> _zones = new List<Zone>();
-        private class C { public VillagerBrain who; public float until; }
+        private class TreeClaim { public VillagerBrain who; public float until; }
         private struct Zone { public Vector3 pos, dir; public float until; }
     }
 
@@ -163,7 +163,7 @@ namespace Villagers
                 GUIManager.Instance.ValheimScrollbarHandleColorBlock,
                 new Color(0f, 0f, 0f, 0.4f), w, h);
             Place(go, x, y, w, h);
-            var content = (RectTransform)go.GetComponentInChildren<ScrollRect>().content;
+            var content = go.GetComponentInChildren<ScrollRect>().content;
             var v = content.GetComponent<VerticalLayoutGroup>();
             v.spacing = 2f;
             v.padding = new RectOffset(6, 14, 4, 4);
