@@ -132,11 +132,11 @@ namespace Villagers
             }
             case State.GoRock:
             {
-                ItemDrop.ItemData gr = EquipFor(Job.Miner, s);
-                if (gr == null) { Dbg("no pickaxe in chests"); _noRockUntil = Time.time + 60f; St = State.Idle; break; }
-                int grTier = gr.m_shared.m_toolTier;
-                if (!Target) Target = FindRock(s, grTier, false);
-                if (!Target) { Dbg($"no minable rock/ore for my pickaxe (tier {grTier}) in village range"); _noRockUntil = Time.time + 30f; St = State.Idle; }
+                ItemDrop.ItemData pick = EquipFor(Job.Miner, s);
+                if (pick == null) { Dbg("no pickaxe in chests"); _noRockUntil = Time.time + 60f; St = State.Idle; break; }
+                int pickTier = pick.m_shared.m_toolTier;
+                if (!Target) Target = FindRock(s, pickTier, false);
+                if (!Target) { Dbg($"no minable rock/ore for my pickaxe (tier {pickTier}) in village range"); _noRockUntil = Time.time + 30f; St = State.Idle; }
                 else if (Reach(Target) < 2.2f || CloseToCollider(Target, 2.2f)) { _approach = null; St = State.Mine; _actT = 0; NavI.Clear(); }
                 break;
             }
@@ -176,9 +176,9 @@ namespace Villagers
                 break;
             case State.Repair:
             {
-                if (!NeedsRepair(s, out var _bust, out var station))
+                if (!NeedsRepair(s, out var worn, out var station))
                 {
-                    if (_bust != null) { Dbg(_bust.m_shared.m_name + " needs repair but no suitable station in village"); _noRepairUntil = Time.time + 120f; }
+                    if (worn != null) { Dbg(worn.m_shared.m_name + " needs repair but no suitable station in village"); _noRepairUntil = Time.time + 120f; }
                     St = State.Idle; break;
                 }
                 // A banned repair station suspends repairs for 120 s instead of retrying the walk.
@@ -297,11 +297,11 @@ namespace Villagers
                     if (Vector3.Distance(transform.position, _farmSpot.pos) > 2.5f) { Goal = _farmSpot.pos; break; }
                     Goal = null;
                     if (Time.time < _replantAt) break;
-                    string rr = Farming.Replant(s, _farmSpot, Body.GetInventory(), Npc);
+                    string result = Farming.Replant(s, _farmSpot, Body.GetInventory(), Npc);
                     // A replant blocked by lack of grow space is retried up to three more times, 2
                     // s apart, before the result is logged and the spot is dropped.
-                    if (rr.Contains("no grow space") && ++_replantTries < 4) { _replantAt = Time.time + 2f; break; }
-                    ZLog.Log($"[Villagers][farm] {Npc} @{_farmSpot.pos:F1} ({_farmSpot.crop}): {rr}");
+                    if (result.Contains("no grow space") && ++_replantTries < 4) { _replantAt = Time.time + 2f; break; }
+                    ZLog.Log($"[Villagers][farm] {Npc} @{_farmSpot.pos:F1} ({_farmSpot.crop}): {result}");
                     MarkInvDirty();
                     _farmSpot = null; Target = null; _decideT = 0;
                     St = CarriedWood >= CarryMax ? State.Haul : State.Idle;

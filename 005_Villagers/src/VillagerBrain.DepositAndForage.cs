@@ -61,22 +61,22 @@ namespace Villagers {
             // A stackable resource waits for a mod box of its own in the village while one of them
             // has room, instead of going to a vanilla chest.
             if (it.m_dropPrefab && it.m_shared.m_maxStackSize > 1) {
-                var rn0 = it.m_dropPrefab.name;
+                var prefab = it.m_dropPrefab.name;
                 var mine = StorageBox.InRange(s.transform.position, s.Radius)
-                    .Where(b => b.Prefab == rn0).ToList();
+                    .Where(b => b.Prefab == prefab).ToList();
                 // Any box of this prefab in the village radius with room for the whole stack holds
                 // the item back, even when that box is out of reach.
-                if (mine.Any(b => b.CanStore(rn0, it.m_stack))) {
+                if (mine.Any(b => b.CanStore(prefab, it.m_stack))) {
                     // Throttled to one line every ten seconds per villager, since Deposit can run
                     // every tick while cargo is held.
                     if (Time.time > _stillLogT) {
                         _stillLogT = Time.time + 10f;
-                        ZLog.Log($"[Villagers][deposit] {Npc}: keeping {it.m_stack}x {rn0} for its mod box (box not in reach/writable now), NOT using a vanilla chest");
+                        ZLog.Log($"[Villagers][deposit] {Npc}: keeping {it.m_stack}x {prefab} for its mod box (box not in reach/writable now), NOT using a vanilla chest");
                     }
                     continue;
                 }
                 if (mine.Count > 0)
-                    ZLog.Log($"[Villagers][deposit] {Npc}: every mod box holding {rn0} is full - falling back to a vanilla chest");
+                    ZLog.Log($"[Villagers][deposit] {Npc}: every mod box holding {prefab} is full - falling back to a vanilla chest");
             }
 
             // Chests that want this item come first, then chests that can take it without mixing

@@ -97,7 +97,7 @@ public partial class VillagerBrain
             GameObject? go = null;
             // 99 keeps the tier check failing for colliders that matched no kind, though go being
             // unset already skips them.
-            int rock = 99;
+            int minTier = 99;
             IEnumerable<string>? drops = null;
             int delta = 1; // rocks count 5 m closer than loose pickables
             // Only the first matching kind per collider is looked up: MineRock5, then MineRock,
@@ -107,14 +107,14 @@ public partial class VillagerBrain
             var pk = c || m ? default(Pickable) : col.GetComponentInParent<Pickable>();
             // Plain destructibles count too, when they are no tree, a pickaxe can hurt them and they drop something.
             var dr = c || m || pk ? default(Destructible) : col.GetComponentInParent<Destructible>();
-            if (c) { go = c.gameObject; rock = c.m_minToolTier; drops = Drops(c.m_dropItems); }
-            else if (m) { go = m.gameObject; rock = m.m_minToolTier; drops = Drops(m.m_dropItems); }
+            if (c) { go = c.gameObject; minTier = c.m_minToolTier; drops = Drops(c.m_dropItems); }
+            else if (m) { go = m.gameObject; minTier = m.m_minToolTier; drops = Drops(m.m_dropItems); }
             else if (pk && pk.m_itemPrefab && MineItems.Contains(pk.m_itemPrefab.name))
-                { go = pk.gameObject; rock = 0; drops = new[] { pk.m_itemPrefab.name }; delta = 0; }
+                { go = pk.gameObject; minTier = 0; drops = new[] { pk.m_itemPrefab.name }; delta = 0; }
             else if (dr && dr.m_destructibleType != DestructibleType.Tree && dr.m_damages.m_pickaxe != HitData.DamageModifier.Immune
                 && dr.GetComponent<DropOnDestroyed>() is { } d)
-                { go = dr.gameObject; rock = dr.m_minToolTier; drops = Drops(d.m_dropWhenDestroyed); }
-            if (!go || rock > tier || _blacklist.Contains(go.GetInstanceID())) continue;
+                { go = dr.gameObject; minTier = dr.m_minToolTier; drops = Drops(d.m_dropWhenDestroyed); }
+            if (!go || minTier > tier || _blacklist.Contains(go.GetInstanceID())) continue;
             // drops is set whenever go is, so the null-forgiving access is only reached after the
             // go check above.
             if (!drops!.Any(d => need.Contains(d))) continue;
@@ -273,11 +273,11 @@ public partial class VillagerBrain
         if (dmg <= 0) dmg = 10f;
         dmg *= WorkMult;
         var col = NearestCollider(t);
-        var hp = AimPoint(col, t);
-        var hit = new HitData { m_point = hp, m_dir = (hp - transform.position).normalized, m_toolTier = (short)(tool?.m_shared.m_toolTier ?? 0), m_hitCollider = col! };
+        var aim = AimPoint(col, t);
+        var hit = new HitData { m_point = aim, m_dir = (aim - transform.position).normalized, m_toolTier = (short)(tool?.m_shared.m_toolTier ?? 0), m_hitCollider = col! };
         hit.m_damage.m_pickaxe = dmg;
         hit.SetAttacker(Body);
-        Face(hp);
+        Face(aim);
         PlaySwing(tool);
         var minerock = t.GetComponent<MineRock5>();
         // -2 marks a target without MineRock5 or collider; -3 a collider the lookup rejected. Only
@@ -286,7 +286,7 @@ public partial class VillagerBrain
         float hb = area >= 0 ? AreaHealth(minerock, area) : -1f;
         t.GetComponent<IDestructible>()?.Damage(hit);
         float ha = area >= 0 ? AreaHealth(minerock, area) : -1f;
-        Dbg($"mined {Utils.GetPrefabName(t)} part {(col ? col.name : "none")} aim {hp:F1} @{Vector3.Distance(transform.position, hp):0.0}m facing {Vector3.Angle(transform.forward, Vector3.ProjectOnPlane(hp - transform.position, Vector3.up)):0}deg off for {dmg:0} pickaxe (tier {hit.m_toolTier})"
+        Dbg($"mined {Utils.GetPrefabName(t)} part {(col ? col.name : "none")} aim {aim:F1} @{Vector3.Distance(transform.position, aim):0.0}m facing {Vector3.Angle(transform.forward, Vector3.ProjectOnPlane(aim - transform.position, Vector3.up)):0}deg off for {dmg:0} pickaxe (tier {hit.m_toolTier})"
             + (minerock ? (area < 0 ? " - MISS: collider is not a hit area" : $" area {area} hp {hb:0}->{ha:0}") : ""));
         // Each swing costs one durability point through Wear.
         Wear(tool, -1f);

@@ -141,9 +141,9 @@ public partial class VillagerBrain : MonoBehaviour, Hoverable
             return false;
         }
         _tpT = Time.time + 20f; _tpDone.Add(ti); if (_tpDone.Count > 200) _tpDone.Clear();
-        var p2 = transform.position; PlaceAt(np.Value); NavI.Clear(); _detour = null;
+        var fromPos = transform.position; PlaceAt(np.Value); NavI.Clear(); _detour = null;
         _lastPos = np.Value; _stuckT = Time.time; _bestD = float.MaxValue; _bestT = Time.time;
-        ZLog.Log($"[Villagers] {Npc}: stuck - teleporting near {tn}: {p2:F0} -> {np.Value:F1} ({kind})");
+        ZLog.Log($"[Villagers] {Npc}: stuck - teleporting near {tn}: {fromPos:F0} -> {np.Value:F1} ({kind})");
         return true;
     }
 

@@ -34,7 +34,7 @@ public partial class VillagerBrain : MonoBehaviour, Hoverable
         if (id != _stuckId) { _stuckId = id; _stuckTries = 0; }
         // Best distance and its time use their own id so they reset together on a new target,
         // apart from the try counter.
-        if (id != _stuckId2) { _stuckId2 = id; _bestD = float.MaxValue; _bestT = Time.time; }
+        if (id != _bestForId) { _bestForId = id; _bestD = float.MaxValue; _bestT = Time.time; }
         float dist = Target ? Reach(Target) : Goal.HasValue ? Vector3.Distance(transform.position, Goal.Value) : 0f;
         // While a navmesh route is active, the remaining path length replaces the straight
         // distance, so winding routes are not judged by their beeline.
@@ -403,14 +403,14 @@ public partial class VillagerBrain : MonoBehaviour, Hoverable
         // it is not empty. An empty result is rebuilt on every call.
         if (_ring.Count > 0 && Vector3.Distance(_ringFor, at) < 0.5f && Time.time < _ringT) return _ring;
         _ring.Clear(); _ringFor = at; _ringT = Time.time + 120f;
-        var pf2 = Pathfinding.instance;
+        var pf = Pathfinding.instance;
         foreach (float ringR in new[] { 6f, 8f, 11f })
         {
             for (int i = 0; i < 12; i++)
             {
                 // 30° steps give 12 points on each ring of 6, 8 and 11 m, up to 36 spots.
                 var p = at + Quaternion.Euler(0, i * 30f, 0) * Vector3.forward * ringR;
-                if (!pf2 || !Nav.FindValid(pf2, out var v, p, 1.5f, Nav.Agent)) continue;
+                if (!pf || !Nav.FindValid(pf, out var v, p, 1.5f, Nav.Agent)) continue;
                 if (Mathf.Abs(v.y - at.y) > 4f) continue;
                 if (PieceUnder(v)) continue;
                 if (Hazard(v, 1f)) continue;

@@ -363,7 +363,7 @@ namespace Villagers
                 return;
             }
 
-            // A wild threat the villagers could handle (see VillagersApi.HandleThreat) wakes them
+            // A wild threat the villagers could handle (see VillagersApi.RaiseOverride) wakes them
             // just like a nearby monster would: leave the bed and let the API-driven branch steer them.
             if (VillagersApi.RaiseOverride(this, stone))
             {

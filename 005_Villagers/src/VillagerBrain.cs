@@ -504,7 +504,7 @@ namespace Villagers
         private bool _awayVis;    // tail hidden during an expedition walk
         private float _groundRetryT;
         private const int SnapAfter = 3;   // arrival stalls before the snap
-        private int _stuckTries, _stuckId, _stuckId2;   // obstacle steps between goal advances; two stuck signatures (previous/new)
+        private int _stuckTries, _stuckId, _bestForId;   // obstacle steps between goal advances; the target ids the tries and the best distance belong to
         private int _navSig;                            // last seen mob signature
         private bool _attached;
         private bool _hidHands;
