@@ -261,12 +261,12 @@ namespace Villagers.Net
             string pers = Persona.TryGetValue(best.Key, out var p) ? p : Persona["generic"];
             // Double quotes are swapped for single quotes before the text goes into the prompt.
             string prompt = Prompts.Boss(best.Name, pers, player, text.Replace("\"", "'"));
-            if (Llm.Ask("b:" + best.Key, prompt, 0.95f, txt => {
+            if (!Llm.Ask("b:" + best.Key, prompt, 0.95f, txt => {
                 string say = TextUtil.Sanitize(txt, best.Name, 16, 120);
                 if (say == null) { Taunt(bestId, best, "reply", player); return; }
                 NetMsg.Say(1, bestId, best.Name, say, best.Pos, "boss:" + best.Key, best.Key);
                 ZLog.Log("[ValheimNet] " + best.Name + " (reply to " + player + "): " + say);
-            }) && NetPlugin.Rng.NextDouble() < 0.5) Taunt(bestId, best, "reply", player);
+            })) Taunt(bestId, best, "reply", player);
             return true;
         }
 

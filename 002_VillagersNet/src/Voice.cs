@@ -230,7 +230,7 @@ namespace Villagers.Net
         static int _serverFails;
 
         private class Job { public int kind; public ZDOID id; public string text, voice, fx; public Vector3 pos; public float t0; public string key; public bool helper, processed; public Req req; }
-        private class Ready { public Job job; public VoiceDsp.Pcm pcm; }
+        private class Ready { public Job job; public VoiceDsp.Pcm pcm; public bool held; }
         private class RawWait { public byte[] data; public bool processed; public ManualResetEvent ev = new ManualResetEvent(false); }
         static bool _started;
 
@@ -580,10 +580,10 @@ namespace Villagers.Net
                 if (!Player.m_localPlayer) { _waiting.RemoveAt(i); continue; }
                 Component src = SourceFor(r.job, out bool notBusyWait);
                 if (src == null) { _waiting.RemoveAt(i); continue; }
-                if (A.Playing(src)) continue; // this speaker is talking: hold the text until ITS voice ends - no duplicate voices on top of the current one
+                if (A.Playing(src)) { r.held = true; continue; } // this speaker is talking: hold the text until ITS voice ends - no duplicate voices on top of the current one
                 // The MaxDelay limit applies only to lines that didn't wait for their speaker. A
                 // line held behind the current voice gets up to the extra 8 s.
-                if (notBusyWait && Time.time - r.job.t0 > CfgMaxDelay.Value) { _waiting.RemoveAt(i); Debug.Log("[ValheimNet] voice dropped (late)"); continue; }
+                if (!r.held && Time.time - r.job.t0 > CfgMaxDelay.Value) { _waiting.RemoveAt(i); Debug.Log("[ValheimNet] voice dropped (late)"); continue; }
                 _waiting.RemoveAt(i);
                 Play(src, r);
             }

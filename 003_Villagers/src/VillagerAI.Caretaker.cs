@@ -262,6 +262,9 @@ public partial class VillagerAI : BaseAI
                     pack.RemoveItem(item);
                 }
                 // What found no room stays tagged and is tried again at the workshop.
+                if (home != workshop)
+                    foreach (ItemDrop.ItemData item in pack.GetAllItems().Where(i => CaretakerTasks.IsTaggedForRepair(i) && CaretakerTasks.SourceOf(i) == from))
+                        CaretakerTasks.Tag(item, CaretakerTasks.IdOf(workshop));
                 if (home == workshop && pack.GetAllItems().Any(CaretakerTasks.IsTaggedForRepair))
                 {
                     foreach (ItemDrop.ItemData item in pack.GetAllItems().Where(CaretakerTasks.IsTaggedForRepair).ToList())

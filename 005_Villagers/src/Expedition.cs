@@ -164,9 +164,9 @@ namespace Villagers {
             if (z == null) return "no ZDO";
             int st = z.GetInt(KState, 0);
             if (st == 0) return v.Npc + " is not on an expedition";
-            // Still walking, so nothing was saved for the trip. Dropping back to state 0 is
-            // enough, and no cooldown is set.
-            if (st == 1) { z.Set(KState, 0); ZLog.Log($"[Villagers][expedition] {v.Npc}: trip cancelled before departure"); return v.Npc + " cancelled"; }
+            // Still walking, so nothing was saved for the trip. Dropping back to state 0 and
+            // stopping the walk clock is enough, and no cooldown is set.
+            if (st == 1) { z.Set(KState, 0); v.ExpWalkT = null; ZLog.Log($"[Villagers][expedition] {v.Npc}: trip cancelled before departure"); return v.Npc + " cancelled"; }
             // Both the saved and the live remaining time go to zero. Otherwise Tick would keep
             // using the live ExpLeft.
             z.Set(KLeft, 0f);

@@ -300,6 +300,7 @@ namespace Villagers
             AttachFailsafe();
             FeetCheck();
             DoorTick();
+            CloseBehind();
 
             VillageStone stone = VillageStone.Home(transform.position);
             if (!stone)

@@ -505,6 +505,26 @@ namespace Villagers.Tests
             Assert.True(RunUntil(() => state.GetInt(ZDOVars.s_state) == 0, 3f));
             Assert.True(World.Logged("[Villagers][door] auto-closed wood_door"));
 
+            // With AutoClose off, a villager that opens a door on its way to bed closes it behind itself.
+            AutoDoor.Enabled = false;
+            try
+            {
+                StandAt(4300f, 400f);
+                var hutStone = Spawn<VillageStone>("vv_village_stone");
+                StandAt(4300f, 405f);
+                var hutDoor = Spawn<Door>("wood_door");
+                StandAt(4300f, 410f);
+                Spawn<Bed>("bed");
+                StandAt(4300f, 400f);
+                Session.Type("vv_spawn 1");
+                var sleeper = VillagersNear(hutStone.transform.position).Single();
+                Session.Type("vv_sleep 600");
+                Assert.True(RunUntil(() => World.Logged(sleeper.Npc + ": closed wood_door behind me"), 60f), sleeper.Status());
+                Assert.Equal(0, hutDoor.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_state));
+                Session.Type("vv_wake 3600");
+            }
+            finally { AutoDoor.Enabled = true; }
+
             // Map pins: one per villager, one per grave with its countdown.
             StandAt(4320f);
             var stone = Spawn<VillageStone>("vv_village_stone");
@@ -599,11 +619,16 @@ namespace Villagers.Tests
             int State(VillagerBrain x) => x.NView.GetZDO().GetInt(ExpeditionPortal.KState, 0);
 
             // Forced: the villager walks to the portal, is away for the trip, and comes back with a haul.
+            // A trip cancelled on the way leaves no walk clock behind: sent again later, it walks in.
             var a = vs[0];
+            Session.Type($"vv_expedition send {a.Npc} 20");
+            Run(1f);
+            Session.Type($"vv_expedition recall {a.Npc}");
+            Run(91f);
             Session.Type($"vv_expedition send {a.Npc} 20");
             Assert.Equal(1, State(a));
             Assert.True(RunUntil(() => State(a) == 2, 60f));
-            Assert.True(World.Logged($"[Villagers][expedition] {a.Npc}: DEPARTED through the portal"));
+            lock (Session.Lines) Assert.Contains(Session.Lines, l => l.Contains($"[Villagers][expedition] {a.Npc}: DEPARTED through the portal") && l.Contains("(walked in)"));
             Assert.True(RunUntil(() => State(a) == 0, 30f));
             Assert.True(World.Logged($"[Villagers][expedition] {a.Npc}: RETURNED through the portal"));
             Assert.True(a.NView.GetZDO().GetFloat(ExpeditionPortal.KCd, 0f) > 0f);

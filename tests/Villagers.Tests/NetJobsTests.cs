@@ -362,6 +362,15 @@ namespace Villagers.Tests
                 Assert.True(Logged("Eikthyr (pdeath): "));
                 Chat.instance.SendText(Talker.Type.Normal, "you are small");
                 Assert.True(StepUntil(() => Logged("Eikthyr (reply to Player): You said: you are small? Aye, small indeed.")));
+                Assert.False(Logged("Eikthyr (reply): "));
+                // With the LLM off, chat past the reply cooldown gets a canned reply.
+                NetPlugin.CfgLlm.Value = false;
+                NetPlugin.ApplyConfig();
+                Session.Step(210);
+                Chat.instance.SendText(Talker.Type.Normal, "you are small");
+                Assert.True(Logged("Eikthyr (reply): "));
+                NetPlugin.CfgLlm.Value = true;
+                NetPlugin.ApplyConfig();
                 Hurt(boss, 100000f, Player.m_localPlayer);
                 Session.Step(2);
                 Assert.True(Logged("Eikthyr (death): "));
@@ -407,6 +416,7 @@ namespace Villagers.Tests
             finally
             {
                 if (peer != null) ZNet.instance.m_peers.Remove(peer);
+                NetPlugin.CfgLlm.Value = true;
                 Limit(4);
                 Player.m_localPlayer.transform.position = home;
                 Sweep(had);

@@ -80,6 +80,7 @@ namespace Villagers.Tests
             Assert.True(Enumerable.Range(2, 10).All(i => File.Exists(Path.Combine(tts, "old" + i.ToString("00") + ".wav"))));
 
             var v = Villager(new Vector3(600f, 0f, 600f), out var stone);
+            float maxDelay = Voice.CfgMaxDelay.Value;
             try
             {
                 string name = Villages.Name(v), voice = Villages.Voice(v);
@@ -105,8 +106,14 @@ namespace Villagers.Tests
                 src.clip.GetData(played, 0);
                 Assert.Equal(cached.x.Length, played.Length);
                 Assert.True(cached.x.Zip(played, (a, b) => Math.Abs(a - b)).Max() < 1e-3f);
+
+                // A second line while the first still plays waits for it, even past MaxDelay, then plays from the same source.
+                var first = src.clip;
+                Voice.CfgMaxDelay.Value = Math.Max(1f, first.length - 1f);
+                NetMsg.Say(0, v.NView.GetZDO().m_uid, name, "And another thing.", v.transform.position, voice, "none");
+                Assert.True(StepUntil(() => src.isPlaying && src.clip != first), "the held line was dropped");
             }
-            finally { Leave(v.gameObject, stone); }
+            finally { Voice.CfgMaxDelay.Value = maxDelay; Leave(v.gameObject, stone); }
         }
 
         [Fact]

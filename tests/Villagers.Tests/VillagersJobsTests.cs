@@ -411,6 +411,13 @@ namespace Villagers.Tests
             axe.m_durability = 5f;
             Me.transform.position = at + new Vector3(0f, 0f, -3f);
             Assert.True(Until(() => lodge.GetBestTool() is { } back && back.m_durability >= back.GetMaxDurability(), 90f));
+            // Worn again, and the lodge filled up while the axe is away: the mended axe ends in the workshop.
+            lodge.GetBestTool().m_durability = 5f;
+            Assert.True(Until(() => lodge.GetBestTool() == null, 90f));
+            while (lodge.GetComponent<Container>().GetInventory().GetEmptySlots() > 0) Put(lodge.gameObject, "Wood", 50);
+            Assert.True(Until(() => workshop.GetComponent<Container>().GetInventory().GetAllItems()
+                .Any(i => i.m_shared.m_name == axe.m_shared.m_name && i.m_durability >= i.GetMaxDurability()), 90f));
+            ZNetScene.instance.Destroy(lodge.gameObject);
 
             // In the evening what the storehouse holds goes into the drawer slot stocked with it.
             var store = Place("VillageStorehouse_Velsavik", at + new Vector3(-10f, 0f, 8f));
