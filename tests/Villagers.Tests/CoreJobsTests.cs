@@ -519,6 +519,9 @@ namespace Villagers.Tests
                 Session.Type("vv_spawn 1");
                 var sleeper = VillagersNear(hutStone.transform.position).Single();
                 Session.Type("vv_sleep 600");
+                // Wherever it wandered, it walks to bed from 2 m short of the door.
+                Assert.True(RunUntil(() => sleeper.St == State.Sleep, 30f), sleeper.Status());
+                sleeper.transform.position = hutDoor.transform.position - 2f * Vector3.forward;
                 Assert.True(RunUntil(() => World.Logged(sleeper.Npc + ": closed wood_door behind me"), 60f), sleeper.Status());
                 Assert.Equal(0, hutDoor.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_state));
                 Session.Type("vv_wake 3600");
