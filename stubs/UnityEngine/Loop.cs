@@ -1,4 +1,4 @@
-// Stand-in for the engine's player loop: runs Awake/OnEnable/Start, then each frame Update, coroutines, Invoke, LateUpdate and OnGUI.
+// Stand-in for the engine's player loop: runs Awake/OnEnable/Start, then each frame Update, coroutines, Invoke, LateUpdate, the removal of destroyed objects and OnGUI.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -78,6 +78,7 @@ namespace UnityEngine
             RunTimers();
             RunRoutines();
             foreach (var b in now) if (!b._destroyed && b.isActiveAndEnabled) Send(b, "LateUpdate", null);
+            Object.DestroyMarked();
             Event.current = new Event { type = EventType.Repaint };
             foreach (var b in now) if (!b._destroyed && b.isActiveAndEnabled) Send(b, "OnGUI", null);
             Event.current = new Event { type = EventType.Layout };
@@ -161,7 +162,7 @@ namespace UnityEngine
         /// <summary>Forgets every object and timer (a fresh engine for the next session).</summary>
         public static void Reset()
         {
-            foreach (var go in GameObject.All.ToArray()) Object.Destroy(go);
+            foreach (var go in GameObject.All.ToArray()) Object.DestroyImmediate(go);
             GameObject.All.Clear();
             Live.Clear(); Awoken.Clear(); Started.Clear(); Routines.Clear(); Waits.Clear(); Timers.Clear();
             Time.Reset();

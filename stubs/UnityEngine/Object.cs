@@ -44,16 +44,30 @@ namespace UnityEngine
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
 
+        // Objects passed to Destroy: the frame loop removes them at the end of the frame, after LateUpdate.
+        private static readonly List<Object> s_marked = new List<Object>();
+
         public static void Destroy(Object o, float t) { if (t <= 0f) Destroy(o); else Loop.After(t, () => Destroy(o)); }
-        public static void Destroy(Object o)
+        public static void Destroy(Object o) { if (Alive(o)) lock (s_marked) s_marked.Add(o); }
+        public static void DestroyImmediate(Object o)
         {
             if (!Alive(o)) return;
             if (o is GameObject go) go.DestroyTree();
             else if (o is Component c) c.DestroyComponent();
             else o._destroyed = true;
         }
-        public static void DestroyImmediate(Object o) => Destroy(o);
-        public static void DestroyImmediate(Object o, bool allowAssets) => Destroy(o);
+        public static void DestroyImmediate(Object o, bool allowAssets) => DestroyImmediate(o);
+
+        internal static void DestroyMarked()
+        {
+            while (true)
+            {
+                Object[] marked;
+                lock (s_marked) { marked = s_marked.ToArray(); s_marked.Clear(); }
+                if (marked.Length == 0) return;
+                foreach (var o in marked) DestroyImmediate(o);
+            }
+        }
         public static void DontDestroyOnLoad(Object o) { }
 
         public static T FindObjectOfType<T>() where T : Object

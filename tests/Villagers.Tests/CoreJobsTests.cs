@@ -150,6 +150,10 @@ namespace Villagers.Tests
             Session.Type("vv_wake 3600");
             Session.Type("vv_spawn 1");
             var v = VillagersNear(stone.transform.position).Single();
+            // The blow that fells the tree is seen as one, and the villager steps out of the fall line.
+            Assert.True(RunUntil(() => !tree, 240f), v.Status());
+            Assert.True(World.Logged(v.Npc + ": felling blow on Beech1, stepping clear"));
+            Assert.True(RunUntil(() => !TreeSafety.Danger(v.transform.position, out _), 5f));
             Assert.True(RunUntil(() => !tree && !rock && box.Amount > 1 && chest.GetInventory().CountItems("$item_stone") > 0 && v.CarriedWood == 0, 240f),
                 $"{v.Status()} box={box.Amount} chest={chest.GetInventory().NrOfItems()}");
             // The starter tools wore with use; the wood went to the box, the stone to the chest.
