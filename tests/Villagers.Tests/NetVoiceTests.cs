@@ -97,10 +97,10 @@ namespace Villagers.Tests
                 Assert.Equal(AudioRolloffMode.Linear, src.rolloffMode);
                 Assert.Equal(NetPlugin.CfgVillagerShowRange.Value, src.maxDistance);
                 // The clip is the speech server's audio (24 kHz, 60 ms a character) resampled by the voice's pitch,
-                // and it is what the cache holds under the line's key.
+                // with 60 ms of silence before it and 120 ms after, and it is what the cache holds under the line's key.
                 var req = Voice.Describe(voice, "none", false);
                 Assert.Equal(24000, src.clip.frequency);
-                Assert.InRange(src.clip.length, line.Length * 0.06f / req.pitch * 0.9f, line.Length * 0.06f / req.pitch * 1.1f);
+                Assert.InRange(src.clip.length, line.Length * 0.06f / req.pitch * 0.9f + 0.18f, line.Length * 0.06f / req.pitch * 1.1f + 0.18f);
                 var cached = VoiceDsp.ReadWav(File.ReadAllBytes(Path.Combine(tts, Voice.Key(voice, "none", line, false) + ".wav")));
                 var played = new float[src.clip.samples];
                 src.clip.GetData(played, 0);
