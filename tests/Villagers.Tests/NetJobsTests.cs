@@ -313,6 +313,10 @@ namespace Villagers.Tests
 
                 // By day, the sixth harvesting stint of the day (a crop picked and replanted) cheers it up.
                 Session.Type("vv_wake 3600");
+                // The day is held at noon, so no new day's mood roll resets the count on the way.
+                EnvMan.instance.m_debugTimeOfDay = true;
+                EnvMan.instance.m_debugTime = 0.5f;
+                Session.Step(30);
                 Session.Type("vn_mood " + name + " content");
                 v.NView.GetZDO().Set("vn_harvest", 5);
                 Player.m_localPlayer.transform.position = at + new Vector3(0f, 0f, 12f);
@@ -325,6 +329,7 @@ namespace Villagers.Tests
             finally
             {
                 VillagerBrain.ForceWakeUntil = wakeUntil; VillagerBrain.ForceSleepUntil = sleepUntil;
+                EnvMan.instance.m_debugTimeOfDay = false;
                 Player.m_localPlayer.transform.position = home;
                 Sweep(had);
             }
