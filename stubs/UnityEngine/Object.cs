@@ -48,7 +48,7 @@ namespace UnityEngine
         private static readonly List<Object> s_marked = new List<Object>();
 
         public static void Destroy(Object o, float t) { if (t <= 0f) Destroy(o); else Loop.After(t, () => Destroy(o)); }
-        public static void Destroy(Object o) { if (Alive(o)) lock (s_marked) s_marked.Add(o); }
+        public static void Destroy(Object o) { if (Alive(o)) s_marked.Add(o); }
         public static void DestroyImmediate(Object o)
         {
             if (!Alive(o)) return;
@@ -60,11 +60,10 @@ namespace UnityEngine
 
         internal static void DestroyMarked()
         {
-            while (true)
+            while (s_marked.Count > 0)
             {
-                Object[] marked;
-                lock (s_marked) { marked = s_marked.ToArray(); s_marked.Clear(); }
-                if (marked.Length == 0) return;
+                var marked = s_marked.ToArray();
+                s_marked.Clear();
                 foreach (var o in marked) DestroyImmediate(o);
             }
         }
