@@ -509,6 +509,27 @@ namespace Villagers.Tests
             Assert.True(RunUntil(() => state.GetInt(ZDOVars.s_state) == 0, 3f));
             Assert.True(World.Logged("[Villagers][door] auto-closed wood_door"));
 
+            // Map pins: one per villager, one per grave with its countdown.
+            StandAt(4320f);
+            var stone = Spawn<VillageStone>("vv_village_stone");
+            StandAt(4325f);
+            Spawn<Bed>("bed");
+            Spawn<Bed>("bed");
+            StandAt(4320f);
+            Session.Type("vv_spawn 1");
+            var v = VillagersNear(stone.transform.position).Single();
+            Session.Type("vv_grave Hrafn 10");
+            Session.Step(50);
+            var pins = (System.Collections.Generic.List<Minimap.PinData>)World.Get(Minimap.instance, "m_pins");
+            var pin = pins.Single(p => p.m_name == v.Npc);
+            Assert.Equal(Minimap.PinType.Icon3, pin.m_type);
+            // The server sends the pins every 2 s: right after a send the pin stands where the villager is.
+            Assert.True(RunUntil(() => Vector3.Distance(pin.m_pos, v.transform.position) < 3f, 5f, Session.FrameSeconds));
+            var grave = pins.Single(p => p.m_name.StartsWith("Hrafn (dead, back in "));
+            Assert.Equal(Minimap.PinType.Death, grave.m_type);
+            Assert.Equal(stone.transform.position, grave.m_pos);
+            ForgetGrave(stone, "Hrafn");
+
             // With AutoClose off, a villager that opens a door on its way to bed closes it behind itself.
             AutoDoor.Enabled = false;
             try
@@ -531,27 +552,6 @@ namespace Villagers.Tests
                 Session.Type("vv_wake 3600");
             }
             finally { AutoDoor.Enabled = true; }
-
-            // Map pins: one per villager, one per grave with its countdown.
-            StandAt(4320f);
-            var stone = Spawn<VillageStone>("vv_village_stone");
-            StandAt(4325f);
-            Spawn<Bed>("bed");
-            Spawn<Bed>("bed");
-            StandAt(4320f);
-            Session.Type("vv_spawn 1");
-            var v = VillagersNear(stone.transform.position).Single();
-            Session.Type("vv_grave Hrafn 10");
-            Session.Step(50);
-            var pins = (System.Collections.Generic.List<Minimap.PinData>)World.Get(Minimap.instance, "m_pins");
-            var pin = pins.Single(p => p.m_name == v.Npc);
-            Assert.Equal(Minimap.PinType.Icon3, pin.m_type);
-            // The server sends the pins every 2 s: right after a send the pin stands where the villager is.
-            Assert.True(RunUntil(() => Vector3.Distance(pin.m_pos, v.transform.position) < 3f, 5f, Session.FrameSeconds));
-            var grave = pins.Single(p => p.m_name.StartsWith("Hrafn (dead, back in "));
-            Assert.Equal(Minimap.PinType.Death, grave.m_type);
-            Assert.Equal(stone.transform.position, grave.m_pos);
-            ForgetGrave(stone, "Hrafn");
         }
 
         [Fact]
